@@ -160,7 +160,7 @@ namespace AgentCleanup
                             if (!pkgName.Contains("novell-zenworks-migration") && pkgName.StartsWith(seed))
                             {
                                 packMSIN.Add(pkgName);
-                                packageCodes.Add(strProductCode);
+                                packageCodes.Add(strProductCode.TrimEnd('\0', ' '));
                                 // Stops at the first matching prefix so a product is added only
                                 // once even when several prefixes match it.
                                 break;
