@@ -710,7 +710,7 @@ namespace ZENworksCleanupTool
                 if (checkBoxShowAuthDialogs.Checked == false) {
                     commandParams += " -hideAuthDialog";
                 }
-                if (checkBoxShowEncryptedDataWarning.Checked == false) {
+                if (checkBoxShowEncryptedDataWarning.Checked == true) {
                     commandParams += " -showEncryptedDataWarning";
                 }
                 if (checkBoxShowStatusDialog.Checked == false)

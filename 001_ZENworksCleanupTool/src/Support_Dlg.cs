@@ -209,7 +209,7 @@ namespace ZENworksCleanupTool
                 CleanupTool.LogWriter("Checking encrypted file for values");
                 // A return of 0 is the only result treated as success; regData then holds the
                 // decrypted XML text.
-                int regRes = stor.ReadEncryptedFile(valueName, ref regData);
+                int regRes = stor.ReadEncryptedFile(valueName, out regData);
                 CleanupTool.LogWriter("ReadEncryptedFile returned: {0}", regRes);
                 CleanupTool.LogWriter("ReadEncryptedFile used store path: {0}", stor.StorePath);
 
@@ -274,7 +274,7 @@ namespace ZENworksCleanupTool
                         regData = string.Empty;
                         valueName = SETTINGS_DOC;
                         CleanupTool.LogWriter("Checking encrypted file for values");
-                        regRes = stor.ReadEncryptedFile(valueName, ref regData);
+                        regRes = stor.ReadEncryptedFile(valueName, out regData);
                         CleanupTool.LogWriter("ReadEncryptedFile returned: {0}", regRes);
                         CleanupTool.LogWriter("ReadEncryptedFile used store path: {0}", stor.StorePath);
 

@@ -43,7 +43,7 @@ namespace DALTALIX
         /// </summary>
         public static Guid ChannelGuidFromRegistry()
         {
-            string channelGuidString = DALTALIX.Config.RegHelper.GetRegistryString(DALTALIX.Config.Directories.Instance.RegKeyPath, "portal", string.Empty);
+            string channelGuidString = RegHelper.GetRegistryString(Directories.Instance.RegKeyPath, "portal", string.Empty);
             if (!string.IsNullOrEmpty(channelGuidString))
                 return new Guid(channelGuidString);
 
@@ -65,7 +65,7 @@ namespace DALTALIX
 	    m_channelBase = channelBase;
 	    
 	    // open ipc channel
-	    m_channel = new IpcClientChannel(Guid.NewGuid().ToString("N"), null);
+	    m_channel = new IpcClientChannel(Guid.NewGuid().ToString("N"), new BinaryClientFormatterSinkProvider());
 	    // The channel name is a new random GUID, so several clients in one process do not collide
 	    // on a name when each registers its own channel.
 	    ChannelServices.RegisterChannel(m_channel, false);
@@ -114,7 +114,7 @@ namespace DALTALIX
 
             DALTALIX.Engine.Management.PortalAuth compare = new DALTALIX.Engine.Management.PortalAuth();
             Guid[] addr = null;
-            auth.TokenList(ref addr, ref cId, responseChannel);           
+            auth.TokenList(out addr, out cId, responseChannel);           
             compare.Munge(addr, ref tok);
             Id = cId;
             Token = tok;

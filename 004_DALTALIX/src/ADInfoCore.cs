@@ -10,7 +10,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.NetworkInformation;
 using DALTALIX.Diagnostics;
 using DALTALIX.DriverIO.Firewall;
-using DALTALIX.DriverIO.Firewall.CONST;
+using static DALTALIX.DriverIO.Firewall.CONST;
 using DALTALIX.Interfaces;
 using DALTALIX.Utils;
 

@@ -581,14 +581,10 @@ namespace DALTALIX
 
             // Get system directory locations
             m_systemPath = Environment.SystemDirectory;
-            m_windowsPath = Path.GetDirectoryName(m_systemPath);
+            m_windowsPath = string.IsNullOrEmpty(m_systemPath) ? string.Empty : Path.GetDirectoryName(m_systemPath);
 
             // Get application paths
-            string fullExecName;
-            using (Process thisProcess = Process.GetCurrentProcess())
-            {
-                fullExecName = thisProcess.MainModule.FileName;
-            }
+            string fullExecName = ExecutableFile();
             m_execPath = Path.GetDirectoryName(fullExecName);
 
             // Load the current directory with the path whenever we start so that 
@@ -672,6 +668,23 @@ namespace DALTALIX
         }
 
         /// <summary>
+        /// The running executable. Under Mono the process module is mono itself (and there is no
+        /// system directory), so there the executable is the entry assembly.
+        /// </summary>
+        private static string ExecutableFile()
+        {
+            System.Reflection.Assembly entry = System.Reflection.Assembly.GetEntryAssembly();
+            if (Type.GetType("Mono.Runtime") != null && entry != null)
+            {
+                return entry.Location;
+            }
+            using (Process thisProcess = Process.GetCurrentProcess())
+            {
+                return thisProcess.MainModule.FileName;
+            }
+        }
+
+        /// <summary>
         /// Remove unwanted files
         /// </summary>
         private void RemoveTempFiles()
@@ -707,14 +720,10 @@ namespace DALTALIX
 
             // Get system directory locations
             m_systemPath = Environment.SystemDirectory;
-            m_windowsPath = Path.GetDirectoryName(m_systemPath);
+            m_windowsPath = string.IsNullOrEmpty(m_systemPath) ? string.Empty : Path.GetDirectoryName(m_systemPath);
 
             // Get application paths
-            string fullExecName;
-            using (Process thisProcess = Process.GetCurrentProcess())
-            {
-                fullExecName = thisProcess.MainModule.FileName;
-            }
+            string fullExecName = ExecutableFile();
             m_execPath = Path.GetDirectoryName(fullExecName);
 
             // Load the current directory with the path whenever we start so that 

@@ -1,7 +1,7 @@
 /*
- * Collects the shared vocabulary of the agent: enums whose numbers are stored or compared,
- * callback delegate types for portal connections and registry values, and XmlConst, the one table
- * of element, attribute, namespace, XPath and file names. Many enums give members explicit
+ * Collects the shared vocabulary of the agent: enums whose numbers are stored or compared, and
+ * XmlConst, the one table of element, attribute, namespace, XPath and file names (the callback
+ * delegates are in Delegates.cs). Many enums give members explicit
  * numbers, so the number and not the position in the source is the contract. default(T) is the
  * member equal to zero, or no member at all where none is zero. XmlConst values must match exactly
  * between document writers and readers, because XML names are case-sensitive.
@@ -33,23 +33,21 @@ namespace DALTALIX
         Manual = 21,    // These .. rule and permanent, drop the state back to old location
         Rule = 30,
         Permanent = 50,
-    };
 
-    /// <summary>
-    /// Every portal callback takes the Connection first, so one handler can serve many connections.
-    /// </summary>
-    public delegate void PortalTearDown(Connection conn);
-    public delegate void PortalTrackConnection(Connection conn, int change);
-    public delegate bool PortalFinalizeDelegate(Connection conn);
-    public delegate void PortalResponseDelegate(Connection conn, PortalTransportMsg pt);
-    public delegate void PortalReceiveDelegate(Connection conn, eSensitivity sLevel, string msg);
-    /// <summary>
-    /// The send delegate returns an int and takes two callbacks of the same (Connection,
-    /// PortalTransportMsg) shape, p and ack, together with removeOnFailure and an eSensitivity
-    /// level that the receive delegate also carries.
-    /// </summary>
-    public delegate int PortalSendDelegate(bool removeOnFailure, Connection conn, eSensitivity sLevel, string msg, PortalResponseDelegate p, PortalResponseDelegate ack);
-    public delegate void RequestDelegate(Connection conn, PortalTransportMsg ptm);
+        // The same reasons as the location and script code spell them
+        none = None,
+        forced = Recalc,
+        policy = Policy,
+        start = Start,
+        cached = Cached,
+        boot = Boot,
+        information = InfoChange,
+        dns = DNS,
+        network = Network,
+        manual = Manual,
+        rule = Rule,
+        permanent = Permanent,
+    };
 
     /// <summary>
     /// None is 0 and therefore the value of an unset MatchReason; the other members have explicit
@@ -63,6 +61,13 @@ namespace DALTALIX
         LongName = 3,
         InternalName = 4,
         OriginalName = 5,
+
+        // The same reasons as the process tracker spells them
+        By_FileName = FileName,
+        By_ShortName = ShortName,
+        By_LongName = LongName,
+        By_InternalName = InternalName,
+        By_OriginalName = OriginalName,
     }
 
     // The write order is the actual order of operations
@@ -114,7 +119,14 @@ namespace DALTALIX
         /// </summary>
         inherit = -1,
         tsFalse = 0,
-        tsTrue = 1
+        tsTrue = 1,
+
+        // The same values as other callers spell them
+        notSet = inherit,
+        False = tsFalse,
+        FALSE = tsFalse,
+        True = tsTrue,
+        TRUE = tsTrue
     }
 
     public enum ProcessTypeID
@@ -127,7 +139,17 @@ namespace DALTALIX
         Console = 2,
         UserGui = 3,
         Tool = 4,
-        Interface = 5
+        Interface = 5,
+        /// <summary>
+        /// The names the command handler (002) uses for the same processes: Remote is the
+        /// handler inside the service, Engine the self-starting command mode of the service
+        /// executable, Management the admin command line, Client the process that keeps the
+        /// log settings (the service).
+        /// </summary>
+        Remote = Service,
+        Engine = Console,
+        Management = Tool,
+        Client = Service
     }
 
     #region RebootShutdownIntervalCategories
@@ -144,6 +166,8 @@ namespace DALTALIX
         UseZone = 3,  // ESM notices client needs reboot; Framework should consult zone w/r/t how it should be handled
         ShutdownImmediately = 4, // shut down computer
         ShutdownWithTimer = 5,   // do not use anymore
+        NoReboot = None,
+        RebootImmediately = RebootImmediate,
     }
     #endregion
 
@@ -155,6 +179,10 @@ namespace DALTALIX
         /// </summary>
         version35 = 35,
         version110 = 110,
+        /// <summary>
+        /// A stored override password without a type.
+        /// </summary>
+        Both = version35 + version110,
     }
 
     public enum ProcessChange
@@ -174,6 +202,8 @@ namespace DALTALIX
     {
         Service = 0,
         Interface = 1,
+        DALTALIXService = Service,
+        UI = Interface,
     }
 
     public enum RuleType
@@ -199,6 +229,13 @@ namespace DALTALIX
         ReadWrite = 1,
         ReadOnly = 2,
         DenyAccess = 3,
+
+        // The same values as the volume policy code spells them
+        inherit = Inherit,
+        disable = Disable,
+        readWrite = ReadWrite,
+        readOnly = ReadOnly,
+        deny = DenyAccess,
     }
 
     // most of these are different then the rule type
@@ -226,16 +263,6 @@ namespace DALTALIX
         userLast = 3,
         deviceLast = 4
     }
-
-    public delegate int UserProcessRequiredDelegate();
-
-    /// <summary>
-    /// These two delegates are internal, so only code in this assembly can use them. Both take a
-    /// RegistryValue: one returns a string for it, and the other returns a bool and is also given
-    /// an event producer and a report flag.
-    /// </summary>
-    internal delegate string ValueDelegate(RegistryValue val);
-    internal delegate bool VerifyDelegate(DALTALIX.Event.IEventProducer producer, RegistryValue val, bool report);
 
     /// <summary>
     /// Every member is a const, which the compiler copies into each calling assembly, so a changed
@@ -832,5 +859,14 @@ namespace DALTALIX
         ProtectExtFiles = 33,
         MSEncryption = 34,
         Count = 35,
+
+        // Other names of the features above, as callers name them.
+        None = All,
+        NotSet = All,
+        other = All,
+        CommonElement = Framework,
+        ESM = ZESM,
+        One = UserProcess,
+        DALTALIXFeature_SecureStore = ProtectStore,
     };
 }

@@ -71,6 +71,25 @@ namespace DALTALIX
         public const int ERR_FILE_SIZE = unchecked((int)0xA00E0143);
         public const int ERR_FILE_EMPTY = unchecked((int)0xA00E0144);
 
+        // Status codes of the command handlers and the engine (Windows system error codes)
+        public const int Success = 0;
+        public const int InvalidFunction = 1;
+        public const int FileNotFound = 2;
+        public const int PathNotFound = 3;
+        public const int AccessDenied = 5;
+        public const int BadFormat = 11;
+        public const int GeneralFailure = 31;
+        public const int NotSupported = 50;
+        public const int InvalidParameter = 87;
+        public const int TimedOut = 1460;
+        public const int NotFound = 1168;
+        public const int NotEncrypted = 6007;
+        public const int RemotingFailure = 1726;
+        /// <summary>
+        /// A password or key was refused (the cleanup tool reads this as failed authentication).
+        /// </summary>
+        public const int SecurityFailure = -916;
+
         public static bool IS_STERR(int hr) { return ((uint)hr >= 0xA00E0000 && (uint)hr <= 0xA00EFFFF); }
     }
     #endregion

@@ -2076,7 +2076,7 @@ namespace DALTALIX
                         SegateHWFound = XmlHelper.ReadAttributeAsBool(dr, "SegateHWFound", false);
 
 						//  Aggregate Status and associated data
-						EnforcementStatus = (FDE.FDE_SERVICE_STATUS)XmlHelper.ReadAttributeAsTag(dr, FDE.ReportConst.FDE_SERVICE_STATUS_TAGS, "Enforcement");
+						EnforcementStatus = (FDE.FDE_SERVICE_STATUS)XmlHelper.ReadAttributeAsTag(dr, FDE.ReportConst.FDE_SERVICE_STATUS_TAGS, "Enforcement", (int)FDE.FDE_SERVICE_STATUS.NOT_SET);
 						// Must come after the status assignment above, because a status change
 						// clears this text.
 						EnforcementAdditionalInfo = XmlHelper.ReadAttributeAsString(dr, "EnforcementAdditional", String.Empty);  

@@ -810,7 +810,7 @@ namespace DALTALIX
 
                 // The key must carry the disengageWhNotInAC bit; other flags alone do not pass.
                 int flags = ks.Flags(key);
-                if ((flags & (int)OverridePasswordFlags.disengageWhNotInAC) == 0)
+                if ((flags & (int)OverridePassword.Features.disengageWhNotInAC) == 0)
                 {
                     Service.Log.Write(Log.LogSeverity.Verbose, this, "11.0 Generated Password: Failed, flag do not include full override: 0x{0:x}", flags);
                     return false;
@@ -904,7 +904,7 @@ namespace DALTALIX
                     // check the default generated password
 					if(    !found && 
 					        StringListHelper.InList( filterList, "E0ED3A34-4E5F-4CC7-ABED-7B7F52642032" ) && 
-					      ( Service.Settings.SupportFlags & (int)SupportKeyFlags.Uninstall ) != 0 && 
+					      ( Service.Settings.SupportFlags & (int)SupportPassword.Features.Uninstall ) != 0 && 
 					        string.IsNullOrEmpty( pwd ) )
 					{
 						found = true;

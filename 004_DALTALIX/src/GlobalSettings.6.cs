@@ -77,7 +77,7 @@ namespace DALTALIX
                         PolicyWSCRegistration   = XmlHelper.ReadAttributeAsBool(xr, XML_ATTR_POLICY_WSC_REGISTER, false);
                         // The stored attribute text is mapped to an int through EnabledTagList,
                         // and NOT_SET is used when the attribute is missing.
-                        LocalWSCRegistration    = XmlHelper.ReadAttributeAsTag<int>(xr, EnabledTagList, XML_ATTR_LOCAL_WSC_REGISTER, NOT_SET);
+                        LocalWSCRegistration    = XmlHelper.ReadAttributeAsTag(xr, EnabledTagList, XML_ATTR_LOCAL_WSC_REGISTER, NOT_SET);
                         FirstRun                = XmlHelper.ReadAttributeAsBool(xr, XML_ATTR_FIRST_RUN, true);
                         m_FirstRunDate          = XmlHelper.ReadAttributeAsDate(xr, XML_ATTR_FIRST_RUN_DATE, DateTime.MinValue);
                         ISAT                    = XmlHelper.ReadAttributeAsString(xr, "ISAT", String.Empty);
@@ -553,7 +553,7 @@ namespace DALTALIX
                     m_configFeatures.Add(DALTALIXFeature.Location);
                     using (XmlReader xr = XmlHelper.FindElement(xml, XML_GENERAL, out found)) {
                         if (found) {
-                            int configCSD   = XmlHelper.ReadAttributeAsTag<int>(xr, EnabledTagList, XML_ATTR_LOCAL_CSD, NOT_SET);
+                            int configCSD   = XmlHelper.ReadAttributeAsTag(xr, EnabledTagList, XML_ATTR_LOCAL_CSD, NOT_SET);
                             if (configCSD == 1 /* Enabled */) {
                                 m_configFeatures.Add(DALTALIXFeature.CSD);
                                 m_configFeatures.Add(DALTALIXFeature.ProtectStore);

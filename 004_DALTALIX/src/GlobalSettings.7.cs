@@ -57,7 +57,7 @@ namespace DALTALIX {
                                     // A missing or unrecognised Type attribute comes back as the
                                     // default Count. For example, an entry with no Type yields
                                     // Count and fails the check below.
-                                    DALTALIXFeature feature = (DALTALIXFeature)XmlHelper.ReadAttributeAsTag(subTree, Helper.FeatureList, "Type", (long)DALTALIXFeature.Count);
+                                    DALTALIXFeature feature = (DALTALIXFeature)XmlHelper.ReadAttributeAsTag(subTree, Helper.FeatureList, "Type", (int)DALTALIXFeature.Count);
                                     // Count and NotSet are dropped, so the list holds only real
                                     // features.
                                     if (feature != DALTALIXFeature.Count && feature != DALTALIXFeature.NotSet) {
@@ -810,7 +810,7 @@ namespace DALTALIX {
         /// MinValue.
         /// </summary>
         public void ReadXml(XmlReader reader) {
-            Feature = (DALTALIXFeature )XmlHelper.ReadAttributeAsTag(reader, Helper.FeatureList, "Feature", (long)DALTALIXFeature.Count);
+            Feature = (DALTALIXFeature )XmlHelper.ReadAttributeAsTag(reader, Helper.FeatureList, "Feature", (int)DALTALIXFeature.Count);
             Recorded = XmlHelper.ReadAttributeAsDate(reader, "Date", DateTime.MinValue);
             OsBootTime = XmlHelper.ReadAttributeAsDate(reader, "OSBootTime", DateTime.MinValue);
             Owner = XmlHelper.ReadAttributeAsString(reader, "Owner", string.Empty);

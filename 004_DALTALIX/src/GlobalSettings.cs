@@ -307,7 +307,7 @@ namespace DALTALIX
 
 		int m_windowsFirewallState;
 		List<TaggedVersion> m_policyTagList = new List<TaggedVersion>();
-		List<Mdm.OpID> m_ActivePolicyList = new List<Mdm.OpID>();
+		List<OpID> m_ActivePolicyList = new List<OpID>();
 
 		List<PolicyName> m_policyNameList;
 		private List<string> m_policyHandlerList = new List<string>();
@@ -354,7 +354,7 @@ namespace DALTALIX
 
 		//NOTE: At the time of this writing, Operation Numbers are not used anywhere on the client. For
 		//historical information the Operation Numbers are being read in from the store.
-		List<Mdm.OpID> m_opIDList = new List<Mdm.OpID>();
+		List<OpID> m_opIDList = new List<OpID>();
 
 		private string m_currentLog = string.Empty;   //Force an initial evaluation
 		private string m_currentUserLog = string.Empty;

@@ -59,6 +59,15 @@ namespace DALTALIX
         }
 
         /// <summary>
+        /// Takes the place that source holds in the policy pn.
+        /// </summary>
+        protected void SetOrder(IOrdering source, PolicyName pn)
+        {
+            SetArrayOrder(source);
+            PN = pn;
+        }
+
+        /// <summary>
         /// Same fallback ID and name that ReadAttributes uses when the attributes are missing. A
         /// location with no recorded change holds LocationChangeType.None and empty rule fields,
         /// which AddXml then leaves out of the XML.

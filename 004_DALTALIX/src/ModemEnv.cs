@@ -223,7 +223,7 @@ namespace DALTALIX
           // connections gives dwSize 800. That value is written into the first record of the
           // unmanaged buffer, where the API reads it to learn the caller's layout.
           raw_data[0].dwSize = lpcb / lpcConnections;
-          un.CopyObject( raw_data[0] );
+          un.CopyObject( raw_data[0], 0 );
 
           // The second call is told the full allocated buffer size, not the size from the first
           // reply.

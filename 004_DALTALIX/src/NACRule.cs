@@ -578,7 +578,7 @@ namespace DALTALIX
         policy.AddMsgXml(root);
         list1.AddRange((IEnumerable<string>) policy.GrandfatherMsgIdList);
       }
-      CustomMessage.AddXml(messages, (ICollection<string>) list1, root);
+      CustomMessage.AddXml(messages, list1, root);
     }
 
     /// <summary>

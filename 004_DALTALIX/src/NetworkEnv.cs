@@ -31,7 +31,7 @@ using NetworkArray = System.Collections.Generic.List<DALTALIX.NetworkEnvAddressM
 using RLookupArray = System.Collections.Generic.List<DALTALIX.ReverseLookupMustMatch>;
 using LogCat = DALTALIX.Log.LogCat;
 using Driver = DALTALIX.DriverIO.Driver;
-using Firewall = DALTALIX.DriverIO.Firewall;
+using FirewallIO = DALTALIX.DriverIO.Firewall;
 
 namespace DALTALIX
 {
@@ -444,14 +444,14 @@ namespace DALTALIX
                         }
                         if (g_bAskConnectionStatus)
                         {
-                            Firewall.CONST.NDIS_MEDIA_STATE mediaState;
+                            FirewallIO.CONST.NDIS_MEDIA_STATE mediaState;
                             int retVal = _helper.ConnectionStatus(nicName, out mediaState);
                             Service.Log.Write(LogSeverity.Verbose, logSource, "GetAdapterEnv: Connection Status for AdapterId/Name: {0}/{1}; with IDToDeviceName: {2}; has state: {3} and result: 0x{4:x}", adapter.AdapterId, adapter.AdapterName, nicName, mediaState, retVal);
                             if (0 == retVal)
                             {
                                 // Any media state other than Connected leaves connected unchanged
                                 // rather than setting it to false.
-                                if (Firewall.CONST.NDIS_MEDIA_STATE.Connected == mediaState)
+                                if (FirewallIO.CONST.NDIS_MEDIA_STATE.Connected == mediaState)
                                 {
                                     adapter.connected = true;
                                 }
@@ -1591,29 +1591,29 @@ namespace DALTALIX
             string nicName = Driver.IDToDeviceName(adapterId);
             using (var _helper = AdapterInfo.GetInterface("Network Environment"))
             {
-                Firewall.CONST.NDIS_PHYSICAL_MEDIUM medium;
+                FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM medium;
                 int retVal = _helper.PhysicalMedium(nicName, out medium);
                 if (0 == retVal)
                 {
                     switch (medium)
                     {
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Unspecified:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WiredWAN:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WiredCoWan:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Other:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Max:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Unspecified:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.WiredWAN:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.WiredCoWan:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Other:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Max:
                             break;
 
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WirelessWan:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WiMax:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.UWB:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.WirelessWan:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.WiMax:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.UWB:
                             defaultType = adapterType.wireless;
                             break;
 
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WirelessLan:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Native802_11:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Bluetooth:
-                        case Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Irda:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.WirelessLan:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Native802_11:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Bluetooth:
+                        case FirewallIO.CONST.NDIS_PHYSICAL_MEDIUM.Irda:
                             defaultType = adapterType.wireless;
                             break;
                     }

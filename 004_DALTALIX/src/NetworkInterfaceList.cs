@@ -18,7 +18,6 @@ using System.Net.Sockets;
 using DALTALIX.Log;
 using DALTALIX.Network;
 using DALTALIX.Event;
-using DALTALIX.Exception;
 using DALTALIX.Collections.Generic;
 
 namespace DALTALIX
@@ -224,7 +223,7 @@ namespace DALTALIX
             m_eventsPosted++;
             if (Service.Event != null)
             {
-                Service.Event.PostEvent(producer, new DALTALIXDataEvent((ushort)NetworkEvent.NetworkStateChange, DALTALIX.Log.eSensitivity.Low));
+                Service.Event.PostEvent(producer, new DALTALIXDataEvent((ushort)NetworkEvent.NetworkStateChange, eSensitivity.Low));
                 Service.Log.Write(LogSeverity.Info, producer, "Posted Network environment change event");
             }
             else
@@ -237,7 +236,7 @@ namespace DALTALIX
             m_eventsPosted++;
             if (Service.Event != null)
             {
-                Service.Event.PostEvent(producer, new DALTALIXDataEvent((ushort)NetworkEvent.NetworkAddressChange, DALTALIX.Log.eSensitivity.Low));
+                Service.Event.PostEvent(producer, new DALTALIXDataEvent((ushort)NetworkEvent.NetworkAddressChange, eSensitivity.Low));
                 Service.Log.Write(LogSeverity.Info, producer, "Posted Network address change event");
             }
             else

@@ -723,6 +723,26 @@ namespace DALTALIX
 		set { Service.Instance.m_UserProcessExe = value; }
 	}
 	#endregion // Common communication with other processes
+
+	#region Status
+	/// <summary>
+	/// Values of the service configuration as the registry keeps them.
+	/// </summary>
+	public static class Status
+	{
+		/// <summary>
+		/// The Start value of a service or driver.
+		/// </summary>
+		public static class ServiceStartType
+		{
+			public const int Boot = 0;
+			public const int System = 1;
+			public const int Automatic = 2;
+			public const int Manual = 3;
+			public const int Disabled = 4;
+		}
+	}
+	#endregion
 }
 
 	#region NELossReason
@@ -778,7 +798,7 @@ namespace DALTALIX
 			}
 			if (WinningValue != Int32.MaxValue)
 			{
-				XmlHelper.AddAttributeAsLong("WiningValue", WinningValue, node);
+				XmlHelper.AddAttributeAsLong("WinningValue", WinningValue, node);
 				XmlHelper.AddAttributeAsLong("LosingValue", LosingValue, node);
 			}
 			return node;
@@ -793,6 +813,7 @@ namespace DALTALIX
 		{
 			using (XmlReader xmlReader = srcReader.ReadSubtree())
 			{
+				xmlReader.Read();
 				Type = xmlReader.ReadAttributeAsString("Type", String.Empty);
 				Reason = xmlReader.ReadAttributeAsString("Reason", String.Empty);
 				LocationName = xmlReader.ReadAttributeAsString("LocationName", String.Empty);

@@ -32,10 +32,21 @@ namespace DALTALIX
         /// Passed with the seed to `Authenticate` on every load.
         /// </summary>
         private static byte[] WSCAuthGuids = new byte[64]; // authentication key goes here
+        /// <summary>
+        /// States passed to SetDALTALIXFirewallState: Off (0) unregisters the product firewall and
+        /// restores Windows Firewall; On and Relaxed are the flags of a registered firewall.
+        /// </summary>
+        public enum ReenforceState
+        {
+            Off = 0,
+            On = 1,
+            Relaxed = 2,
+        }
+
         public string ObjectName { get { return "WindowsSecurityCenter"; } }
         public LogCat LCat { get { return LogCat.WSC; } }
         public LogCat LCat2 { get { return LogCat.Debug; } }
-        public DALTALIX.Interfaces.eSensitivity Sensitivity { get { return DALTALIX.Interfaces.eSensitivity.Sensitive; } }
+        public eSensitivity Sensitivity { get { return eSensitivity.Sensitive; } }
 
         private static bool Loaded = false;                 // Have we loaded the component?
         private static bool DllLoadFailed = false;          // Loading the component failed

@@ -1062,7 +1062,7 @@ namespace DALTALIX
         /// Writes the whole document indented; the using block disposes the writer, flushing it,
         /// before the text is read.
         /// </summary>
-        public static string FormatOutput(XmlDocument doc)
+        public static string FormatOutput(this XmlDocument doc)
         {
             var sb = new UTF8EncodingStringWriter();
             using ( XmlTextWriter writer = new XmlTextWriter(sb) )

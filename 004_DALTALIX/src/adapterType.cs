@@ -41,5 +41,23 @@ namespace DALTALIX
 		/// </summary>
 		[XmlEnum("Virtual")]
 		virtualAdapter = 6,
+
+		// Other spellings of the same types, as policy and hardware code name them
+		[XmlIgnore]
+		ALL = all,
+		[XmlIgnore]
+		WIRELESS = wireless,
+		[XmlIgnore]
+		WIRED = wired,
+		[XmlIgnore]
+		DIALUP = modem,
+		[XmlIgnore]
+		dialup = modem,
+		[XmlIgnore]
+		UNKNOWN = unknown,
+		[XmlIgnore]
+		VIRTUAL = virtualAdapter,
+		[XmlIgnore]
+		virt = virtualAdapter,
 	}
 }

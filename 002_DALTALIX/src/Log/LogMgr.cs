@@ -311,7 +311,7 @@ namespace DALTALIX.Log
                 {
                     if (valueFunc)
                     {
-                        permState = XmlHelper.ReadAttributeAsBool(reader, "Permanent");
+                        permState = XmlHelper.ReadAttributeAsBool(reader, "Permanent", false);
 
                         // Walks every element under Severity. Only Key elements whose Name matches
                         // a category in keyList change anything, and the category's DefaultValue
@@ -325,7 +325,7 @@ namespace DALTALIX.Log
                                     reader1.Read();
                                     if (reader1.Name == "Key")
                                     {
-                                        LogCat cat = (LogCat)XmlHelper.ReadAttributeAsTag(reader1, LogEventArgs.LogCatTagList, "Name");
+                                        LogCat cat = (LogCat)XmlHelper.ReadAttributeAsTag(reader1, LogEventArgs.LogCatTagList, "Name", -1);
                                         foreach (Key kp in keyList)
                                         {
                                             if (kp.Category == cat)
@@ -347,8 +347,8 @@ namespace DALTALIX.Log
                     if (valueFunc)
                     {
                         // Non-positive values are ignored, so the previous limits stay.
-                        int maxLogFiles = XmlHelper.ReadAttributeAsInt(reader, "MaxLogFiles");
-                        long maxLogSize = XmlHelper.ReadAttributeAsLong(reader, "MaxLogSize");
+                        int maxLogFiles = XmlHelper.ReadAttributeAsInt(reader, "MaxLogFiles", 0);
+                        long maxLogSize = XmlHelper.ReadAttributeAsLong(reader, "MaxLogSize", 0);
                         if (maxLogFiles > 0)
                             MaxLogFiles = maxLogFiles;
                         if (maxLogSize > 0)
@@ -671,6 +671,19 @@ namespace DALTALIX.Log
                  m_sensitivity = (eSensitivity)TagList.Find(LogEventArgs.SensitivityTags, data, (int)defaultVal);
          }
          #endregion
+
+         /// <summary>
+         /// The observers a kind of process logs to: the command line logs to its file.
+         /// </summary>
+         public enum LogContext
+         {
+             Command = INCLUDE_FILE_LOG
+         }
+
+         public bool Load(string filePrefix, LogContext context, string accessAccount)
+         {
+             return Load(filePrefix, (int)context, accessAccount);
+         }
 
          /// <summary>
          /// Creates and attaches one observer per set bit. ReadRegistry is repeated right after the

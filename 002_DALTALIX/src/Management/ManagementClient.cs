@@ -115,7 +115,7 @@ namespace DALTALIX.Management
 		    m_channelBase = "ipc://" + m_channelGuid.ToString("N") + "/";		
 
 		    // open ipc channel
-		    m_channel = new IpcClientChannel(Guid.NewGuid().ToString("N"), null);
+		    m_channel = new IpcClientChannel(Guid.NewGuid().ToString("N"), new BinaryClientFormatterSinkProvider());
 		    // A new random channel name keeps several clients in one process from colliding when
 		    // each registers its channel.
 		    ChannelServices.RegisterChannel(m_channel, false);

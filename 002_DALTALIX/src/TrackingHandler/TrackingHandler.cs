@@ -10,12 +10,13 @@ using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Services;
 using DALTALIX;
-using Log = DALTALIX.Service.Log;
 
 namespace TrackingHandler
 {
     public class TrackingHandler : ITrackingHandler, ILogSource
     {
+	static DALTALIX.Log.ILogger Log { get { return Service.Log; } }
+
 	#region ILogSource Members
 	public DALTALIX.Log.LogCat LCat
 	{

@@ -52,7 +52,7 @@ namespace DALTALIX.Auth
 
             package(out tokens);
             munge(tokens, out hash1);
-            p(tokens, ref hash2);
+            p(tokens, out hash2);
 
             m_bAuthenticated = (hash1 == hash2);
 
@@ -92,7 +92,7 @@ namespace DALTALIX.Auth
 
             for (int i = 0; i < tokens.Length; i++)
             {
-                guid = (RawGUID)AuthBase.RawDataToObject(tokens[i].ToByteArray(),
+                guid = (RawGUID)Conversion.RawDataToObject(tokens[i].ToByteArray(),
                                                 typeof(RawGUID));
 
                 // UInt32 arithmetic wraps in the default unchecked context, so sums past
@@ -156,7 +156,7 @@ namespace DALTALIX.Auth
 
             for (int i = 0; i < tokens.Length; i++)
             {
-                guid = (RawGUID)AuthBase.RawDataToObject(tokens[i].ToByteArray(),
+                guid = (RawGUID)Conversion.RawDataToObject(tokens[i].ToByteArray(),
                                                 typeof(RawGUID));
 
                 // The Authenticate delegate passed to Load must reproduce this exact sequence over

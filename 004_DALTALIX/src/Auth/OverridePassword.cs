@@ -9,6 +9,7 @@ namespace DALTALIX.Auth
         public enum Features
         {
             FullOverride = 1,
+            disengageWhNotInAC = FullOverride,
         }
 
         const int EXPIRE_MINUTE_SLOT = 0;

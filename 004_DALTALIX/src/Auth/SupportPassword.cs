@@ -23,7 +23,23 @@ namespace DALTALIX.Auth
             TestingKey = 1024,
             UnpackDiagnostics = 2048,
             Support_Tools = 4096,
-            Cleanup_Tools = 8192
+            Cleanup_Tools = 8192,
+            Uninstall = 16384,
+            MachineSpecific = 32768,
+            UserSpecific = 65536,
+            UpperCase = 131072,
+            ClientVisible = 262144,
+            ClientShowPwd = 524288,
+
+            // The names the command line (cleanup keys) uses: the same features, or bits of
+            // their own where no feature above has the meaning.
+            GeneralKey = GenerateBaseKey,
+            ForAgent = Cleanup_Tools,
+            Local = UpperCase,
+            HideFromUI = 1048576,
+            AllConfig = 2097152,
+            Agent = 4194304,
+            UpdateCheck = 8388608
         }
 
         public SupportPassword(IKeyHelper h)

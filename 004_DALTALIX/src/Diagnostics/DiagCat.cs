@@ -23,6 +23,14 @@ namespace DALTALIX.Diagnostics
         RegKeyList,
 
         // Count is to know how many settings this structure needs
-        Count
+        Count,
+
+        // The names the command line uses for the same categories
+        Secure = Store,
+        Local = Framework,
+        Net = Network,
+        Event = EventLogs,
+        Msinfo32 = SystemInformation,
+        ProcDump = MemoryDump
     };
 }

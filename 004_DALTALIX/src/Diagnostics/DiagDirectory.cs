@@ -57,9 +57,9 @@ namespace DALTALIX.Diagnostics
             {
                 if (!Display)
                 {
-                    DirectoryList(DALTALIX.Primitives.Service.Directories.ExecPath, "Listing_exe.txt");
-                    DirectoryList(Path.Combine(DALTALIX.Primitives.Service.Directories.SystemPath, "Drivers"), "Listing_Drivers.txt");
-                    DirectoryList(DALTALIX.Primitives.Service.Directories.AppDataPath, "Listing_AppData.txt");
+                    DirectoryList(Service.Directories.ExecPath, "Listing_exe.txt");
+                    DirectoryList(Path.Combine(Service.Directories.SystemPath, "Drivers"), "Listing_Drivers.txt");
+                    DirectoryList(Service.Directories.AppDataPath, "Listing_AppData.txt");
                 }
             }
             catch (Exception excp)

@@ -7,6 +7,7 @@ using System.IO;
 using DALTALIX.Interfaces;
 using DALTALIX.Primitives;
 using DALTALIX.Utils;
+using DALTALIX.Event;
 
 namespace DALTALIX.Diagnostics
 {

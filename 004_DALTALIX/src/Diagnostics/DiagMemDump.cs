@@ -41,7 +41,7 @@ namespace DALTALIX.Diagnostics
                         // build an encrypted file and move it to the user's desktop.
                         string packageName = this.PackageName + ".DMP";
                         string encryptedFile = Service.Directories.GetTempFilePath(packageName + PACK_EXTENSION);
-                        int error = DALTALIX.Utils.Secure.File.Encrypt(null /*platform*/, true /*auto encrypt*/, memoryDumpFile, encryptedFile);
+                        int error = Secure.File.Encrypt(null /*platform*/, true /*auto encrypt*/, memoryDumpFile, encryptedFile);
                         if (error != 0)
                             Service.Log.Write(Log.LogSeverity.Fatal, this, "Diagnostics: File encrypting memdump: {0} -> {1}, error: {2}", memoryDumpFile, encryptedFile, error);
                         else

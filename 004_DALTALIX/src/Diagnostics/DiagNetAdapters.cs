@@ -19,7 +19,6 @@ using DALTALIX.HDC;
 using DALTALIX.HDC.Devices;
 using DALTALIX.HDC.DevInterfaces;
 using DALTALIX.Network;
-using DALTALIX.Registry.Win32;
 using DALTALIX.DriverIO;
 using DALTALIX.DriverIO.Firewall;
 

@@ -95,6 +95,11 @@ public class DiagPackage : ILogSource {
 		} 
 	}
 
+	/// <summary>
+	/// The folder the collectors write their output to: Package zips it and Cleanup removes it.
+	/// </summary>
+	public static string WorkDir { get { return Service.Directories.DiagPath; } }
+
 	public DiagPackage(DiagSettings settings, string baseName, string packageTag) {
 		m_settings = settings;
 		m_baseName = baseName;

@@ -65,7 +65,7 @@ public class DiagRegEdit : DiagProcess, IEventProducer {
 		Service.Log.Write(LogSeverity.Report, this, "DiagRegEdit, exporting: {0}, to {1}", keyName, fileName);
 		// Uses the parent of the system folder, so C:\Windows\System32 gives
 		// C:\Windows\regedit.exe.
-		string regeditPath = System.IO.Path.Combine(Path.GetDirectoryName(Environment.GetFolderPath(Environment.SpecialFolder.System)),"regedit.exe");
+		string regeditPath = System.IO.Path.Combine(Service.Directories.WindowsPath,"regedit.exe");
 		try {
 			// The old export is removed first, so a failed export does not leave a stale file
 			// behind.

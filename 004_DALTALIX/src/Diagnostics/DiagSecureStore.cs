@@ -12,6 +12,7 @@ namespace DALTALIX.Diagnostics {
 	using DALTALIX.Utils;
 	using DALTALIX.Event;
 	using DALTALIX.Base;
+	using DALTALIX.Log;
 
 
 public class DiagSecureStore : DiagProcess {

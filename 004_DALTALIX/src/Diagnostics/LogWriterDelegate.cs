@@ -16,5 +16,7 @@ namespace DALTALIX.Diagnostics
         Packaging,
         SendToDestination,
         Cleanup,
+        None = Idle,
+        New = Idle,
     };
 }

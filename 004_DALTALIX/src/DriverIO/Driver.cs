@@ -36,6 +36,10 @@ namespace DALTALIX.DriverIO
     /// Not read anywhere in this class.
     /// </summary>
     public static uint SUGGESTED_WAIT_TIME = 300000;
+    /// <summary>
+    /// Spare bytes added to a reply buffer beyond the records a request expects.
+    /// </summary>
+    public const int OVERAGE = 256;
     #endregion
 
     #region private data

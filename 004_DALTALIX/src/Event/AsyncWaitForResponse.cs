@@ -246,6 +246,11 @@ namespace DALTALIX.Event
 
 
     /// <summary>
+    /// Turns a reply (each one, or the final one) into the text passed on to the requester.
+    /// </summary>
+    public delegate string AsyncWaitCB(AsyncWaitForApply obj, string replyMessage);
+
+    /// <summary>
     /// Passes accept and reply traffic for the wait on to the original requester, which is
     /// described by the Producer, EventArg and Consumer properties. Each reply can optionally be
     /// forwarded as it arrives, and a final reply is always produced.

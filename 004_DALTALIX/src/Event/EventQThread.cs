@@ -111,7 +111,7 @@ namespace DALTALIX.Event
             }
         }
 
-        public DALTALIX.Interfaces.DALTALIXFeature Feature
+        public DALTALIXFeature Feature
         {
             get
             {
@@ -789,7 +789,7 @@ namespace DALTALIX.Event
             }
         }
 
-        public DALTALIX.Interfaces.DALTALIXFeature Feature
+        public DALTALIXFeature Feature
         {
             get
             {

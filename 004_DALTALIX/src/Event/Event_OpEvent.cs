@@ -322,6 +322,30 @@ namespace DALTALIX.Event
             public const long CompleteTransition = 130017;
             public const long MSEncryptionVolumeLookup = 14000;
         }
+
+        /// <summary>
+        /// The names the command handler uses for operation codes; each is the OpType of the
+        /// same meaning.
+        /// </summary>
+        public static class Op
+        {
+            public const long AdminUninstall = OpType.CSDAdminUninstall;
+            public const long SESReturnEnabled = OpType.SESEnabled;
+            public const long SESReturnSafeHarbors = OpType.SESSafeHarbor;
+            public const long FDELoadPolicy = OpType.FDEScript;
+            public const long PbaLoadPolicy = OpType.PBAScript;
+            public const long FDEPbaReset = OpType.BypassFdePba;
+            public const long ComponentStatus = OpType.ComponentStatus;
+            public const long EncryptionDetailsFile = OpType.SESGetEncryptionDetails;
+            public const long EncryptionDetailsFolder = OpType.SESGetDirEncryptionDetails;
+            public const long EncryptionDetailsClear = OpType.SESClearEncryptionDetails;
+            public const long FDEEncryptionDetailsRemount = OpType.SESStoreEncryptionDetails;
+            public const long CompleteTransition = OpType.CompleteTransition;
+            /// <summary>
+            /// No OpType has this meaning: the next free code of the FDE block.
+            /// </summary>
+            public const long FDEPostAudit = 12016;
+        }
     }
 
     // a single encoded value of an operation payload

@@ -123,6 +123,16 @@ namespace DALTALIX.Event
 
     public class XmlEvent : DALTALIXDataEvent
     {
+        /// <summary>
+        /// The XmlEvent types of the Wi-Fi code, as DataEvents numbers them (WiFiListTriggerEvent,
+        /// WiFiCheckConnectionEvent).
+        /// </summary>
+        public enum Tag : long
+        {
+            WiFiTrigger = DataEvents.WiFiListTriggerEvent,
+            WiFiConnectionChanged = DataEvents.WiFiCheckConnectionEvent
+        }
+
         private string m_xml;
 
         public XmlEvent(long eType, eSensitivity sLevel) : base(eType, sLevel) { }

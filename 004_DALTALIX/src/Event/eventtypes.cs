@@ -52,6 +52,10 @@ namespace DALTALIX.Event
         public const long TimerEvent = (long)DALTALIXEventOrder.Timer;
         public const long TotalEvent = (long)DALTALIXEventOrder.Total;
         public const long EmptyEvent = (long)DALTALIXEventOrder.Empty;
+        /// <summary>The configuration store changed</summary>
+        public const long ConfigChange = DataEvents.ConfigChangeEvent;
+        /// <summary>A tagged data entry changed</summary>
+        public const long StringListUpdated = DataEvents.TagDataChangeEvent;
 
         private EventType m_eventType = null;
         private long m_etype;

@@ -12,7 +12,6 @@ using DALTALIX.Msg;
 using DALTALIX.DriverIO.Firewall;
 using DALTALIX.Op.Firewall.PacketInspection;
 using DALTALIX.Ops;
-using DALTALIX.Resources;
 using DALTALIX.XPlatform;
 using DALTALIX.Security.Cryptography;
 using DALTALIX.Rights;

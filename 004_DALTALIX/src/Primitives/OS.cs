@@ -267,6 +267,35 @@ namespace DALTALIX.Primitives {
             }
 
             try {
+                // The event log reader lives in its own method, so that a runtime without the
+                // event log types fails inside this try and keeps the Restart default.
+                ReadBootTypeFromEventLog();
+            }
+            catch (Exception ex) {
+                // Any failure opening or reading the log is only traced, and BootType keeps the
+                // value it had.
+                Trace.WriteLine(
+                    new LogEventArgs {
+                        Severity = LogSeverity.Debug,
+                        Category = LogCat.Timers,
+                        Message = string.Format($"{nameof(DetermineBootType)}: Exception {{0}}", ex),
+                    }.ToString()
+                );
+            }
+
+            Trace.WriteLine(
+                new LogEventArgs {
+                    Severity = LogSeverity.Debug,
+                    Category = LogCat.Timers,
+                    Message = string.Format($"{nameof(DetermineBootType)}: BootType is {{0}}", (int)BootType),
+                }.ToString()
+            );
+        }
+
+        /// <summary>
+        /// Reads the newest power event from the System event log into BootType.
+        /// </summary>
+        private static void ReadBootTypeFromEventLog() {
                 Trace.WriteLine(
                     new LogEventArgs {
                         Severity = LogSeverity.Debug,
@@ -327,26 +356,6 @@ namespace DALTALIX.Primitives {
                         record = logReader.ReadEvent();
                     }
                 }
-            }
-            catch (Exception ex) {
-                // Any failure opening or reading the log is only traced, and BootType keeps the
-                // value it had.
-                Trace.WriteLine(
-                    new LogEventArgs {
-                        Severity = LogSeverity.Debug,
-                        Category = LogCat.Timers,
-                        Message = string.Format($"{nameof(DetermineBootType)}: Exception {{0}}", ex),
-                    }.ToString()
-                );
-            }
-
-            Trace.WriteLine(
-                new LogEventArgs {
-                    Severity = LogSeverity.Debug,
-                    Category = LogCat.Timers,
-                    Message = string.Format($"{nameof(DetermineBootType)}: BootType is {{0}}", (int)BootType),
-                }.ToString()
-            );
         }
 
         /// <summary>
@@ -391,6 +400,17 @@ namespace DALTALIX.Primitives {
             Win10,
             WinServer10,
             Max
+        }
+
+        /// <summary>
+        /// Older names of EditionID members that callers compare OS.Edition with.
+        /// </summary>
+        public static class Editions {
+            public const EditionID WIN7 = EditionID.Win7;
+        }
+
+        public static class OSEdition {
+            public const EditionID WinVista = EditionID.WinVista;
         }
 
         private static string[] EditionNames = { "None", "Windows NT 3.51", "Windows NT 4.0", "Windows NT 4.0 Server", "Windows 2000", "Windows XP", "Windows Server 2003", "Windows Home Server", "Windows Home Server 2003 R2", "Windows Vista", "Windows Server 2008", "Windows 7", "Windows Server 2008 R2", "Windows 8", "Windows Server 2012", "Windows 8.1", "Windows Server 2012 R2", "Windows 10", "Windows 10 Server", };

@@ -5,14 +5,15 @@
  * shape back, and treats the presence of a UseTime, Throttling or LocationList child as turning
  * that feature on. LoadFrom110Xml reads an older ESMPolicy layout in which every setting is a flat
  * attribute. Reading only assigns what it finds and appends to the lists, so the constructor
- * defaults stand for anything absent.
+ * defaults stand for anything absent. As IReportSettings (Service.RptSetting) it answers which
+ * report categories are recorded: those whose report policy is enabled.
  */
 using System.Collections.Generic;
 using System.Xml;
 
 namespace DALTALIX.Reporting
 {
-    public class ReportSettings
+    public class ReportSettings : IReportSettings
     {
         /// <summary>
         /// Starts with every feature off, every value at zero and both lists empty, which are the
@@ -301,6 +302,30 @@ namespace DALTALIX.Reporting
             }
         }
         
+        #region IReportSettings
+        /// <summary>
+        /// The report policy list itself, so changes made to it are in force at once.
+        /// </summary>
+        public List<ReportPolicy> GetSettings()
+        {
+            return Reports;
+        }
+
+        public void SetAuditSettings(List<ReportPolicy> settings)
+        {
+            Reports = settings;
+        }
+
+        /// <summary>
+        /// A category is reported when its report policy is listed and enabled.
+        /// </summary>
+        public bool Setting(DALTALIX.Event.ReportCat cat)
+        {
+            ReportPolicy rp = ReportPolicy.Find(Reports, cat);
+            return rp != null && rp.Enabled;
+        }
+        #endregion
+
         #region 2.x migration methods
         /// <summary>
         /// Loads settings from the older layout, where everything sits as attributes of an

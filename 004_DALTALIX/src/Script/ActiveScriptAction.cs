@@ -157,14 +157,14 @@ namespace DALTALIX.Script
 
         /// <summary>
         /// Derives the posted identity from the values read from XML. Example: RealID "X" gives Id
-        /// "Data Encryption Script ID: X", and Version becomes RealVersion cast to long.
+        /// "Data Encryption Script ID: X", and Version becomes RealVersion.
         /// PostDEPolicy calls this again just before posting, so Id and Version match the Real
         /// values at that moment.
         /// </summary>
         private void SetPolicyVersion(DEPolicy pol)
         {
             pol.Id = "Data Encryption Script ID: " + pol.RealID;
-            pol.Version = (long)pol.RealVersion;
+            pol.Version = pol.RealVersion;
         }
 
         /// <summary>

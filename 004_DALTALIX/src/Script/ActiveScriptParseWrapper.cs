@@ -90,7 +90,7 @@ namespace DALTALIX.Script
     public string ObjectName { get { return "ActiveScriptParseWrapper"; } }
     public LogCat LCat { get { return LogCat.Script; } }
     public LogCat LCat2 { get { return LogCat.Unknown; } }
-    public LogManager.eSensitivity Sensitivity { get { return LogManager.eSensitivity.Low; } }
+    public eSensitivity Sensitivity { get { return eSensitivity.Low; } }
     #endregion
   }
 }

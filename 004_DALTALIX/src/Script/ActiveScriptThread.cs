@@ -195,7 +195,22 @@ namespace DALTALIX.Script
 
             // A new host is built for every run, so no script engine state carries over between
             // runs except what the storage interface keeps.
-            m_host = new ActiveScriptingHost(ScriptInf, this, ReferenceId, Language, namedItems);
+            try
+            {
+                m_host = new ActiveScriptingHost(ScriptInf, this, ReferenceId, Language, namedItems);
+            }
+            catch (COMException ex)
+            {
+                // No engine for the language: the run ends here with the error.
+                ErrorCount += 1;
+                if (ScriptInf != null)
+                    ScriptInf.ParseException(this, ex);
+                lock (m_monitor)
+                {
+                    m_thread = null;
+                }
+                return;
+            }
             m_host.AddNamedItem("Query", m_asQuery);
             m_host.AddNamedItem("Action", m_asAction);
             m_host.AddNamedItem("Storage", m_asStorage);

@@ -60,6 +60,9 @@ namespace DALTALIX.Script
     public const string CLSID_VBScript = "{ 0xb54f3741, 0x5b07, 0x11cf, { 0xa4, 0xb0, 0x0, 0xaa, 0x0, 0x4a, 0x55, 0xe8 } }";
     public const string CLSID_JavaScript = "{ 0xf414c260, 0x6ac0, 0x11cf, { 0xb6, 0xd1, 0x00, 0xaa, 0x00, 0xbb, 0xbb, 0x58 } }";
 
+    // Class not registered
+    public const int REGDB_E_CLASSNOTREG = unchecked((int)0x80040154);
+
     private bool disposed;
     /// <summary>
     /// Starts as notLoaded and changes only through the State setter, which also notifies
@@ -90,6 +93,10 @@ namespace DALTALIX.Script
 
       // Creates the registered COM script engine for the chosen language from its CLSID.
       Type type = Type.GetTypeFromCLSID(guid);
+      // Outside Windows there is no COM and so no engine (creating one would abort the runtime):
+      // fail as Windows does for an engine that is not registered.
+      if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+        throw new COMException("Script engine not registered: " + language, REGDB_E_CLASSNOTREG);
       Object obj = Activator.CreateInstance(type);
 
       AssociatedObject = assocObject;
@@ -510,7 +517,7 @@ namespace DALTALIX.Script
     public string ObjectName { get { return "ActiveScriptingHost"; } }
     public LogCat LCat { get { return LogCat.Script; } }
     public LogCat LCat2 { get { return LogCat.Unknown; } }
-    public LogManager.eSensitivity Sensitivity { get { return LogManager.eSensitivity.Low; } }
+    public eSensitivity Sensitivity { get { return eSensitivity.Low; } }
     #endregion
   }
 }

@@ -66,7 +66,7 @@ namespace DALTALIX.Script {
         /// </summary>
         public string signal {
             get {
-                SignalLevel sgnl = (SignalLevel) EnumRangeList.Find(CONST.SignalLevelRange, rssi, (int) SignalLevel.not_set);
+                SignalLevel sgnl = (SignalLevel) EnumRangeList.Find(WiFi.CONST.SignalLevelRange, rssi, (int) SignalLevel.not_set);
                 return TagList.Find(ScriptSignalLevelValue.SignalLevelTagList, (int) sgnl);
             }
         }

@@ -32,7 +32,7 @@ namespace DALTALIX.Script
         /// </summary>
         public const string NamePrefix = "Data Encryption Script Policy: ";
         
-        public DEPolicy(PolicyName pn):base(pn)
+        public DEPolicy(PolicyName pn):base(pn, pn.Order)
         {
             // Both lists start as empty JScript arrays, so AdminDecryptionPassword returns null
             // until a password is stored, and ToXml writes empty list elements.

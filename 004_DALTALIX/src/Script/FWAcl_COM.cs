@@ -9,7 +9,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-using ZENworks;
 using DALTALIX.Op.Firewall;
 using DALTALIX.Firewall;
 

@@ -12,7 +12,6 @@ using System.Runtime.InteropServices;
 
 using DALTALIX.Firewall;
 using DALTALIX.Op.Firewall;
-using ZENworks;
 using DALTALIXTray_COM;
 
 namespace DALTALIX.Script

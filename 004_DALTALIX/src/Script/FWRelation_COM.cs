@@ -11,7 +11,6 @@ using System.Xml;
 using System.Runtime.InteropServices;
 using System.Net.NetworkInformation;
 
-using ZENworks;
 using DALTALIXTray_COM;
 using DALTALIX.Firewall;
 using DALTALIX.Op.Firewall;

@@ -4,7 +4,6 @@
  */
 using System.Runtime.InteropServices;
 
-using ZENworks;
 using DALTALIX.Op.Firewall;
 
 namespace DALTALIX.Script

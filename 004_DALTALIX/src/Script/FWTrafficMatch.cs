@@ -5,7 +5,6 @@
  */
 using System.Runtime.InteropServices;
 
-using ZENworks;
 using DALTALIX.Firewall;
 using DALTALIX.Op.Firewall;
 

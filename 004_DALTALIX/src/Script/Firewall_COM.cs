@@ -16,8 +16,6 @@ using System.Xml;
 using System.ServiceModel;
 
 using ICSharpCode.SharpZipLib.Zip;
-using ZENworks;
-using ZENworks.Win32;
 using DALTALIX.Op.Firewall;
 using DALTALIX.Firewall;
 

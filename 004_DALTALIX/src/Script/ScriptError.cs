@@ -10,6 +10,9 @@ namespace DALTALIX.Script
 {
   public class ScriptError
   {
+    /// <summary>Status of a script call that succeeded.</summary>
+    public const int SCRIPTERR_SUCCESS = 0;
+
     public ScriptError()
     {
       RuntimeError = false;

@@ -242,7 +242,7 @@ namespace DALTALIX.Script
     /// iArray starts at 0 and is passed with pn to SetArrayOrder to set ordering. If no Script
     /// element is found, script is left untouched.
     /// </summary>
-    public static void LoadFromPolicy110(DALTALIX.Log.ILogSource ilog, string sessionId, string xml, PolicyName pn, ScriptPolicy script)
+    public static void LoadFromPolicy110(ILogSource ilog, string sessionId, string xml, PolicyName pn, ScriptPolicy script)
     {
       int iArray = 0;
       bool found;

@@ -128,7 +128,7 @@ namespace DALTALIX.Store
             // passes for a null key, since 0 equals 0.
             if (buffer != null)
             {
-                ICSharpCode.SharpZipLib.Checksums.Crc32 crc32 = new ICSharpCode.SharpZipLib.Checksums.Crc32();
+                ICSharpCode.SharpZipLib.Checksum.Crc32 crc32 = new ICSharpCode.SharpZipLib.Checksum.Crc32();
                 crc32.Update(buffer);
                 return crc32.Value;
             }

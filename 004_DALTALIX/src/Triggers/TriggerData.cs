@@ -166,8 +166,8 @@ namespace DALTALIX.Triggers
             // Every list entry is written, including duplicates, in list order.
             foreach (DayOfWeek day in Days)
             {
-                XmlHelper.AddElement("Day", null, child);
-                XmlHelper.AddAttributeAsTag(CONST.DayTags, "Name", (int)day, child);
+                XmlNode dayNode = XmlHelper.AddElement("Day", null, child);
+                XmlHelper.AddAttributeAsTag(CONST.DayTags, "Day", (int)day, dayNode);
             }
         }
 

@@ -8,7 +8,6 @@ using System;
 
 using DALTALIX.HDC;
 using DALTALIX.HDC.Devices;
-using DALTALIX.HDC.Service;
 using DALTALIX.Log;
 
 namespace DALTALIX.USB

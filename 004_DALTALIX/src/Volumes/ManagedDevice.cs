@@ -69,6 +69,19 @@ namespace DALTALIX.Volumes
         /// (Portable) directly, and the pairing check and HackReport treat 1, 2 and 3 as Fixed,
         /// CDRom and Removable.
         /// </summary>
+        /// <summary>
+        /// The driver's device type codes, as STDACToReg names them.
+        /// </summary>
+        public enum STDAC
+        {
+            STGDRVR_TYPE_UNDEFINED = FSFD_Type.UNKNOWN,
+            STGDRVR_TYPE_FIXED = FSFD_Type.FIXED,
+            STGDRVR_TYPE_CDROM = FSFD_Type.CDROM,
+            STGDRVR_TYPE_REMOVABLE = FSFD_Type.REMOVABLE,
+            STGDRVR_TYPE_FLOPPY = FSFD_Type.FLOPPY_DISK,
+            STGDRVR_TYPE_PORTABLE = FSFD_Type.WPD,
+        }
+
         public static TagList[] STDACToReg = new[] {
 			new TagList(0, "Unknown"),
 			new TagList(1, "Fixed"),

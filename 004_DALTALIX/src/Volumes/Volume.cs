@@ -15,6 +15,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using DALTALIX.DriverIO.FileSystem;
+using DALTALIX.Log;
 using DALTALIX.Back2Back;
 using DALTALIX.HDC.DevInterfaces;
 using DALTALIX.HDC.Devices;
@@ -89,6 +90,34 @@ namespace DALTALIX.Volumes
 		public const int DRIVE_RAMDISK = 6;
 
 		public const int DRIVE_COUNT = 7;
+
+        /// <summary>
+        /// The Windows drive type (the DRIVE_ constants) as an enum.
+        /// </summary>
+        public enum eVolumeType
+        {
+            Unknown = DRIVE_UNKNOWN,
+            NoRootDir = DRIVE_NO_ROOT_DIR,
+            Removable = DRIVE_REMOVABLE,
+            Fixed = DRIVE_FIXED,
+            Remote = DRIVE_REMOTE,
+            CDRom = DRIVE_CDROM,
+            RamDisk = DRIVE_RAMDISK,
+        }
+
+        /// <summary>
+        /// The file system driver's device type of a volume (FSFD_Type, the codes of
+        /// DriveSTDACTranslation and ManagedDevice.STDACToReg).
+        /// </summary>
+        public enum DriverType
+        {
+            Unknown = FSFD_Type.UNKNOWN,
+            Fixed = FSFD_Type.FIXED,
+            CDRom = FSFD_Type.CDROM,
+            Removable = FSFD_Type.REMOVABLE,
+            Floppy = FSFD_Type.FLOPPY_DISK,
+            Portable = FSFD_Type.WPD,
+        }
 
 		string		m_sVolumeName      = null;		// eg: "\\?\Volume{42abdade-227b-11db-8137-806d6172696f}"
 		string		m_sVolumePath	   = null;		// E.g: E: or Z:\Win32 or \\<servername>\<sharename>\<dirname> or \\<servername>\<sharename>\<UNC Path>

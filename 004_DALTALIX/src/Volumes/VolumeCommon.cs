@@ -18,6 +18,13 @@ namespace DALTALIX.Volumes
     {
         public const string CLIENT_STATUS_AREA                              = "Volume Management";
 
+        /// <summary>
+        /// Names of the access levels (VolumeAccess values, which the driver access masks share)
+        /// and of the driver's device types, for logs and the device XML.
+        /// </summary>
+        public static TagList[] AccessTags                                  = RuleCommon.VolumePolicyAccessTag;
+        public static TagList[] DeviceTypeTags                              = DALTALIX.DriverIO.FileSystem.CONST.DeviceTypeTags;
+
         public const string XML_ATTR_AUTOPLAY                               = "AutoPlay";
         public const string XML_ATTR_FLOPPY                                 = "Floppy";
         public const string XML_ATTR_OPTICAL                                = "Optical";

@@ -12,9 +12,9 @@ using System;
 using DALTALIX.Base;
 using System.Collections.Generic;
 using ZLOG = DALTALIX.Log;
-using CONST = LanlaNex.LANLANEXCONST;
-using Common = LanlaNex.RuleCommon;
-using ZESCONST = LanlaNex.LANLANEXCONST;
+using CONST = DALTALIX.Volumes.CONST;
+using Common = DALTALIX.RuleCommon;
+using ZESCONST = DALTALIX.ZESCONST;
 using System.Xml;
 using DALTALIX.Policy;
 using LanlaNex;
@@ -27,7 +27,7 @@ namespace DALTALIX.Volumes
     // Location Volume Policy
     //***********************
 
-    public class VolumeLocationPolicy : DALTALIX.Base.LocationBase, ICloneable
+    public class VolumeLocationPolicy : DALTALIX.LocationBase, ICloneable
     {
 
         // Construct using pregenerated id
@@ -364,7 +364,7 @@ namespace DALTALIX.Volumes
         /// a location with this id exists and is enabled; otherwise this instance keeps its Init
         /// values.
         /// </summary>
-        public void LoadLocationFrom110(DALTALIX.Log.ILogSource iLog, PolicyName pn, string xml, string id, out VolumePolicyInfo pi)
+        public void LoadLocationFrom110(ILogSource iLog, PolicyName pn, string xml, string id, out VolumePolicyInfo pi)
         {
             pi = new VolumePolicyInfo();
 
@@ -397,7 +397,7 @@ namespace DALTALIX.Volumes
         /// Merge one location's rules across the given policies, in order of priority,
         /// until a policy blocks inheritance.
         /// </summary>
-        static public void LoadLocationFromPolicy110(DALTALIX.Log.ILogSource iLog, List<PolicyEvent> peList,
+        static public void LoadLocationFromPolicy110(ILogSource iLog, List<PolicyEvent> peList,
             LocationAssignment loc, out VolumePolicyInfo lpi, out VolumeLocationPolicy vl)
         {
             // The result starts from the assignment's id, name and merge list, with every rule
@@ -496,7 +496,7 @@ namespace DALTALIX.Volumes
         /// first. List controls are appended in the order the info holds them, and any control
         /// AddToList reports as dropped is logged.
         /// </summary>
-        public void AddPolicyInfo(DALTALIX.Log.ILogSource iLog, VolumePolicyInfo pi)
+        public void AddPolicyInfo(ILogSource iLog, VolumePolicyInfo pi)
         {
             Fixed = CONST.VolumeAccessWinner(Fixed, pi.Fixed);
             Optical = CONST.VolumeAccessWinner(Optical, pi.Optical);
@@ -601,7 +601,7 @@ namespace DALTALIX.Volumes
         /// entries before any low ones, so high-priority controls come first and are matched first
         /// by Access.
         /// </summary>
-        static void Inherit(DALTALIX.Log.ILogSource iLog, VolumeLocationPolicy locA, VolumeLocationPolicy locB, VolumeLocationPolicy merge)
+        static void Inherit(ILogSource iLog, VolumeLocationPolicy locA, VolumeLocationPolicy locB, VolumeLocationPolicy merge)
         {
             IOrdering locAOrder, locBOrder;
             // EnsureOrder decides which of the two ranks higher, independent of argument order, so

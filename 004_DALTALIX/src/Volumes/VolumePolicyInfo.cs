@@ -8,6 +8,7 @@
  */
 using System.Collections.Generic;
 using System.Xml;
+using DALTALIX.Log;
 
 namespace DALTALIX.Volumes
 {

@@ -35,7 +35,6 @@ using DALTALIX.WMI;
 using DALTALIX.Agent.Discovery;
 using DALTALIX.USB;
 using DALTALIX.Native.Win32;
-using DALTALIX.Service.Cache.Base;
 using DALTALIX.Native.Win32.USB;
 using DALTALIX.Functions.RemediationUtility;
 
@@ -238,7 +237,7 @@ namespace DALTALIX.Volumes
             List<ManagedDevice> RemoveList = new List<ManagedDevice>();
             foreach (ManagedDevice md in List)
             {
-                if (md.DriverType == (int)HDC.Volume.DriverType.Portable)
+                if (md.DriverType == (int)Volume.DriverType.Portable)
                 {
                     if (deviceName == md.PortableDeviceName)
                     {
@@ -920,7 +919,7 @@ namespace DALTALIX.Volumes
                     {
                         // S-1-1-0 is the well-known Everyone SID. A failure to add the read rule
                         // is logged and does not become a store error.
-                        System.Security.Principal.IdentityReference identity = SID.GetName("S-1-1-0");
+                        string identity = SID.GetName("S-1-1-0");
                         
                         Helper.AddFileSecurity(store.GetFilePath(docName, true), identity, FileSystemRights.Read, AccessControlType.Allow);
                     }

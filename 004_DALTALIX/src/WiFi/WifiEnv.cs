@@ -168,7 +168,7 @@ namespace DALTALIX.WiFi
                     // the rule uses as wireless go on to matching.
                     if (adapter != null && DALTALIX.HDC.VirtualAdapterRuleList.HasRules())
                     {
-                        DALTALIX.HDC.VirtualAdapterRule rule = DALTALIX.HDC.VirtualAdapterRuleList.FindRule(DALTALIX.HDC.vaPolicy.WiFi, adapter.eAdapterType,
+                        DALTALIX.HDC.VirtualAdapter rule = DALTALIX.HDC.VirtualAdapterRuleList.FindRule(DALTALIX.HDC.vaPolicy.WiFi, adapter.eAdapterType,
                             adapter.AdapterDesc, adapter.PermanentMAC);
                         if (rule.UseAs != adapterType.wireless)
                             continue;

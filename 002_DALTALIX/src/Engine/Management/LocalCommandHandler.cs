@@ -25,6 +25,7 @@ using DALTALIX.Resource.Properties;
 using DALTALIX.FDE;
 using DALTALIX.USB;
 using DALTALIX.Volumes;
+using DiagnosticProcess = DALTALIX.Diagnostics.DiagProcess;
 
 namespace DALTALIX.Engine.Management
 {
@@ -1349,7 +1350,7 @@ namespace DALTALIX.Engine.Management
 
             if (ProcessType == ProcessTypeID.Engine)
             {
-                string auditGroup = DALTALIX.Base.SID.GetName(DALTALIX.Base.ConfigStore.Instance.Item("Debug", "LogAuthGroupSID", EveryoneSid));
+                string auditGroup = SID.GetName(ConfigStore.Instance.Item("Debug", "LogAuthGroupSID", EveryoneSid));
 
                 // Initialize Logging
                 Directories.Instance.Load();
@@ -2104,7 +2105,7 @@ namespace DALTALIX.Engine.Management
                         int enabled = 0;
 
                         bool found;
-                        using (XmlReader xInf = XmlHelper.FindElement(Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.SES, (int)OpEvent.Op.SESReturnEnabled), "Response", out found))
+                        using (XmlReader xInf = XmlHelper.FindElement(Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.SES, (int)OpEvent.Op.SESReturnEnabled, null), "Response", out found))
                         {
                             if (found == true)
                             {
@@ -2144,7 +2145,7 @@ namespace DALTALIX.Engine.Management
 
                     if (VerifySecurityToken(token))
                     {
-                        if (Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.SES, (int)OpEvent.Op.SESReturnSafeHarbors) == "S_OK")
+                        if (Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.SES, (int)OpEvent.Op.SESReturnSafeHarbors, null) == "S_OK")
                         {
                             result = (int)Error.Success;
                         }
@@ -3685,7 +3686,7 @@ namespace DALTALIX.Engine.Management
                 {
                     if (Helper.IdEqual(str.Tag, UninstallPwdOverAllConfig1))
                     {
-                        authenticated = security.ValidateKey(3, key, str.Value, clientId, null, Machine.Name, Environment.UserName, ref expired);
+                        authenticated = security.ValidateKey(3, key, str.Value, clientId, null, Machine.Name, Environment.UserName, out expired);
                         if (authenticated || expired)
                         {
                            break;
@@ -3695,7 +3696,7 @@ namespace DALTALIX.Engine.Management
             }
             else
             {
-                authenticated = security.ValidateKey(3, key, password, clientId, null, Machine.Name, Environment.UserName, ref expired);
+                authenticated = security.ValidateKey(3, key, password, clientId, null, Machine.Name, Environment.UserName, out expired);
             }
 
             if (expired)

@@ -34,11 +34,11 @@ namespace DALTALIX.Engine.Management
             }
         }
 
-        public Log.DALTALIXFeature Feature
+        public DALTALIXFeature Feature
         {
             get
             {
-                return Log.DALTALIXFeature.DALTALIXFeature_SecureStore;
+                return DALTALIXFeature.DALTALIXFeature_SecureStore;
             }
         }
 
@@ -57,11 +57,11 @@ namespace DALTALIX.Engine.Management
                 return Log.LogCat.General;
             }
         }
-        public Log.eSensitivity Sensitivity
+        public eSensitivity Sensitivity
         {
             get
             {
-                return Log.eSensitivity.Internal;
+                return eSensitivity.Internal;
             }
         }
 
@@ -183,7 +183,7 @@ namespace DALTALIX.Engine.Management
                                                 // file. A non-zero return from ReadFile or WriteFile
                                                 // counts as a failure, and the loop moves on to the
                                                 // next file.
-                                                if (cStore.ReadFile(f, ref encStoreData) == 0)
+                                                if (cStore.ReadFile(f, out encStoreData) == 0)
                                                 {
                                                     if (newStore.WriteFile(f, encStoreData) == 0)
                                                         processed++;

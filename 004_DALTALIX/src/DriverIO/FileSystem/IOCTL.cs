@@ -2213,5 +2213,131 @@ namespace DALTALIX.DriverIO.FileSystem
       };
 
       #endregion
-   };
+   
+      #region Codes named by the requests and the report handling
+
+      /// <summary>
+      /// Access right bits of the control codes (winnt.h).
+      /// </summary>
+      public enum FILE_ACCESS : uint
+      {
+         FILE_READ_DATA = 0x0001,
+         FILE_WRITE_DATA = 0x0002,
+      }
+
+      /// <summary>
+      /// SET_FSFD_STATE operations: stop or start the driver's checking.
+      /// </summary>
+      public enum Operations : uint
+      {
+         StopChecking = 0,
+         StartChecking = 1,
+      }
+
+      public enum ENABLE_OFF : uint
+      {
+         EnableFalse = 0,
+         EnableTrue = 1,
+      }
+
+      /// <summary>
+      /// SET_REPORTING DesiredReports starts with no report type; the types are OR-ed in.
+      /// </summary>
+      public enum SetReportType : uint
+      {
+         SET_REPORT_TYPE_NONE = 0,
+      }
+
+      /// <summary>
+      /// HashCompareResult of a secure store read.
+      /// </summary>
+      public enum P6XStatus : uint
+      {
+         HASH_VALUE_OK = 0,
+         HASH_VALUE_FAILED = 1,
+      }
+
+      /// <summary>
+      /// StructureType of a report the driver queues.
+      /// </summary>
+      public enum EventType : uint
+      {
+         DeviceBlocked = 1,
+         WriteBlocked = 2,
+         FACAccessed = 3,
+         VolumeMounted = 4,
+         MountPointMapped = 5,
+         AllowedReadWrite = 6,
+         OpenFile = 7,
+         VolumeNotMapped = 8,
+         FirstRead = 9,
+         FirstWrite = 10,
+         QueueMaintance = 11,
+      }
+
+      /// <summary>
+      /// DiagType of INPUT_DIAGS, the DIAG_ constants of that request.
+      /// </summary>
+      public enum eDiagnostics : uint
+      {
+         DIAG_ALL_ATTACHMENTS = INPUT_DIAGS.DIAG_TYPE_ALL_ATTACHMENTS,
+         DIAG_GLOBAL_SETTINGS = INPUT_DIAGS.DIAG_GET_HDC_GLOBAL_SETTINGS,
+         DIAG_SPECIFIIC_DRIVE = INPUT_DIAGS.DIAG_GET_DRIVE_SETTINGS,
+      }
+
+      /// <summary>
+      /// Operation of a special file request, the SPECIAL_FILE_OP_ constants.
+      /// </summary>
+      public enum SPECIAL_OPERATION : uint
+      {
+         SPECIAL_READ = INPUT_SPECIAL_FILE.SPECIAL_FILE_OP_READ,
+         SPECIAL_WRITE = INPUT_SPECIAL_FILE.SPECIAL_FILE_OP_WRITE,
+         SPECIAL_DELETE = INPUT_SPECIAL_FILE.SPECIAL_FILE_OP_DELETE,
+      }
+
+      /// <summary>
+      /// Driver versions (packed as DRIVER_VERSION) from which a request or layout exists: the VA
+      /// report layouts, and the driver that reports its secure store path itself (older ones use
+      /// a fixed path).
+      /// </summary>
+      public enum eVersion : uint
+      {
+         Version_SSPath = 0x00008000,
+         Version_VA = 0x00110000,
+      }
+
+      /// <summary>
+      /// TriggerType of the open file report request.
+      /// </summary>
+      public enum eOpenFileTrigger : uint
+      {
+         TriggerTypeBlocked = INPUT_TRIGGER_OPEN_FILE_REPORT.ACCESSED_OPEN_FILE_REPORT,
+         TriggerTypeAll = INPUT_TRIGGER_OPEN_FILE_REPORT.ALL_OPEN_FILE_REPORT,
+      }
+
+      /// <summary>
+      /// Results of the driver: BUFFER_TO_LARGE is the Win32 more-data status of a read that did
+      /// not fit; GUS_COMPLETED is the status of a user query reply when the queue is empty.
+      /// </summary>
+      public enum eDriverReturnValues
+      {
+         GUS_COMPLETED = 0,
+         BUFFER_TO_LARGE = 234,
+      }
+
+      public enum GUS_STATUS : uint
+      {
+         GUS_REPLY_EVENT = 1,
+      }
+
+      /// <summary>
+      /// Operations of the user queries (OUTPUT_GUS_TO_USER): an access decision, a reply that
+      /// carries the long file name, and the driver's time-out of a query.
+      /// </summary>
+      public const uint DFAC_Action = 1;
+      public const uint GUS_REPLY_WITH_LONG_FILE_NAME = 2;
+      public const uint TIMEOUT_EVENT = 3;
+
+      #endregion
+};
 }

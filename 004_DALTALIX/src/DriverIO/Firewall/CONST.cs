@@ -484,6 +484,9 @@ namespace DALTALIX.DriverIO.Firewall
             public const ushort ETHER_TYPE_ARP          = 0x0806;
             public const ushort ETHER_TYPE_IPv4         = 0x0800;
             public const ushort ETHER_TYPE_IPv6         = 0x86DD;
+            // The IP EtherTypes as the packet report code names them
+            public const ushort FW_TPROTOCOL_IPV4       = ETHER_TYPE_IPv4;
+            public const ushort FW_TPROTOCOL_IPV6       = ETHER_TYPE_IPv6;
             /// <summary>
             /// 0x888E is the IEEE 802.1X port-authentication EtherType, matching the "802.1x" entry
             /// in EtherTypeList.

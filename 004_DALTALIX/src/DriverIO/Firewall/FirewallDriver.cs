@@ -28,6 +28,8 @@ using DALTALIX.Native.ConversionExtensions;
 using DALTALIX.Native.Win32;
 using DALTALIX.Network;
 using DALTALIX.Primitives;
+using NDIS_MEDIA_STATE = DALTALIX.DriverIO.Firewall.CONST.NDIS_MEDIA_STATE;
+using NDIS_PHYSICAL_MEDIUM = DALTALIX.DriverIO.Firewall.CONST.NDIS_PHYSICAL_MEDIUM;
 
 namespace DALTALIX.DriverIO.Firewall
 {
@@ -3815,7 +3817,7 @@ namespace DALTALIX.DriverIO.Firewall
 								}
 
                                 // One audit record is written per changed path, with its outcome.
-                                DALTALIX.Utilities.AuditEvents.Audit.RecordSecurityEvent
+                                DALTALIX.Audit.RecordSecurityEvent
 									( source, ReportCat.SecurityEventsBindings,
 											ReportEvents.SECURITY_BINDINGS_PROTECTION_RPT,
 											"SelfDefense",
@@ -4040,7 +4042,7 @@ namespace DALTALIX.DriverIO.Firewall
             {
                 FileInfo srcFile = new System.IO.FileInfo(src);
                 FileInfo dstFile = new System.IO.FileInfo(dst);
-                if (!Utilities.Comparison.Helper.FilesContentsAreEqual(srcFile, dstFile))
+                if (!Helper.FilesContentsAreEqual(srcFile, dstFile))
                 {
                     failedVerify.Add( svcName );
                 }

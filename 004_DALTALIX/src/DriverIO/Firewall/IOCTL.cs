@@ -16,10 +16,11 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
 using DALTALIX.Native.Win32;
+using NDIS_802_11_SSID = DALTALIX.Interfaces.Primitives.NDIS51.NDIS_802_11_SSID;
 
 namespace DALTALIX.DriverIO.Firewall
 {
-    public static class IOCTL
+    public static partial class IOCTL
     {
         /// <summary>
         /// Device type passed to every control code below; 0x22 is the Windows FILE_DEVICE_UNKNOWN
@@ -69,6 +70,37 @@ namespace DALTALIX.DriverIO.Firewall
         public static readonly uint FWD_CLEAR_IP_ADDRESS_ACTIVITY_LIST = kernel.CTL_CODE(FILE_DEVICE_UNKNOWN, ID_BASE + 32, kernel.METHOD_BUFFERED, 2);
         public static readonly uint FWD_GET_IP_ADDRESS_ACTIVITY_LIST = kernel.CTL_CODE(FILE_DEVICE_UNKNOWN, ID_BASE + 33, kernel.METHOD_BUFFERED, 2);
         public static readonly uint FWD_SET_SANDBOX_ACTIVE = kernel.CTL_CODE(FILE_DEVICE_UNKNOWN, ID_BASE + 38, kernel.METHOD_BUFFERED, 2);
+
+        /// <summary>
+        /// The Function values of GET_ADAPTER_SPECIFICS, as the adapter specifics cache keys them.
+        /// </summary>
+        public const UInt16 AS_LinkSpeed = GET_ADAPTER_SPECIFICS.LINK_SPEED;
+        public const UInt16 AS_ConnectStatus = GET_ADAPTER_SPECIFICS.MEDIA_CONNECT_STATUS;
+        public const UInt16 AS_PhysicalMedium = GET_ADAPTER_SPECIFICS.PHYSICAL_MEDIUM;
+        public const UInt16 AS_CurrentAddress = GET_ADAPTER_SPECIFICS.CURRENT_ADDRESS;
+        public const UInt16 AS_PermanentAddress = GET_ADAPTER_SPECIFICS.PERMANENT_ADDRESS;
+
+        /// <summary>
+        /// Adapter events of the driver that change what the adapter specifics cache holds: the
+        /// media connecting or disconnecting, and the adapter arriving or leaving.
+        /// </summary>
+        public enum ADAPTER_EVENT : uint
+        {
+            ADAPTER_READY = CONST.EVENT_ADD_ADAPTER,
+            ADAPTER_NOT_READY = CONST.EVENT_DELETE_ADAPTER,
+            MEDIA_CONNECTED = CONST.EVENT_CONNECT,
+            MEDIA_DISCONNECTED = CONST.EVENT_DISCONNECT,
+        }
+
+        /// <summary>
+        /// Type of a queued report (OUTPUT_REPORT_EVENT), the reporting flags of CONST.
+        /// </summary>
+        public enum REPORT_TYPE : uint
+        {
+            PACKET = CONST.REPORT_BLOCKED_PACKET,
+            ADDRESS_ACTIVITY = CONST.REPORT_IP_ADDRESS_ACTIVITY,
+            ALLOW_PACKET = CONST.REPORT_ALLOWED_PACKET,
+        }
 
         /// <summary>
         /// Six raw MAC bytes, laid out inline in the driver structures that embed them.

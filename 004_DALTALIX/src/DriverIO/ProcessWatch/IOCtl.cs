@@ -231,3 +231,15 @@ namespace DALTALIX.DriverIO.ProcessWatch
         };
     } // IOCTL class
 } // DALTALIX namespace
+
+namespace DALTALIX.DriverIO.ProcessWatch
+{
+    /// <summary>
+    /// EventType of a PW_PROCESS_INFO reply: a process was created or has terminated.
+    /// </summary>
+    public static class PW_PROCESS_EVENT_TYPE
+    {
+        public const uint PW_PROCESS_CREATED = 1;
+        public const uint PW_PROCESS_TERMINATED = 2;
+    }
+}

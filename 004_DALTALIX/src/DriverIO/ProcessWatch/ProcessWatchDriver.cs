@@ -124,7 +124,7 @@ namespace DALTALIX.DriverIO.ProcessWatch
 
         private void StartIOCtl(string curIOCtl)
         {
-            DALTALIX.Interfaces.Service.Log.Write(LogSeverity.Info, this, "Starting: {0} - {1}", curIOCtl, m_description);
+            Service.Log.Write(LogSeverity.Info, this, "Starting: {0} - {1}", curIOCtl, m_description);
             m_driver.StartIOCtl(curIOCtl);
         }
 
@@ -132,7 +132,7 @@ namespace DALTALIX.DriverIO.ProcessWatch
         {
             // Logs before completing so that m_driver.CurIOCtl still holds the name that was given
             // to StartIOCtl.
-            DALTALIX.Interfaces.Service.Log.Write(LogSeverity.Info, this, "Complete: {0} : {1}", m_driver.CurIOCtl, m_description);
+            Service.Log.Write(LogSeverity.Info, this, "Complete: {0} : {1}", m_driver.CurIOCtl, m_description);
             m_driver.CompleteIOCtl();
         }
 
@@ -364,7 +364,7 @@ namespace DALTALIX.DriverIO.ProcessWatch
         /// </summary>
         public void HandleEvents(IPWReportEvent handler, int maxEvents)
         {
-            DALTALIX.Interfaces.Service.Log.Write(LogSeverity.Verbose, this, "Handle Events - {0}", m_description);
+            Service.Log.Write(LogSeverity.Verbose, this, "Handle Events - {0}", m_description);
 
             bool bRet = true;
 
@@ -379,7 +379,7 @@ namespace DALTALIX.DriverIO.ProcessWatch
             }
 
             if (count > 1)
-                DALTALIX.Interfaces.Service.Log.Write(LogSeverity.Verbose, this, "{0} - EventCount {1}", m_description, count);
+                Service.Log.Write(LogSeverity.Verbose, this, "{0} - EventCount {1}", m_description, count);
 
 
             // GetProcessEvent leaves the device open between calls, so it is closed once here.

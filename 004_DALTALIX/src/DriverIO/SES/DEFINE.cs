@@ -8,7 +8,7 @@
 namespace DALTALIX.DriverIO.SES
 {
     using DALTALIX.Native.Win32.user;
-    using DALTALIX.Native.Win32.kernel;
+    using Kernel32 = DALTALIX.Native.Win32.kernel;
 
     public class DEFINE
     {

@@ -13,7 +13,7 @@ namespace DALTALIX.DriverIO.SES
     using System.Runtime.InteropServices;
     using DALTALIX.Basic;
     using DALTALIX.Native.Win32.user;
-    using DALTALIX.Native.Win32.kernel;
+    using Kernel32 = DALTALIX.Native.Win32.kernel;
 
     /// <summary>
     /// The marshaler lays out every StructLayout.Sequential class here in field declaration order
@@ -881,6 +881,29 @@ namespace DALTALIX.DriverIO.SES
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = DEFINE.FULLY_QUALIFIED_FILENAME)]
             public string MountPath;
 
+        }
+        #endregion
+
+        #region Cmd
+        /// <summary>
+        /// Operation codes of the events the driver queues for the service (OUTPUT_EVENT_TO_USER
+        /// Operation); the values are DEFINE's OPERATION_ codes.
+        /// </summary>
+        public static class Cmd
+        {
+            public const uint OPERATION_ENCRYPT = DEFINE.OPERATION_ENCRYPT;
+            public const uint OPERATION_DECRYPT = DEFINE.OPERATION_DECRYPT;
+            public const uint OPERATION_FILE_LOOKUP = DEFINE.OPERATION_FILE_LOOKUP;
+            public const uint OPERATION_FILE_CLOSE = DEFINE.OPERATION_FILE_CLOSE;
+            public const uint OPERATION_STREAM_LOOKUP = DEFINE.OPERATION_STREAM_LOOKUP;
+            public const uint OPERATION_STREAM_CLOSE = DEFINE.OPERATION_STREAM_CLOSE;
+            public const uint OPERATION_TOO_NEW_HEADER = DEFINE.OPERATION_TOO_NEW_HEADER;
+            public const uint OPERATION_POLICY_OR_PASSWORD_CHANGE = DEFINE.OPERATION_POLICY_CHANGE;
+            public const uint OPERATION_VOLUME_LOOKUP = DEFINE.OPERATION_VOLUME_LOOKUP;
+            public const uint OPERATION_VOLUME_CLOSE = DEFINE.OPERATION_VOLUME_CLOSE;
+            public const uint OPERATION_RENAME_ALLOWED_LOOKUP = DEFINE.OPERATION_RENAME_ALLOWED_LOOKUP;
+            public const uint OPERATION_RENAME_STREAM_HEADER_UPDATE = DEFINE.OPERATION_RENAME_STREAM_HEADER_UPDATE;
+            public const uint OPERATION_HEARTBEAT = DEFINE.OPERATION_HEARTBEAT;
         }
         #endregion
     }

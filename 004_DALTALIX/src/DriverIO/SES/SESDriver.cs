@@ -2576,7 +2576,7 @@ namespace DALTALIX.DriverIO.SES
       }
       // The Boot state is recorded and the start types are set even when services are not running,
       // so the return value describes the state before this call rather than after it.
-      RegistryMonitorValues.Instance.SESDriverStartState = Service.Status.ServiceStartType.Boot;
+      RegistryMonitorValues.Instance.SESDriverStartState = ServiceControl.SCManager.SERVICE_BOOTSTART;
       foreach (var serviceName in ServiceNames)
       {
         Driver.SetStartType(DALTALIX.Log.LogCat.STDT, serviceName, DALTALIX.ServiceControl.SERVICE_START_TYPES.BOOT_START);
@@ -2590,7 +2590,7 @@ namespace DALTALIX.DriverIO.SES
     public void DisableDriver()
     {
       // Records the Disabled state first, then disables each service in ServiceNames order.
-      RegistryMonitorValues.Instance.SESDriverStartState = Service.Status.ServiceStartType.Disabled;
+      RegistryMonitorValues.Instance.SESDriverStartState = ServiceControl.SCManager.SERVICE_DISABLED;
       foreach (var serviceName in ServiceNames)
       {
         Driver.DisableDriver(DALTALIX.Log.LogCat.STDT, serviceName);

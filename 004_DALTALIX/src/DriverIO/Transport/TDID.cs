@@ -16,7 +16,6 @@ using System.Runtime.InteropServices;
 using System.IO;
 using DALTALIX.Log;
 using DALTALIX.Utils;
-using DALTALIX.Resources;
 using DALTALIX.LowLevel;
 using DALTALIX.ServiceControl;
 using DALTALIX.DriverIO.Transport;
@@ -1149,7 +1148,7 @@ namespace DALTALIX.DriverIO.Transport {
             else {
                 isStarted = false;
             }
-            RegistryMonitorValues.Instance.TDIDriverStartState = (uint)SERVICE_START_TYPES.AUTO_START;
+            RegistryMonitorValues.Instance.TDIDriverStartState = (int)SERVICE_START_TYPES.AUTO_START;
             Driver.SetStartType(LogCat.TDIDriver, TDID.DRIVER_NAME, DALTALIX.ServiceControl.SERVICE_START_TYPES.AUTO_START);
 
             return isStarted;
@@ -1160,7 +1159,7 @@ namespace DALTALIX.DriverIO.Transport {
         /// service, in the same order EnableDriver uses.
         /// </summary>
         public void DisableDriver() {
-            RegistryMonitorValues.Instance.TDIDriverStartState = (uint)SERVICE_START_TYPES.DISABLED;
+            RegistryMonitorValues.Instance.TDIDriverStartState = (int)SERVICE_START_TYPES.DISABLED;
             Driver.DisableDriver(LogCat.TDIDriver, TDID.DRIVER_NAME);
         }
 

@@ -280,7 +280,7 @@ namespace DALTALIX.DriverIO.WiFi
                 } 
                 // Release unmanaged resources. If disposing is false, 
                 // only the following code is executed.
-                Win32.kernel.CloseHandle(m_hEvent);
+                Native.Win32.kernel.CloseHandle(m_hEvent);
                 // Note disposing has been done.
                 disposed = true;
             }
@@ -1111,7 +1111,7 @@ namespace DALTALIX.DriverIO.WiFi
                                     Conversion.IntPtrToBytes(outBuf, returnSize, curOffset, outItemSize, buffer);
                                     ioctl107 = (IOCTL.ADAPTERINFO107)Conversion.RawDataToObject(buffer, typeof(IOCTL.ADAPTERINFO107));
 
-                                    adapterInfo[actualCount].FilterState = ioctl107.FilterState;
+                                    adapterInfo[actualCount].FilterState = (uint)ioctl107.FilterState;
                                     // AdapterId is the device name without its first eight
                                     // characters. A name of eight characters or fewer only raises
                                     // an assertion and leaves AdapterId unset, while DeviceName
@@ -1137,7 +1137,7 @@ namespace DALTALIX.DriverIO.WiFi
                                     Conversion.IntPtrToBytes(outBuf, returnSize, curOffset, outItemSize, buffer);
                                     ioctl = (IOCTL.ADAPTERINFO)Conversion.RawDataToObject(buffer, typeof(IOCTL.ADAPTERINFO));
 
-                                    adapterInfo[actualCount].FilterState = ioctl.FilterState;
+                                    adapterInfo[actualCount].FilterState = (uint)ioctl.FilterState;
                                     if (ioctl.DeviceName.Length > 8)
                                     {
                                         adapterInfo[actualCount].AdapterId = ioctl.DeviceName.Substring(8);
@@ -1256,7 +1256,7 @@ namespace DALTALIX.DriverIO.WiFi
                             {
                                 IOCTL.ADAPTERINFO107 ioctl107 = new IOCTL.ADAPTERINFO107();
                                 ioctl107 = (IOCTL.ADAPTERINFO107)Conversion.RawDataToObject(buffer, typeof(IOCTL.ADAPTERINFO107));
-                                adapterInfo.FilterState = ioctl107.FilterState;
+                                adapterInfo.FilterState = (uint)ioctl107.FilterState;
                                 adapterInfo.AdapterId = ioctl107.DeviceName.Substring(8);
                                 adapterInfo.DeviceName = ioctl107.DeviceName;
                                 adapterInfo.FriendlyName = ioctl107.FriendlyName;
@@ -1265,7 +1265,7 @@ namespace DALTALIX.DriverIO.WiFi
                             {
                                 IOCTL.ADAPTERINFO ioctl = new IOCTL.ADAPTERINFO();
                                 ioctl = (IOCTL.ADAPTERINFO)Conversion.RawDataToObject(buffer, typeof(IOCTL.ADAPTERINFO));
-                                adapterInfo.FilterState = ioctl.FilterState;
+                                adapterInfo.FilterState = (uint)ioctl.FilterState;
                                 adapterInfo.AdapterId = ioctl.DeviceName.Substring(8);
                                 adapterInfo.DeviceName = ioctl.DeviceName;
                                 adapterInfo.FriendlyName = ioctl.FriendlyName;
@@ -1374,9 +1374,9 @@ namespace DALTALIX.DriverIO.WiFi
                         // disposed when the loop ends.
                         foreach (WiFiAdapterInfo info in aiArray)
                         {
-                            CONST.NDIS_PHYSICAL_MEDIUM medium;
+                            Firewall.CONST.NDIS_PHYSICAL_MEDIUM medium;
                             fdriver.AdapterPhysicalMedium(info.DeviceName, out medium);
-                            if ((medium == CONST.NDIS_PHYSICAL_MEDIUM.WirelessLan) || (medium == CONST.NDIS_PHYSICAL_MEDIUM.Native802_11))
+                            if ((medium == Firewall.CONST.NDIS_PHYSICAL_MEDIUM.WirelessLan) || (medium == Firewall.CONST.NDIS_PHYSICAL_MEDIUM.Native802_11))
                             {
                                 list.Add(info);
                             }
@@ -1423,7 +1423,7 @@ namespace DALTALIX.DriverIO.WiFi
         /// </summary>
         /// <param name="DeviceName">Name of the wifi adapter.</param>
         /// <param name="state">Connected, Disconnected, Unknown</param>
-        public int AdapterConnectionStatus(string DeviceName, out CONST.NDIS_MEDIA_STATE state)
+        public int AdapterConnectionStatus(string DeviceName, out Firewall.CONST.NDIS_MEDIA_STATE state)
         {
             using (FirewallDriver driver = new FirewallDriver(new FirewallDriver.ContinueOnBusyDelegate(AdapterMgmtContinueOnBusy), "Adapter Mgmt: " + m_driver.UserDescription + ": AdapterConnectionStatus"))
             {
@@ -1438,7 +1438,7 @@ namespace DALTALIX.DriverIO.WiFi
         /// </summary>
         /// <param name="DeviceName">Wifi Network interface card name.</param>
         /// <param name="medium">type of the NIC</param>
-        public int AdapterPhysicalMedium(string DeviceName, out CONST.NDIS_PHYSICAL_MEDIUM medium)
+        public int AdapterPhysicalMedium(string DeviceName, out Firewall.CONST.NDIS_PHYSICAL_MEDIUM medium)
         {
             using (FirewallDriver driver = new FirewallDriver(new FirewallDriver.ContinueOnBusyDelegate(AdapterMgmtContinueOnBusy), "Adapter Mgmt: " + m_driver.UserDescription + ": AdapterPhysicalMedium"))
             {
@@ -2366,7 +2366,7 @@ namespace DALTALIX.DriverIO.WiFi
                         // one signal.
                         if (m_hEvent == IntPtr.Zero)
                         {
-                            m_hEvent = Win32.kernel.CreateEvent(IntPtr.Zero, false, false, null);
+                            m_hEvent = Native.Win32.kernel.CreateEvent(IntPtr.Zero, false, false, null);
                             if (m_hEvent == IntPtr.Zero)
                             {
                                 throw new WiFiException("RegisterForEvents.CreateEvent", Marshal.GetLastWin32Error());
@@ -2639,7 +2639,7 @@ namespace DALTALIX.DriverIO.WiFi
             // Returns true only for a wait result of 0, meaning the event was signalled; a
             // timeout, an abandon or a failure returns false. timeout is in milliseconds, and the
             // handle comes from RegisterForEvents.
-            int ret = Win32.kernel.WaitForSingleObjectEx(m_hEvent, timeout, false);
+            int ret = Native.Win32.kernel.WaitForSingleObjectEx(m_hEvent, timeout, false);
             if (ret == 0)
             {
                 return true;

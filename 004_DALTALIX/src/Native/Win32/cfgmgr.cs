@@ -93,6 +93,44 @@ namespace DALTALIX.Native.Win32
     public const int CM_DRP_REMOVAL_POLICY_OVERRIDE = 0x00000022;
     public const int CM_DRP_INSTALL_STATE = 0x00000023;
 
+    /// <summary>
+    /// The CM_DRP constants above as an enum, for callers that name them through PropertyTypes.
+    /// </summary>
+    public enum PropertyTypes
+    {
+      CM_DRP_DEVICEDESC = cfgmgr.CM_DRP_DEVICEDESC,
+      CM_DRP_HARDWAREID = cfgmgr.CM_DRP_HARDWAREID,
+      CM_DRP_COMPATIBLEIDS = cfgmgr.CM_DRP_COMPATIBLEIDS,
+      CM_DRP_CLASSGUID = cfgmgr.CM_DRP_CLASSGUID,
+      CM_DRP_DRIVER = cfgmgr.CM_DRP_DRIVER,
+      CM_DRP_MFG = cfgmgr.CM_DRP_MFG,
+      CM_DRP_FRIENDLYNAME = cfgmgr.CM_DRP_FRIENDLYNAME,
+      CM_DRP_PHYSICAL_DEVICE_OBJECT_NAME = cfgmgr.CM_DRP_PHYSICAL_DEVICE_OBJECT_NAME,
+      CM_DRP_CAPABILITIES = cfgmgr.CM_DRP_CAPABILITIES,
+    }
+
+    /// <summary>
+    /// CONFIGRET codes that callers test; CR_DEFAULT is the code a device holds before any call.
+    /// </summary>
+    public enum CR
+    {
+      CR_SUCCESS = 0x00000000,
+      CR_DEFAULT = 0x00000001,
+      CR_INVALID_POINTER = 0x00000003,
+      CR_NO_SUCH_DEVNODE = 0x0000000D,
+      CR_NO_SUCH_VALUE = 0x00000025,
+      CR_DEVICE_NOT_THERE = 0x00000033,
+    }
+
+    /// <summary>
+    /// Flags of CM_Reenumerate_DevNode as an enum.
+    /// </summary>
+    public enum DN_FLAG : uint
+    {
+      NORMAL = CM_REENUMERATE_NORMAL,
+      SYNCHRONOUS = CM_REENUMERATE_SYNCHRONOUS,
+    }
+
     public const int CM_REENUMERATE_NORMAL = 0x00000000;
     public const int CM_REENUMERATE_SYNCHRONOUS = 0x00000001;
     public const int CM_REENUMERATE_RETRY_INSTALLATION = 0x00000002;

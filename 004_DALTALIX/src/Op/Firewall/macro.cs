@@ -9,7 +9,6 @@ using DALTALIX.Msg;
 using DALTALIX.DriverIO.Firewall;
 using DALTALIX.Op.Firewall.PacketInspection;
 using DALTALIX.Ops;
-using DALTALIX.Resources;
 using DALTALIX.XPlatform;
 using DALTALIX.Security.Cryptography;
 using DALTALIX.Rights;
@@ -38,6 +37,19 @@ namespace DALTALIX.Op.Firewall {
 		public const uint DHCP_FLAG = 4;
 		public const uint PREFERRED_FLAG = 5;
 		public const uint PREFERRED_PORTS_FLAG = 6;
+
+		/// <summary>
+		/// The same values as the activity (FWActivityAddress) code names them: the preferred
+		/// servers as detected, and with their ports as discovered. CURRENT_ADAPTER names no macro
+		/// of this list, so Find never returns it.
+		/// </summary>
+		public const uint GATEWAY = GATEWAY_FLAG;
+		public const uint WINS = WINS_FLAG;
+		public const uint DNS = DNS_FLAG;
+		public const uint DHCP = DHCP_FLAG;
+		public const uint DETECTED_SERVERS = PREFERRED_FLAG;
+		public const uint DISCOVERED_SERVERS = PREFERRED_PORTS_FLAG;
+		public const uint CURRENT_ADAPTER = 7;
 		private string m_name;
 		private bool m_bAll;
 		private uint m_flag ;

@@ -523,6 +523,7 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         {
             dot11_phy_type_unknown = 0,
             dot11_phy_type_any = dot11_phy_type_unknown,
+            dot11_phy_type_ANY = dot11_phy_type_unknown,
             dot11_phy_type_fhss = 1,
             dot11_phy_type_dsss = 2,
             dot11_phy_type_irbaseband = 3,

@@ -10,7 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
 
-using DALTALIX.DriverIO.WiFi.WLan.Api;
+using static DALTALIX.DriverIO.WiFi.WLan.Api;
 
 namespace DALTALIX.DriverIO.WiFi.WLan
 {

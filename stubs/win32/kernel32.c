@@ -1,0 +1,365 @@
+/*
+ * STAND-IN for kernel32.dll (Windows only), reached through the dllmaps of DALTALIX.dll.config.
+ * - Devices: CreateFile answers every device or volume path (\\.\ZESFSMF, \\.\DaltalixFW,
+ *   \\.\DaltalixWIFI, \\?\Volume{...}) with a handle; DeviceIoControl succeeds on such a handle,
+ *   zero-fills the output buffer and reports it as written. When WIN32STUB_IOCTL_LOG names a file,
+ *   each request is appended to it as one line "<device>\t<code hex>\t<input size>\t<input hex>".
+ *   Other paths are not found.
+ * - Events never fire: WaitForSingleObjectEx sleeps out the timeout and reports WAIT_TIMEOUT.
+ * - Version: Windows 10 workstation (10.0.19045); the tick count is the monotonic clock.
+ * - Volumes: every path lies on one fixed NTFS volume, C:\ (\\?\Volume{00000000-0000-0000-0000-000000000001}\,
+ *   \Device\HarddiskVolume1), the only logical drive; volume and mount point enumeration find
+ *   nothing.
+ * - Processes: no Toolhelp snapshot, no session id.
+ * Strings are the runtime's ANSI (UTF-8) marshalling of CharSet.Auto.
+ */
+#include <errno.h>
+#include <stdint.h>
+#include <stdio.h>
+#include <stdlib.h>
+#include <string.h>
+#include <time.h>
+#include <unistd.h>
+#include "win32stub.h"
+
+#define WAIT_TIMEOUT 0x102
+#define INFINITE_WAIT -1
+#define DRIVE_FIXED 3
+
+static const char *SYSTEM_MOUNT_POINT = "C:\\";
+static const char *SYSTEM_VOLUME_NAME = "\\\\?\\Volume{00000000-0000-0000-0000-000000000001}\\";
+static const char *SYSTEM_DOS_DEVICE = "\\Device\\HarddiskVolume1";
+
+/* Copies text into a buffer of size characters; FALSE when it does not fit. */
+static int copy_string(char *buffer, int size, const char *text)
+{
+	size_t len = strlen(text);
+	if (buffer == NULL || size <= 0 || len + 1 > (size_t)size)
+	{
+		return 0;
+	}
+	memcpy(buffer, text, len + 1);
+	return 1;
+}
+
+/* ---- devices ---- */
+
+intptr_t CreateFile(const char *fileName, uint32_t access, uint32_t share, void *security,
+	uint32_t disposition, uint32_t flags, void *templateFile)
+{
+	(void)access; (void)share; (void)security; (void)disposition; (void)flags; (void)templateFile;
+	if (fileName != NULL && (strncmp(fileName, "\\\\.\\", 4) == 0 || strncmp(fileName, "\\\\?\\", 4) == 0))
+	{
+		return win32stub_handle_new(fileName);
+	}
+	errno = WIN32STUB_ERROR_FILE_NOT_FOUND;
+	return WIN32STUB_INVALID_HANDLE;
+}
+
+static void log_request(const char *device, uint32_t code, const unsigned char *in, int inSize)
+{
+	const char *path = getenv("WIN32STUB_IOCTL_LOG");
+	FILE *out;
+	int i;
+
+	if (path == NULL || *path == '\0')
+	{
+		return;
+	}
+	out = fopen(path, "a");
+	if (out == NULL)
+	{
+		return;
+	}
+	fprintf(out, "%s\t%08x\t%d\t", device, code, inSize);
+	for (i = 0; in != NULL && i < inSize; i++)
+	{
+		fprintf(out, "%02x", in[i]);
+	}
+	fprintf(out, "\n");
+	fclose(out);
+}
+
+int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, int inSize, void *outBuffer, int outSize,
+	int *bytesReturned, void *overlapped)
+{
+	const char *name = win32stub_handle_name(device);
+	(void)overlapped;
+	if (name == NULL)
+	{
+		errno = WIN32STUB_ERROR_INVALID_HANDLE;
+		return 0;
+	}
+	log_request(name, code, (const unsigned char *)inBuffer, inSize);
+	if (outBuffer != NULL && outSize > 0)
+	{
+		memset(outBuffer, 0, (size_t)outSize);
+	}
+	if (bytesReturned != NULL)
+	{
+		*bytesReturned = outBuffer != NULL ? outSize : 0;
+	}
+	return 1;
+}
+
+int CloseHandle(intptr_t handle)
+{
+	if (!win32stub_handle_close(handle))
+	{
+		errno = WIN32STUB_ERROR_INVALID_HANDLE;
+		return 0;
+	}
+	return 1;
+}
+
+intptr_t CreateEvent(void *security, int manualReset, int initialState, const char *name)
+{
+	(void)security; (void)manualReset; (void)initialState; (void)name;
+	return win32stub_handle_new("event");
+}
+
+int WaitForSingleObjectEx(intptr_t handle, int milliseconds, int alertable)
+{
+	(void)handle; (void)alertable;
+	if (milliseconds == INFINITE_WAIT)
+	{
+		for (;;)
+		{
+			sleep(3600);
+		}
+	}
+	if (milliseconds > 0)
+	{
+		usleep((useconds_t)milliseconds * 1000);
+	}
+	return WAIT_TIMEOUT;
+}
+
+uint32_t SetErrorMode(uint32_t mode)
+{
+	(void)mode;
+	return 0;
+}
+
+int SetThreadErrorMode(uint32_t mode, uint32_t *oldMode)
+{
+	(void)mode;
+	if (oldMode != NULL)
+	{
+		*oldMode = 0;
+	}
+	return 1;
+}
+
+/* ---- version ---- */
+
+typedef struct
+{
+	uint32_t dwOSVersionInfoSize;
+	uint32_t dwMajorVersion;
+	uint32_t dwMinorVersion;
+	uint32_t dwBuildNumber;
+	uint32_t dwPlatformId;
+	char szCSDVersion[128];
+	uint16_t wServicePackMajor;
+	uint16_t wServicePackMinor;
+	uint16_t wSuiteMask;
+	uint8_t wProductType;
+	uint8_t wReserved;
+} OSVERSIONINFOEX;
+
+int GetVersionEx(OSVERSIONINFOEX *info)
+{
+	if (info == NULL)
+	{
+		return 0;
+	}
+	info->dwMajorVersion = 10;
+	info->dwMinorVersion = 0;
+	info->dwBuildNumber = 19045;
+	info->dwPlatformId = 2;           /* VER_PLATFORM_WIN32_NT */
+	info->szCSDVersion[0] = '\0';
+	info->wServicePackMajor = 0;
+	info->wServicePackMinor = 0;
+	info->wSuiteMask = 0x100;         /* VER_SUITE_SINGLEUSERTS */
+	info->wProductType = 1;           /* VER_NT_WORKSTATION */
+	info->wReserved = 0;
+	return 1;
+}
+
+int GetProductInfo(int major, int minor, int spMajor, int spMinor, uint32_t *productType)
+{
+	(void)major; (void)minor; (void)spMajor; (void)spMinor;
+	if (productType != NULL)
+	{
+		*productType = 0x30;          /* PRODUCT_PROFESSIONAL */
+	}
+	return 1;
+}
+
+int64_t GetTickCount64(void)
+{
+	struct timespec now;
+	clock_gettime(CLOCK_MONOTONIC, &now);
+	return (int64_t)now.tv_sec * 1000 + now.tv_nsec / 1000000;
+}
+
+/* ---- volumes ---- */
+
+int GetVolumePathName(const char *fileName, char *volumePathName, int size)
+{
+	(void)fileName;
+	return copy_string(volumePathName, size, SYSTEM_MOUNT_POINT);
+}
+
+int GetVolumeNameForVolumeMountPoint(const char *mountPoint, char *volumeName, int size)
+{
+	(void)mountPoint;
+	return copy_string(volumeName, size, SYSTEM_VOLUME_NAME);
+}
+
+/* Returns the characters stored: the target, its NUL and the list's closing NUL. */
+int QueryDosDevice(const char *deviceName, char *targetPath, int max)
+{
+	size_t len = strlen(SYSTEM_DOS_DEVICE);
+	(void)deviceName;
+	if (targetPath == NULL || max < 0 || len + 2 > (size_t)max)
+	{
+		errno = 122;                  /* ERROR_INSUFFICIENT_BUFFER */
+		return 0;
+	}
+	memcpy(targetPath, SYSTEM_DOS_DEVICE, len + 1);
+	targetPath[len + 1] = '\0';
+	return (int)len + 2;
+}
+
+uint32_t GetDriveTypeW(const char *rootPathName)
+{
+	(void)rootPathName;
+	return DRIVE_FIXED;
+}
+
+int GetVolumePathNamesForVolumeName(const char *volumeName, char *buffer, int size, int *returnLength)
+{
+	size_t len = strlen(SYSTEM_MOUNT_POINT);
+	(void)volumeName;
+	if (returnLength != NULL)
+	{
+		*returnLength = (int)len + 2;
+	}
+	if (buffer == NULL || size < 0 || len + 2 > (size_t)size)
+	{
+		errno = 234;                  /* ERROR_MORE_DATA */
+		return 0;
+	}
+	memcpy(buffer, SYSTEM_MOUNT_POINT, len + 1);
+	buffer[len + 1] = '\0';
+	return 1;
+}
+
+intptr_t FindFirstVolume(char *volumeName, int size)
+{
+	(void)volumeName; (void)size;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return WIN32STUB_INVALID_HANDLE;
+}
+
+int FindNextVolume(intptr_t handle, char *volumeName, int size)
+{
+	(void)handle; (void)volumeName; (void)size;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return 0;
+}
+
+int FindVolumeClose(intptr_t handle)
+{
+	(void)handle;
+	return 1;
+}
+
+intptr_t FindFirstVolumeMountPoint(const char *rootPath, char *mountPoint, int size)
+{
+	(void)rootPath; (void)mountPoint; (void)size;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return WIN32STUB_INVALID_HANDLE;
+}
+
+int FindNextVolumeMountPoint(intptr_t handle, char *mountPoint, int size)
+{
+	(void)handle; (void)mountPoint; (void)size;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return 0;
+}
+
+int FindVolumeMountPointClose(intptr_t handle)
+{
+	(void)handle;
+	return 1;
+}
+
+/* Wide characters (CharSet.Unicode): "C:\", its NUL and the list's closing NUL; returns the
+ * characters stored without the closing NUL. */
+int GetLogicalDriveStrings(int size, uint16_t *buffer)
+{
+	static const char drives[] = "C:\\";
+	int len = (int)sizeof(drives) - 1;
+	int i;
+	if (buffer == NULL || size < len + 2)
+	{
+		return len + 2;
+	}
+	for (i = 0; i < len; i++)
+	{
+		buffer[i] = (uint16_t)drives[i];
+	}
+	buffer[len] = 0;
+	buffer[len + 1] = 0;
+	return len + 1;
+}
+
+int GetVolumeInformation(const char *rootPath, char *volumeName, int volumeNameSize, uint32_t *serialNumber,
+	uint32_t *maxComponentLength, uint32_t *fileSystemFlags, char *fileSystemName, int fileSystemNameSize)
+{
+	(void)rootPath;
+	if (serialNumber != NULL)
+	{
+		*serialNumber = 0x12345678;
+	}
+	if (maxComponentLength != NULL)
+	{
+		*maxComponentLength = 255;
+	}
+	if (fileSystemFlags != NULL)
+	{
+		*fileSystemFlags = 0;
+	}
+	copy_string(volumeName, volumeNameSize, "");
+	copy_string(fileSystemName, fileSystemNameSize, "NTFS");
+	return 1;
+}
+
+uint32_t GetLogicalDrives(void)
+{
+	return 1u << 2;                   /* C: */
+}
+
+/* ---- processes and sessions ---- */
+
+intptr_t CreateToolhelp32Snapshot(uint32_t flags, int processId)
+{
+	(void)flags; (void)processId;
+	errno = WIN32STUB_ERROR_NOT_SUPPORTED;
+	return WIN32STUB_INVALID_HANDLE;
+}
+
+int ProcessIdToSessionId(int processId, int *sessionId)
+{
+	(void)processId; (void)sessionId;
+	errno = WIN32STUB_ERROR_NOT_SUPPORTED;
+	return 0;
+}
+
+uint32_t WTSGetActiveConsoleSessionId(void)
+{
+	return 0xFFFFFFFFu;               /* no session attached to the console */
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Microsoft.Win32;
+
+namespace Security.Tests.Cleanup
+{
+    /// <summary>
+    /// A folder of its own for one run of the tool: the stand-ins' record, the log folder, and the
+    /// environment that AgentCleanup.exe (started by the tool, so inheriting this process's
+    /// environment) works in: registry, agent home, program files and windir. Dispose puts the
+    /// environment back.
+    /// </summary>
+    internal sealed class AgentHome : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "cleanuptool-" + Guid.NewGuid().ToString("N"));
+        private readonly Dictionary<string, string> m_saved = new Dictionary<string, string>();
+
+        public string Record { get { return Path.Combine(Dir, "record.txt"); } }
+
+        public string AgentLog { get { return Path.Combine(Dir, "Logs", "zcmRemoval.log"); } }
+
+        /// <summary>
+        /// The agent's data folder of this test process (the service store lies under it), named
+        /// in the registry before the tool first loads the library's folders.
+        /// </summary>
+        public static readonly string AppData = Path.Combine(Path.GetTempPath(), "cleanuptool-appdata-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// The runner loads the library from a shadow copy, where Mono looks for the native
+        /// stand-in (libwin32stub.so) that DALTALIX.dll.config maps the Windows DLLs to: it is put
+        /// there once. This process's registry (fixed at its first use) is a folder of its own.
+        /// </summary>
+        static AgentHome()
+        {
+            string output = Path.GetDirectoryName(new Uri(typeof(AgentHome).Assembly.CodeBase).LocalPath);
+            string library = Path.GetDirectoryName(typeof(DALTALIX.Store.ServiceStore).Assembly.Location);
+            if (!File.Exists(Path.Combine(library, "libwin32stub.so")))
+            {
+                File.Copy(Path.Combine(output, "libwin32stub.so"), Path.Combine(library, "libwin32stub.so"));
+            }
+            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+            {
+                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppData, "reg"));
+            }
+            using (RegistryKey parameters = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Novell-DALTALIX\Parameters"))
+            {
+                parameters.SetValue("AppData", AppData);
+            }
+        }
+
+        public AgentHome()
+        {
+            Directory.CreateDirectory(Path.Combine(Dir, "zen", "bin"));
+            Directory.CreateDirectory(Path.Combine(Dir, "reg"));
+            Set("CLEANUP_STANDIN_RECORD", Record);
+            Set("MONO_REGISTRY_PATH", Path.Combine(Dir, "reg"));
+            Set("ZENWORKS_HOME", Path.Combine(Dir, "zen"));
+            Set("PROGRAMFILES", Path.Combine(Dir, "pf"));
+            Set("windir", Path.Combine(Dir, "win"));
+            Set("WIN32STUB_MOVEFILE_LOG", Path.Combine(Dir, "movefile.txt"));
+        }
+
+        private void Set(string name, string value)
+        {
+            m_saved[name] = Environment.GetEnvironmentVariable(name);
+            Environment.SetEnvironmentVariable(name, value);
+        }
+
+        public void Dispose()
+        {
+            foreach (var saved in m_saved)
+            {
+                Environment.SetEnvironmentVariable(saved.Key, saved.Value);
+            }
+            try
+            {
+                Directory.Delete(Dir, true);
+            }
+            catch (IOException)
+            {
+            }
+        }
+    }
+}

@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Xml;
+using DALTALIX.Firewall;
+using DALTALIX.Op.Firewall;
+using Xunit;
+
+namespace Security.Tests.Network
+{
+    /// <summary>
+    /// Firewall policies as the policy XML carries them: loaded, merged, written back, and asked
+    /// whether an address or port falls under a rule.
+    /// </summary>
+    public class FirewallPolicyTests
+    {
+        static FirewallPolicyTests()
+        {
+            NetworkTestEnv.Init();
+        }
+
+        private const string TwoPolicies =
+            "<FirewallList>" +
+            "<Firewall ID='fwA' Name='Office' State='Stateful' Order='2'>" +
+            "<PortList><Port ID='p1' State='Open' PortType='TCP' Port='80'/></PortList>" +
+            "<ACLList><ACL Type='Trusted' AddressType='IP' Value='10.0.0.1' ValueEnd='10.0.0.100'/></ACLList>" +
+            "</Firewall>" +
+            "<Firewall ID='fwB' Name='Base' State='Closed' Order='1'>" +
+            "<PortList><Port ID='p2' State='Closed' PortType='TCP' Port='443'/><Port ID='p3' State='Open' PortType='UDP' Port='53'/></PortList>" +
+            "</Firewall>" +
+            "</FirewallList>";
+
+        private static List<FirewallDef> Load(string xml)
+        {
+            List<FirewallDef> list = null;
+            FirewallDef.LoadXmlList(xml, ref list);
+            return list;
+        }
+
+        private static FWPort Port(FirewallDef fw, FWPortType type, ushort port)
+        {
+            return fw.GetPorts.FindRange(type, port);
+        }
+
+        [Fact]
+        public void TwoPoliciesMergeAndWriteBack()
+        {
+            List<FirewallDef> list = Load(TwoPolicies);
+            Assert.Equal(2, list.Count);
+
+            FirewallDef merge;
+            FirewallDef.Inherit(list[0], list[1], out merge);
+
+            XmlDocument doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("FirewallList"));
+            merge.AddXml(root, false);
+            FirewallDef back = Load(doc.OuterXml).Single();
+
+            Assert.Equal(FWBehavior.open, Port(back, FWPortType.tcp, 80).Behavior);
+            Assert.Equal(FWBehavior.closed, Port(back, FWPortType.tcp, 443).Behavior);
+            Assert.Equal(FWBehavior.open, Port(back, FWPortType.udp, 53).Behavior);
+            Assert.Equal(FWBehavior.inherit, Port(back, FWPortType.tcp, 81).Behavior);
+            FWAcl acl = back.Acls.Single();
+            Assert.Equal("10.0.0.1", acl.Value);
+            Assert.Equal("10.0.0.100", acl.ValueEnd);
+        }
+
+        [Fact]
+        public void OverlappingAddressRulesAreCutAtTheirBounds()
+        {
+            FWAclList acls = new FWAclList();
+            acls.Add(new FWAcl { AddrType = FWAddressType.ip, Behavior = FWAclBehavior.trusted, Value = "10.0.0.1", ValueEnd = "10.0.0.100" });
+            acls.Add(new FWAcl { AddrType = FWAddressType.ip, Behavior = FWAclBehavior.nottrusted, Value = "10.0.0.50", ValueEnd = "10.0.0.60" });
+
+            Assert.Equal(new[] { "10.0.0.1-10.0.0.49", "10.0.0.50-10.0.0.60", "10.0.0.61-10.0.0.100" },
+                acls.Select(a => a.Value + "-" + a.ValueEnd).ToArray());
+        }
+
+        private static FWActivity Activity(bool exclude)
+        {
+            string xml =
+                "<Activity ID='a1' Exclude='" + (exclude ? "true" : "false") + "'><AddressList>" +
+                "<Address AddressType='IP' Value='10.0.0.1' ValueEnd='10.0.0.100'>" +
+                "<PortList><Port State='Open' PortType='TCP' Port='80'/></PortList></Address>" +
+                "</AddressList></Activity>";
+            FWActivity activity = new FWActivity();
+            using (XmlReader reader = XmlReader.Create(new System.IO.StringReader(xml)))
+            {
+                reader.MoveToContent();
+                activity.ReadXml(reader);
+            }
+            return activity;
+        }
+
+        [Fact]
+        public void AddressAndPortAreFoundInTheRule()
+        {
+            FWActivity activity = Activity(false);
+
+            FWActivityAddress found = activity.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 80);
+            Assert.NotNull(found);
+            Assert.Equal(FWBehavior.open, found.FindPort(FWPortType.tcp, 80).Behavior);
+            Assert.Equal(FWBehavior.inherit, found.FindPort(FWPortType.tcp, 81).Behavior);
+            Assert.Null(activity.FindAddress(IPAddress.Parse("10.0.1.5"), FWPortType.tcp, 80));
+        }
+
+        [Fact]
+        public void ExcludedRangeMatchesEverythingElse()
+        {
+            FWActivity activity = Activity(true);
+
+            Assert.Null(activity.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 443));
+            Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.1.5"), FWPortType.tcp, 443));
+            Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.0.0"), FWPortType.tcp, 443));
+        }
+    }
+}

@@ -1,0 +1,76 @@
+using System.IO;
+using Microsoft.Win32;
+using DALTALIX;
+using DALTALIX.Store;
+using Xunit;
+
+namespace Security.Tests.Stores
+{
+    [Collection("Management")]
+    public class StoreTests
+    {
+        [Fact]
+        public void DocumentWrittenThroughOneServiceStoreReadsBackInAnother()
+        {
+            StoreEnv.Start();
+            using (var writer = new ServiceStore("store test: write", false, false))
+            {
+                Assert.Equal(0, writer.WriteEncryptedFile("StoreTest.xml", "<Settings><PasswordList /></Settings>"));
+            }
+            using (var reader = new ServiceStore("store test: read", false, false))
+            {
+                string text;
+                Assert.Equal(0, reader.ReadEncryptedFile("StoreTest.xml", out text));
+                Assert.Equal("<Settings><PasswordList /></Settings>", text);
+            }
+        }
+
+        [Fact]
+        public void MissingDocumentIsFileNotFound()
+        {
+            StoreEnv.Start();
+            using (var store = new ServiceStore("store test: missing", true, false))
+            {
+                string text;
+                Assert.Equal(winerror.ERROR_FILE_NOT_FOUND, store.ReadEncryptedFile("NoSuchDocument.xml", out text));
+                Assert.Equal(DALTALIXStatus.NoObjectFound, store.EncryptedFileExists("NoSuchDocument.xml"));
+            }
+        }
+
+        [Fact]
+        public void ChangedDocumentFailsItsSignature()
+        {
+            StoreEnv.Start();
+            using (var store = new ServiceStore("store test: changed", true, false))
+            {
+                Assert.Equal(0, store.WriteEncryptedFile("Changed.xml", "<Changed />"));
+                string path = store.GetFilePath("Changed.xml", true);
+                byte[] content = File.ReadAllBytes(path);
+                content[content.Length - 1] ^= 0x5a;
+                File.WriteAllBytes(path, content);
+
+                string text;
+                Assert.Equal(winerror.ERROR_INVALID_DATA, store.ReadEncryptedFile("Changed.xml", out text));
+            }
+        }
+
+        [Fact]
+        public void ConfigValueComesFromRegistryThenPolicyThenBaseThenDefault()
+        {
+            StoreEnv.Start();
+            ConfigStore config = ConfigStore.Instance;
+            Assert.Equal("base", config.Item(ConfigStore.TEST_OWNER, "Order", "base"));
+            Assert.Equal("base", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
+
+            config.Update(null, "<ConfigList><ConfigOwner Owner=\"Test\"><ConfigItem Tag=\"Order\" Op=\"winner\"><Item Value=\"policy\" /></ConfigItem></ConfigOwner></ConfigList>");
+            Assert.Equal("policy", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
+
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Novell-DALTALIX\Test"))
+            {
+                key.SetValue("Order", "registry");
+            }
+            config.RegistryRefresh(null, ConfigStore.TEST_OWNER, "Order");
+            Assert.Equal("registry", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
+        }
+    }
+}
