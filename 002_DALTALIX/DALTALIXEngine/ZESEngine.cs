@@ -208,7 +208,7 @@ namespace DALTALIX.Engine
                 return false;
             }
 
-            RegHelper.SetRegistryString(Directories.Instance.RegKeyPath, Const.ChannelRegKey, channelGuid.ToString());
+            RegHelper.SetRegistryString(Directories.Instance.RegKeyPath, DALTALIX.Management.Const.ChannelRegKey, channelGuid.ToString());
             RegHelper.SetRegistryString(Directories.Instance.RegKeyPath, PortalRegKey, channelGuid.ToString());
             Service.Log.Write(LogSeverity.Information, this, "IPC channel {0}", channelGuid);
             return true;

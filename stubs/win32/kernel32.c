@@ -10,7 +10,8 @@
  * - Volumes: every path lies on one fixed NTFS volume, C:\ (\\?\Volume{00000000-0000-0000-0000-000000000001}\,
  *   \Device\HarddiskVolume1), the only logical drive; volume and mount point enumeration find
  *   nothing.
- * - Processes: no Toolhelp snapshot, no session id.
+ * - Processes and files: no Toolhelp snapshot, no process can be opened, no session id, and
+ *   FindFirstFile finds nothing; SystemTimeToFileTime converts as Windows does.
  * Strings are the runtime's ANSI (UTF-8) marshalling of CharSet.Auto.
  */
 #include <errno.h>
@@ -343,6 +344,31 @@ uint32_t GetLogicalDrives(void)
 	return 1u << 2;                   /* C: */
 }
 
+/* FILETIME (100 ns since 1601-01-01 UTC) of a SYSTEMTIME (year, month, day of week, day, hour,
+ * minute, second, milliseconds as 16-bit values). */
+int SystemTimeToFileTime(const uint16_t *systemTime, int64_t *fileTime)
+{
+	int64_t y, m, d, era, yoe, doy, doe, days;
+	if (systemTime == NULL || fileTime == NULL || systemTime[1] < 1 || systemTime[1] > 12)
+	{
+		errno = 87;                   /* ERROR_INVALID_PARAMETER */
+		return 0;
+	}
+	y = systemTime[0];
+	m = systemTime[1];
+	d = systemTime[3];
+	/* days from 1970-01-01 of the civil date */
+	y -= m <= 2;
+	era = (y >= 0 ? y : y - 399) / 400;
+	yoe = y - era * 400;
+	doy = (153 * (m + (m > 2 ? -3 : 9)) + 2) / 5 + d - 1;
+	doe = yoe * 365 + yoe / 4 - yoe / 100 + doy;
+	days = era * 146097 + doe - 719468;
+	*fileTime = ((days + 134774) * 86400 + systemTime[4] * 3600 + systemTime[5] * 60 + systemTime[6]) * 10000000
+		+ (int64_t)systemTime[7] * 10000;
+	return 1;
+}
+
 /* ---- processes and sessions ---- */
 
 intptr_t CreateToolhelp32Snapshot(uint32_t flags, int processId)
@@ -350,6 +376,54 @@ intptr_t CreateToolhelp32Snapshot(uint32_t flags, int processId)
 	(void)flags; (void)processId;
 	errno = WIN32STUB_ERROR_NOT_SUPPORTED;
 	return WIN32STUB_INVALID_HANDLE;
+}
+
+int Process32First(intptr_t snapshot, void *entry)
+{
+	(void)snapshot; (void)entry;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return 0;
+}
+
+int Process32Next(intptr_t snapshot, void *entry)
+{
+	(void)snapshot; (void)entry;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return 0;
+}
+
+int Module32First(intptr_t snapshot, void *entry)
+{
+	(void)snapshot; (void)entry;
+	errno = WIN32STUB_ERROR_NO_MORE_FILES;
+	return 0;
+}
+
+intptr_t OpenProcess(uint32_t access, int inherit, int processId)
+{
+	(void)access; (void)inherit; (void)processId;
+	errno = 5;                        /* ERROR_ACCESS_DENIED */
+	return 0;
+}
+
+int TerminateProcess(intptr_t process, uint32_t exitCode)
+{
+	(void)process; (void)exitCode;
+	errno = WIN32STUB_ERROR_INVALID_HANDLE;
+	return 0;
+}
+
+intptr_t FindFirstFile(const char *fileName, void *findData)
+{
+	(void)fileName; (void)findData;
+	errno = WIN32STUB_ERROR_FILE_NOT_FOUND;
+	return WIN32STUB_INVALID_HANDLE;
+}
+
+int FindClose(intptr_t handle)
+{
+	(void)handle;
+	return 1;
 }
 
 int ProcessIdToSessionId(int processId, int *sessionId)

@@ -27,18 +27,11 @@ namespace Security.Tests.Cleanup
         public static readonly string AppData = Path.Combine(Path.GetTempPath(), "cleanuptool-appdata-" + Guid.NewGuid().ToString("N"));
 
         /// <summary>
-        /// The runner loads the library from a shadow copy, where Mono looks for the native
-        /// stand-in (libwin32stub.so) that DALTALIX.dll.config maps the Windows DLLs to: it is put
-        /// there once. This process's registry (fixed at its first use) is a folder of its own.
+        /// This process's registry (fixed at its first use) is a folder of its own, unless the
+        /// runner chose one.
         /// </summary>
         static AgentHome()
         {
-            string output = Path.GetDirectoryName(new Uri(typeof(AgentHome).Assembly.CodeBase).LocalPath);
-            string library = Path.GetDirectoryName(typeof(DALTALIX.Store.ServiceStore).Assembly.Location);
-            if (!File.Exists(Path.Combine(library, "libwin32stub.so")))
-            {
-                File.Copy(Path.Combine(output, "libwin32stub.so"), Path.Combine(library, "libwin32stub.so"));
-            }
             if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
             {
                 Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppData, "reg"));

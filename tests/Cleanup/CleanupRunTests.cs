@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -27,6 +28,11 @@ namespace Security.Tests.Cleanup
 
         public void Dispose()
         {
+            // Main hands the process's trace output to the tool's log; that ends with the run.
+            foreach (var listener in Trace.Listeners.OfType<LogTraceListener>().ToArray())
+            {
+                Trace.Listeners.Remove(listener);
+            }
             m_home.Dispose();
         }
 

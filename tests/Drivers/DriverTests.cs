@@ -77,6 +77,9 @@ namespace Security.Tests.Drivers
         {
             Start();
 
+            // Probed again: other tests may have run the static probe before the GUID was there.
+            FirewallDriver.FirewallDriverResponding();
+
             Assert.True(FirewallDriver.IsResponding);
         }
 

@@ -25,8 +25,10 @@ namespace Security.Tests.Events
 
     /// <summary>
     /// The jobs of the event system, wired as the service joins them: Service.Event and
-    /// Service.Report are event managers, Service.Component the component manager.
+    /// Service.Report are event managers, Service.Component the component manager. Tests that set
+    /// these slots share the "Service" collection, so they do not run at the same time.
     /// </summary>
+    [Collection("Service")]
     public class EventTests : IDisposable
     {
         private EventMgr m_event = new EventMgr("Event");

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Xml;
+using DALTALIX;
 using DALTALIX.Firewall;
 using DALTALIX.Op.Firewall;
 using Xunit;
@@ -74,6 +75,32 @@ namespace Security.Tests.Network
 
             Assert.Equal(new[] { "10.0.0.1-10.0.0.49", "10.0.0.50-10.0.0.60", "10.0.0.61-10.0.0.100" },
                 acls.Select(a => a.Value + "-" + a.ValueEnd).ToArray());
+        }
+
+        [Fact]
+        public void HostNameRulesAreResolvedThroughTheAddressCache()
+        {
+            AddressCache cache = AddressCache.Instance;
+            cache.SetAddressCache(new AddressCacheImpl(cache));
+            try
+            {
+                FirewallDef fw = Load("<FirewallList><Firewall ID='fwN' Name='Names' State='Closed'><ACLList>" +
+                    "<ACL Type='Trusted' AddressType='DNS' Value='localhost'/>" +
+                    "<ACL Type='NotTrusted' AddressType='IP' Value='192.0.2.0/24'/>" +
+                    "</ACLList></Firewall></FirewallList>").Single();
+                fw.ExpandNames(cache.NewTag(0, "FirewallPolicyTests"));
+
+                List<FWAcl> acls = new List<FWAcl>(fw.Acls);
+                FWAcl local = acls.Single(a => a.Value == "127.0.0.1");
+                Assert.Equal(FWAddressType.ip, local.AddrType);
+                Assert.Equal(FWAclBehavior.trusted, local.Behavior);
+                Assert.Contains(acls, a => a.Value == "192.0.2.0/24" && a.Behavior == FWAclBehavior.nottrusted);
+                Assert.DoesNotContain(acls, a => a.AddrType == FWAddressType.dns);
+            }
+            finally
+            {
+                cache.SetAddressCache(null);
+            }
         }
 
         private static FWActivity Activity(bool exclude)

@@ -45,7 +45,6 @@ namespace DALTALIX.Store
         /// </summary>
         private string m_storeKey;
         private int m_keyStatus;
-        private bool m_accessEnsured;
         #endregion
 
         /// <summary>
@@ -77,9 +76,11 @@ namespace DALTALIX.Store
                 m_store = new FileStore(accessTag1, accessTag2, description, FolderPath(path, storeName, subDir), true);
             }
 
+            // The grant stays when the store is disposed, since other instances of the process
+            // may still be using the folder under the same tag.
             if (accessTag1 != 0)
             {
-                m_accessEnsured = (m_store.EnsureAccess(accessTag1) == winerror.ERROR_SUCCESS);
+                m_store.EnsureAccess(accessTag1);
             }
 
             m_keyStatus = LoadStoreKey(out m_storeKey);
@@ -174,6 +175,11 @@ namespace DALTALIX.Store
         public int WriteFile(string fileName, byte[] data)
         {
             return m_store.Write(fileName, data.Length, data);
+        }
+
+        public int DeleteFile(string fileName)
+        {
+            return m_store.Delete(fileName);
         }
 
         public int List(out string[] fileList)
@@ -384,8 +390,6 @@ namespace DALTALIX.Store
             {
                 if (disposing)
                 {
-                    if (m_accessEnsured)
-                        m_store.ClearAccess(m_accessTag1);
                     m_store.Dispose();
                 }
                 m_disposed = true;
