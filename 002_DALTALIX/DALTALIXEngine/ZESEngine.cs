@@ -283,8 +283,11 @@ namespace DALTALIX.Engine
             Service.Connections = null;
             Service.Event = null;
             Service.Report = null;
-            m_event.Dispose();
-            m_report.Dispose();
+            if (m_event != null)
+            {
+                m_event.Dispose();
+                m_report.Dispose();
+            }
 
             Service.Log.Write(LogSeverity.Always, this, "Engine unloaded");
             LogMgr.Instance.Unload();

@@ -82,6 +82,7 @@ namespace Security.Tests.Network
         {
             AddressCache cache = AddressCache.Instance;
             cache.SetAddressCache(new AddressCacheImpl(cache));
+            Service.AddressCache = cache;
             try
             {
                 FirewallDef fw = Load("<FirewallList><Firewall ID='fwN' Name='Names' State='Closed'><ACLList>" +
@@ -99,6 +100,7 @@ namespace Security.Tests.Network
             }
             finally
             {
+                Service.AddressCache = null;
                 cache.SetAddressCache(null);
             }
         }

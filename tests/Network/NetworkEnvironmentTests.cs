@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net.Sockets;
 using DALTALIX;
-using DALTALIX.Log;
 using DALTALIX.Network;
 using Xunit;
 
@@ -45,13 +44,35 @@ namespace Security.Tests.Network
         public void LocationRulesMatchThisMachinesAddress()
         {
             AdapterEnv adapter = CurrentIPv4Adapter();
-            string own = adapter.unicastIP.First(u => u.Address.AddressFamily == AddressFamily.InterNetwork).Address.ToString();
+            List<string> own = adapter.unicastIP.Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork)
+                .Select(u => u.Address.ToString()).ToList();
+            // A range that holds none of the adapter's IPv4 addresses: the /8 of an unused first octet.
+            string other = Enumerable.Range(1, 223).Select(o => o + ".0.0.0/8").First(r => !own.Any(a => a.StartsWith(r.Split('.')[0] + ".")));
 
-            NetworkEnvMatch match = Compare(own + "/32", false, adapter);
-            Assert.Equal(own, match.clientAddressIsMatch.Single().PrimaryMatchingValue.Single().Value);
+            NetworkEnvMatch match = Compare(own[0] + "/32", false, adapter);
+            Assert.Equal(own[0], match.clientAddressIsMatch.Single().PrimaryMatchingValue.Single().Value);
 
-            Assert.Empty(Compare("192.0.2.0/24", false, adapter).clientAddressIsMatch);
-            Assert.Single(Compare("192.0.2.0/24", true, adapter).clientAddressIsMatch);
+            Assert.Empty(Compare(other, false, adapter).clientAddressIsMatch);
+            Assert.Single(Compare(other, true, adapter).clientAddressIsMatch);
+        }
+
+        private static NetworkEnvMatch Resolve(string range)
+        {
+            NetworkEnvironmentPolicy policy = new NetworkEnvironmentPolicy();
+            policy.ReadXml("<NetworkEnvironment ID='office' Name='Office' AdapterType='All'><DomainResolutions>" +
+                "<DomainResolution DomainName='localhost' IsAnyIpAddress='false' MustMatch='true'>" +
+                "<IpAddresses><IpAddress>" + range + "</IpAddress></IpAddresses></DomainResolution>" +
+                "</DomainResolutions></NetworkEnvironment>");
+            NetworkEnvMatch match = new NetworkEnvMatch();
+            NetworkEnv.CompareLocationDomainResolution(policy, match);
+            return match;
+        }
+
+        [Fact]
+        public void HostNameRuleMatchesWhenItResolvesIntoItsRange()
+        {
+            Assert.Equal("localhost", Assert.Single(Resolve("127.0.0.0/8").domainResolutionMatch).Value);
+            Assert.Empty(Resolve("192.0.2.0/24").domainResolutionMatch);
         }
     }
 }

@@ -18,11 +18,20 @@ namespace Security.Tests.Network
         {
             string output = Path.GetDirectoryName(new Uri(typeof(NetworkTestEnv).Assembly.CodeBase).LocalPath);
             string library = Path.GetDirectoryName(typeof(Service).Assembly.Location);
-            lock (typeof(NetworkTestEnv))
+            string target = Path.Combine(library, "libwin32stub.so");
+            if (!File.Exists(target))
             {
-                if (!File.Exists(Path.Combine(library, "libwin32stub.so")))
+                // Copied under a name of its own and renamed, since other test classes may put it
+                // there at the same time.
+                string copy = target + "." + Guid.NewGuid().ToString("N");
+                File.Copy(Path.Combine(output, "libwin32stub.so"), copy);
+                try
                 {
-                    File.Copy(Path.Combine(output, "libwin32stub.so"), Path.Combine(library, "libwin32stub.so"));
+                    File.Move(copy, target);
+                }
+                catch (IOException)
+                {
+                    File.Delete(copy);
                 }
             }
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))

@@ -4,6 +4,7 @@
  * them. Also holds the byte-string arithmetic (compare, increment, decrement) the sets use.
  */
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 
@@ -27,12 +28,27 @@ namespace DALTALIX.Set
         }
 
         /// <summary>
-        /// Both ends must parse as addresses of the same family; the ends are swapped if given in
-        /// the wrong order.
+        /// From the address texts of a rule (see TryParse): the range runs from the start of low
+        /// to the end of high, or covers low alone when high is blank. Both must be of the same
+        /// family; ends given in the wrong order are swapped. Throws FormatException otherwise.
         /// </summary>
         public ExIPRange(string low, string high)
         {
-            SetBounds(IPAddress.Parse(low.Trim()).GetAddressBytes(), IPAddress.Parse(high.Trim()).GetAddressBytes());
+            byte[] lowStart, lowEnd, highStart, highEnd;
+            if (!TryParse(low, out lowStart, out lowEnd))
+                throw new FormatException(string.Format("'{0}' is not an IP address or range", low));
+            if (string.IsNullOrEmpty(high) || high.Trim().Length == 0)
+            {
+                SetBounds(lowStart, lowEnd);
+            }
+            else if (TryParse(high, out highStart, out highEnd))
+            {
+                SetBounds(lowStart, highEnd);
+            }
+            else
+            {
+                throw new FormatException(string.Format("'{0}' is not an IP address or range", high));
+            }
         }
 
         public ExIPRange(ExIPRange source)
@@ -121,6 +137,128 @@ namespace DALTALIX.Set
         {
             return string.Format("{0}-{1}", LowAddress, HighAddress);
         }
+
+        #region parsing
+
+        /// <summary>
+        /// Reads a single address ("10.1.2.3", "fe80::1"), a prefix ("10.1.0.0/16", "fe80::/64"),
+        /// an address with a dotted mask ("10.1.0.0/255.255.0.0"), two addresses joined by '-'
+        /// ("10.1.1.1-10.1.1.20") or an IPv4 address with '*' octets ("10.1.*.*"). False for
+        /// anything else, a DNS name say.
+        /// </summary>
+        public static bool TryParse(string value, out byte[] low, out byte[] high)
+        {
+            low = high = null;
+            if (string.IsNullOrEmpty(value))
+                return false;
+            value = value.Trim();
+
+            int slash = value.IndexOf('/');
+            if (slash > 0)
+            {
+                IPAddress address;
+                if (!IPAddress.TryParse(value.Substring(0, slash), out address))
+                    return false;
+                string maskText = value.Substring(slash + 1).Trim();
+                byte[] bytes = address.GetAddressBytes();
+                int prefix;
+                IPAddress mask;
+                if (int.TryParse(maskText, NumberStyles.None, CultureInfo.InvariantCulture, out prefix))
+                {
+                    if (prefix > bytes.Length * 8)
+                        return false;
+                    return ApplyMask(bytes, PrefixMask(prefix, bytes.Length), out low, out high);
+                }
+                if (IPAddress.TryParse(maskText, out mask) && mask.AddressFamily == address.AddressFamily)
+                {
+                    return ApplyMask(bytes, mask.GetAddressBytes(), out low, out high);
+                }
+                return false;
+            }
+
+            int dash = value.IndexOf('-');
+            if (dash > 0)
+            {
+                IPAddress first, last;
+                if (IPAddress.TryParse(value.Substring(0, dash).Trim(), out first) &&
+                    IPAddress.TryParse(value.Substring(dash + 1).Trim(), out last) &&
+                    first.AddressFamily == last.AddressFamily)
+                {
+                    low = first.GetAddressBytes();
+                    high = last.GetAddressBytes();
+                    if (CompareBytes(low, high) > 0)
+                    {
+                        byte[] swap = low;
+                        low = high;
+                        high = swap;
+                    }
+                    return true;
+                }
+                return false;
+            }
+
+            if (value.IndexOf('*') >= 0)
+            {
+                string[] parts = value.Split('.');
+                if (parts.Length != 4)
+                    return false;
+                low = new byte[4];
+                high = new byte[4];
+                for (int ix = 0; ix < 4; ix++)
+                {
+                    byte part;
+                    if (parts[ix] == "*")
+                    {
+                        low[ix] = 0;
+                        high[ix] = 255;
+                    }
+                    else if (byte.TryParse(parts[ix], NumberStyles.None, CultureInfo.InvariantCulture, out part))
+                    {
+                        low[ix] = high[ix] = part;
+                    }
+                    else
+                    {
+                        return false;
+                    }
+                }
+                return true;
+            }
+
+            IPAddress single;
+            // A bare number is no address here, though IPAddress.TryParse would take "10" as 0.0.0.10.
+            if ((value.IndexOf('.') > 0 || value.IndexOf(':') >= 0) && IPAddress.TryParse(value, out single))
+            {
+                low = single.GetAddressBytes();
+                high = (byte[])low.Clone();
+                return true;
+            }
+            return false;
+        }
+
+        private static byte[] PrefixMask(int prefix, int length)
+        {
+            byte[] mask = new byte[length];
+            for (int ix = 0; ix < length; ix++)
+            {
+                int bits = Math.Max(0, Math.Min(8, prefix - ix * 8));
+                mask[ix] = (byte)(0xff << (8 - bits));
+            }
+            return mask;
+        }
+
+        private static bool ApplyMask(byte[] address, byte[] mask, out byte[] low, out byte[] high)
+        {
+            low = new byte[address.Length];
+            high = new byte[address.Length];
+            for (int ix = 0; ix < address.Length; ix++)
+            {
+                low[ix] = (byte)(address[ix] & mask[ix]);
+                high[ix] = (byte)(address[ix] | ~mask[ix]);
+            }
+            return true;
+        }
+
+        #endregion
 
         #region byte string arithmetic
 
