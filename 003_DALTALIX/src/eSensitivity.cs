@@ -24,7 +24,7 @@ namespace DALTALIX
         Important = publicEvent,
         critical = publicEvent,
         Error = publicEvent,
-        Normal = sensitiveEvent,
+        Normal = publicEvent,
         Medium = sensitiveEvent,
         MED = sensitiveEvent,
         med = sensitiveEvent,

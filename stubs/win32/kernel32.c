@@ -2,8 +2,11 @@
  * STAND-IN for kernel32.dll (Windows only), reached through the dllmaps of DALTALIX.dll.config.
  * - Devices: CreateFile answers every device or volume path (\\.\ZESFSMF, \\.\DaltalixFW,
  *   \\.\DaltalixWIFI, \\?\Volume{...}) with a handle; DeviceIoControl succeeds on such a handle,
- *   zero-fills the output buffer and reports it as written. When WIN32STUB_IOCTL_LOG names a file,
- *   each request is appended to it as one line "<device>\t<code hex>\t<input size>\t<input hex>".
+ *   zero-fills the output buffer and reports it as written; the NDIS media-state query on an adapter
+ *   (\\.\<interface>), and the firewall driver's one, answer Connected when that interface is up
+ *   and running. CreateFileW takes the UTF-16 name of the CharSet.Unicode imports. When
+ *   WIN32STUB_IOCTL_LOG names a file, each request is appended to it as one line
+ *   "<device>\t<code hex>\t<input size>\t<input hex>".
  *   Other paths are not found.
  * - Events never fire: WaitForSingleObjectEx sleeps out the timeout and reports WAIT_TIMEOUT.
  * - Version: Windows 10 workstation (10.0.19045); the tick count is the monotonic clock.
@@ -21,6 +24,9 @@
 #include <string.h>
 #include <time.h>
 #include <unistd.h>
+#include <net/if.h>
+#include <sys/ioctl.h>
+#include <sys/socket.h>
 #include "win32stub.h"
 
 #define WAIT_TIMEOUT 0x102
@@ -57,6 +63,20 @@ intptr_t CreateFile(const char *fileName, uint32_t access, uint32_t share, void 
 	return WIN32STUB_INVALID_HANDLE;
 }
 
+/* The same for the imports that marshal the name as UTF-16 (CharSet.Unicode): the name is narrowed. */
+intptr_t CreateFileW(const uint16_t *fileName, uint32_t access, uint32_t share, void *security,
+	uint32_t disposition, uint32_t flags, void *templateFile)
+{
+	char name[1024];
+	size_t i;
+	for (i = 0; fileName != NULL && fileName[i] != 0 && i < sizeof(name) - 1; i++)
+	{
+		name[i] = fileName[i] < 0x80 ? (char)fileName[i] : '?';
+	}
+	name[i] = '\0';
+	return CreateFile(fileName != NULL ? name : NULL, access, share, security, disposition, flags, templateFile);
+}
+
 static void log_request(const char *device, uint32_t code, const unsigned char *in, int inSize)
 {
 	const char *path = getenv("WIN32STUB_IOCTL_LOG");
@@ -81,6 +101,45 @@ static void log_request(const char *device, uint32_t code, const unsigned char *
 	fclose(out);
 }
 
+/*
+ * The NDIS media-state query on an adapter (\\.\<interface>) answers NdisMediaStateConnected (0)
+ * for an interface of this machine that is up and running, NdisMediaStateDisconnected (1) otherwise.
+ */
+#define IOCTL_NDIS_QUERY_GLOBAL_STATS 0x170002
+#define OID_GEN_MEDIA_CONNECT_STATUS 0x00010114
+#define NDIS_MEDIA_STATE_CONNECTED 0
+#define NDIS_MEDIA_STATE_DISCONNECTED 1
+/*
+ * The same through the firewall driver (\\.\DaltalixFW): its adapter-specifics request for the
+ * media connect status (after the 40-byte authentication block: the function, then the UTF-16
+ * device name \DEVICE\<interface>) answers the NDIS 6 MediaConnectStateConnected (1) or
+ * MediaConnectStateDisconnected (2).
+ */
+#define FWD_GET_ADAPTER_SPECIFICS 0x22a064
+#define FW_MEDIA_CONNECT_STATUS 0xfb02
+#define FW_SPECIFICS_NAME_OFFSET 42
+#define MEDIA_CONNECT_STATE_CONNECTED 1
+#define MEDIA_CONNECT_STATE_DISCONNECTED 2
+
+static int interface_running(const char *interfaceName)
+{
+	struct ifreq request;
+	int sock = socket(AF_INET, SOCK_DGRAM, 0);
+	int running = 0;
+	if (sock < 0)
+	{
+		return 0;
+	}
+	memset(&request, 0, sizeof(request));
+	strncpy(request.ifr_name, interfaceName, IFNAMSIZ - 1);
+	if (ioctl(sock, SIOCGIFFLAGS, &request) == 0)
+	{
+		running = (request.ifr_flags & IFF_UP) && (request.ifr_flags & IFF_RUNNING);
+	}
+	close(sock);
+	return running;
+}
+
 int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, int inSize, void *outBuffer, int outSize,
 	int *bytesReturned, void *overlapped)
 {
@@ -99,6 +158,34 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, int inSize, 
 	if (bytesReturned != NULL)
 	{
 		*bytesReturned = outBuffer != NULL ? outSize : 0;
+	}
+	if (code == IOCTL_NDIS_QUERY_GLOBAL_STATS && inSize == 4 && *(const uint32_t *)inBuffer == OID_GEN_MEDIA_CONNECT_STATUS
+		&& outBuffer != NULL && outSize >= 4)
+	{
+		*(uint32_t *)outBuffer = interface_running(name + 4) ? NDIS_MEDIA_STATE_CONNECTED : NDIS_MEDIA_STATE_DISCONNECTED;
+		if (bytesReturned != NULL)
+		{
+			*bytesReturned = 4;
+		}
+	}
+	if (code == FWD_GET_ADAPTER_SPECIFICS && inSize >= FW_SPECIFICS_NAME_OFFSET + 2 && outBuffer != NULL && outSize >= 4
+		&& *(const uint16_t *)((const unsigned char *)inBuffer + FW_SPECIFICS_NAME_OFFSET - 2) == FW_MEDIA_CONNECT_STATUS)
+	{
+		char adapter[256];
+		const uint16_t *wide = (const uint16_t *)((const unsigned char *)inBuffer + FW_SPECIFICS_NAME_OFFSET);
+		const char *last;
+		int i;
+		for (i = 0; i < (inSize - FW_SPECIFICS_NAME_OFFSET) / 2 && i < (int)sizeof(adapter) - 1 && wide[i] != 0; i++)
+		{
+			adapter[i] = wide[i] < 0x80 ? (char)wide[i] : '?';
+		}
+		adapter[i] = '\0';
+		last = strrchr(adapter, '\\');
+		*(uint32_t *)outBuffer = interface_running(last != NULL ? last + 1 : adapter) ? MEDIA_CONNECT_STATE_CONNECTED : MEDIA_CONNECT_STATE_DISCONNECTED;
+		if (bytesReturned != NULL)
+		{
+			*bytesReturned = 4;
+		}
 	}
 	return 1;
 }

@@ -25,7 +25,8 @@ namespace Security.Tests.Network
             AdapterEnv[] envs;
             NetworkInterfaceList.Instance.Current(out nics, out envs);
             Assert.Equal(nics.Count, envs.Length);
-            return envs.First(e => e.unicastIP.Any(u => u.Address.AddressFamily == AddressFamily.InterNetwork));
+            // an adapter that is up and counts as connected (the media state its driver reports)
+            return envs.First(e => e.enabled && e.connected && e.unicastIP.Any(u => u.Address.AddressFamily == AddressFamily.InterNetwork));
         }
 
         private static NetworkEnvMatch Compare(string clientRange, bool negate, AdapterEnv adapter)

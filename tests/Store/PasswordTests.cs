@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using DALTALIX;
 using DALTALIX.Auth;
+using DALTALIX.Store;
 using Xunit;
 
 namespace Security.Tests.Stores
@@ -78,8 +79,14 @@ namespace Security.Tests.Stores
         public void UninstallPasswordListAcceptsOnlyAListedPassword()
         {
             StoreEnv.Start();
+            using (var store = new ServiceStore("store test: settings", false, false))
+            {
+                Assert.Equal(0, store.WriteEncryptedFile(GlobalSettings.SETTINGS_DOC,
+                    "<Settings><Version Value=\"5\" /><PolicyUninstallPwdList><Password Tag=\"UninstallTest\">Uninstall1</Password></PolicyUninstallPwdList></Settings>"));
+            }
             GlobalSettings settings = Service.Settings;
-            settings.AddPolicyUninstallPassword(new TaggedString("UninstallTest", "Uninstall1"));
+            settings.DocInit = false;
+            Assert.Equal(0, settings.Read());
             var filter = new List<string> { "UninstallTest" };
             bool found;
             string tag;

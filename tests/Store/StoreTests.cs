@@ -2,6 +2,7 @@ using System.IO;
 using Microsoft.Win32;
 using DALTALIX;
 using DALTALIX.Store;
+using DALTALIX.Engine.Management;
 using Xunit;
 
 namespace Security.Tests.Stores
@@ -58,19 +59,27 @@ namespace Security.Tests.Stores
         public void ConfigValueComesFromRegistryThenPolicyThenBaseThenDefault()
         {
             StoreEnv.Start();
-            ConfigStore config = ConfigStore.Instance;
-            Assert.Equal("base", config.Item(ConfigStore.TEST_OWNER, "Order", "base"));
-            Assert.Equal("base", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
-
-            config.Update(null, "<ConfigList><ConfigOwner Owner=\"Test\"><ConfigItem Tag=\"Order\" Op=\"winner\"><Item Value=\"policy\" /></ConfigItem></ConfigOwner></ConfigList>");
-            Assert.Equal("policy", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
-
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Novell-DALTALIX\Test"))
+            using (var store = new ServiceStore("store test: config", false, false))
             {
-                key.SetValue("Order", "registry");
+                Assert.Equal(0, store.WriteEncryptedFile(ConfigStore.CONFIG_STORE_DOC, "<ConfigList><ConfigOwner Owner=\"Support\">"
+                    + "<ConfigItem Tag=\"OrderPolicy\"><Item Value=\"policy\" /></ConfigItem>"
+                    + "<ConfigItem Tag=\"OrderRegistry\"><Item Value=\"policy\" /></ConfigItem></ConfigOwner></ConfigList>"));
             }
-            config.RegistryRefresh(null, ConfigStore.TEST_OWNER, "Order");
-            Assert.Equal("registry", config.Item(ConfigStore.TEST_OWNER, "Order", "default"));
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Novell-DALTALIX\Support"))
+            {
+                key.SetValue("OrderRegistry", "registry");
+            }
+
+            // as the command start reads it
+            ConfigStore config = ConfigStore.Instance;
+            using (var store = new ServiceStore("Command Load", false, false))
+            {
+                Assert.Equal(0, config.Read(store, "Command", null, false, (int)PerfPriority.High));
+            }
+            Assert.Equal("registry", config.Item(ConfigStore.SUPPORT_OWNER, "OrderRegistry", "default"));
+            Assert.Equal("policy", config.Item(ConfigStore.SUPPORT_OWNER, "OrderPolicy", "default"));
+            Assert.Equal("base", config.Item(ConfigStore.SUPPORT_OWNER, "OrderBase", "base"));
+            Assert.Equal("base", config.Item(ConfigStore.SUPPORT_OWNER, "OrderBase", "default"));
         }
     }
 }
