@@ -8,32 +8,12 @@ using DALTALIX.Log;
 namespace Security.Tests.Network
 {
     /// <summary>
-    /// What the library needs around it under the test runner: the runner loads DALTALIX.dll from
-    /// a shadow copy, where Mono looks for the native stand-in (libwin32stub.so) that
-    /// DALTALIX.dll.config maps the Windows DLLs to, so it is put there; and a registry of its own.
+    /// What the library needs around it under the test runner: a registry of its own.
     /// </summary>
     internal static class NetworkTestEnv
     {
         public static void Init()
         {
-            string output = Path.GetDirectoryName(new Uri(typeof(NetworkTestEnv).Assembly.CodeBase).LocalPath);
-            string library = Path.GetDirectoryName(typeof(Service).Assembly.Location);
-            string target = Path.Combine(library, "libwin32stub.so");
-            if (!File.Exists(target))
-            {
-                // Copied under a name of its own and renamed, since other test classes may put it
-                // there at the same time.
-                string copy = target + "." + Guid.NewGuid().ToString("N");
-                File.Copy(Path.Combine(output, "libwin32stub.so"), copy);
-                try
-                {
-                    File.Move(copy, target);
-                }
-                catch (IOException)
-                {
-                    File.Delete(copy);
-                }
-            }
             if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
             {
                 string registry = Path.Combine(Path.GetTempPath(), "networktests-" + Guid.NewGuid().ToString("N"));
