@@ -130,8 +130,17 @@ namespace Security.Tests.Admin
                 Assert.Equal(1, admin.Admin("wscRegistrationEnabled", Token));
                 Assert.Equal(0, admin.Admin("wscRegistration", Token, "0"));
                 Assert.Equal(0, admin.Admin("wscRegistrationEnabled", Token));
+                // The product firewall takes over from Windows Firewall, whose state is
+                // remembered and put back by a later run.
+                const string center = @"SOFTWARE\Microsoft\Security Center";
+                admin.Key(center, "WindowsFirewallState", "5");
                 Assert.Equal(0, admin.Admin("daltalixFirewallOn", Token));
+                Assert.Equal("2", admin.Value(center, "ThirdPartyFirewall"));
+                Assert.Equal("0", admin.Value(center, "WindowsFirewallState"));
                 Assert.Equal(Exit(Error.SecurityFailure), admin.Admin("daltalixFirewallOff", "NotAToken"));
+                Assert.Equal(0, admin.Admin("daltalixFirewallOff", Token));
+                Assert.Equal("0", admin.Value(center, "ThirdPartyFirewall"));
+                Assert.Equal("5", admin.Value(center, "WindowsFirewallState"));
             }
         }
 
