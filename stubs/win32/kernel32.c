@@ -7,6 +7,7 @@
  *   and running. CreateFileW takes the UTF-16 name of the CharSet.Unicode imports. When
  *   WIN32STUB_IOCTL_LOG names a file, each request is appended to it as one line
  *   "<device>\t<code hex>\t<input size>\t<input hex>".
+ *   The file-system driver (\\.\ZESFSMF) holds no store: its store reads answer not found.
  *   Other paths are not found.
  * - Events never fire: WaitForSingleObjectEx sleeps out the timeout and reports WAIT_TIMEOUT.
  * - Version: Windows 10 workstation (10.0.19045); the tick count is the monotonic clock.
@@ -121,6 +122,16 @@ static void log_request(const char *device, uint32_t code, const unsigned char *
 #define MEDIA_CONNECT_STATE_CONNECTED 1
 #define MEDIA_CONNECT_STATE_DISCONNECTED 2
 
+/*
+ * The file-system filter driver (\\.\ZESFSMF) holds no secure store: its special file request
+ * that reads an entry (after the 40-byte authentication block: the magic number, then the
+ * operation) answers ERROR_FILE_NOT_FOUND, the status the store takes as an entry not found.
+ */
+#define FSFD_DEVICE "\\\\.\\ZESFSMF"
+#define STFSFD_SPECIAL_FILE 0x93dea860
+#define SPECIAL_FILE_OPERATION_OFFSET 44
+#define SPECIAL_FILE_OP_READ 1
+
 static int interface_running(const char *interfaceName)
 {
 	struct ifreq request;
@@ -151,6 +162,12 @@ int DeviceIoControl(intptr_t device, uint32_t code, void *inBuffer, int inSize, 
 		return 0;
 	}
 	log_request(name, code, (const unsigned char *)inBuffer, inSize);
+	if (strcmp(name, FSFD_DEVICE) == 0 && code == STFSFD_SPECIAL_FILE && inSize >= SPECIAL_FILE_OPERATION_OFFSET + 4
+		&& *(const uint32_t *)((const unsigned char *)inBuffer + SPECIAL_FILE_OPERATION_OFFSET) == SPECIAL_FILE_OP_READ)
+	{
+		errno = WIN32STUB_ERROR_FILE_NOT_FOUND;
+		return 0;
+	}
 	if (outBuffer != NULL && outSize > 0)
 	{
 		memset(outBuffer, 0, (size_t)outSize);
