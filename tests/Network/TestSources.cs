@@ -8,18 +8,14 @@ using DALTALIX.Log;
 namespace Security.Tests.Network
 {
     /// <summary>
-    /// What the library needs around it under the test runner: a registry of its own.
+    /// What the library needs around it under the test runner: the library start of the command
+    /// line (registry, folders, log, handshake), which the drivers check before any request.
     /// </summary>
     internal static class NetworkTestEnv
     {
         public static void Init()
         {
-            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")))
-            {
-                string registry = Path.Combine(Path.GetTempPath(), "networktests-" + Guid.NewGuid().ToString("N"));
-                Directory.CreateDirectory(registry);
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", registry);
-            }
+            Management.ManagementEnv.StartLibrary();
         }
     }
 
