@@ -52,6 +52,7 @@ namespace Security.Tests.Management
         }
 
         private static bool s_logLoaded;
+        private static string s_logPath;
         private static bool s_libraryStarted;
 
         /// <summary>
@@ -107,6 +108,7 @@ namespace Security.Tests.Management
             {
                 if (!s_logLoaded)
                 {
+                    s_logPath = Service.Directories.LogPath;
                     LogMgr.Instance.Load(LogPrefix, LogMgr.INCLUDE_FILE_LOG | LogMgr.INCLUDE_CONSOLE_LOG, null);
                     // log entries of every sensitivity, as a support configuration does
                     LogMgr.Instance.ApplySettingsDoc("<Log><Sensitivity Value=\"3\"/></Log>");
@@ -117,12 +119,13 @@ namespace Security.Tests.Management
         }
 
         /// <summary>
-        /// The text of every log file of these tests.
+        /// The text of every log file of these tests (in the log folder of the time LogMgr was
+        /// loaded: other tests load the folders again on data folders of their own).
         /// </summary>
         public static string LogText()
         {
             string text = string.Empty;
-            foreach (string file in Directory.GetFiles(Service.Directories.LogPath, LogPrefix + "_*.txt"))
+            foreach (string file in Directory.GetFiles(s_logPath, LogPrefix + "_*.txt"))
             {
                 using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 using (var reader = new StreamReader(stream))
