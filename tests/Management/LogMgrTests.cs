@@ -17,6 +17,7 @@ namespace Security.Tests.Management
             {
                 ManagementEnv.LoadLog();
                 LogMgr.Instance.SetSeverity(LogCat.Commands, LogSeverity.Warning);
+                LogMgr.Instance.MaxLogFiles = 100;
                 LogMgr.Instance.MaxLogSize = 4096;
                 LogMgr.Instance.Write(LogSeverity.Info, LogCat.Commands, "below {0}", mark);
                 for (int i = 0; i < 20; i++)
