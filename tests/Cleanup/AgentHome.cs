@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using Microsoft.Win32;
 
 namespace Security.Tests.Cleanup
 {
@@ -21,26 +20,10 @@ namespace Security.Tests.Cleanup
         public string AgentLog { get { return Path.Combine(Dir, "Logs", "zcmRemoval.log"); } }
 
         /// <summary>
-        /// The agent's data folder of this test process (the service store lies under it), named
-        /// in the registry before the tool first loads the library's folders.
+        /// The agent's data folder of this test process (the service store lies under it): that of
+        /// the management tests, whose registry names it before the library's folders load.
         /// </summary>
-        public static readonly string AppData = Path.Combine(Path.GetTempPath(), "cleanuptool-appdata-" + Guid.NewGuid().ToString("N"));
-
-        /// <summary>
-        /// This process's registry (fixed at its first use) is a folder of its own, unless the
-        /// runner chose one.
-        /// </summary>
-        static AgentHome()
-        {
-            if (Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
-            {
-                Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(AppData, "reg"));
-            }
-            using (RegistryKey parameters = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Novell-DALTALIX\Parameters"))
-            {
-                parameters.SetValue("AppData", AppData);
-            }
-        }
+        public static readonly string AppData = Path.Combine(Security.Tests.Management.ManagementEnv.Root, "data");
 
         public AgentHome()
         {
