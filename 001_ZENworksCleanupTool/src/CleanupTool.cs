@@ -305,7 +305,7 @@ namespace ZENworksCleanupTool
             Service.Directories = Directories.Instance;
 
             LogWriter("Loading Common Library");
-            if (!CommonModule.Instance.Load(CommonMunge))
+            if (!CommonModule.Instance.Load(Support_Dlg.CommonMunge))
             {
                 LogWriter("Loading Common Library failed authentication");
                 return false;
@@ -326,23 +326,6 @@ namespace ZENworksCleanupTool
             return true;
         }
 
-        /// <summary>
-        /// Hash function handed to the common module: the fold of CommonModule's own Munge.
-        /// </summary>
-        private static void CommonMunge(Guid[] tokens, out uint rdwHash)
-        {
-            RawGUID rawGuid;
-            uint hash = 0;
-            for (int i = 0; i < tokens.Length; i++)
-            {
-                rawGuid = (RawGUID)AuthBase.RawDataToObject(tokens[i].ToByteArray(), typeof(RawGUID));
-                hash += rawGuid.Data1;
-                hash -= rawGuid.Data2;
-                hash |= rawGuid.Data3;
-                hash += 5;
-            }
-            rdwHash = hash;
-        }
         #endregion
 
         #region Processes and services

@@ -126,7 +126,7 @@ namespace ZENworksCleanupTool
         /// </summary>
         /// <param name="tokens">guids to combine</param>
         /// <param name="rdwHash">resulting hash</param>
-        private static void CommonMunge(Guid[] tokens, out uint rdwHash)
+        internal static void CommonMunge(Guid[] tokens, out uint rdwHash)
         {
             // Folds the GUIDs into one uint, which is handed as a callback to
             // CommonModule.Instance.Load. For each GUID it adds Data1, subtracts Data2, ORs in
