@@ -24,24 +24,15 @@ namespace DALTALIX
 				Service.Log.Write(LogSeverity.Debug, cat, "{0}: copied {1} to {2}", description, source, destination);
 				return Error.Success;
 			}
-			catch (FileNotFoundException e)
-			{
-				Service.Log.Write(LogSeverity.Error, cat, e, "{0}: copy {1} to {2} failed", description, source, destination);
-				return Error.FileNotFound;
-			}
-			catch (DirectoryNotFoundException e)
-			{
-				Service.Log.Write(LogSeverity.Error, cat, e, "{0}: copy {1} to {2} failed", description, source, destination);
-				return Error.PathNotFound;
-			}
-			catch (UnauthorizedAccessException e)
-			{
-				Service.Log.Write(LogSeverity.Error, cat, e, "{0}: copy {1} to {2} failed", description, source, destination);
-				return Error.AccessDenied;
-			}
 			catch (Exception e)
 			{
 				Service.Log.Write(LogSeverity.Error, cat, e, "{0}: copy {1} to {2} failed", description, source, destination);
+				if (e is FileNotFoundException)
+					return Error.FileNotFound;
+				if (e is DirectoryNotFoundException)
+					return Error.PathNotFound;
+				if (e is UnauthorizedAccessException)
+					return Error.AccessDenied;
 				return Error.GeneralFailure;
 			}
 		}

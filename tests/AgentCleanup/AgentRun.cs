@@ -2,18 +2,15 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Xml.Linq;
 
 namespace Security.Tests.AgentCleanup
 {
     /// <summary>
-    /// One run of AgentCleanup.exe under mono in a folder of its own: its own registry
-    /// (MONO_REGISTRY_PATH, whose files this class writes and reads directly), agent home, program
-    /// files, windir, working folder, log and MoveFileEx record; stdin closed at once.
+    /// One run of AgentCleanup.exe under mono in a folder of its own: its own registry, agent
+    /// home, program files, windir, working folder, log and MoveFileEx record; stdin closed at once.
     /// </summary>
-    public sealed class AgentRun : IDisposable
+    public sealed class AgentRun : RegistryFolder, IDisposable
     {
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "agentcleanup-" + Guid.NewGuid().ToString("N"));
         public string Home { get { return Path.Combine(Dir, "zen"); } }
         public string Cwd { get { return Path.Combine(Dir, "cwd"); } }
         public string LogFile { get { return Path.Combine(Dir, "log.txt"); } }
@@ -21,44 +18,10 @@ namespace Security.Tests.AgentCleanup
         public string Stdout;
         public int ExitCode;
 
-        public AgentRun()
+        public AgentRun() : base("agentcleanup-")
         {
             Directory.CreateDirectory(Path.Combine(Home, "bin"));
             Directory.CreateDirectory(Cwd);
-            Directory.CreateDirectory(Path.Combine(Dir, "reg"));
-        }
-
-        private string KeyDir(string key)
-        {
-            return Path.Combine(Dir, "reg", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
-        }
-
-        /// <summary>Creates HKLM\key with the given string values (name, data, name, data ...).</summary>
-        public void Key(string key, params string[] values)
-        {
-            Directory.CreateDirectory(KeyDir(key));
-            var xml = new XElement("values");
-            for (int i = 0; i < values.Length; i += 2)
-            {
-                xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", "string"), values[i + 1]));
-            }
-            if (values.Length > 0)
-            {
-                xml.Save(Path.Combine(KeyDir(key), "values.xml"));
-            }
-        }
-
-        public bool HasKey(string key)
-        {
-            return Directory.Exists(KeyDir(key));
-        }
-
-        /// <summary>The string data of HKLM\key's value, null when absent.</summary>
-        public string Value(string key, string name)
-        {
-            string file = Path.Combine(KeyDir(key), "values.xml");
-            return File.Exists(file) ? XDocument.Load(file).Root.Elements("value")
-                .Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
         }
 
         /// <summary>Writes an executable #!/bin/sh script.</summary>

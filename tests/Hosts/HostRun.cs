@@ -3,58 +3,22 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Xml.Linq;
 
 namespace Security.Tests.Hosts
 {
     /// <summary>
     /// A machine of its own for the programs RemoteAdmin.exe and AgentMain.exe run under mono: a
-    /// registry (MONO_REGISTRY_PATH) whose Parameters\AppData points at a data folder, both in a
-    /// temp folder.
+    /// registry whose Parameters\AppData points at a data folder, both in a temp folder.
     /// </summary>
-    public sealed class HostRun : IDisposable
+    public sealed class HostRun : RegistryFolder, IDisposable
     {
         public const string BaseKey = @"SOFTWARE\Novell-DALTALIX";
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "hosts-" + Guid.NewGuid().ToString("N"));
         public string Data { get { return Path.Combine(Dir, "data"); } }
         private Process m_service;
 
-        public HostRun()
+        public HostRun() : base("hosts-")
         {
-            Directory.CreateDirectory(Path.Combine(Dir, "reg"));
             Key(BaseKey + @"\Parameters", "AppData", Data);
-        }
-
-        private string KeyDir(string key)
-        {
-            return Path.Combine(Dir, "reg", "LocalMachine", key.ToLowerInvariant().Replace('\\', '/'));
-        }
-
-        /// <summary>Creates HKLM\key with the given string values (name, data, name, data ...).</summary>
-        public void Key(string key, params string[] values)
-        {
-            Directory.CreateDirectory(KeyDir(key));
-            var xml = new XElement("values");
-            for (int i = 0; i < values.Length; i += 2)
-            {
-                xml.Add(new XElement("value", new XAttribute("name", values[i]), new XAttribute("type", "string"), values[i + 1]));
-            }
-            xml.Save(Path.Combine(KeyDir(key), "values.xml"));
-        }
-
-        /// <summary>The string data of HKLM\key's value, null when absent.</summary>
-        public string Value(string key, string name)
-        {
-            string file = Path.Combine(KeyDir(key), "values.xml");
-            try
-            {
-                return File.Exists(file) ? XDocument.Load(file).Root.Elements("value")
-                    .Where(v => (string)v.Attribute("name") == name).Select(v => v.Value).FirstOrDefault() : null;
-            }
-            catch (System.Xml.XmlException)
-            {
-                return null;    // being written
-            }
         }
 
         /// <summary>All the log files of the data folder, one after the other.</summary>

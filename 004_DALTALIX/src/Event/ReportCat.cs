@@ -97,22 +97,6 @@ namespace DALTALIX.Event
             public const long Minr = 5;   // ReportEvents.FlushMVRptEvent
         }
     }
-
-    /// <summary>
-    /// Device type codes of the file system filter driver (0 unknown, 1 fixed, 2 CD/DVD,
-    /// 3 removable, 4 floppy, as Volume reads them).
-    /// </summary>
-    public static class FSFD_Type
-    {
-        public const int UNKNOWN = 0;
-        public const int FIXED = 1;
-        public const int CDROM = 2;
-        public const int REMOVABLE = 3;
-        public const int FLOPPY_DISK = 4;
-        public const int WPD = 5;
-        public const int MOUSE = 6;
-        public const int KEYBOARD = 7;
-    }
 }
 
 namespace DALTALIX.Reporting

@@ -1,7 +1,7 @@
 /*
  * Entries of the driver's file access control lists, as the add, remove and query requests carry
  * them: DFACFile for a file rule, DFACProcess for a rule bound to a process. Both are value
- * layouts embedded in the request records, so Set copies another entry field by field into one.
+ * layouts embedded in the request records, so Set copies another entry into one.
  */
 using System;
 using System.Runtime.InteropServices;
@@ -62,18 +62,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
 		public void Set(DFACFile other)
 		{
-			ClientContext = other.ClientContext;
-			GroupTag = other.GroupTag;
-			EntryFlags = other.EntryFlags;
-			EntryType = other.EntryType;
-			ReportMask = other.ReportMask;
-			DeviceType = other.DeviceType;
-			ReadAccessAction = other.ReadAccessAction;
-			WriteAccessAction = other.WriteAccessAction;
-			ExecuteAccessAction = other.ExecuteAccessAction;
-			OtherAccessAction = other.OtherAccessAction;
-			DeviceName = other.DeviceName;
-			Name = other.Name;
+			this = other;
 		}
 	}
 
@@ -104,23 +93,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
 		public void Set(DFACProcess other)
 		{
-			ClientContext = other.ClientContext;
-			GroupTag = other.GroupTag;
-			EntryFlags = other.EntryFlags;
-			EntryType = other.EntryType;
-			ReportMask = other.ReportMask;
-			DeviceType = other.DeviceType;
-			ReadAccessAction = other.ReadAccessAction;
-			WriteAccessAction = other.WriteAccessAction;
-			ExecuteAccessAction = other.ExecuteAccessAction;
-			OtherAccessAction = other.OtherAccessAction;
-			ProcessId = other.ProcessId;
-			ProcessLoadDeviceType = other.ProcessLoadDeviceType;
-			ProcessLoadPathType = other.ProcessLoadPathType;
-			DeviceName = other.DeviceName;
-			Name = other.Name;
-			ProcessLoadDevice = other.ProcessLoadDevice;
-			ProcessLoadPath = other.ProcessLoadPath;
+			this = other;
 		}
 	}
 
