@@ -65,11 +65,6 @@ namespace DALTALIX.Volumes
         public static Volume g_cdStagingVolume = null;
 
         /// <summary>
-        /// Names for the numeric driver-type codes. The constructors assign 4 (Floppy) and 5
-        /// (Portable) directly, and the pairing check and HackReport treat 1, 2 and 3 as Fixed,
-        /// CDRom and Removable.
-        /// </summary>
-        /// <summary>
         /// The driver's device type codes, as STDACToReg names them.
         /// </summary>
         public enum STDAC
@@ -82,6 +77,11 @@ namespace DALTALIX.Volumes
             STGDRVR_TYPE_PORTABLE = FSFD_Type.WPD,
         }
 
+        /// <summary>
+        /// Names for the numeric driver-type codes. The constructors assign 4 (Floppy) and 5
+        /// (Portable) directly, and the pairing check and HackReport treat 1, 2 and 3 as Fixed,
+        /// CDRom and Removable.
+        /// </summary>
         public static TagList[] STDACToReg = new[] {
 			new TagList(0, "Unknown"),
 			new TagList(1, "Fixed"),
