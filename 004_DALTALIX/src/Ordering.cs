@@ -191,11 +191,18 @@ namespace DALTALIX
 		}
 
 		/// <summary>
-		/// Reads an element that holds nothing but the item's precedence.
+		/// Reads the attributes and the child AddOrderXml wrote; the reader ends on the item's end
+		/// tag.
 		/// </summary>
 		public void ReadOrderElement(XmlReader reader)
 		{
 			ReadOrderAttributes(reader);
+			using (XmlReader subReader = reader.ReadSubtree())
+			{
+				subReader.Read();
+				while (subReader.Read())
+					ReadOrderSubNode(subReader);
+			}
 		}
 
 		/// <summary>

@@ -67,6 +67,51 @@ namespace Security.Tests.Network
         }
 
         [Fact]
+        public void PartlyOverlappingPortRangesKeepTheirBehaviorsThroughWriteBack()
+        {
+            List<FirewallDef> list = Load("<FirewallList>" +
+                "<Firewall ID='fwA' Name='A' State='Closed'><PortList><Port State='Open' PortType='TCP' Port='8000' PortEnd='8100'/><Port State='Open' PortType='UDP' Port='9000' PortEnd='9100'/></PortList></Firewall>" +
+                "<Firewall ID='fwB' Name='B' State='Closed'><PortList><Port State='Closed' PortType='TCP' Port='8050' PortEnd='8200'/><Port State='Open' PortType='UDP' Port='9050' PortEnd='9200'/></PortList></Firewall>" +
+                "</FirewallList>");
+            FirewallDef merge;
+            FirewallDef.Inherit(list[0], list[1], out merge);
+
+            XmlDocument doc = new XmlDocument();
+            merge.AddXml(doc.AppendChild(doc.CreateElement("FirewallList")), false);
+            foreach (FirewallDef fw in new[] { merge, Load(doc.OuterXml).Single() })
+            {
+                Assert.Equal(new[] { "8000-8049 " + FWBehavior.open, "8050-8200 " + FWBehavior.closed, "9000-9200 " + FWBehavior.open },
+                    fw.GetPorts.Cast<FWPort>().Where(p => p.Behavior != FWBehavior.inherit)
+                        .Select(p => p.PortStart + "-" + p.PortEnd + " " + p.Behavior).ToArray());
+                Assert.Equal(FWBehavior.open, Port(fw, FWPortType.tcp, 8049).Behavior);
+                Assert.Equal(FWBehavior.closed, Port(fw, FWPortType.tcp, 8200).Behavior);
+                Assert.Equal(FWBehavior.inherit, Port(fw, FWPortType.tcp, 8201).Behavior);
+                Assert.Equal(FWBehavior.open, Port(fw, FWPortType.udp, 9000).Behavior);
+            }
+        }
+
+        [Fact]
+        public void FirewallsReadBackFromTheirOwnXmlMerge()
+        {
+            XmlDocument doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("FirewallList"));
+            int order = 0;
+            foreach (FirewallDef fw in Load(TwoPolicies.Replace("Port='443'", "Port='80'")))
+            {
+                PolicyName pn = new PolicyName("zone", 110, "Firewall", false, true, string.Empty, fw.Name, fw.Id, "1",
+                    System.DateTime.UtcNow, null, PolicyConflictResolution.any, fw.Order);
+                foreach (FWPort port in fw.GetPorts)
+                    port.SetArrayOrder(pn, ref order);
+                fw.AddXml(root, false);
+            }
+            List<FirewallDef> back = Load(doc.OuterXml);
+
+            FirewallDef merge;
+            FirewallDef.Inherit(back[0], back[1], out merge);
+            Assert.Equal(FWBehavior.closed, Port(merge, FWPortType.tcp, 80).Behavior);
+        }
+
+        [Fact]
         public void OverlappingAddressRulesAreCutAtTheirBounds()
         {
             FWAclList acls = new FWAclList();

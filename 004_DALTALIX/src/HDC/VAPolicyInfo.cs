@@ -154,8 +154,9 @@ namespace DALTALIX.HDC {
         }
         // For now we will need a while loop because we are reading the server policy as if it was the client
         public static void ReadList(XmlReader reader, List<VirtualAdapter> vapList) {
-            // Every Rule element in the subtree is read at any depth, in document order, and
-            // appended to vapList; other elements are passed over.
+            // Every Rule element in the subtree is read, in document order, and appended to
+            // vapList; ReadXml reads a Rule to its end tag, so Rules nested in a Rule's MatchList
+            // are not read. Other elements are passed over.
             using (XmlReader subtree = reader.ReadSubtree()) {
                 subtree.Read(); // scroll to root node
                 while (subtree.Read()) {

@@ -307,8 +307,8 @@ namespace DALTALIX.Op.Firewall {
 					newRange.PortEnd = (ushort)(curRange.PortStart-1);
 				} else {
 					newRange = (FWPortRange)A.Clone();
-					newRange.Port.PortStart = (ushort)(curRange.Port.PortEnd+1);
-					newRange.Port.PortEnd = A.Port.PortEnd;
+					newRange.PortStart = (ushort)(curRange.PortEnd+1);
+					newRange.PortEnd = A.PortEnd;
 					usedUp = true;
 				}
 			}
@@ -419,19 +419,18 @@ namespace DALTALIX.Op.Firewall {
 				case OverLap.overlap:
 					if (rA.Behavior == rSelf.Behavior) {
 						if (rA.Low < rSelf.Low) {
-							rSelf.Low = rA.Low;
+							rSelf.PortStart = rA.PortStart;
 						}
 						if (rA.High > rSelf.High) {
-							rSelf.High = rA.High;
+							rSelf.PortEnd = rA.PortEnd;
 							resultList.Add(rSelf);
 							rSelfUsedUp = true;
 						}
 					} else {
-						// Different behaviors: the two ranges are split, and the returned piece
-						// gets the winning behavior.
+						// Different behaviors: the two ranges are split, and the loser's piece
+						// outside the winner keeps its own behavior.
 						FWPortRange newRange;
 						SplitOverlap(rA, rSelf, ref rSelfUsedUp, out newRange);
-						newRange.Behavior = OrderedBehavior(rA.Port, rSelf.Port);
 						if (rSelfUsedUp) {
 							resultList.Add(rSelf);
 						}
