@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Xml;
+using DALTALIX;
 using DALTALIX.Script;
 using DALTALIX.Triggers;
 using Xunit;
@@ -69,6 +70,44 @@ namespace Security.Tests.Network
             TriggerDayTimer timer = Assert.IsType<TriggerDayTimer>(triggers[0].Data);
             Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Friday }, timer.Days.ToArray());
             Assert.Equal("If a < b Then x = 1", Assert.Single(scripts).Text);
+        }
+
+        [Fact]
+        public void AdjacentDaysOfWeekLoadAndSurviveWriteAndRead()
+        {
+            List<Trigger> triggers = new List<Trigger>();
+            Trigger.LoadFromPolicy110(new TestProducer(), "s1", new PolicyInfo(),
+                "<Script><Triggers><Trigger Type='TimeOfDay'><TimeOfDay Hour='7'>" +
+                "<DayOfWeek>Monday</DayOfWeek><DayOfWeek>Tuesday</DayOfWeek><DayOfWeek>Wednesday</DayOfWeek>" +
+                "</TimeOfDay></Trigger></Triggers></Script>",
+                new PolicyName(), new List<LocationAssignment>(), new List<LocationBase>(), triggers);
+
+            XmlDocument doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("Policy"));
+            ScriptPolicy.AddXmlPolicyList(root, "System", triggers, new List<ScriptVariable>(), new List<ScriptPolicy>());
+            List<ScriptPolicy> scripts;
+            Read(doc.OuterXml, out triggers, out scripts);
+
+            TriggerDayTimer timer = Assert.IsType<TriggerDayTimer>(Assert.Single(triggers).Data);
+            Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday }, timer.Days.ToArray());
+        }
+
+        [Fact]
+        public void PolicyChangeNamesSurviveWriteAndRead()
+        {
+            TriggerPolicyFilter filter = new TriggerPolicyFilter();
+            filter.PolicyFilter.AddRange(new[] { "polA", "polB" });
+            Trigger trigger = new Trigger { tType = TriggerType.PolicyChange, Data = filter };
+
+            XmlDocument doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("Policy"));
+            ScriptPolicy.AddXmlPolicyList(root, "System", new List<Trigger> { trigger }, new List<ScriptVariable>(), new List<ScriptPolicy>());
+            List<Trigger> triggers;
+            List<ScriptPolicy> scripts;
+            Read(doc.OuterXml, out triggers, out scripts);
+
+            TriggerPolicyFilter back = Assert.IsType<TriggerPolicyFilter>(Assert.Single(triggers).Data);
+            Assert.Equal(new[] { "polA", "polB" }, back.PolicyFilter.ToArray());
         }
     }
 }

@@ -663,9 +663,13 @@ namespace DALTALIX.Triggers
                         // falls back to Sunday.
                         if (subtree.Name == "DayOfWeek")
                         {
-                            string day = subtree.ReadElementContentAsString();
-                            DayOfWeek dayOfWeek = (DayOfWeek)TagList.Find(Triggers.CONST.DayTags, day, (int)DayOfWeek.Sunday);
-                            timer.Days.Add(dayOfWeek);
+                            using (XmlReader subtreeDepth2 = subtree.ReadSubtree())
+                            {
+                                subtreeDepth2.Read();
+                                string day = subtreeDepth2.ReadElementContentAsString();
+                                DayOfWeek dayOfWeek = (DayOfWeek)TagList.Find(Triggers.CONST.DayTags, day, (int)DayOfWeek.Sunday);
+                                timer.Days.Add(dayOfWeek);
+                            }
                         }
                         else
                         {

@@ -305,8 +305,8 @@ namespace DALTALIX.Triggers
             XmlNode child = XmlHelper.AddElement("PolicyFilter", null, parent);
             foreach (string proc in PolicyFilter)
             {
-                XmlHelper.AddElement("Policy", null, child);
-                XmlHelper.AddAttribute("Name", proc, child);
+                XmlNode policy = XmlHelper.AddElement("Policy", null, child);
+                XmlHelper.AddAttribute("Name", proc, policy);
             }
         }
 
