@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace DALTALIX
 {
@@ -19,7 +20,7 @@ namespace DALTALIX
 			List<TagList> list = new List<TagList>();
 			for (DALTALIXFeature f = DALTALIXFeature.All; f < DALTALIXFeature.Count; f++)
 			{
-				list.Add(new TagList((int)f, f.ToString()));
+				list.Add(new TagList((int)f, Array.Find(typeof(DALTALIXFeature).GetFields(BindingFlags.Public | BindingFlags.Static), i => (int)i.GetValue(null) == (int)f).Name));
 			}
 			return list.ToArray();
 		}

@@ -82,6 +82,18 @@ namespace Security.Tests.Admin
         }
 
         [Fact]
+        public void HelpOfOneCommandAfterTheToken()
+        {
+            using (HostRun admin = Admin())
+            {
+                string output;
+                Assert.Equal(0, admin.Admin(out output, "?", Token, "comment"));
+                Assert.Contains("  " + DALTALIX.Resource.Properties.Resources.HELP_COMMENT_CMD + Environment.NewLine, output);
+                Assert.DoesNotContain("cleanupValidate", output);
+            }
+        }
+
+        [Fact]
         public void UninstallPasswordIsCheckedAgainstTheSettings()
         {
             using (HostRun admin = Admin())
@@ -162,6 +174,23 @@ namespace Security.Tests.Admin
                 Assert.Equal(1, admin.Admin("featureBlocked", "SES"));
                 // only the service knows what it has loaded
                 Assert.Equal(Exit(1168), admin.Admin("featureLoaded", "Firewall"));
+            }
+        }
+
+        [Fact]
+        public void FeaturesWithAnOtherNameAreKnownByTheirOwn()
+        {
+            using (HostRun admin = Admin())
+            {
+                WriteSettings(string.Empty);
+                GlobalSettings settings = Service.Settings;
+                settings.DocInit = false;
+                Assert.Equal(0, settings.Read());
+                settings.AddConfigFeature(DALTALIXFeature.UserProcess);
+                settings.Write(null);
+
+                Assert.Equal(1, admin.Admin("featureConfigured", "UserProcess"));
+                Assert.Equal(0, admin.Admin("featureConfigured", "ProtectStore"));
             }
         }
 

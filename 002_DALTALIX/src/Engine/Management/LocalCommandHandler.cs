@@ -192,7 +192,7 @@ namespace DALTALIX.Engine.Management
                     {
                         if (!string.IsNullOrEmpty(cmd.Help))
                         {
-                            if (string.Compare(argv[1], cmd.Command, true) == 0)
+                            if (string.Compare(argv[argv.Length - 1], cmd.Command, true) == 0)
                             {
                                 if (ShouldCommandBeDisplayed(cmd, !securityTokenCheckOk, completeList))
                                 {
