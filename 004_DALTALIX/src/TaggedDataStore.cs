@@ -1318,8 +1318,14 @@ namespace DALTALIX
                                 }
 
                                 // The set caller is kept from the file when it is present, so
-                                // reloading does not replace it with the loader's name.
-                                SetTagInternal(list, null, string.IsNullOrEmpty(ver.SetCaller) ? caller : ver.SetCaller, ver);
+                                // reloading does not replace it with the loader's name. SetTagInternal
+                                // gets a copy, as it makes the entry present again; Present and the
+                                // clear details are then put back as the file has them.
+                                SetTagInternal(list, null, string.IsNullOrEmpty(ver.SetCaller) ? caller : ver.SetCaller, (TaggedDataItem)ver.Clone());
+                                TaggedDataItem loaded = list[GenKey(ver.Owner, ver.Tag)];
+                                loaded.Present = ver.Present;
+                                loaded.LastCleared = ver.LastCleared;
+                                loaded.ClearedCaller = ver.ClearedCaller;
                             }
                         }
                     }

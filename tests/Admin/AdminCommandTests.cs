@@ -157,6 +157,22 @@ namespace Security.Tests.Admin
         }
 
         [Fact]
+        public void EachFirewallTakeOverPutsBackTheStateItFound()
+        {
+            using (HostRun admin = Admin())
+            {
+                const string center = @"SOFTWARE\Microsoft\Security Center";
+                foreach (string state in new[] { "5", "3" })
+                {
+                    admin.Key(center, "WindowsFirewallState", state);
+                    Assert.Equal(0, admin.Admin("daltalixFirewallOn", Token));
+                    Assert.Equal(0, admin.Admin("daltalixFirewallOff", Token));
+                    Assert.Equal(state, admin.Value(center, "WindowsFirewallState"));
+                }
+            }
+        }
+
+        [Fact]
         public void FeatureQueriesReadTheConfiguredFeatures()
         {
             using (HostRun admin = Admin())
