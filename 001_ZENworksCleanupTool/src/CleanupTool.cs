@@ -78,7 +78,7 @@ namespace ZENworksCleanupTool
         #region Log
         /// <summary>
         /// Opens the log in Paths.LogFolder (creating the folder) and writes what the run starts
-        /// with: the tool's version, the command line, the machine and the user.
+        /// with: the tool's version, the machine and the user.
         /// </summary>
         public static void LogStartupInfo()
         {
@@ -87,7 +87,6 @@ namespace ZENworksCleanupTool
                 OpenLog();
             }
             LogWriter("==== ZENworks Clean-up Tool {0} started ====", typeof(CleanupTool).Assembly.GetName().Version);
-            LogWriter("Command line: {0}", Environment.CommandLine);
             LogWriter("Machine: {0}, user: {1}, OS: {2}", Environment.MachineName, Environment.UserName, Environment.OSVersion);
             LogWriter("Executable folder: {0}, log folder: {1}", Paths.ExePath, Paths.LogFolder);
         }

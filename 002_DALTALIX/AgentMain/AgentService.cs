@@ -125,19 +125,19 @@ namespace DALTALIX.AgentMain
             engine.Start();
             m_engine = engine;
 
-            m_worker = new Thread(Work);
+            m_worker = new Thread(delegate() { Work(engine); });
             m_worker.Name = "Engine Work";
             m_worker.Start();
         }
 
-        private void Work()
+        private void Work(IZESEngine engine)
         {
             int count = 0;
-            while (m_engine.DoWork(WorkInterval, count++))
+            while (engine.DoWork(WorkInterval, count++))
             {
                 if (count % UpdateListsEvery == 0)
                 {
-                    m_engine.UpdateLists(false);
+                    engine.UpdateLists(false);
                 }
             }
         }

@@ -90,11 +90,27 @@ namespace Security.Tests.Cleanup
             // The batch line split as cmd.exe hands it over: quoted values are one argument.
             string[] args = Regex.Matches(File.ReadAllLines(batch).Single(), "\"([^\"]*)\"|(\\S+)").Cast<Match>()
                 .Select(m => m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value).Skip(1).ToArray();
-            int exitCode = -1;
-            Ui.Run(() => exitCode = Program.Main(args));
-            Assert.Equal(0, exitCode);
+            // Run as the batch file runs it: a process of its own, whose command line holds the credentials.
+            string exe = Path.Combine(Path.GetDirectoryName(new Uri(typeof(Program).Assembly.CodeBase).LocalPath), "ZENworksCleanupTool.exe");
+            using (Process run = Process.Start(new ProcessStartInfo("mono", string.Join(" ", new[] { exe }.Concat(args).Select(a => "\"" + a + "\""))) { UseShellExecute = false, RedirectStandardInput = true }))
+            {
+                run.StandardInput.Close();
+                for (int i = 0; i < 240 && !run.WaitForExit(500); i++)
+                {
+                    Ui.CloseBoxes("ZENworks Clean-up Tool", "ZENworks Clean-up Tool - COMPLETE");
+                }
+                if (!run.HasExited)
+                {
+                    run.Kill();
+                    throw new TimeoutException("ZENworksCleanupTool.exe");
+                }
+                Assert.Equal(0, run.ExitCode);
+            }
             Assert.Equal(Removed, File.ReadAllLines(m_home.Record));
             Assert.Contains("AgentCleanup.exe -skipZU -vanish -casa -restoregina -logpath=" + m_home.AgentLog, File.ReadAllText(m_home.AgentLog));
+            string log = File.ReadAllText(Path.Combine(m_home.Dir, "Logs", "ZENworksCleanupTool.log"));
+            Assert.DoesNotContain(key, log);
+            Assert.DoesNotContain("pass", log);
         }
 
         [Fact]

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -49,6 +50,47 @@ namespace Security.Tests.Cleanup
                 ExceptionDispatchInfo.Capture(error).Throw();
             }
             return boxes;
+        }
+
+        [StructLayout(LayoutKind.Sequential, Size = 192)]
+        private struct XClientMessageEvent
+        {
+            public int type;
+            public IntPtr serial;
+            public int send_event;
+            public IntPtr display, window, message_type;
+            public int format;
+            public IntPtr l0, l1, l2, l3, l4;
+        }
+
+        [DllImport("libX11")] private static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11")] private static extern IntPtr XDefaultRootWindow(IntPtr display);
+        [DllImport("libX11")] private static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11")] private static extern int XFetchName(IntPtr display, IntPtr window, out string name);
+        [DllImport("libX11")] private static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11")] private static extern int XSendEvent(IntPtr display, IntPtr window, bool propagate, IntPtr mask, ref XClientMessageEvent e);
+        [DllImport("libX11")] private static extern int XCloseDisplay(IntPtr display);
+
+        /// <summary>
+        /// Answers the message boxes of another process that bear one of the captions: each gets
+        /// the window manager's close request, as if its close button were clicked.
+        /// </summary>
+        public static void CloseBoxes(params string[] captions)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children;
+            int count;
+            XQueryTree(display, XDefaultRootWindow(display), out root, out parent, out children, out count);
+            for (int i = 0; i < count; i++)
+            {
+                IntPtr window = Marshal.ReadIntPtr(children, i * IntPtr.Size);
+                string name;
+                if (XFetchName(display, window, out name) != 0 && captions.Contains(name))
+                {
+                    var close = new XClientMessageEvent { type = 33, window = window, message_type = XInternAtom(display, "WM_PROTOCOLS", false), format = 32, l0 = XInternAtom(display, "WM_DELETE_WINDOW", false) };
+                    XSendEvent(display, window, false, IntPtr.Zero, ref close);
+                }
+            }
+            XCloseDisplay(display);
         }
 
         /// <summary>The control of that name anywhere on the form.</summary>
