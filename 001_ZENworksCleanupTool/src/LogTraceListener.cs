@@ -40,7 +40,7 @@ namespace ZENworksCleanupTool
 
                     //edit log message to flatten it and remove unneeded data
                     //DCE:  [FileName=ZFUManager\DiscoverySplitter.cs, FuncName=FetchProperties, LineNo=215][Reason=Generic]Path is c:\Windows\FSFD\Novell\ZCM\data\ZfSvcUi.log, text: 2/26/2018 11:10:09 AM [DCE:DiscoverySplitter.FetchProperties:TP:MIS] - <Idle> Discovering properties [Control thread]
-                    message = String.Format("{0}: {1} [{2}]", tokens[6].Substring(1).Trim(), tokens[8].Substring(1).Trim(), tokens[12].Substring(1).Trim());
+                    message = String.Format("{0}: {1} [{2}]", tokens[2].Substring(1).Trim(), tokens[8].Substring(1).Trim(), tokens[12].Substring(1).Trim());
                 }
                 catch (Exception e)
                 {
