@@ -116,9 +116,8 @@ namespace ZENworksCleanupTool
 
             // startup apply not clicked yet
             Passed = false;
-            // Flags is zeroed again after any key parse above. It therefore reads 0 until the key
-            // text changes or a support check runs.
-            Flags = 0;
+            // Flags is set again from the current key text, matching what Key_Changed parsed above.
+            Flags = (Key__Textbox.Text.Trim().Length > 12) ? password.Flags(Key__Textbox.Text.Trim()) : 0;
         }
 
         /// <summary>
