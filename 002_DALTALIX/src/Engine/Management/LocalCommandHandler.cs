@@ -473,6 +473,11 @@ namespace DALTALIX.Engine.Management
                 int indx = 0;
                 foreach (StringBuilder builder in lineList)
                 {
+                    if (indx >= strings.Count)
+                    {
+                        break;
+                    }
+
                     if (builder.Length < pos)
                     {
                         while (builder.Length < pos)
@@ -882,7 +887,11 @@ namespace DALTALIX.Engine.Management
                 maxInfo = true;
             }
 
-            LoadUSBCache();
+            int hr = LoadUSBCache();
+            if (hr != (int)Error.Success)
+            {
+                return hr;
+            }
             DALTALIX.USB.USBDeviceStore.Instance.LoadManagedDevices();
 
             List<IUSBStoredDevice> sortedList;
@@ -993,8 +1002,15 @@ namespace DALTALIX.Engine.Management
                 maxInfo = true;
             }
 
-            LoadUSBCache();
-            LoadVolumeCache();
+            int hr = LoadUSBCache();
+            if (hr == (int)Error.Success)
+            {
+                hr = LoadVolumeCache();
+            }
+            if (hr != (int)Error.Success)
+            {
+                return hr;
+            }
             DALTALIX.USB.USBDeviceStore.Instance.LoadManagedDevices();
             DALTALIX.Volumes.ManagedDeviceMap.Instance.Read();
             DALTALIX.Volumes.ManagedDeviceMap.Instance.Refresh();
@@ -1900,9 +1916,6 @@ namespace DALTALIX.Engine.Management
                         dlg.FailureMessage = Resources.Password_Mismatch_Try_Again;
                         dlg.FailureTitle = Resources.MessageBox_Client_Title;
 
-                        Form topForm = new Form() { TopMost = true };
-                        MessageBox.Show(topForm, Resources.Password_Mismatch_Try_Again, Resources.Password_Title_Uninstall + "!");
-
                         dlg.ShowDialog();
                         if (dlg.Passed)
                         {
@@ -2038,9 +2051,6 @@ namespace DALTALIX.Engine.Management
                             dlg.FailureAttemptsExceededMsg = Resources.Password_Attempts_Exceeded;
                             dlg.FailureMessage = Resources.Password_Mismatch_Try_Again;
                             dlg.FailureTitle = Resources.MessageBox_Client_Title;
-                            Form topForm = new Form() { TopMost = true };
-                            MessageBox.Show(topForm, Resources.Password_Mismatch_Try_Again, Resources.Password_Title_Uninstall + "!");
-
                             dlg.ShowDialog();
                             if (dlg.Passed)
                             {
@@ -2796,6 +2806,12 @@ namespace DALTALIX.Engine.Management
             int result = (int)Error.Success;
             bool found = false;
 
+            if (argv.Length < 2)
+            {
+                Service.Log.Write(LogSeverity.Information, LogCat.Commands, "FdeLoadPolicy: parameter count");
+                return (int)Error.InvalidParameter;
+            }
+
             string response = Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.FDE, (int)OpEvent.Op.FDELoadPolicy,argv[1]);
             using (XmlReader xReq = XmlHelper.FindElement(response, "Response", out found))
             {
@@ -2838,7 +2854,7 @@ namespace DALTALIX.Engine.Management
         int BypassPbaWithRebootCount(string[] argv)
         {
             int result = (int)Error.Success;
-            if (string.IsNullOrEmpty(argv[1]) || string.IsNullOrEmpty(argv[2]))
+            if (argv.Length < 3 || string.IsNullOrEmpty(argv[1]) || string.IsNullOrEmpty(argv[2]))
             {
                 Service.Log.Write(LogSeverity.Information, LogCat.Commands, "BypassPbaWithRebootCount invalid or empty arguments.");
                 return (int)Error.InvalidFunction;
@@ -2916,6 +2932,12 @@ namespace DALTALIX.Engine.Management
         {
             int result = (int)Error.Success;
             bool found = false;
+            if (argv.Length < 2)
+            {
+                Service.Log.Write(LogSeverity.Information, LogCat.Commands, "PbaLoadPolicy: parameter count");
+                return (int)Error.InvalidParameter;
+            }
+
             string response = Operation.Request(this, eSensitivity.ES_Low, DALTALIXFeature.FDE, (int)OpEvent.Op.PbaLoadPolicy, argv[1]);
 
             using (XmlReader xReq = XmlHelper.FindElement(response, "Response", out found))
@@ -3104,7 +3126,7 @@ namespace DALTALIX.Engine.Management
                 }
 
                 //Clear the encryption details and rescan flags
-                OpEvent clearEvent = new OpEvent(OperationRequest, eSensitivity.ES_High, DALTALIXFeature.SES, OpEvent.Op.EncryptionDetailsClear, argv[1]);
+                OpEvent clearEvent = new OpEvent(OperationRequest, eSensitivity.ES_High, DALTALIXFeature.SES, OpEvent.Op.EncryptionDetailsClear, filePath);
                 Service.Event.PostEvent(this,  clearEvent);
                 Service.Log.Write(LogSeverity.Information, LogCat.Commands, "Posted clear encryption details event");
 
