@@ -4,8 +4,9 @@
  * into service and interface files. UpgradeStore runs the steps in a fixed order. The service and
  * ZID upgrades copy their files first, because the common-store upgrade later deletes the old
  * folder recursively. Each step checks a persisted upgrade version, so it copies files at most
- * once. Before copying, each step adds file-filter allow rules under a shared tag so this process
- * can reach the old folder, and the tagged-data step clears those rules in its finally block.
+ * once (the common store again after a copy that threw). Before copying, each step adds
+ * file-filter allow rules under a shared tag so this process can reach the old folder, and the
+ * tagged-data step clears those rules in its finally block.
  */
 using System;
 using System.Collections.Generic;
@@ -97,12 +98,13 @@ namespace DALTALIX.Engine.Management
 
         /// <summary>
         /// Copies every file in the old common store except those with service (ENC) or ZID
-        /// extensions to a new hidden system folder at the system drive root. It then removes the
-        /// old store and deletes the old folder, and always returns true.
+        /// extensions to a new hidden system folder at the system drive root. Unless copying threw,
+        /// it then removes the old store and deletes the old folder. It always returns true.
         /// </summary>
         bool UpgradeCommonStore()
         {
             byte[] encStoreData = null;
+            bool copyFailed = false;
             Service.Log.Write(LogSeverity.Trace, this, "Upgrade Common Store called.");
             // A version below 1 means the common store has not yet been moved; 1 or more skips the
             // copy and goes straight to removing any leftover folder.
@@ -208,6 +210,7 @@ namespace DALTALIX.Engine.Management
                                     // An exception here ends the whole loop, so files after the
                                     // failing one are neither copied nor counted.
                                     Service.Log.Write(LogSeverity.Trace, this, ex, "Driver Store failed upgrade Copy Files: ");
+                                    copyFailed = true;
                                 }
                                 // Unless an exception cut the loop short, processed, failed and
                                 // ignored add up to the number of listed files.
@@ -217,9 +220,11 @@ namespace DALTALIX.Engine.Management
                         catch (Exception ex)
                         {
                             Service.Log.Write(LogSeverity.Trace, this, ex, "Driver Store failed upgrade: ");
+                            copyFailed = true;
                         }
-                        // This runs even when copying threw, because it sits after the catch. The
-                        // old store is removed whatever the copy results were.
+                        // This is skipped when copying threw, so the old store stays for a later
+                        // run. Otherwise the old store is removed whatever the copy results were.
+                        if (!copyFailed)
                         using (FSFD fsfd = new FSFD("upgrade"))
                         {
                             try
@@ -233,11 +238,14 @@ namespace DALTALIX.Engine.Management
                         }
 
                     }
-                    //mark as done no matter what, to not lose data on old store if upgrade failed
-                    CommonStore.WriteUpgradeVersion(1);
-                    // Setting the local value lets the cleanup block below delete the old folder
-                    // in this same run, right after the copy.
-                    commonStoreVersion = 1;
+                    //mark as done unless copying threw, so the old store is kept for a later run
+                    if (!copyFailed)
+                    {
+                        CommonStore.WriteUpgradeVersion(1);
+                        // Setting the local value lets the cleanup block below delete the old folder
+                        // in this same run, right after the copy.
+                        commonStoreVersion = 1;
+                    }
                 }
             }
             //cleanup old path if store version is right, but old path still there
