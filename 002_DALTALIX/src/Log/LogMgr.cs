@@ -657,7 +657,7 @@ namespace DALTALIX.Log
          private void RefreshSensitivity()
          {
              eSensitivity defaultVal = eSensitivity.Low;
-             ConfigStore.Instance.RegistryRefresh(null, "Log", "LogSensitivity");
+             ConfigStore.Instance.RegistryRefresh(null, "Debug", "LogSensitivity");
              string data = ConfigStore.Instance.Item("Debug", "LogSensitivity", TagList.Find(LogEventArgs.SensitivityTags, (int)defaultVal)).Trim();
              int rc;
              if (int.TryParse(data, out rc))
@@ -989,8 +989,8 @@ namespace DALTALIX.Log
         }
 
         /// <summary>
-        /// Keeps pulsing the handler and yielding until it has taken every queued entry or the
-        /// thread is stopped.
+        /// Keeps pulsing the handler and yielding until it has delivered every entry queued before
+        /// the call or the thread is stopped.
         /// </summary>
         public void Flush()
         {
@@ -1003,7 +1003,7 @@ namespace DALTALIX.Log
             {
                 lock (m_monitor)
                 {
-                    if (m_logQ.Count == 0)
+                    if (m_logQ.Count == 0 && m_lastDequeueId >= lastId)
                         break;
                 }
                 Pulse();
