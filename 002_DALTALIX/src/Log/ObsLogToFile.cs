@@ -270,7 +270,8 @@ namespace DALTALIX.Log
         /// Returns an appending writer to the current file, looping until one opens: an oversize
         /// file or any failure sets rollToNewFileSize, which makes the next pass take a new
         /// sequence number. Example: with MaxFileSize 1048576, a current file _0003 of 1048577
-        /// bytes makes the loop switch to _0004.
+        /// bytes makes the loop switch to _0004. A failure on a name this call took fresh is
+        /// passed on.
         /// </summary>
         private StreamWriter Open()
         {
@@ -278,6 +279,7 @@ namespace DALTALIX.Log
             FileInfo curFile = null;
             bool rollToNewFileSize = false;
             bool isNewFile = false;
+            bool triedNewName = false;
             long maxFileSize = this.MaxFileSize;
 
             isNewFile = false;
@@ -297,6 +299,7 @@ namespace DALTALIX.Log
                 {
                     if (rollToNewFileSize || m_fileName == null)
                     {
+                        triedNewName = true;
                         m_fileName = GenerateNextLogFileName();
                     }
 
@@ -363,13 +366,15 @@ namespace DALTALIX.Log
                             }.ToString());
 
                             // Gives up on this name and retries with the next sequence number
-                            // rather than failing the entry.
+                            // rather than failing the entry, unless this name was already fresh.
                             rollToNewFileSize = true;
                             if (writer != null)
                             {
                                 writer.Dispose();
                                 writer = null;
                             }
+                            if (triedNewName)
+                                throw;
                         }
                     }
                 }
@@ -386,12 +391,14 @@ namespace DALTALIX.Log
                     }.ToString());
 
                     // Any other failure, such as creating the folder, also moves to a fresh name;
-                    // the loop repeats for as long as each new name fails.
+                    // if a fresh name was already tried in this call, the failure is passed on.
                     if (writer != null)
                         writer.Dispose();
                     writer = null;
                     curFile = null;
                     rollToNewFileSize = true;
+                    if (triedNewName)
+                        throw;
                 }
             }
             while (rollToNewFileSize);
