@@ -147,10 +147,12 @@ namespace DALTALIX.Portal
 	//  this function handles inheritance and merging of multiple locations
         protected static void Merge(ILogSource iLog, PortalLocation locA, PortalLocation locB, PortalLocation merge)
         {
-            // Only AllowManualChange and ShowInMenu are decided here, and each stays true only
-            // when both inputs are true: for example, true and false give false. All other fields
+            // AllowManualChange and ShowInMenu are decided here, and each stays true only
+            // when both inputs are true: for example, true and false give false. IconId takes
+            // locB's value unless it inherits, else locA's. All other fields
             // are left to LocationBase.Inherit.
             LocationBase.Inherit(iLog, locA, locB, merge);
+            merge.IconId = locB.IconId != LocationAssignment.INHERIT_ICON_ID ? locB.IconId : locA.IconId;
             if (!locA.AllowManualChange || !locB.AllowManualChange)
                 merge.AllowManualChange = false;
             else
