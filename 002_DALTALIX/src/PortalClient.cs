@@ -85,7 +85,15 @@ namespace DALTALIX
             string channelBase = ChannelBase(guid);
 	   
 	    Load(channelBase, bEngine);
-	    Authenticate(responseChannel, requests);
+	    try
+	    {
+		Authenticate(responseChannel, requests);
+	    }
+	    catch
+	    {
+		Close();
+		throw;
+	    }
 	}
 
 	public PortalClient(string channelBase,
@@ -94,7 +102,15 @@ namespace DALTALIX
 			    ConnectionRequestsHandled requests)
 	{	    
 	    Load(channelBase, bEngine);
-	    Authenticate(responseChannel, requests);
+	    try
+	    {
+		Authenticate(responseChannel, requests);
+	    }
+	    catch
+	    {
+		Close();
+		throw;
+	    }
 	}
 
 	#endregion
