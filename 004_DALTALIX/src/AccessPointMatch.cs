@@ -247,9 +247,9 @@ namespace DALTALIX
                                     accessPointMatch.BSSType = (WiFi.InfrastructureMode)XmlHelper.ReadAttributeAsTag(reader, WiFi.CONST.InfrastructureModeTag, XML_ATTR_BSSTYPE, (int)WiFi.InfrastructureMode.any);
                                     string sSignal = XmlHelper.ReadAttributeAsString(reader, XML_ATTR_MINIMUM_SIGNAL_STRENGTH, string.Empty );
                                     // The attribute text is looked up in the signal-level
-                                    // translation table. A match supplies Tag2 as the strength; a
-                                    // missing or unknown value leaves the strength at 0, meaning
-                                    // no signal floor.
+                                    // translation table. A match supplies Tag2 as the strength;
+                                    // otherwise the text is read as a number, and a missing or
+                                    // unknown value leaves the strength at 0, meaning no signal floor.
                                     Translation t = Translation.Find(WiFi.CONST.SignalLevelTranslation, sSignal);
                                     if (t != null)
                                     {
@@ -257,7 +257,9 @@ namespace DALTALIX
                                     }
                                     else
                                     {
-                                        accessPointMatch.MinimumSignalStrength = 0;
+                                        int strength;
+                                        int.TryParse(sSignal, out strength);
+                                        accessPointMatch.MinimumSignalStrength = strength;
                                     }
                                     accessPointMatch.connected = XmlHelper.ReadAttributeAsBool(reader, XML_ATTR_CONNECTED, false);
                                     accessPointMatch.negate = XmlHelper.ReadAttributeAsBool(reader, "Negate", false);
