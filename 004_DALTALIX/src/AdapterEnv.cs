@@ -322,7 +322,7 @@ namespace DALTALIX
         {
           if ( subReader.NodeType == XmlNodeType.Element )
           {
-            using ( XmlReader ipaddressReader = reader.ReadSubtree() )
+            using ( XmlReader ipaddressReader = subReader.ReadSubtree() )
             {
               ipaddressReader.Read();
               if ( ipaddressReader.Name == "Address" )
