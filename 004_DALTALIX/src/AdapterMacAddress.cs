@@ -64,13 +64,13 @@ namespace DALTALIX
         public bool TimedOut()
         {
             // For example, with the default limits: an entry with nonzero res created 6 minutes
-            // ago returns true because 6 > 5. An entry with zero res returns false once the
+            // ago returns true because 6 > 5. An entry with zero res returns true once the
             // current time is past MaxLifeTime. Otherwise it returns true only after 60 minutes.
             TimeSpan diff = Helper.TimeDiff(DateTime.Now, First);
             if (res == 0)
             {
                 if (DateTime.Now > MaxLifeTime)
-                    return false;
+                    return true;
 
                 if (diff.TotalMinutes > g_CacheTimeout)
                     return true;
