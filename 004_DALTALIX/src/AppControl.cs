@@ -291,7 +291,7 @@ namespace DALTALIX
                             }
                             else
                             {
-                                using (XmlReader skipReader = reader.ReadSubtree())
+                                using (XmlReader skipReader = subReader.ReadSubtree())
                                 {
                                     skipReader.Read();
                                 }
@@ -457,6 +457,7 @@ namespace DALTALIX
             // index starts at zero on each call and is passed by reference to SetArrayOrder for
             // each application.
             int index = 0;
+            int firstNew = list.Count;
             // Starts empty, so if the Control has no MsgIdList nothing is added to any rule in the
             // loop at the end.
             List<string> msgIdList = new List<string>();
@@ -514,10 +515,10 @@ namespace DALTALIX
             }
 
             // now add the msgIdList
-            foreach (AppControl rule in list)
+            foreach (AppControl rule in list.GetRange(firstNew, list.Count - firstNew))
             {
-                // The loop runs over every rule in list, including ones added before this call,
-                // and InList keeps an ID from being added twice to the same rule.
+                // The loop runs only over rules added by this call, and InList keeps an ID from
+                // being added twice to the same rule.
                 foreach(string msgId in msgIdList)
                 {
                     if (StringListHelper.InList(rule.MsgIdList, msgId) == false)
