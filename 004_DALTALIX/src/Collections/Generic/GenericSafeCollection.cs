@@ -370,6 +370,7 @@ namespace DALTALIX.Collections.Generic
             // is absent. Assigning the very object already stored does nothing.
             set
             {
+                lock (SyncRoot)
                 if (null != Dictionary)
                 {
                     TItem item;
@@ -473,6 +474,7 @@ namespace DALTALIX.Collections.Generic
 
             index = 0;
 
+            lock (SyncRoot)
             while (index < Count && null == item)
             {
                 if (Comparer.Equals(key, this[index].Key))
