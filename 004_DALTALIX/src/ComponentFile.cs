@@ -73,10 +73,13 @@ namespace DALTALIX
 		{
 			foreach (ComponentFile curFile in fileList)
 			{
-				// There is no branch for files without an OS flag, so only files flagged for the
-				// running edition reach UnregisterFile: Flags = FLAG_PROTECT alone is registered
-				// above but skipped here.
-				if (DALTALIX.Primitives.OS.Edition <= DALTALIX.Primitives.Edition.ee_XP)
+				// A file without an OS flag unregisters on every edition; otherwise only files
+				// flagged for the running edition reach UnregisterFile, matching RegisterFiles.
+				if ((curFile.Flags & (FLAG_XP|FLAG_VISTA)) == 0)
+				{
+					mgr.UnregisterFile(curFile);
+				}
+				else if (DALTALIX.Primitives.OS.Edition <= DALTALIX.Primitives.Edition.ee_XP)
 				{
 					if ((curFile.Flags & FLAG_XP) != 0) mgr.UnregisterFile(curFile);
 				}
