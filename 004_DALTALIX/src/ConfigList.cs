@@ -507,6 +507,8 @@ namespace DALTALIX
 								sValAl.Add(s);
 							item.RegItemList = sValAl;
 						}
+						else if (sValL != null)
+							item.RegItemList = new List<string>(sValL);
 						Changed = true;
 						break;
 					}
@@ -532,7 +534,8 @@ namespace DALTALIX
 					// handle registry
 					if (cr.RegistryRoot != null) 
 					{
-						if(String.Compare(owner, cr.Owner) == 0)
+						if(String.Compare(owner, cr.Owner) != 0)
+							continue;
 						{
 							RegHelper.RemoveRegistryValue(cr.RegistryRoot, cr.RegistryKey, tag);
 							RegHelper.SetRegistryInt(RegHelper.GetRegKeyPath(cr.RegistryRoot, cr.RegistryKey), tag, val); 
@@ -548,6 +551,7 @@ namespace DALTALIX
 						}
 						item.RegValue = val;
 						Changed = true;
+						break;
 					}
 				}
 				return Write(producer);
@@ -924,6 +928,9 @@ namespace DALTALIX
 							}
 						}
 					}
+					Store = true;
+					Changed = true;
+					Write(producer);
 				}
 				catch (Exception e)
 				{
@@ -1355,6 +1362,7 @@ namespace DALTALIX
 									// A repeated owner and tag overwrites the earlier entry's op
 									// and value list.
 									ci.Op = op;
+									ci.RegOp = regOp;
 									ci.ItemList = items;
 								}
 							}
