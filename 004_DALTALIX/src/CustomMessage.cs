@@ -175,6 +175,9 @@ namespace DALTALIX
             Parameters.AddRange(source.Parameters);
             RulesConflictResolution = source.RulesConflictResolution;
             TimerText = source.TimerText;
+            TimerValue = source.TimerValue;
+            PortalFunction = source.PortalFunction;
+            PortalResponseId = source.PortalResponseId;
         }
 
         public object Clone()
@@ -445,8 +448,7 @@ namespace DALTALIX
                         cm = null;
                     if (cm != null && cm.Enabled) // forget disabled messages
                     {
-                        XmlNode message = XmlHelper.AddElement("MessageLink", null, application);
-                        cm.AddXml(message);
+                        cm.AddXml(application);
                     }
                 }
             }
