@@ -836,7 +836,7 @@ namespace DALTALIX
             new TagRangeList(0x810, 0x81F, "ZESMAN Service Store"),
             new TagRangeList(DFAC_ZESMAN_INTERFACE_STORE_RULE, 0x82F, "ZESMAN Interface Store"),
             new TagRangeList(0x830, 0x83F, "DALTALIXMan Common Store"),
-            new TagRangeList(0x840, DFAC_TOOL_RULE_MAX, "ZESM Tools"),
+            new TagRangeList(0x840, DFAC_ZESMAN_RULE_MAX, "ZESM Tools"),
             
             new TagRangeList(0x900, 0x9FF, "File Protection"),
 
