@@ -646,7 +646,7 @@ public override void SendResponse(Connection conn)
                 Helper.WriteUTF8File(fileHtml, s);
             }
             // FullDocument and XmlDocument are set only when the files were written, because both
-            // paths stay empty otherwise; SizeExceeded is set to true either way.
+            // paths stay empty otherwise; SizeExceeded is true only when the files were written.
             XmlHelper.AddAttribute<String>("TabName", tabName, ti);
             if (!String.IsNullOrEmpty(fileHtml))
             {
@@ -656,7 +656,7 @@ public override void SendResponse(Connection conn)
             {
                 XmlHelper.AddAttribute<String>("XmlDocument", fileXml, ti);
             }
-            XmlHelper.AddAttributeAsBool("SizeExceeded", true, ti);
+            XmlHelper.AddAttributeAsBool("SizeExceeded", !String.IsNullOrEmpty(fileXml), ti);
         }
     }
 
