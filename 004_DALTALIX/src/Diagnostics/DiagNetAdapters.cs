@@ -290,7 +290,7 @@ namespace DALTALIX.Diagnostics {
 
                 node = XmlHelper.AddElement("Item", string.Empty, root);
                 XmlHelper.AddAttribute<string>("Name", "Speed", node);
-                XmlHelper.AddAttributeAsInt("Value", (int)nic.Speed, node);
+                XmlHelper.AddAttributeAsLong("Value", (long)nic.Speed, node);
 
                 PhysicalAddress mac = nic.GetCurrentPhysicalAddress();
                 node = XmlHelper.AddElement("Item", string.Empty, root);
@@ -1222,7 +1222,7 @@ namespace DALTALIX.Diagnostics {
                     while (hr == 0) {
                         List<BindingInfo> list = new List<BindingInfo>();
                         hr = csnetcfg.snetcfg.HrGetNextBindingPath(pncc, csnetcfg.BINDING_PATHS_FLAGS.EBP_ABOVE, out pncbp);
-                        if (HR.SUCCEEDED(hr)) {
+                        if (0 == hr) {
                             hr = LoadBindingPath(pncc, pncbp, false, list);
                             csnetcfg.snetcfg.ReleaseObj(pncbp);
                             if (list.Count > 0) {
@@ -1359,6 +1359,7 @@ namespace DALTALIX.Diagnostics {
                             // never listed. Example: for fetched components X, then the start,
                             // then Y, the list ends as [X].
                             if (string.Compare(bi.Id, pszIdParent, true) == 0) {
+                                csnetcfg.snetcfg.ReleaseObj(pncbi);
                                 break;
                             }
                             list.Add(bi);
@@ -1375,6 +1376,7 @@ namespace DALTALIX.Diagnostics {
                             BindingInfo bi = new BindingInfo(pnccCur);
                             csnetcfg.snetcfg.ReleaseObj(pnccCur);
                             if (string.Compare(bi.Id, pszIdParent, true) == 0) {
+                                csnetcfg.snetcfg.ReleaseObj(pncbi);
                                 break;
                             }
                             list.Add(bi);
