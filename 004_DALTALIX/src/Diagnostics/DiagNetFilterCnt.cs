@@ -83,7 +83,7 @@ namespace DALTALIX.Diagnostics
                             // Each entry is reopened by its full path. An exception here is caught
                             // per entry, so one unreadable entry does not stop the scan of the
                             // others.
-                            RegistryKey childnetKey = Registry.LocalMachine.OpenSubKey("system\\currentcontrolset\\control\\network\\{4d36e974-e325-11ce-bfc1-08002be10318}\\" + keyName, false);
+                            using (RegistryKey childnetKey = Registry.LocalMachine.OpenSubKey("system\\currentcontrolset\\control\\network\\{4d36e974-e325-11ce-bfc1-08002be10318}\\" + keyName, false))
                             foreach (string childKeyName in childnetKey.GetSubKeyNames())
                             {
                                 // Only a child named Ndi, compared without regard to case, marks
@@ -92,7 +92,8 @@ namespace DALTALIX.Diagnostics
                                 {
                                     try
                                     {
-                                        RegistryKey granChildNetKey = Registry.LocalMachine.OpenSubKey("system\\currentcontrolset\\control\\network\\{4d36e974-e325-11ce-bfc1-08002be10318}\\" + keyName + "\\" + childKeyName, false);
+                                        using (RegistryKey granChildNetKey = Registry.LocalMachine.OpenSubKey("system\\currentcontrolset\\control\\network\\{4d36e974-e325-11ce-bfc1-08002be10318}\\" + keyName + "\\" + childKeyName, false))
+                                        {
                                         if (granChildNetKey == null)
                                         {
                                             // Moves on to the next child key name of the same
@@ -185,6 +186,7 @@ namespace DALTALIX.Diagnostics
                                             // next in the output.
                                             LogWriter("{0}", "");
                                         }
+                                        }
                                     }
                                     catch (NullReferenceException ex)
                                     {
@@ -229,7 +231,7 @@ namespace DALTALIX.Diagnostics
                     else
                     {
                         bChangeRegistry = true;
-                        maxFilters = (orgMaxFilters + 1);
+                        maxFilters = Math.Max(orgMaxFilters + 1, numFilterDrivers + 1);
                     }
                 }
                 else
@@ -242,7 +244,7 @@ namespace DALTALIX.Diagnostics
                     else
                     {
                         bChangeRegistry = true;
-                        maxFilters = maxFilters + 2;
+                        maxFilters = Math.Max(maxFilters + 2, numFilterDrivers + 2);
                     }
                 }
                 if (bChangeRegistry)
@@ -326,8 +328,10 @@ namespace DALTALIX.Diagnostics
             // line it logs into the shared buffer.
             FilterCheck check = new FilterCheck();
             check.LogMessageCB += RecordMessage;
+            lock (output)
             try
             {
+                output.Length = 0;
                 check.Check();
             }
             catch (Exception ex)
