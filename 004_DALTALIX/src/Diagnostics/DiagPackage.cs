@@ -241,6 +241,7 @@ public class DiagPackage : ILogSource {
 		string basePath = Service.Directories.AppDataPath;
 
 		ZipOutputStream zipStream = NewZipFile(m_baseName);
+		try {
 
 		// we package all the subfolders of the AppDataPath
 
@@ -294,7 +295,9 @@ public class DiagPackage : ILogSource {
 
 		// The zip must be finished and closed here, before SendToDestination reads it to encrypt
 		// it.
-		CloseZipFile(zipStream);
+		} finally {
+			CloseZipFile(zipStream);
+			}
 		} // Package
 
 	/// <summary>
