@@ -249,7 +249,7 @@ namespace DALTALIX.Diagnostics
 					XmlHelper.AddAttribute<string>(XN.FullDocument, docFullPath, fnode);
 				if (!String.IsNullOrEmpty(xmlFullPath))
 					XmlHelper.AddAttribute<string>(XN.XmlDocument, xmlFullPath, fnode);
-				XmlHelper.AddAttributeAsBool(XN.SizeExceeded, true, fnode);
+				XmlHelper.AddAttributeAsBool(XN.SizeExceeded, node.OuterXml.Length > 102400, fnode);
 			}
 		}
 
