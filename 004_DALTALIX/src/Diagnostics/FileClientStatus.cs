@@ -368,6 +368,7 @@ namespace DALTALIX.Diagnostics
 
 							try
 							{
+								result = String.Empty;
 								policyXslt = PolicyXSLT(transform);
 								result = XsltUtil.TransformXml(outputXml, policyXslt, transform);
 							}
