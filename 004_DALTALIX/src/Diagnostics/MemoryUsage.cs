@@ -59,6 +59,8 @@ namespace DALTALIX.Diagnostics
                 WorkingSetDelta = source.WorkingSetDelta;
                 PeakWorkingSetDelta = source.PeakWorkingSetDelta;
                 GCMemoryDelta = source.GCMemoryDelta;
+                ThreadCount = source.ThreadCount;
+                ThreadCountDelta = source.ThreadCountDelta;
             }
 
             public object Clone()
@@ -196,8 +198,8 @@ namespace DALTALIX.Diagnostics
         // Collection of MemoryUsage objects.
         private static NoThrowDictionary<int, Queue<MemoryRecord>> g_memCollection = new NoThrowDictionary<int, Queue<MemoryRecord>>();
         /// <summary>
-        /// The baseline passed to AddToMUList for the next ten-minute sample, replaced after each
-        /// add. g_hourLast and g_dailyLast play the same role for their histories.
+        /// The most recent ten-minute sample of any pid, replaced after each add. g_hourLast and
+        /// g_dailyLast play the same role for their histories.
         /// </summary>
         private static MemoryRecord g_memLast = null;
 
@@ -360,16 +362,16 @@ namespace DALTALIX.Diagnostics
                         AddToGroup(group, mu);
                     }
                     g_lastRecordTime[pid] = now;
-                    // The previous baseline is passed in before g_memLast is replaced, so the
-                    // deltas are measured against the earlier sample.
-                    AddToMUList(mu, g_memCollection, g_memLast, maxMinuteNodes);
+                    // The pid's previous sample in each history is passed in as the baseline, so
+                    // the deltas are measured against the earlier sample of the same pid.
+                    AddToMUList(mu, g_memCollection, LastRecord(g_memCollection, pid), maxMinuteNodes);
                     g_memLast = mu;
                     p10 = g_lastRecordHourTime[pid];
                     duration = now - p10;
                     if (duration.TotalHours < 0 || duration.TotalHours >= 1)
                     {
                         g_lastRecordHourTime[pid] = now;
-                        AddToMUList(mu, g_hourCollection, g_hourLast, maxHourNodes);
+                        AddToMUList(mu, g_hourCollection, LastRecord(g_hourCollection, pid), maxHourNodes);
                         g_hourLast = mu;
                         p10 = g_lastRecordDayTime[pid];
                         duration = now - p10;
@@ -377,7 +379,7 @@ namespace DALTALIX.Diagnostics
                         {
                             g_lastRecordDayTime[pid] = now;
                             p10 = g_lastRecordDayTime[pid];
-                            AddToMUList(mu, g_dayCollection, g_dailyLast, maxDayNodes);
+                            AddToMUList(mu, g_dayCollection, LastRecord(g_dayCollection, pid), maxDayNodes);
                             g_dailyLast = mu;
                         }
                     }
@@ -389,6 +391,23 @@ namespace DALTALIX.Diagnostics
         #endregion
 
         #region Private Operations
+
+        /// <summary>
+        /// Returns the newest record held for the pid in the collection, or null if there is none.
+        /// </summary>
+        private static MemoryRecord LastRecord(NoThrowDictionary<int, Queue<MemoryRecord>> collection, int pid)
+        {
+            MemoryRecord last = null;
+            Queue<MemoryRecord> q = collection[pid];
+            if (q != null)
+            {
+                foreach (MemoryRecord r in q)
+                {
+                    last = r;
+                }
+            }
+            return last;
+        }
 
         /// <summary>
         /// Computes the deltas against lastMu; with no baseline, each delta equals its total. For
