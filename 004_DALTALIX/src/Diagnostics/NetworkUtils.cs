@@ -258,8 +258,8 @@ namespace DALTALIX.Diagnostics
 
 				if (!success)
 				{
-					Marshal.FreeHGlobal(outBufferPointer);
 					int win32Error = Marshal.GetLastWin32Error();
+					Marshal.FreeHGlobal(outBufferPointer);
 					Service.Log.Write(LogSeverity.Information, LogCat.Diag,
 						"DeviceIoControl failed with error code {0}", win32Error);
 
@@ -435,8 +435,8 @@ namespace DALTALIX.Diagnostics
 
 				if (!success)
 				{
-					Marshal.FreeHGlobal(outBufferPointer);
 					int win32Error = Marshal.GetLastWin32Error();
+					Marshal.FreeHGlobal(outBufferPointer);
 					Service.Log.Write(LogSeverity.Information, LogCat.Diag,
 						"DeviceIoControl failed with error code {0}", win32Error);
 
@@ -525,7 +525,7 @@ namespace DALTALIX.Diagnostics
 			value = 0;
 
 			Service.Log.Write(LogSeverity.Information, LogCat.Diag,
-				"Retrieving oid: 0x{0:x} for network adapter: {1}", oid,
+				"Retrieving oid: 0x{0:x} ({1}) for network adapter: {2}", oid,
 				TagList.Find(SafeNativeMethods.NdisOidsTags, (int)oid), guid);
 
 			SafeFileHandle deviceHandle = null;
@@ -573,8 +573,8 @@ namespace DALTALIX.Diagnostics
 
 				if (!success)
 				{
-					Marshal.FreeHGlobal(outBufferPointer);
 					int win32Error = Marshal.GetLastWin32Error();
+					Marshal.FreeHGlobal(outBufferPointer);
 					Service.Log.Write(LogSeverity.Information, LogCat.Diag,
 						"DeviceIoControl failed with error code {0}", win32Error);
 
