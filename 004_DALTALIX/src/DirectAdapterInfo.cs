@@ -366,14 +366,14 @@ namespace DALTALIX
             }
 
             /// <summary>
-            /// A raw value of 0 maps to Connected and any other value to Unknown. The helper's
-            /// return code is passed through unchanged.
+            /// A raw value of 0 from a successful query maps to Connected, and anything else maps
+            /// to Unknown. The helper's return code is passed through unchanged.
             /// </summary>
             public static int GetMediaConnectionState(ILogSource source, string guid, out CONST.NDIS_MEDIA_STATE status)
             {
                 int connStatus;
                 int result = GetIntValue(source, guid, NetworkUtils.SafeNativeMethods.NdisOids.OID_GEN_MEDIA_CONNECT_STATUS, out connStatus);
-                if (connStatus == 0)
+                if (result == 0 && connStatus == 0)
                     status = CONST.NDIS_MEDIA_STATE.Connected;
                 else
                     status = CONST.NDIS_MEDIA_STATE.Unknown;
