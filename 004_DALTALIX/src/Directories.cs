@@ -1037,7 +1037,7 @@ namespace DALTALIX
                             }
                         }
                         // StageInformation element
-                        if (siListReader.Name == "Item")
+                        else if (siListReader.Name == "Item")
                         {
                             using (XmlReader itemReader = siListReader.ReadSubtree())
                             {
