@@ -866,9 +866,9 @@ namespace DALTALIX.DriverIO
           b.AddToBuckets(LastTime, startTime);
         }
 
-        // The callers raise Count before calling, so the weight is at least 1 on that path; the
-        // count < 1 branch is taken only when Count is still 0.
-        ulong count = Count;
+        // The callers raise Count before calling, so the old average is weighted by the samples
+        // before this one; the count < 1 branch is taken for the first sample.
+        ulong count = Count > 0 ? Count - 1 : 0;
         if (count > AVERAGE_OVER)
           count = AVERAGE_OVER;
 
