@@ -714,7 +714,11 @@ namespace DALTALIX.DriverIO.FileSystem
                 int packSize = 0;
                 pOutputBuff = Marshal.AllocHGlobal(returnSize);
 
-                Control(IOCTL.STFSFD_DIAGNOSTICS, pInputBuff, inputSize, pOutputBuff, returnSize, ref packSize);
+                int err = Control(IOCTL.STFSFD_DIAGNOSTICS, pInputBuff, inputSize, pOutputBuff, returnSize, ref packSize);
+                if (err != 0)
+                {
+                    throw new FSFDException("DiagRequestSize.DeviceIOControl", err);
+                }
 
                 // A reply shorter than the header throws ERROR_INVALID_DATA before it is decoded.
                 if (packSize < Marshal.SizeOf(typeof(IOCTL.OUTPUT_DIAGS)))
@@ -3137,7 +3141,7 @@ namespace DALTALIX.DriverIO.FileSystem
                 err = Control(IOCTL.STFSFD_SPECIAL_FILE, pInputBuf.Buffer, pInputBuf.Size, outBuf.Buffer, outBuf.Size, ref packSize);
                 if ((err == 0) || (err == (int)IOCTL.eDriverReturnValues.BUFFER_TO_LARGE))
                 {
-                    if (packSize < headerSize)
+                    if (packSize < Marshal.SizeOf(typeof(IOCTL.OUTPUT_SPECIAL_FILE)))
                     {
                         throw new FSFDException("StoreFileSize.DeviceIOControl", string.Format("return size less than headerSize: {0}", packSize));
                     }
