@@ -166,7 +166,7 @@ namespace DALTALIX.DriverIO.FileSystem
       /// reports, which have no V0 form. ALLOWED_READ_WRITE_EVENT_VA is the largest: three 8-byte
       /// values (24), a 520-byte Filename (544), three 8-byte counters (568), six 4-byte fields
       /// (592) and a 648-byte ProcessLoadPath give 1240 bytes, ahead of FAC_ACCESSED_EVENT_VA at
-      /// 1188. This call also goes through the shared cache.
+      /// 1188. This call passes fresh, so it neither reads nor fills the shared cache.
       /// </summary>
       public static int MaxReportEventSize_VA()
       {
@@ -178,7 +178,7 @@ namespace DALTALIX.DriverIO.FileSystem
             typeof(IOCTL.MOUNT_POINT_MAP_EVENT_VA),
             typeof(IOCTL.ALLOWED_READ_WRITE_EVENT_VA),
             typeof(IOCTL.EVENT_QUEUE_TIMEOUT_EVENT),
-            typeof(IOCTL.DAC_READ_WRITE_EVENT) }));
+            typeof(IOCTL.DAC_READ_WRITE_EVENT) }, true));
       }
 
       /// <summary>
@@ -1517,7 +1517,7 @@ namespace DALTALIX.DriverIO.FileSystem
          public string DirectoryPath; // not null terminated!
       };
 
-      [StructLayout(LayoutKind.Sequential)]
+      [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
       internal class INPUT_SET_SECURE_STORE_PATH
       {
          public const uint SECURE_STORE_PATH_MAGIC_NUMBER = 0xD800C7A8;
