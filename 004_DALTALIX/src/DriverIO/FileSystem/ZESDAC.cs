@@ -258,7 +258,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
                 if (OS.Is32Bit)
                 {
-                    drvSource = regDrvFile;     // this has no extentension
+                    drvSource = regDrvFile + ".x86";     // this has ".x86" extention
                 }
                 else
                 {
@@ -625,7 +625,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
                 if (OS.Is32Bit)
                 {
-                    drvSource = regDrvFile;     // this has no extentension
+                    drvSource = regDrvFile + ".x86";     // this has ".x86" extention
                 }
                 else
                 {
@@ -1201,7 +1201,7 @@ namespace DALTALIX.DriverIO.FileSystem
             deviceType = 0;
 
             // Validate the Driver has the setting of the device access that is required to work
-            if (ValidateDacVersion(PORTALBE_SUPPORT_VERSION))
+            if (!ValidateDacVersion(PORTALBE_SUPPORT_VERSION))
             {
                 return HResult.E_NOTIMPL;
             }
@@ -1664,6 +1664,7 @@ namespace DALTALIX.DriverIO.FileSystem
             // Validate the Driver has the setting of the device access that is required to work
             if (!ValidateDacVersion(PORTALBE_SUPPORT_VERSION))
             {
+                moreCount = 0;
                 return;
             }
 
@@ -1727,7 +1728,8 @@ namespace DALTALIX.DriverIO.FileSystem
                             DateTime.Now, DateTime.Now);
 
                         // This exception is caught by the outer catch below and only logged, so it
-                        // never leaves the method and moreCount keeps its initial value of 1.
+                        // never leaves the method. moreCount is set to 0 so the caller stops looping.
+                        moreCount = 0;
                         throw new ZESDACException("ZESDAC GetReportEvent_VA.DeviceIOControl",
                            err);
                     }
@@ -1776,6 +1778,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
                             CompleteIOCtl();
                             GetReportHandle_VA(handler, i, output.ReportsReturned, header, maxSizeBuffer, (int)eventSize);
+                            processCount++;
                         }
                     }
                     catch (Exception parseException)
