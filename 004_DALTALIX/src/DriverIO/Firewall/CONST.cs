@@ -59,7 +59,7 @@ namespace DALTALIX.DriverIO.Firewall
         {
             Unknown,                   // Status unknown
             Connected = 1,             // Medium is available.
-            Disconnected = 0,          // Medium is not available.
+            Disconnected = 2,          // Medium is not available.
         }
 
 
