@@ -1178,7 +1178,7 @@ namespace DALTALIX.DriverIO.Firewall
 
                     int inputSize = Marshal.SizeOf(ioctl);
                     int outputSize;
-                    if (version <= 0x00004108)
+                    if (version < 0x00004108)
                     {
                         outputSize = Marshal.SizeOf(typeof(IOCTL.ADAPTERINFO107));
                     }
@@ -1286,7 +1286,7 @@ namespace DALTALIX.DriverIO.Firewall
 
                         int inputSize = Marshal.SizeOf(ioctl);
                         int outputSize;
-                        if (version <= 0x00004108)
+                        if (version < 0x00004108)
                         {
                             outputSize = Marshal.SizeOf(typeof(IOCTL.FWAdapterStatistics4107));
                         }
@@ -2343,6 +2343,7 @@ namespace DALTALIX.DriverIO.Firewall
         bool GetReportEvent(ref int totalReports)
         {
             bool moreBit = false;
+            int tryCount = 0;
 
             for (;;)
             {
@@ -2366,6 +2367,7 @@ namespace DALTALIX.DriverIO.Firewall
                         try
                         {
                             StartIOCtl("GetReportEvent");
+                            m_tryCount = tryCount;
 
                             moreBit = false;
 
@@ -2468,6 +2470,7 @@ namespace DALTALIX.DriverIO.Firewall
                         Service.Log.Write(LogSeverity.Verbose, LogCat.FirewallDriverIO, "Error timeout, Max Attempts: 0x{0:x}", fe.ErrorCode );
                         throw;
                     }
+                    tryCount = m_tryCount;
                 }
 
                 Thread.Sleep(WaitTime);
@@ -3663,7 +3666,7 @@ namespace DALTALIX.DriverIO.Firewall
 				return;
 			metric = XmlHelper.AddElement( "Item", m_rebindRequired.ToString(), group );
 			XmlHelper.AddAttribute( "Name", "Rebind Required:", metric );
-			metric = XmlHelper.AddElement( "Item", m_reinstallBindings.ToString(), group );
+			metric = XmlHelper.AddElement( "Item", m_rebindRequiredFailed.ToString(), group );
 			XmlHelper.AddAttribute( "Name", "Rebind Required: Failures", metric );
 		}
 
