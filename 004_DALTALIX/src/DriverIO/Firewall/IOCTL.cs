@@ -112,7 +112,7 @@ namespace DALTALIX.DriverIO.Firewall
             /// The .NET marshaler rejects an embedded array whose length differs from SizeConst, so
             /// this array must always hold exactly six bytes.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.U1)]
             public byte[] address;
 
             public MACADDRESS()
@@ -153,7 +153,7 @@ namespace DALTALIX.DriverIO.Firewall
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public class IPADDRESS
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 16, ArraySubType = UnmanagedType.U1)]
             public byte[] address;
 
             public IPADDRESS()
@@ -193,7 +193,7 @@ namespace DALTALIX.DriverIO.Firewall
             /// of the input buffer.
             /// </summary>
             public AUTHENTICATION Authentication;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256, ArraySubType = UnmanagedType.U1)]
             public byte[] Guid;
             public FWD_GUID()
             {
