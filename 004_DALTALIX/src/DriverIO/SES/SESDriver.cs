@@ -144,7 +144,10 @@ namespace DALTALIX.DriverIO.SES
       // Runs on both the Dispose and the finalizer path, since the event handle is an unmanaged
       // Win32 resource.
       if (m_hEvent != IntPtr.Zero)
+      {
         Native.Win32.kernel.CloseHandle(m_hEvent);
+        m_hEvent = IntPtr.Zero;
+      }
     }
 
     /// <summary>
@@ -1078,6 +1081,7 @@ namespace DALTALIX.DriverIO.SES
         inBuffer = IntPtr.Zero;
         Marshal.FreeHGlobal(outBuffer);
         outBuffer = IntPtr.Zero;
+        m_driver.Close();
         CompleteIOCtl();
       }
       // Always 0 on return; failures arrive as SESException instead.
@@ -1215,6 +1219,7 @@ namespace DALTALIX.DriverIO.SES
         // The field is cleared only after the driver accepts the reclaim. If the request throws,
         // the error is logged at Detailed level and swallowed, and the buffer stays referenced.
         UserBufferIOCTL(m_sharedMemory, true);
+        m_sharedMemory.Dispose();
         m_sharedMemory = null;
       }
       catch
@@ -2376,10 +2381,10 @@ namespace DALTALIX.DriverIO.SES
 
         serviceName_sys = serviceName + ".sys";
 
-        // Source names compared here are, for example, zesdt.sys on 32-bit and zesdt.sys.x64 on
+        // Source names compared here are, for example, zesdt.sys.x86 on 32-bit and zesdt.sys.x64 on
         // 64-bit, each against system32\drivers\zesdt.sys.
         if (OS.Is32Bit)
-          sxsFileName = sysFileName;
+          sxsFileName = sysFileName + ".x86";
         else
           sxsFileName = sysFileName + ".x64";
 
