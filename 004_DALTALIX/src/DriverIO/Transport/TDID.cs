@@ -722,7 +722,7 @@ namespace DALTALIX.DriverIO.Transport {
                 if (numBytesReturned < Marshal.SizeOf(typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST))) {
                     throw new TDIException("NACQueryCount OutputDiag size", (int)Win32ErrorCode.ERROR_INVALID_DATA);
                 }
-                Conversion.IntPtrToBytes(outBuffer, numBytesReturned, 0, numBytesReturned, OutputHeader);
+                Conversion.IntPtrToBytes(outBuffer, numBytesReturned, 0, Marshal.SizeOf(typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST)), OutputHeader);
                 totalEntries = ((IOCTL.OUTPUT_QUERY_APPLICATION_LIST)Conversion.RawDataToObject(OutputHeader, typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST))).TotalEntries;
             }
             finally {
@@ -776,7 +776,7 @@ namespace DALTALIX.DriverIO.Transport {
                 else if (numBytesReturned < Marshal.SizeOf(typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST))) {
                     throw new TDIException("NACQuery Ouptut size", (int)Win32ErrorCode.ERROR_INVALID_DATA);
                 }
-                Conversion.IntPtrToBytes(outBuffer, numBytesReturned, 0, numBytesReturned, OutputHeader);
+                Conversion.IntPtrToBytes(outBuffer, numBytesReturned, 0, Marshal.SizeOf(typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST)), OutputHeader);
                 outQuery = (IOCTL.OUTPUT_QUERY_APPLICATION_LIST)Conversion.RawDataToObject(OutputHeader, typeof(IOCTL.OUTPUT_QUERY_APPLICATION_LIST));
                 // A zero entry count also throws here, because the count request reported a
                 // non-empty list.
@@ -1008,7 +1008,7 @@ namespace DALTALIX.DriverIO.Transport {
             fileName = keyName + ".sys";
             string sFileName;
             if (OS.Is32Bit) {
-                sFileName = file;
+                sFileName = file + ".x86";
             }
             else {
                 sFileName = file + ".x64";
