@@ -65,11 +65,11 @@ namespace DALTALIX.DriverIO.WiFi.WLan
 						 Rssi = original.lRssi,
 						 Ssid = original.dot11Ssid.SSID,
 						 Timestamp = original.ullTimestamp,
-						 RateSetInMbps = new double[original.wlanRateSet.uRateSetLength],
+						 RateSetInMbps = new double[original.wlanRateSet.uRateSetLength / sizeof (ushort)],
 					 };
 
 			// Bit 15 of each rate entry is masked off and the rest is halved to give Mbps, so
-			// 0x8016 becomes 22 × 0.5 = 11. Only the first uRateSetLength entries are read.
+			// 0x8016 becomes 22 × 0.5 = 11. Only the entries covered by the uRateSetLength bytes are read.
 			for (var i = 0; i < ap.RateSetInMbps.Length; i++)
 				ap.RateSetInMbps [i] = (original.wlanRateSet.usRateSet [i] & 0x7fff) * 0.5;
 
