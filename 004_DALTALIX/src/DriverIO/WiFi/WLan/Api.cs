@@ -776,9 +776,10 @@ namespace DALTALIX.DriverIO.WiFi.WLan
 		    internal int lRssi;
 		    internal int uLinkQuality;
 		    /// <summary>
-		    /// A bool without MarshalAs marshals as a 4-byte Win32 BOOL, so this field takes 4
-		    /// bytes like the int flags elsewhere.
+		    /// Marshalled as a single byte, so this field takes 1 byte, unlike the int flags
+		    /// elsewhere.
 		    /// </summary>
+		    [MarshalAs(UnmanagedType.U1)]
 		    internal bool bInRegDomain;
 		    internal UInt16 usBeaconPeriod;
 		    /// <summary>
