@@ -168,7 +168,14 @@ namespace DALTALIX.DriverIO.WiFi.WLan
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			unchecked
+			{
+				int hash = _deviceGuid.GetHashCode();
+				hash = hash * 31 + (Ssid == null ? 0 : Ssid.GetHashCode());
+				hash = hash * 31 + BssType.GetHashCode();
+				hash = hash * 31 + IsSecurityEnabled.GetHashCode();
+				return hash;
+			}
 		}
 
 		/// <summary>
