@@ -252,7 +252,7 @@ namespace DALTALIX.DriverIO.WiFi
         }
         ~WiFiDriver()
         {
-            Dispose(true);
+            Dispose(false);
             GC.SuppressFinalize(this);
         }
         #endregion
@@ -1683,7 +1683,7 @@ namespace DALTALIX.DriverIO.WiFi
 
                     // An element whose declared length exceeds what remains also ends the walk
                     // rather than throwing.
-                    if ((maxieOffset - ieOffset) < ieStruct.Length)
+                    if ((maxieOffset - ieOffset - headerSize) < ieStruct.Length)
                     {
                         Service.Log.Write(LogSeverity.Error, LogCat.Driver, "ParseIE: ieType: {0}, buffer to small: Length: {1}, ieOffset: {2}, maxieOffset: {3}", ieStruct.Type, ieStruct.Length, ieOffset, maxieOffset);
                         break;
@@ -2244,48 +2244,56 @@ namespace DALTALIX.DriverIO.WiFi
 
                         ASCIIEncoding asciEncoding = new ASCIIEncoding();
                         UnmanagedMemory mem = new UnmanagedMemory(inBufSize);
-                        byte[] inBuffer = new byte[inBufSize];
-                        sendInput.DeviceName = deviceName;
-                        sendInput.APFilterState = filterState;
-                        sendInput.APConnectState = connectState;
-
-                        mem.CopyObject(sendInput, offset);
-                        offset += inBufHeaderSize;
-                        if (filterList != null)
+                        try
                         {
-                            foreach (APFilter filter in filterList)
+                            byte[] inBuffer = new byte[inBufSize];
+                            sendInput.DeviceName = deviceName;
+                            sendInput.APFilterState = filterState;
+                            sendInput.APConnectState = connectState;
+
+                            mem.CopyObject(sendInput, offset);
+                            offset += inBufHeaderSize;
+                            if (filterList != null)
                             {
-                                IOCTL.AP_FILTER_DATA afData = new IOCTL.AP_FILTER_DATA();
-                                afData.flags = filter.matchFlags;
-                                // The SSID is copied as ASCII into the fixed Ssid array; a name
-                                // longer than that array throws IndexOutOfRangeException, which
-                                // the busy handling does not catch. The MAC is written only when
-                                // bit 0x2 is set.
-                                if ((afData.flags & 0x101) != 0)
+                                foreach (APFilter filter in filterList)
                                 {
-                                    byte[] buffer = asciEncoding.GetBytes(filter.ssid);
-                                    for (int i = 0; i < buffer.Length; i++)
+                                    IOCTL.AP_FILTER_DATA afData = new IOCTL.AP_FILTER_DATA();
+                                    afData.flags = filter.matchFlags;
+                                    // The SSID is copied as ASCII into the fixed Ssid array; a name
+                                    // longer than that array throws IndexOutOfRangeException, which
+                                    // the busy handling does not catch. The MAC is written only when
+                                    // bit 0x2 is set.
+                                    if ((afData.flags & 0x101) != 0)
                                     {
-                                        afData.Ssid.Ssid[i] = buffer[i];
+                                        byte[] buffer = asciEncoding.GetBytes(filter.ssid);
+                                        for (int i = 0; i < buffer.Length; i++)
+                                        {
+                                            afData.Ssid.Ssid[i] = buffer[i];
+                                        }
+                                        afData.Ssid.SsidLength = (uint)buffer.Length;
                                     }
-                                    afData.Ssid.SsidLength = (uint)buffer.Length;
+                                    if ((afData.flags & 0x2) != 0)
+                                    {
+                                        afData.MacAddress.MACAddress = filter.mac.GetAddressBytes();
+                                    }
+                                    mem.CopyObject(afData, offset);
+                                    offset += inItemSize;
                                 }
-                                if ((afData.flags & 0x2) != 0)
-                                {
-                                    afData.MacAddress.MACAddress = filter.mac.GetAddressBytes();
-                                }
-                                mem.CopyObject(afData, offset);
-                                offset += inItemSize;
                             }
+
+                            // Order matters here. The payload must be complete in mem before it is
+                            // copied out for AuthBuffer, and the header must be rewritten afterwards,
+                            // or the driver receives the unauthenticated header.
+                            mem.CopyToBuffer(inBuffer);
+                            AuthBuffer(inBuffer, authenticationSize, inBuffer.Length - authenticationSize, ref sendInput.Authentication);
+
+                            mem.CopyObject(sendInput, 0);
                         }
-
-                        // Order matters here. The payload must be complete in mem before it is
-                        // copied out for AuthBuffer, and the header must be rewritten afterwards,
-                        // or the driver receives the unauthenticated header.
-                        mem.CopyToBuffer(inBuffer);
-                        AuthBuffer(inBuffer, authenticationSize, inBuffer.Length - authenticationSize, ref sendInput.Authentication);
-
-                        mem.CopyObject(sendInput, 0);
+                        catch
+                        {
+                            mem.Dispose();
+                            throw;
+                        }
 
                         int returnSize = 0;
 
@@ -2875,6 +2883,7 @@ namespace DALTALIX.DriverIO.WiFi
                     IOCTL.INPUT_ADAPTER_OID input = new IOCTL.INPUT_ADAPTER_OID();
                     int headerSize = Marshal.SizeOf(typeof(IOCTL.INPUT_ADAPTER_OID));
                     int nInBufferSize = headerSize + bufferSize;
+                    if (mem != null) { mem.Dispose(); mem = null; }
                     mem = new UnmanagedMemory(nInBufferSize);
                     int authenticationSize = Marshal.SizeOf(typeof(AUTHENTICATION));
                     int offset = 0;
