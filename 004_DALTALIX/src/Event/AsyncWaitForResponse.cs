@@ -150,7 +150,7 @@ namespace DALTALIX.Event
                     //
                     // Process the time out if we have not get all the responses back
                     //
-                    if( !m_Sent || processNow )
+                    if( !m_Sent )
                     {
                         // Example: with maxWaitSeconds 15, the first tick more than 15 s after
                         // construction ends the wait. If processNow is already true, the time is
@@ -214,30 +214,33 @@ namespace DALTALIX.Event
                 // the checks below end the wait, the next tick tries again.
                 Service.Log.Write( LogSeverity.Error, this, exc1, "Exception" );
 
-                if( m_maxResponses != 0 && m_totalResp >= m_maxResponses )
+                lock( m_monitor )
                 {
-                    m_Complete = true;
-                }
-
-                if( !m_Sent )
-                {
-                    // Ends the wait only if it is complete or timed out. The error reply carries
-                    // the exception text and goes to the producer through ApplyMessage.
-                    if( m_Complete || ( Helper.TimeDiff( DateTime.Now, m_startTime ) > TimeSpan.FromSeconds( m_maxWaitSeconds ) ) )
+                    if( m_maxResponses != 0 && m_totalResp >= m_maxResponses )
                     {
-                        string response;
-
-                        //
-                        // Build our response to the caller, indicating that an exception occurred
-                        //
-                        response = ErrorResponse( "Async Wait Exception: " + SourceEvent.ToString(), 1064, exc1.ToString() );
-
-                        ApplyMessage( m_producer, response, true );
                         m_Complete = true;
-                        m_timer.Dispose();
-                        m_Sent = true;
+                    }
 
-                        SendResponse( m_clients.Count );
+                    if( !m_Sent )
+                    {
+                        // Ends the wait only if it is complete or timed out. The error reply carries
+                        // the exception text and goes to the producer through ApplyMessage.
+                        if( m_Complete || ( Helper.TimeDiff( DateTime.Now, m_startTime ) > TimeSpan.FromSeconds( m_maxWaitSeconds ) ) )
+                        {
+                            string response;
+
+                            //
+                            // Build our response to the caller, indicating that an exception occurred
+                            //
+                            response = ErrorResponse( "Async Wait Exception: " + SourceEvent.ToString(), 1064, exc1.ToString() );
+
+                            ApplyMessage( m_producer, response, true );
+                            m_Complete = true;
+                            m_timer.Dispose();
+                            m_Sent = true;
+
+                            SendResponse( m_clients.Count );
+                        }
                     }
                 }
             }
@@ -267,6 +270,7 @@ namespace DALTALIX.Event
             base( cat, debugMsg, 15, 500, int.MaxValue )
         {
             ObjectName = "AsyncWaitForApply";
+            Feature = feature;
 
             ProcessAcceptsEvent = true;
 
@@ -287,6 +291,7 @@ namespace DALTALIX.Event
             base( logCat, debugMsg, maxWaitSeconds, sleepInterval, maxResponses )
         {
             ObjectName = "AsyncWaitForApplyWithCB";
+            Feature = feature;
 
             ProcessAcceptsEvent = true;
 
