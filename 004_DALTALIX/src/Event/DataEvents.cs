@@ -434,7 +434,7 @@ namespace DALTALIX.Event
                                 EncryptionStatsUpdate, PowerChange, WTSSessionChange, DeviceChange, Context, ProcessChange, PreStop, BeginPolicyUpdate, StartPolicyUpdate, AddPolicy, ProviderPolicy,
                                 EndPolicyUpdate, ApplyPolicy, SessionSettingsChanged, SessionPolicyChange, CreateSession, RequestSessionChange, SessionChange, NELocationChange, WiFIChange, DisplayDiag,
                                 AddPolicyReference, RemovePolicy, ClearPolicy, StopPolicyUpdate, ResetPolicyUpdate, AssignedNLChanged, ZENworksSession, Refresh, FirewallChanged, AddressCacheChanged,
-                                WiFiListTrigger, WiFiConnect, EffectivePolicy, SESStringToken, DisplayPolicy, TagDataChange, ZmdServersUpdate, ZmdRebootRequest, ERIStatus, FrameworkChange, AssignedNLInfoChanged,
+                                WiFiListTrigger, WiFiConnect, EffectivePolicy, SESStringToken, DisplayPolicy, TagDataChange, ZmdServersUpdate, ZmdRebootRequest, ERIStatus, FrameworkChange, ConfigChange, PassInternalInformation, AssignedNLInfoChanged,
                                 NELocationInfoChange, LocationInfoChange, PostSavedReports, BootNetworkLocationInfo, BootAssignedLocationInfo, RegistryHackAttempt, RegistryChanged, InitializeNetworkEnv,
                                 DisplayDiagFiles, SafeHarborNewList, RSDEncryptionChange, TransitionReturn, HackAttempt, EffectiveSetting, InstallPreChecks, InstallPrep, UninstallPreChecks,
                                 UninstallPrep, USBStoredDeviceChange, MoveFile, NetworkAddressChange, ValidateStore, StoreHasPolicy, CloseMessage, ApplyPolicySet, Action, DALTALIXEvent.Empty, DALTALIXEvent.Unknown,
