@@ -72,6 +72,7 @@ namespace DALTALIX.Event
         /// HandleEvent and Pulse signal it.
         /// </summary>
         private object m_monitor = new Object();
+        private object m_threadCreateLock = new Object();
         /// <summary>
         /// Timeout.Infinite (-1) makes the idle wait last until a pulse arrives. The same value
         /// sets the worker interval, in milliseconds.
@@ -288,9 +289,15 @@ namespace DALTALIX.Event
 
             if( m_thread == null )
             {
-                m_mgr.RegisterEventQ( this );
-                m_thread = new DALTALIXThread( m_name, m_mgr, this, EventQHandler, true, true, false );
-                m_thread.LCat = m_component.LCat;
+                lock( m_threadCreateLock )
+                {
+                    if( m_thread == null )
+                    {
+                        m_mgr.RegisterEventQ( this );
+                        m_thread = new DALTALIXThread( m_name, m_mgr, this, EventQHandler, true, true, false );
+                        m_thread.LCat = m_component.LCat;
+                    }
+                }
             }
 
             if( m_thread != null )
@@ -436,7 +443,7 @@ namespace DALTALIX.Event
                     {
                         if( m_eventQ.Count != 0)
                         {
-                            lastQItem = currentQItem;
+                            lastQItem = currentQItem ?? lastQItem;
                             // For productivity analysis we need to track which event is actually in processing
                             // in the pending queue
                             currentQItem = qCmdPair = m_eventQ.Dequeue();
@@ -563,7 +570,7 @@ namespace DALTALIX.Event
                                 // Example: with MaxSleep 60000 and the last run starting at time
                                 // t, the worker runs on the first pass after t + 60 s. The timed
                                 // Wait makes sure such a pass happens even without events.
-                                if( DateTime.Now > workerLastRunStart.AddMilliseconds( MaxSleep ) )
+                                if( workerLastRunStart == DateTime.MinValue || DateTime.Now > workerLastRunStart.AddMilliseconds( MaxSleep ) )
                                 {
                                     // Stop is read again under the lock, so a stop requested while
                                     // the handler ran skips the worker.
@@ -574,10 +581,14 @@ namespace DALTALIX.Event
                             {
                                 // For productivity analysis we need to track how long it is taking
                                 // for the periodic check is taking
-                                workerLastRunEnd = DateTime.MinValue;
-                                // The MinValue end set just before marks the run as in progress.
-                                // AddQueueStatistics then reports the time elapsed so far.
-                                workerLastRunStart = DateTime.Now;
+                                DateTime start = DateTime.Now;
+                                lock( m_monitor )
+                                {
+                                    workerLastRunEnd = DateTime.MinValue;
+                                    // The MinValue end set just before marks the run as in progress.
+                                    // AddQueueStatistics then reports the time elapsed so far.
+                                    workerLastRunStart = start;
+                                }
                                 // Runs outside the lock, like the handler, so producers are not
                                 // blocked while it works.
                                 m_worker( this );
@@ -590,7 +601,7 @@ namespace DALTALIX.Event
                                     {
                                         workerRegCounter = new RequestCounter( 100, "Worker", String.Empty, String.Empty );
                                     }
-                                    workerRegCounter.AddStat( workerLastRunStart, end );
+                                    workerRegCounter.AddStat( start, end );
                                     // Setting this last will allow another event cycle to happen
                                     workerLastRunEnd = end;
                                 }
@@ -758,6 +769,7 @@ namespace DALTALIX.Event
         private CheckAcceptanceDelegate m_acceptance;
         private WorkerDelegate m_worker;
         private object m_monitor = new Object();
+        private object m_threadCreateLock = new Object();
         private int m_maxSleep = Timeout.Infinite;
 
         public delegate bool CheckAcceptanceDelegate( ReportQThread thread, IEventProducer producer, IEvent eventArg );
@@ -934,8 +946,14 @@ namespace DALTALIX.Event
 
             if( m_thread == null )
             {
-                m_thread = new DALTALIXThread( m_name, m_mgr, this, ReportQHandler, true, true, false );
-                m_thread.LCat = m_component.LCat;
+                lock( m_threadCreateLock )
+                {
+                    if( m_thread == null )
+                    {
+                        m_thread = new DALTALIXThread( m_name, m_mgr, this, ReportQHandler, true, true, false );
+                        m_thread.LCat = m_component.LCat;
+                    }
+                }
             }
 
             if( m_thread != null )
