@@ -116,7 +116,7 @@ namespace DALTALIX.Event
             // as strings: 'a','b'.
             return
                     ShowLevel(level) ?
-                    string.Format("{0}, strings: '{1}'", base.ToString(level), string.Join("','", m_data)) :
+                    string.Format("{0}, strings: '{1}'", base.ToString(level), string.Join("','", m_data ?? new string[0])) :
                     base.ToString(level);
         }
     }
