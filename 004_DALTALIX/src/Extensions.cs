@@ -565,7 +565,29 @@ namespace DALTALIX
         public static byte[] FromBase32ReadableString(this string input)
         {
             // Decodes with the readable alphabet; any character outside it raises FormatException.
-            return FromBase32StringMap(input, base32ReadableMap);
+            // Bits are unpacked in the same little-endian order that ToBase32ReadableString packs them.
+            if (null == input)
+                throw new System.NullReferenceException();
+            input = input.Trim().Trim(new char[] { '=' });
+            byte[] output = new byte[input.Length * 5 / 8];
+            uint buffer = 0;
+            int count = 0;
+            int bytes = 0;
+            foreach (char c in input)
+            {
+                int value = Array.IndexOf(base32ReadableMap, c);
+                if (value < 0)
+                    throw new FormatException("invalid character '" + c + "' in base 32 string");
+                buffer |= (uint)value << count;
+                count += 5;
+                if (count >= 8)
+                {
+                    output[bytes++] = (byte)(buffer & 0xFF);
+                    buffer >>= 8;
+                    count -= 8;
+                }
+            }
+            return output;
         }
         #endregion
 
