@@ -313,8 +313,8 @@ namespace DALTALIX.FDE
         public const int BERR_CMDLINE_ENCRYPTED = -178;                // Script is encrypted
         public const int BERR_CMDLINE_INVALID_CONFIG = -179;           // invalid configuration set
         /// <summary>
-        /// ErrorList has no entry for -180, so ErrorMsg(-180) returns just "0xffffff4c" with no
-        /// name, unlike the other codes in this band.
+        /// ErrorList lists -180 like the other codes in this band, so ErrorMsg(-180) returns
+        /// "0xffffff4c, BERR_REBOOT_REQ - reboot required".
         /// </summary>
         public const int BERR_REBOOT_REQ = -180;                       // reboot required
 
@@ -780,6 +780,7 @@ namespace DALTALIX.FDE
 				new StringTranslation (BERR_CMDLINE_NOMOREARG,			"BERR_CMDLINE_NOMOREARG", "No more argument in this section"),
 				new StringTranslation (BERR_CMDLINE_ENCRYPTED,			"BERR_CMDLINE_ENCRYPTED", "Script is encrypted"),
 				new StringTranslation (BERR_CMDLINE_INVALID_CONFIG,		"BERR_CMDLINE_INVALID_CONFIG", "invalid configuration set"),
+				new StringTranslation (BERR_REBOOT_REQ,					"BERR_REBOOT_REQ", "reboot required"),
 
 				new StringTranslation (BERR_KEY_LENGTH,					"BERR_KEY_LENGTH", "Unsupported key length"),		// Unsupported key length
 				new StringTranslation (BERR_KEY_INVALID,				"BERR_KEY_INVALID", "Unsupported key length"),		// The key does not match the algorithm
@@ -933,7 +934,7 @@ namespace DALTALIX.FDE
 
 			// With an entry the text is hex, name and description, so ErrorMsg(-16) gives
 			// "0xfffffff0, BERR_NOEXIST - BERR_NOEXIST: Non-existent file or resource"; with a
-			// null result it is hex alone, such as "0xffffff4c" for -180. {0:x} writes a negative
+			// null result it is hex alone, such as "0x7b" for 123. {0:x} writes a negative
 			// int as its 32-bit two's-complement form in lowercase with no padding, so 0 becomes
 			// "0x0" and 234 becomes "0xea". Name and description are format arguments, so braces
 			// or %s inside them are copied as they are.
