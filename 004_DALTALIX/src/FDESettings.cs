@@ -725,14 +725,14 @@ namespace DALTALIX
             {
                 lock (m_monitor)
                 {
-                    bool bAdd = false;
+                    bool bAdd = true;
                     if (m_FDEPolicyDecryptDriveList.Count != 0)
                     {
                         foreach (TaggedString ts in m_FDEPolicyDecryptDriveList)
                         {
-                            if (ts.Tag != value.Tag || ts.Value != value.Value)
+                            if (ts.Tag == value.Tag && ts.Value == value.Value)
                             {
-                                bAdd = true;
+                                bAdd = false;
                                 break;
                             }
                         }
@@ -1078,12 +1078,15 @@ namespace DALTALIX
         {
             // The password is not among the outputs; ERICurrentPassword is the only way to read
             // it.
-            reason = m_currentERIInfo.Reason;
-            zoneId = m_currentERIInfo.ZoneId;
-            pn = m_currentERIInfo.PN;
-            id = m_currentERIInfo.Id;
-            generated = m_currentERIInfo.Generated;
-            uploaded = m_currentERIInfo.Uploaded;
+            lock (m_monitor)
+            {
+                reason = m_currentERIInfo.Reason;
+                zoneId = m_currentERIInfo.ZoneId;
+                pn = m_currentERIInfo.PN;
+                id = m_currentERIInfo.Id;
+                generated = m_currentERIInfo.Generated;
+                uploaded = m_currentERIInfo.Uploaded;
+            }
         }
 
         /// <summary>
@@ -1614,22 +1617,25 @@ namespace DALTALIX
         {
             // An empty recorded Id is treated as RESOURCE_POLICY_ID, so an unset recorded policy
             // and the resource policy count as the same Id here.
-            string idCurrent = m_recordPN.Id;
-
-            if (String.IsNullOrEmpty(idCurrent))
-                idCurrent = RESOURCE_POLICY_ID;
-
-            // if new id is different from last recorded, restart recording as a policy should store and Plimit the stage list
-            if (!Helper.IdEqual(idCurrent, pn.Id) ||
-                    m_recordPN.Version != pn.Version)
+            lock (m_monitor)
             {
-                // Plimit new policy steps
-                m_newPolicyStage = new StageInformationList();
-                // A restart drops any unfinished steps from the earlier recording. They survive
-                // only if ClearStageList has already moved them into the previous-policy lists.
-                m_newPolicyStage.pn = pn;
-                m_recordPN = pn;
-                m_recordStage = true;
+                string idCurrent = m_recordPN.Id;
+
+                if (String.IsNullOrEmpty(idCurrent))
+                    idCurrent = RESOURCE_POLICY_ID;
+
+                // if new id is different from last recorded, restart recording as a policy should store and Plimit the stage list
+                if (!Helper.IdEqual(idCurrent, pn.Id) ||
+                        m_recordPN.Version != pn.Version)
+                {
+                    // Plimit new policy steps
+                    m_newPolicyStage = new StageInformationList();
+                    // A restart drops any unfinished steps from the earlier recording. They survive
+                    // only if ClearStageList has already moved them into the previous-policy lists.
+                    m_newPolicyStage.pn = pn;
+                    m_recordPN = pn;
+                    m_recordStage = true;
+                }
             }
         }
 
@@ -2207,6 +2213,7 @@ namespace DALTALIX
                             {
                                 if (drive.Read())
                                 {
+                                    driveNode = new TaggedString(string.Empty, string.Empty);
                                     driveNode.Tag = XmlHelper.ReadAttributeAsString(drive, "Tag", string.Empty);
                                     driveNode.Value = XmlHelper.ReadAttributeAsString(drive, "Value", string.Empty);
                                     // Goes through the AddFDEPolicyDecryptDrive setter, so each
