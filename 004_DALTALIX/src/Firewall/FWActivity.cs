@@ -184,6 +184,7 @@ namespace DALTALIX.Firewall
                 case FWAddressType.zgroup:
                     break;
             }
+            m_rangeSet = null;
         }
 
         /// <summary>
@@ -297,6 +298,7 @@ namespace DALTALIX.Firewall
         /// </summary>
         public void ExpandDNS(int cacheTag)
         {
+            m_rangeSet = null;
             List<FWActivityAddress> hostSet = new List<FWActivityAddress>();
             foreach (FWActivityAddress act in m_dns)
             {
@@ -323,6 +325,7 @@ namespace DALTALIX.Firewall
         /// </summary>
         public void ExpandServers(List<PreferredServer> serverList, Dictionary<string, List<List<string>>> serverCollection, int cacheTag)
         {
+            m_rangeSet = null;
             List<FWActivityAddress> hostSet = new List<FWActivityAddress>();
             // A single results list is shared across all macros, so the second loop resolves the
             // combined output once.
@@ -362,6 +365,7 @@ namespace DALTALIX.Firewall
         /// </summary>
         public void ExpandMacroEnv(I_NIC nic, AdapterEnv env, int cacheTag)
         {
+            m_rangeSet = null;
             List<FWActivityAddress> hostSet = new List<FWActivityAddress>();
             List<FWActivityAddress> results = new List<FWActivityAddress>();
             foreach (FWActivityAddress act in m_macro)
@@ -446,8 +450,8 @@ namespace DALTALIX.Firewall
         private DALTALIX.Set.StringRangeSet m_rangeSet = null;
 
         /// <summary>
-        /// Built lazily from the literal and expanded IPs, then cached until the next real Add
-        /// clears it. When ExcludeList is false, the set holds the listed ranges as they are. When
+        /// Built lazily from the literal and expanded IPs, then cached until the next real Add,
+        /// Remove or Expand call clears it. When ExcludeList is false, the set holds the listed ranges as they are. When
         /// it is true, the set holds the gaps between them, from the family's minimum to its
         /// maximum address.
         /// </summary>
@@ -474,7 +478,7 @@ namespace DALTALIX.Firewall
                         DALTALIX.Set.StringRangeSet origRangeSet = ruleRangeSet;
                         ruleRangeSet = new DALTALIX.Set.StringRangeSet();
 
-                        IPAddress minIp = IPAddress.Parse(((FWActivityRange)origRangeSet.First()).LowAddress.AddressFamily == AddressFamily.InterNetwork ? "0.0.0.1" : "::1");
+                        IPAddress minIp = IPAddress.Parse(!origRangeSet.Any() || ((FWActivityRange)origRangeSet.First()).LowAddress.AddressFamily == AddressFamily.InterNetwork ? "0.0.0.1" : "::1");
                         IPAddress maxIp = IPAddress.Parse(minIp.AddressFamily == AddressFamily.InterNetwork ? "255.255.255.255" : "FFFF:FFFF:FFFF:FFFF:FFFF:FFFF:FFFF:FFFF");
                         foreach (FWActivityRange range in origRangeSet)
                         {
@@ -507,7 +511,8 @@ namespace DALTALIX.Firewall
                             // The next gap starts one address above the current range's end.
                             minIp = range.HighAddress.Increment();
                         }
-                        if (minIp != maxIp)
+                        // After a last range that ends at maxIp, minIp has wrapped to the lowest address.
+                        if (!minIp.Equals(maxIp.Increment()))
                         {
                             ruleRangeSet.Add(new FWActivityRange(new FWActivityAddress{
                                 AddrType = FWAddressType.ip,
