@@ -255,6 +255,7 @@ namespace DALTALIX.Firewall
             rpt.BlockedPacketReason = (uint)XmlHelper.ReadAttributeAsInt(reader, "reason", 0);
 
             m_packet = rpt;
+            m_lastReport = rpt;
         }
 
         public bool Match(DALTALIX.Op.Firewall.TrafficMatch pm)
