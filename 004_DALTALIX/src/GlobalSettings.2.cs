@@ -395,8 +395,11 @@ namespace DALTALIX
         /// </summary>
         public void ClearNewOperationNumber()
         {
-            m_newOperationyNumber = -1;
-            Changed("OperationNumber", true);
+            lock (m_monitor)
+            {
+                m_newOperationyNumber = -1;
+                Changed("OperationNumber", true);
+            }
         }
 
         public int SessionManagement
@@ -643,11 +646,14 @@ namespace DALTALIX
                 return false;
             }
 
-            foreach (TaggedString ts in m_policyUninstallPwdList)
+            lock (m_monitor)
             {
-                if (StringListHelper.InList(filterList, ts.Tag))
+                foreach (TaggedString ts in m_policyUninstallPwdList)
                 {
-                    return true;
+                    if (StringListHelper.InList(filterList, ts.Tag))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -964,11 +970,14 @@ namespace DALTALIX
         public bool PolicyHandlerInstalled(string tag)
         {
             // Matches the tag ignoring case.
-            foreach (string ins in m_policyHandlerList)
+            lock (m_monitor)
             {
-                if (string.Compare(ins, tag, true) == 0)
+                foreach (string ins in m_policyHandlerList)
                 {
-                    return true;
+                    if (string.Compare(ins, tag, true) == 0)
+                    {
+                        return true;
+                    }
                 }
             }
 
