@@ -227,12 +227,14 @@ namespace DALTALIX
 		/// </summary>
 		public void SetComputerIdentity(string domain, string name, string localSID)
 		{
-			bool changedFK = string.Compare(domain, m_computerDomain) != 0
-				|| string.Compare(name, m_computerName) != 0 
-				|| string.Compare(localSID, m_computerLocalSID) != 0;
+			bool changedFK;
 
 			lock (m_monitor)
 			{
+				changedFK = string.Compare(domain, m_computerDomain) != 0
+					|| string.Compare(name, m_computerName) != 0 
+					|| string.Compare(localSID, m_computerLocalSID) != 0;
+
 				m_computerDomain = domain;
 				m_computerName = name;
 				m_computerLocalSID = localSID;
