@@ -1317,8 +1317,8 @@ namespace DALTALIX
                     m_driverBlockList.Add(foundInfo);
 
                     Service.Log.Write(LogSeverity.Debug, this, "Added driver block: {0}, orig: {1}/{2}",
-                        TagList.Find(Helper.FeatureList, (int)foundInfo.Feature),
-                        foundInfo.Owner, foundInfo.Recorded);
+                        TagList.Find(Helper.FeatureList, (int)feature),
+                        owner, DateTime.Now);
                 }
                 else
                 {
