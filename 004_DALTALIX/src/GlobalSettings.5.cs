@@ -228,9 +228,9 @@ namespace DALTALIX
                 if (TestProgress != DALTALIX.Diagnostics.Progress.None)
                 {
                     xmlNode = XmlHelper.AddElement("Testing", null, parentNode);
-                    XmlHelper.AddAttributeAsInt("State", (int)DiagnosticsProgress, xmlNode);
-                    XmlHelper.AddAttributeAsInt(XML_ATTR_COUNT, DiagnosticsCount, xmlNode);
-                    XmlHelper.AddAttributeAsInt(XML_ATTR_MAX_COUNT, DiagnosticsMaxCount, xmlNode);
+                    XmlHelper.AddAttributeAsInt("State", (int)TestProgress, xmlNode);
+                    XmlHelper.AddAttributeAsInt(XML_ATTR_COUNT, TestCount, xmlNode);
+                    XmlHelper.AddAttributeAsInt(XML_ATTR_MAX_COUNT, TestMaxCount, xmlNode);
                 }
 
                 // The Support element exists only with a key; flags alone are not enough to
