@@ -550,6 +550,7 @@ namespace DALTALIX
                     // Location is always added, and CSD with its two protection features is added
                     // only when the local CSD attribute of the general element maps to 1 through
                     // EnabledTagList.
+                    m_configFeatures = new List<DALTALIXFeature>();
                     m_configFeatures.Add(DALTALIXFeature.Location);
                     using (XmlReader xr = XmlHelper.FindElement(xml, XML_GENERAL, out found)) {
                         if (found) {
@@ -615,6 +616,10 @@ namespace DALTALIX
                 
                 // Blocked List
                 if (m_version < (int)ConfigVersion.Version1) {
+                    m_externalBlockList = new List<FeatureRecordInfo>();
+                    m_rebootList = new List<FeatureRecordInfo>();
+                    m_driverBlockList = new List<FeatureRecordInfo>();
+                    m_passedFeatures = new List<FeatureRecordInfo>();
                     List<DALTALIXFeature> blockedFeatures;
                     DateTime blockModTime;
                     DateTime blockSyncTime;
