@@ -687,9 +687,9 @@ namespace DALTALIX
 				bool changed = false;
 				lock (this.m_monitor)
 				{
-					changed = true;
 					if (value != m_LoadId)
 					{
+						changed = true;
 						m_LoadId = value;
 						// Load identity changes are tracked but not flagged to be stored.
 						Changed(XML_ATTR_LOAD_ID, false);
@@ -981,6 +981,7 @@ namespace DALTALIX
 
 		public bool HasPassword(List<string> filterList)
 		{
+			lock (this.m_monitor)
 			{
 				{
 					// Returns true as soon as one password's tag is in filterList.
