@@ -823,7 +823,7 @@ namespace DALTALIX.HDC.Devices
 					d.Driver = sb.ToString();
 					// Uses the driver value to locate a key under the class root through RegHelper
 					// and reads NetCfgInstanceId from it, defaulting to empty.
-					string tmpEnum = RegHelper.GetRegKeyPath(@"HKEY_LOCAL_MACHINE\SYSTEM\ControlSet001\Control\Class", d.Driver);
+					string tmpEnum = RegHelper.GetRegKeyPath(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\Class", d.Driver);
 					string netCfg = RegHelper.GetRegistryString(tmpEnum, "NetCfgInstanceId", String.Empty);
 					d.NetCfgInstanceId = netCfg;
 				}
