@@ -162,7 +162,7 @@ namespace DALTALIX.HDC {
                 while (subtree.Read()) {
                     if (subtree.NodeType == XmlNodeType.Element && subtree.Name == "Rule") {
                         VirtualAdapter va = new VirtualAdapter();
-                        va.ReadXml(reader);
+                        va.ReadXml(subtree);
                         vapList.Add(va);
                     }
                 }
@@ -263,7 +263,7 @@ namespace DALTALIX.HDC {
         /// Combines the name, MAC, FoundAs and UseAs with XOR; Name and MAC must not be null.
         /// </summary>
         public override int GetHashCode() {
-            return this.Name.GetHashCode() ^ this.MAC.GetHashCode() ^ this.FoundAs.GetHashCode() ^ this.UseAs.GetHashCode();
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(this.Name) ^ this.MAC.GetHashCode() ^ this.FoundAs.GetHashCode() ^ this.UseAs.GetHashCode();
         }
 
         public static bool operator ==(VirtualAdapter lhs, VirtualAdapter rhs) {
