@@ -61,12 +61,12 @@ namespace DALTALIX
                 return -1;
             }
 
-            if (vi.ProductPrivatePart > privatePart)
+            if (vi.FilePrivatePart > privatePart)
             {
                 return 1;
             }
 
-            if (vi.ProductPrivatePart < privatePart)
+            if (vi.FilePrivatePart < privatePart)
             {
                 return -1;
             }
