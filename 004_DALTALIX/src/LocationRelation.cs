@@ -259,6 +259,7 @@ namespace DALTALIX
         {
             //  base properties  
             LocationBase.Inherit(iLog, locA, locB, merge );
+            merge.Weight = Math.Max(locA.Weight, locB.Weight);
             //  location relation specifics
             if (locA.Weight > locB.Weight)
             {
