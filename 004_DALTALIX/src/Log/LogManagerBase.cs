@@ -489,7 +489,7 @@ namespace DALTALIX.Log
 
 			try
 			{
-				using (Microsoft.Win32.RegistryKey kLocalKey = registryKeyPath.OpenSubKey(sRegistryKey, true))
+				using (Microsoft.Win32.RegistryKey kLocalKey = registryKeyPath.OpenSubKey(sRegistryKey, false))
 				{
 					if (kLocalKey != null)
 					{
