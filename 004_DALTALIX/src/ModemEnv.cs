@@ -123,6 +123,9 @@ namespace DALTALIX
           // devices are not listed.
           if ( !setupapi.SetupDiGetDeviceInstanceId( hPnp, ref devData, devId, 256, dwSize ) ) break;
 
+          device_mfg.Length = 0;
+          device_name.Length = 0;
+          device_PDOName.Length = 0;
           setupapi.SetupDiGetDeviceRegistryProperty( hPnp, ref devData, (uint) setupapi.SPDRP_MFG, ref uiProp, device_mfg, 64, dwSize );
           setupapi.SetupDiGetDeviceRegistryProperty( hPnp, ref devData, (uint) setupapi.SPDRP_FRIENDLYNAME, ref uiProp, device_name, 256, dwSize );
           setupapi.SetupDiGetDeviceRegistryProperty( hPnp, ref devData, (uint) setupapi.SPDRP_PHYSICAL_DEVICE_OBJECT_NAME, ref uiProp, device_PDOName, 256, dwSize );
@@ -134,6 +137,7 @@ namespace DALTALIX
 
           i++;
         }
+        setupapi.SetupDiDestroyDeviceInfoList( hPnp );
       }
 
       modems = _modems.ToArray();
