@@ -432,7 +432,7 @@ namespace DALTALIX
             }
             else
             {
-              using (XmlReader reader2 = reader.ReadSubtree())
+              using (XmlReader reader2 = reader1.ReadSubtree())
                 reader2.Read();
             }
           }
