@@ -63,7 +63,7 @@ namespace DALTALIX
     /// Bit values ORed together as the value of the DCK_FLAGS key.
     /// </summary>
     public const int DCV_XLATE_STRINGS = 2;
-    public const int DCV_TYPELESS_NAMES = 3;
+    public const int DCV_TYPELESS_NAMES = 4;
     public const int DCV_ASYNC_MODE = 8;
     public const int DCV_CANONICALIZE_NAME = 16;
     public const int DCV_DEREF_BASE_CLASS = 64;
@@ -138,6 +138,7 @@ namespace DALTALIX
         catch ( Exception e )
         {
           BaseExtensions.DoNothing (e);
+          rc = e.HResult;
         }
 
         bLibInit = true;
