@@ -120,7 +120,7 @@ namespace DALTALIX
             public uint Level
             {
                 get { return Value >> 28; }
-                set { Value = ((value & 0x0000000F) << 28) | (Value & 0xFFFFFFF0); }
+                set { Value = ((value & 0x0000000F) << 28) | (Value & 0x0FFFFFFF); }
             }
         }
 
@@ -157,7 +157,7 @@ namespace DALTALIX
             public ulong IfType
             {
                 get { return (Value >> 48) & 0xFFFF; }
-                set { Value = ((value & 0xFFFF) << 48) | (Value & 0xFFFFFFFFFFFF0000); }
+                set { Value = ((value & 0xFFFF) << 48) | (Value & 0x0000FFFFFFFFFFFF); }
             }
         }
 
@@ -409,6 +409,7 @@ namespace DALTALIX
             // Starts from AlwaysConnected. The driver query below can only raise this to true and
             // never lowers it.
             adapter.connected = NetAdapter.AlwaysConnected;
+            bool adjustConnected = false;
 
             // Disabled adapters, and loopback, tunnel and unknown types, skip the driver queries
             // and keep the AlwaysConnected value.
@@ -455,10 +456,9 @@ namespace DALTALIX
                                 {
                                     adapter.connected = true;
                                 }
-                                // Runs before the gateway and DHCP arrays below are refilled, so
-                                // it inspects the arrays the AdapterEnv already held when this
-                                // method was entered.
-                                AdjustConnectedState(adapter, logSource, "GetAdapterEnv");
+                                // Deferred until the gateway and DHCP arrays below are refilled,
+                                // so it inspects the data gathered by this call.
+                                adjustConnected = true;
                                 // A success clears the one-time marker, so the next failure on
                                 // this adapter is logged again.
                                 mIsFirstConnectErrorForVirtualAdapter.Remove(adapter.AdapterName);
@@ -565,6 +565,11 @@ namespace DALTALIX
             mycount = 0;
             adapter.unicastIP = NetAdapter.UnicastAddresses;
 
+            if (adjustConnected)
+            {
+                AdjustConnectedState(adapter, logSource, "GetAdapterEnv");
+            }
+
             adapter.CheckDHCPReady();
         }
 
@@ -625,7 +630,7 @@ namespace DALTALIX
             {
                 Service.Log.Write(LogSeverity.Info, logSource, "{0}: {1} Adapter reported NOT connected, but a valid set of IP information exists. Passing it into Loc/NE calculation for Adapter: {2}/{3}", logPrefix, adapter.eAdapterType, adapter.AdapterDesc, adapter.AdapterId);
                 adapter.connected = true;
-                Service.Log.Write(LogSeverity.Info, logSource, "{0}: {1} Adapter '{1}' Updating ConnectionStatus value on this adapter to show as Connected", logPrefix, adapter.eAdapterType, adapter.AdapterDesc); ;
+                Service.Log.Write(LogSeverity.Info, logSource, "{0}: {1} Adapter '{2}' Updating ConnectionStatus value on this adapter to show as Connected", logPrefix, adapter.eAdapterType, adapter.AdapterDesc); ;
             }
         }
 
@@ -830,7 +835,8 @@ namespace DALTALIX
 
         /// <summary>
         /// For each criterion, tests every address whose family matches the criterion's low address
-        /// and sorts them into matching and non-matching lists. A plain criterion is reported when
+        /// (every address for a criterion without a range, such as a MAC alone) and sorts them
+        /// into matching and non-matching lists. A plain criterion is reported when
         /// at least one address matches. A negated criterion is reported only when none match and
         /// at least one same-family address failed. Reports are copies of the criterion, with the
         /// first qualifying address as primary and the rest as secondary. Addresses of the other
@@ -860,7 +866,7 @@ namespace DALTALIX
 
                 for (int i = 0; i < addrList.Length; i++)
                 {
-                    if (addrList[i].Address.AddressFamily == matchItem.IpRange.LowAddress.AddressFamily)
+                    if (null == matchItem.IpRange || addrList[i].Address.AddressFamily == matchItem.IpRange.LowAddress.AddressFamily)
                     {
                         // Reset for each address, so one address's result cannot carry over into
                         // the next.
@@ -1561,7 +1567,7 @@ namespace DALTALIX
         /// <summary>
         /// Writes one Adapter element per definition under a new TCNetworkAdapterDefinitionArray
         /// element, using the attribute names the reader looks for; HardwareType holds the
-        /// adapterType enum name. For an empty list nothing is written, not even the array element.
+        /// type name the reader recognises. For an empty list nothing is written, not even the array element.
         /// </summary>
         public static void AddXml(List<NetworkAdapterDefinitionSettingsNIC> nicDefinitions, XmlNode parentNode)
         {
@@ -1576,8 +1582,20 @@ namespace DALTALIX
                     XmlHelper.AddAttribute("Name", adapter.Name, newNode);
                     XmlHelper.AddAttribute("Desc", adapter.FriendlyName, newNode);
                     XmlHelper.AddAttribute("MAC", adapter.MACStr, newNode);
-                    XmlHelper.AddAttribute("HardwareType", adapter.AdapterType.ToString(), newNode);
+                    XmlHelper.AddAttribute("HardwareType", HardwareTypeName(adapter.AdapterType), newNode);
                 }
+            }
+        }
+
+        private static string HardwareTypeName(adapterType type)
+        {
+            switch (type)
+            {
+                case adapterType.wired: return "Wired";
+                case adapterType.wireless: return "Wireless";
+                case adapterType.modem: return "Modem";
+                case adapterType.virtualAdapter: return "Virtual";
+                default: return type.ToString();
             }
         }
 
