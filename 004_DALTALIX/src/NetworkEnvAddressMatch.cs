@@ -217,6 +217,7 @@ namespace DALTALIX
                 match.weight = XmlHelper.ReadAttributeAsInt( reader, "Weight", 1 );
                 match.Source = (AddressSource)XmlHelper.ReadAttributeAsTag( reader, NetworkEnvironmentPolicy.InfoSourceTags, "Source", (int)AddressSource.Static );
                 match.originalAddress = XmlHelper.ReadAttributeAsString( reader, "Original", string.Empty );
+                match.adapterId = XmlHelper.ReadAttributeAsString( reader, "AdapterID", string.Empty );
                 if ( string.IsNullOrEmpty( ipString ) )
                 {
                   match.addr = ipString;
@@ -236,6 +237,16 @@ namespace DALTALIX
                 else
                 {
                   match.mac = PhysicalAddress.None;
+                }
+                while ( matchReader.Read() )
+                {
+                  if ( matchReader.NodeType == XmlNodeType.Element )
+                  {
+                    if ( matchReader.Name == "MatchList" )
+                      match.PrimaryMatchingValue = ReadXml( matchReader );
+                    else if ( matchReader.Name == "SecondaryMatchList" )
+                      match.SecondaryMatchingValue = ReadXml( matchReader );
+                  }
                 }
                 list.Add( match );
               }
