@@ -342,6 +342,7 @@ namespace DALTALIX
             envPolicy.DateModified = this.DateModified;
 			envPolicy.RSSIMinimum = this.RSSIMinimum;
 			envPolicy.RSSIDelta = this.RSSIDelta;
+			envPolicy.AdditionalWeight = this.AdditionalWeight;
 
             // Passed by ref through every ExpandDNSNames call, so it collects whether any of the
             // expanded lists asked for DNS as a source.
