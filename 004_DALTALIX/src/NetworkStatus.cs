@@ -55,7 +55,7 @@ namespace DALTALIX
 
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return (HasWired ? 1 : 0) | (HasWireless ? 2 : 0) | (HasModem ? 4 : 0) | (HasVirtual ? 8 : 0);
     }
 
     public override string ToString()
