@@ -237,8 +237,10 @@ namespace Novell.DirectoryServices
             string attrValue)
         {
             _attrType = attrType;
+            attrValue = attrValue.TrimStart(delims.DN_SPACE_CHARS.ToCharArray());
 
             System.Text.StringBuilder b = new System.Text.StringBuilder();
+            int keep = 0;
 
             for (int i = 0; i < attrValue.Length; i++)
             {
@@ -264,16 +266,16 @@ namespace Novell.DirectoryServices
                         b.Append(attrValue[i]);
                     }
 
+                    keep = b.Length;
                     continue;
                 }
 
                 b.Append(c);
             }
 
-            _attrValue = b.ToString();
+            _attrValue = b.ToString(0, keep) + b.ToString(keep, b.Length - keep).TrimEnd(delims.DN_SPACE_CHARS.ToCharArray());
 
             _attrType = _attrType.Trim(delims.DN_SPACE_CHARS.ToCharArray());
-            _attrValue = _attrValue.Trim(delims.DN_SPACE_CHARS.ToCharArray());
         }
 
         /// <summary>
@@ -645,7 +647,7 @@ namespace Novell.DirectoryServices
                                 if (retVal)
                                 {
                                     if (rdns != null)
-                                        val = new string(p, start, next - start);
+                                        val = new string(p, start + 1, next - start - 2);
 
                                     state = DistinguishedName.END_AVA;
                                 }
@@ -778,7 +780,7 @@ namespace Novell.DirectoryServices
                 while (p[next] == delims.DN_SPACE)
                     next++;
 
-                if (delims.IsSepChar(p[next]))
+                if (next >= end || delims.IsSepChar(p[next]))
                     break;
 
                 if (p[next] == delims.DN_ESCAPE)
@@ -819,10 +821,16 @@ namespace Novell.DirectoryServices
         private static unsafe bool ParseValueQuotedString(IDelimSet delims, char* p, int end, ref int next)
         {
             bool retVal = true;
-            for (; retVal && next < end; next++)
+            for (; retVal; next++)
             {
                 while (p[next] == delims.DN_SPACE)
                     next++;
+
+                if (next >= end)
+                {
+                    retVal = false;
+                    break;
+                }
 
                 if (p[next] == delims.DN_QUOTE)
                 {
