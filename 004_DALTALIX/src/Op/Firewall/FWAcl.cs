@@ -247,6 +247,16 @@ namespace DALTALIX.Op.Firewall
                                 }
                             }// tree
                         } // if (tree.Name == "PortList")
+                        else if (tree.Name == "Port")
+                        {
+                            using (XmlReader portTree = tree.ReadSubtree())
+                            {
+                                portTree.Read();
+                                var readPort = new FWPort();
+                                readPort.ReadXml(portTree);
+                                AddPortRange(readPort);
+                            }
+                        }
                         else
                         {
                             // eat sub nodes
@@ -398,10 +408,13 @@ namespace DALTALIX.Op.Firewall
             // ports \ and behaviors to apply the resulting acl with
             if (acl1.Behavior != acl2.Behavior)
             {
-                // Example: acl1 trusted with acl2 portDefined gives a trusted result. acl1
-                // portDefined with acl2 nottrusted falls to the else branch, which merges both
-                // port lists and leaves Behavior notset.
-                if (acl1.Behavior == FWAclBehavior.trusted || acl1.Behavior == FWAclBehavior.nottrusted)
+                // Example: acl1 trusted with acl2 portDefined gives a trusted result. If either
+                // acl is nottrusted the result is nottrusted.
+                if (acl1.Behavior == FWAclBehavior.nottrusted || acl2.Behavior == FWAclBehavior.nottrusted)
+                {
+                    result.Behavior = FWAclBehavior.nottrusted;
+                }
+                else if (acl1.Behavior == FWAclBehavior.trusted)
                 {
                     // take the behavior of the first one
                     result.Behavior = acl1.Behavior;
