@@ -402,7 +402,7 @@ namespace DALTALIX.Op.Firewall
         /// <summary>
         /// Builds a new list by walking each protocol's set in order, with startPoint tracking one
         /// past the end of the previous range. A range that does not begin at startPoint yields a
-        /// clone whose start is startPoint and whose end is that range's end minus one. Whatever
+        /// clone whose start is startPoint and whose end is that range's start minus one. Whatever
         /// lies past the last range becomes a closed range up to the protocol's maximum. The result
         /// starts from its own defaults and keeps this list's IncludeEtherPorts.
         /// </summary>
@@ -428,15 +428,15 @@ namespace DALTALIX.Op.Firewall
                         // as it was.
                         var portInvert = (FWPort)port.Clone();
                         portInvert.PortStart = (ushort)(startPoint);
-                        portInvert.PortEnd = (ushort)(port.PortEnd - 1);
+                        portInvert.PortEnd = (ushort)(port.PortStart - 1);
                         inverted.AddPort(portInvert);
                     }
                     startPoint = port.PortEnd + 1;
                 }
 
                 // The tail is closed and runs from startPoint to 65535. A last range ending at
-                // 65534 leaves startPoint at 65535, which this strict comparison also skips.
-                if (startPoint < UInt16.MaxValue)
+                // 65534 leaves startPoint at 65535, which still gets a one-port tail.
+                if (startPoint <= UInt16.MaxValue)
                 {
                     FWPort portInvert = new FWPort(String.Empty, FWPortType.ether, FWBehavior.closed,
                                                    (ushort)(startPoint), UInt16.MaxValue);
@@ -455,14 +455,14 @@ namespace DALTALIX.Op.Firewall
                 {
                     var portInvert = (FWPort)port.Clone();
                     portInvert.PortStart = (ushort)(startPoint);
-                    portInvert.PortEnd = (ushort)(port.PortEnd - 1);
+                    portInvert.PortEnd = (ushort)(port.PortStart - 1);
                     inverted.AddPort(portInvert);
                 }
                 startPoint = port.PortEnd + 1;
             }
 
             // For ip the upper bound is 255, matching the ip default range.
-            if (startPoint < 255)
+            if (startPoint <= 255)
             {
                 FWPort port = new FWPort(String.Empty, FWPortType.ip, FWBehavior.closed,
                                          (ushort)(startPoint), 255);
@@ -478,13 +478,13 @@ namespace DALTALIX.Op.Firewall
                 {
                     var portInvert = (FWPort)port.Clone();
                     portInvert.PortStart = (ushort)(startPoint);
-                    portInvert.PortEnd = (ushort)(port.PortEnd - 1);
+                    portInvert.PortEnd = (ushort)(port.PortStart - 1);
                     inverted.AddPort(portInvert);
                 }
                 startPoint = port.PortEnd + 1;
             }
 
-            if (startPoint < UInt16.MaxValue)
+            if (startPoint <= UInt16.MaxValue)
             {
                 FWPort port = new FWPort(String.Empty, FWPortType.tcp, FWBehavior.closed,
                                          (ushort)(startPoint), UInt16.MaxValue);
@@ -500,14 +500,14 @@ namespace DALTALIX.Op.Firewall
                 {
                     var portInvert = (FWPort)port.Clone();
                     portInvert.PortStart = (ushort)(startPoint);
-                    portInvert.PortEnd = (ushort)(port.PortEnd - 1);
+                    portInvert.PortEnd = (ushort)(port.PortStart - 1);
                     inverted.AddPort(portInvert);
                 }
                 startPoint = port.PortEnd + 1;
             }
 
             // udp gets the same closed tail up to 65535 as tcp.
-            if (startPoint < UInt16.MaxValue)
+            if (startPoint <= UInt16.MaxValue)
             {
                 FWPort port = new FWPort(String.Empty, FWPortType.udp, FWBehavior.closed,
                                          (ushort)(startPoint), UInt16.MaxValue);
