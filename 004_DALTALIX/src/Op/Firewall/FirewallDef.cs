@@ -450,8 +450,8 @@ namespace DALTALIX.Op.Firewall
                     {
                         FWPort serverport = (FWPort)port.Clone();
                         serverport.SetArrayOrder(fwAcl.PN, ref portOrder);
-                        port.AclOrder = fwAcl.ArrayOrder;
-                        fwAcl.AddPortRange(port);
+                        serverport.AclOrder = fwAcl.ArrayOrder;
+                        fwAcl.AddPortRange(serverport);
                     }
                 }
                 expandedList.Add(fwAcl);
@@ -474,8 +474,8 @@ namespace DALTALIX.Op.Firewall
                     {
                         FWPort serverport = (FWPort)port.Clone();
                         serverport.SetArrayOrder(fwAcl.PN, ref portOrder);
-                        port.AclOrder = fwAcl.ArrayOrder;
-                        fwAcl.AddPortRange(port);
+                        serverport.AclOrder = fwAcl.ArrayOrder;
+                        fwAcl.AddPortRange(serverport);
                     }
                 }
                 expandedList.Add(fwAcl);
