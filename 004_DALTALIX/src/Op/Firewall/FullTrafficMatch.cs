@@ -126,6 +126,7 @@ namespace DALTALIX.Op.Firewall
          IPProtocol = XmlHelper.ReadAttributeAsInt(reader, "IPProtocol", -1);
          SrcPort = XmlHelper.ReadAttributeAsInt(reader, "SrcPort", -1);
          DestPort = XmlHelper.ReadAttributeAsInt(reader, "DestPort", -1);
+         tsReceive = XmlHelper.ReadAttributeAsTSBool(reader, "Receive", TriStateBool.inherit);
          // A missing Within becomes 3600, the same value the constructor sets.
          within = XmlHelper.ReadAttributeAsInt(reader, "Within", 1 * 60 * 60);
       }
