@@ -35,7 +35,7 @@ namespace DALTALIX.Op.Firewall
       public TaggedAclList()
       {
          Tag     = string.Empty;
-         AclList = null;
+         AclList = new FWAclList();
       }
 
       public string Tag { get; set; }
