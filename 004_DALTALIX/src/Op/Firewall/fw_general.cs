@@ -112,11 +112,13 @@ namespace DALTALIX.Op.Firewall {
 		}
 
 		public static FWBehavior FWBehaviorMostRestrictiveWinner(FWBehavior behaviorA, FWBehavior behaviorB) {
-			// Closed from either side takes priority, then stateful from either side.
+			// Closed from either side takes priority, then stateful, then open from either side.
 			if (behaviorA == FWBehavior.closed || behaviorB == FWBehavior.closed) {
 				return FWBehavior.closed;
 			} else if (behaviorA == FWBehavior.stateful || behaviorB == FWBehavior.stateful) {
 				return FWBehavior.stateful;
+			} else if (behaviorA == FWBehavior.open || behaviorB == FWBehavior.open) {
+				return FWBehavior.open;
 			} else {
 				return FWBehavior.closed;
 			}
