@@ -297,7 +297,8 @@ namespace DALTALIX.Op
         /// <summary>
         /// An empty list does nothing and returns SUCCESS. Otherwise the stored rules are read, the
         /// new ones appended and the whole document rewritten, and since Write goes through AddXml
-        /// every rule, old or new, takes the given feature.
+        /// every rule, old or new, takes the given feature. A failed read returns its code and
+        /// leaves the stored document as it was.
         /// </summary>
         public static int AddToTransferDoc(List<PnPRule> list, DALTALIXFeature feature)
 		{
@@ -307,7 +308,9 @@ namespace DALTALIX.Op
                 lock (g_transferLock)
 				{
                     List<PnPRule> temporyList = new List<PnPRule>();
-                    ReadTransferList(temporyList);
+                    ret = ReadTransferList(temporyList);
+                    if (ret != ErrorCode.SUCCESS)
+                        return ret;
                     temporyList.AddRange(list);
                     ret = Write(temporyList, feature);
 				}
