@@ -47,11 +47,13 @@ namespace DALTALIX.Op {
 
 		public static object Find(int tag, int clientContext) {
 			string key = RuleMapItem.Key(tag, clientContext);
-			RuleMapItem item = g_map[key];
-			if (item == null) {
-				return null;
+			lock (g_lock) {
+				RuleMapItem item = g_map[key];
+				if (item == null) {
+					return null;
+				}
+				return item.Data;
 			}
-			return item.Data;
 		}
 
 		public static void Clear(int tag) {
