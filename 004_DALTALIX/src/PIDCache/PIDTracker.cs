@@ -841,12 +841,15 @@ namespace DALTALIX.PIDCache
 
             set
             {
-                m_lastAccess = DateTime.Now;
-                if (m_hits == 0)
+                lock (m_monitor)
                 {
-                    m_firstAccess = m_lastAccess;
+                    m_lastAccess = DateTime.Now;
+                    if (m_hits == 0)
+                    {
+                        m_firstAccess = m_lastAccess;
+                    }
+                    m_hits = value;
                 }
-                m_hits = value;
             }
         }
 
