@@ -86,6 +86,7 @@ namespace DALTALIX
 			PolicyExpireTime=source.PolicyExpireTime;
 			IncludeDefaultPolicy=source.IncludeDefaultPolicy;
 			InheritFromHierarchy=source.InheritFromHierarchy;
+			InheritUpdateMessages=source.InheritUpdateMessages;
 			ApplyAsDefaultPolicy=source.ApplyAsDefaultPolicy;
 			ConflictResolution = source.ConflictResolution;
 			PolicyType = source.PolicyType;
