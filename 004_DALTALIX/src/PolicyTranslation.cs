@@ -234,8 +234,8 @@ namespace DALTALIX {
 				}
 			}
 
-			string doc = networkAdapterDefinitionDoc.Replace( "%%ID%%", id )
-				.Replace( "%%VERSION%%", version ).Replace( "%%NAME%%", name )
+			string doc = networkAdapterDefinitionDoc.Replace( "%%ID%%", System.Security.SecurityElement.Escape( id ) )
+				.Replace( "%%VERSION%%", System.Security.SecurityElement.Escape( version ) ).Replace( "%%NAME%%", System.Security.SecurityElement.Escape( name ) )
 				.Replace( "%%TIMESTAMP%%", ts )
 				.Replace( "%%NETWORK_ADAPTER_DEFINTION_LIST%%", networkAdapterDefinitionList );
 			XmlDocument x = new XmlDocument();
@@ -298,8 +298,8 @@ namespace DALTALIX {
 			// XmlConvert.ToString gives lowercase true or false, the form XML Schema booleans use;
 			// one timestamp fills DateCreated, DateModified and, without a source version,
 			// Version.
-			string doc = securityDoc.Replace( "%%ID%%", id )
-				.Replace( "%%VERSION%%", version ).Replace( "%%NAME%%", name )
+			string doc = securityDoc.Replace( "%%ID%%", System.Security.SecurityElement.Escape( id ) )
+				.Replace( "%%VERSION%%", System.Security.SecurityElement.Escape( version ) ).Replace( "%%NAME%%", System.Security.SecurityElement.Escape( name ) )
 				.Replace( "%%TIMESTAMP%%", ts )
 				.Replace( "%%CSD%%", System.Xml.XmlConvert.ToString( doCSD ) )
 				.Replace( "%%NOTIFYICON%%", System.Xml.XmlConvert.ToString( showIcon ) )
@@ -471,8 +471,8 @@ namespace DALTALIX {
 				}
 			}
 
-			string doc = fileProtectDoc.Replace( "%%ID%%", id )
-				.Replace( "%%VERSION%%", version ).Replace( "%%NAME%%", name )
+			string doc = fileProtectDoc.Replace( "%%ID%%", System.Security.SecurityElement.Escape( id ) )
+				.Replace( "%%VERSION%%", System.Security.SecurityElement.Escape( version ) ).Replace( "%%NAME%%", System.Security.SecurityElement.Escape( name ) )
 				.Replace( "%%TIMESTAMP%%", ts )
 				.Replace( "%%PROTECTION_LIST%%", protectionList )
 				.Replace( "%%PROCESS_LIST%%", processList );
@@ -515,8 +515,8 @@ namespace DALTALIX {
 				}
 			}
 
-			string doc = regProtectDoc.Replace( "%%ID%%", id )
-				.Replace( "%%VERSION%%", version ).Replace( "%%NAME%%", name )
+			string doc = regProtectDoc.Replace( "%%ID%%", System.Security.SecurityElement.Escape( id ) )
+				.Replace( "%%VERSION%%", System.Security.SecurityElement.Escape( version ) ).Replace( "%%NAME%%", System.Security.SecurityElement.Escape( name ) )
 				.Replace( "%%TIMESTAMP%%", ts )
 				.Replace( "%%REG_KEY_LIST%%", regKeyList );
 			XmlDocument x = new XmlDocument();
