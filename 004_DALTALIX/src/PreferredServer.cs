@@ -168,7 +168,7 @@ namespace DALTALIX
                                 else if (nreader.Name == "PortList")
                                 {
                                     FWPortList portlist = new FWPortList(false);
-                                    FWPortList.XmlInnerRead(reader, out portlist);
+                                    FWPortList.XmlInnerRead(nreader, out portlist);
                                     PortList = portlist;
                                 }
                             }
@@ -371,7 +371,7 @@ namespace DALTALIX
                     switch (serviceReader.NodeType)
                     {
                         case XmlNodeType.Element:
-                            using (XmlReader nreader = reader.ReadSubtree())
+                            using (XmlReader nreader = serviceReader.ReadSubtree())
                             {
                                 nreader.Read();
                                 if (serviceReader.Name == "Server")
