@@ -23,6 +23,10 @@ namespace DALTALIX.Primitives {
             // Pinning stops the garbage collector from moving the array while PtrToStructure reads
             // from its address. The array should hold at least Marshal.SizeOf(overlayType) bytes,
             // because that many are read from its start.
+            int size = Marshal.SizeOf(overlayType);
+            if (rawData.Length < size) {
+                throw new ArgumentOutOfRangeException($"Source too small, rawData.Length {rawData.Length} < size {size}");
+            }
             var handle = GCHandle.Alloc( rawData , GCHandleType.Pinned );
             try {
                 mRawData = Marshal.PtrToStructure( handle.AddrOfPinnedObject() , overlayType );
