@@ -203,7 +203,7 @@ namespace DALTALIX.Primitives {
                 );
                 // Boot time is now minus the milliseconds since start, so 3,600,000 ticks gives a
                 // time one hour ago.
-                BootTime = DateTime.Now.AddMilliseconds(-Environment.TickCount);
+                BootTime = DateTime.Now.AddMilliseconds(-(double)unchecked((uint)Environment.TickCount));
                 Trace.WriteLine(
                     new LogEventArgs {
                         Severity = LogSeverity.Debug,
@@ -353,8 +353,10 @@ namespace DALTALIX.Primitives {
 
                         // Records that match the query but neither provider and ID pair are
                         // skipped.
+                        record.Dispose();
                         record = logReader.ReadEvent();
                     }
+                    record?.Dispose();
                 }
         }
 
@@ -413,7 +415,7 @@ namespace DALTALIX.Primitives {
             public const EditionID WinVista = EditionID.WinVista;
         }
 
-        private static string[] EditionNames = { "None", "Windows NT 3.51", "Windows NT 4.0", "Windows NT 4.0 Server", "Windows 2000", "Windows XP", "Windows Server 2003", "Windows Home Server", "Windows Home Server 2003 R2", "Windows Vista", "Windows Server 2008", "Windows 7", "Windows Server 2008 R2", "Windows 8", "Windows Server 2012", "Windows 8.1", "Windows Server 2012 R2", "Windows 10", "Windows 10 Server", };
+        private static string[] EditionNames = { "None", "Windows NT 3.51", "Windows NT 4.0", "Windows NT 4.0 Server", "Windows 2000", "Windows XP", "Windows Server 2003", "Windows Home Server", "Windows Server 2003 R2", "Windows Vista", "Windows Server 2008", "Windows 7", "Windows Server 2008 R2", "Windows 8", "Windows Server 2012", "Windows 8.1", "Windows Server 2012 R2", "Windows 10", "Windows 10 Server", };
 
         #endregion
 
@@ -442,7 +444,7 @@ namespace DALTALIX.Primitives {
             // Uses the same edition split as the boot time calculation, so GetUpTicks and BootTime
             // read the same counter.
             if (Edition <= EditionID.WinServer2003R2) {
-                return Environment.TickCount;
+                return unchecked((uint)Environment.TickCount);
             }
             return GetTickCount64();
         }
