@@ -111,7 +111,7 @@ namespace DALTALIX.Primitives {
             if (copySize < 1) {
                 throw new ArgumentOutOfRangeException($"Arguments out of range: objEnd {objEnd} <- objStart {objStart}");
             }
-            if (copySize > objSize) {
+            if (copySize > objSize || objEnd > objSize) {
                 throw new ArgumentOutOfRangeException($"Arguments out of range: source object too small: objSize {objSize}, copySize {copySize}");
             }
             if (objStart >= objSize) {
@@ -165,7 +165,7 @@ namespace DALTALIX.Primitives {
             if (dest.Length < (end - start)) {
                 throw new ArgumentOutOfRangeException($"Buffer too small, dest.Length {dest.Length} < end {end} - start {start}");
             }
-            if (Size < (end - start)) {
+            if (Size < (end - start) || end > Size) {
                 throw new ArgumentOutOfRangeException($"Source too small, Size {Size} < end {end} - start {start}");
             }
 
@@ -190,7 +190,7 @@ namespace DALTALIX.Primitives {
             if (src.Length < (end - start)) {
                 throw new ArgumentOutOfRangeException($"Source too small, src.Length {src.Length} < end {end} - start {start}");
             }
-            if (Size < (end - start)) {
+            if (Size < (end - start) || end > Size) {
                 throw new ArgumentOutOfRangeException($"Buffer too small, Size {Size} < end {end} - start {start}");
             }
 
@@ -226,7 +226,7 @@ namespace DALTALIX.Primitives {
 
             byte* dataPtr = (byte*)((IntPtr)m_buffer).ToPointer() + offset;
             for (int iLoop = 0; iLoop < (srcEnd - srcStart); iLoop++) {
-                *dataPtr++ = src[iLoop];
+                *dataPtr++ = src[srcStart + iLoop];
             }
         }
 
@@ -355,11 +355,14 @@ namespace DALTALIX.Primitives {
             // arrives as 1024, 1024 and 452 bytes.
             byte[] buffer = new byte[1024];
             // The block size comes from stream.Length, so the stream must support Length. It is
-            // read from its current position until memOffset reaches that length.
+            // read from its current position until memOffset reaches that length or the stream ends.
             memory = new UnmanagedMemory((int)stream.Length);
             int memOffset = 0;
             while (memOffset < stream.Length) {
                 int read = stream.Read(buffer, 0, buffer.Length);
+                if (read <= 0) {
+                    break;
+                }
                 // The read count, not the chunk size, is passed, so a short final read writes only
                 // the bytes it filled.
                 memory.SetBuf(buffer, read, memOffset);
