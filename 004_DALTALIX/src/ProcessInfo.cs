@@ -553,7 +553,8 @@ namespace DALTALIX
                     // Maps are matched by case-insensitive prefix, and the first match wins.
                     foreach (PathMap map in pathMapCache)
                     {
-                        if (fqPath.StartsWith(map.DevicePrefix, StringComparison.InvariantCultureIgnoreCase))
+                        if (fqPath.StartsWith(map.DevicePrefix, StringComparison.InvariantCultureIgnoreCase)
+                            && (fqPath.Length == map.DevicePrefix.Length || fqPath[map.DevicePrefix.Length] == '\\'))
                         {
                             // With RootPath C:, DevicePrefix \Device\HarddiskVolume2 and
                             // DevicePrefixCnt 3, the parts from index 3 on are appended: C:\ plus
