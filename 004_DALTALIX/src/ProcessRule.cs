@@ -163,7 +163,7 @@ namespace DALTALIX
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return (RuleId ?? String.Empty).GetHashCode() ^ (Name ?? String.Empty).GetHashCode();
 		}
 
 		public object Clone()
@@ -313,7 +313,7 @@ namespace DALTALIX
 					}
 					else
 					{
-						using (var unknown = reader.ReadSubtree())
+						using (var unknown = rule.ReadSubtree())
 						{
 							// read and discard
 							unknown.Read();
