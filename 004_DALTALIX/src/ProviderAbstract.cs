@@ -190,11 +190,11 @@ namespace DALTALIX
                         m_curSet = m_nextSet;
                         Service.Log.Write(LogSeverity.Info, this, "Process New policy");
 
-                        // If a worker thread already exists, no second one is started, although
+                        // If a worker thread is still running, no second one is started, although
                         // m_curSet and the stored apply event have already been replaced above.
                         if (ForkThread)
                         {
-                            if (m_PolicyThread != null)
+                            if (m_PolicyThread != null && m_PolicyThread.IsAlive)
                             {
                                 // Dang, can't do it now!
                                 return;
