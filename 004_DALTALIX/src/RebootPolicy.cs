@@ -2,7 +2,7 @@
  * Holds one reboot or shutdown policy and converts it to and from a Control XML element, taking
  * style names from a shared tag table. ReadList walks a RebootControlList and builds one policy
  * for each Control element it reaches. AddXml writes one element back and leaves out CustomMsg
- * when it is empty and Within for every style but RebootWithTimer.
+ * when it is empty and Within for every style but RebootWithTimer and ShutdownWithTimer.
  */
 using System;
 using System.Collections.Generic;
@@ -77,7 +77,7 @@ public class RebootPolicy
         // becomes empty and a missing Within becomes 0.
         if (!String.IsNullOrEmpty(CustMsgId))
             XmlHelper.AddAttribute("CustomMsg", CustMsgId, node);
-        if (Style == RebootStyle.RebootWithTimer)
+        if (Style == RebootStyle.RebootWithTimer || Style == RebootStyle.ShutdownWithTimer)
             XmlHelper.AddAttributeAsInt("Within", WithIn, node);
         return node;
     }
