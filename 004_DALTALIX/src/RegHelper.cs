@@ -236,11 +236,11 @@ namespace DALTALIX
           {
             // Truncated to whole seconds; e.g. 2.9 seconds gives 2.
             var interval = (ulong)(time - Last).TotalSeconds;  // # seconds from last access to current access
-            // Up to 100 prior accesses, the average is rebuilt from the prior count with integer
-            // division; e.g. prior Count 4, Avg 10, interval 6: (4*10+6)/4 = 11.
+            // Up to 100 prior accesses, the average is rebuilt from the prior interval count with
+            // integer division; e.g. prior Count 4, Avg 10, interval 6: (3*10+6)/4 = 9.
             if ( this.Count < 101 )
             {
-              var avg0ane1 = this.Count * this.Avg + interval; // Convert current average back to source values and add new interval
+              var avg0ane1 = (this.Count - 1) * this.Avg + interval; // Convert current average back to source values and add new interval
               this.Avg = avg0ane1 / this.Count;                // New count <= 100 Average
             }
             else
@@ -311,7 +311,8 @@ namespace DALTALIX
       {
         public int GetHashCode(AccessCounter ec)
         {
-          return ec.ThreadId.GetHashCode() ^ ec.Operation.GetHashCode() ^ ec.SubValue.GetHashCode() ^ ec.Path.GetHashCode() ^ ec.Kind.GetHashCode();
+          var ci = StringComparer.CurrentCultureIgnoreCase;
+          return ec.ThreadId.GetHashCode() ^ ci.GetHashCode(ec.Operation) ^ ci.GetHashCode(ec.SubValue) ^ ci.GetHashCode(ec.Path) ^ ec.Kind.GetHashCode();
         }
 
         public bool Equals(AccessCounter ecA, AccessCounter ecB)
