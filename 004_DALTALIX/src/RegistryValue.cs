@@ -148,7 +148,7 @@ namespace DALTALIX
             NotifyCnt = source.NotifyCnt;
             m_initComplete = source.m_initComplete;
             InitValue = source.InitValue;
-            OrigValue = source.OrigValue;
+            m_origValue = source.m_origValue;
         }
 
         public object Clone()
@@ -412,7 +412,7 @@ namespace DALTALIX
                     if (!string.IsNullOrEmpty(result))
                     {
                         retVal = retVal.Remove(valueStart, OrigValue.Length);
-                        retVal = retVal.Insert(valueStart, result);
+                        retVal = retVal.Insert(valueStart, XmlEscape(result));
                     }
                     return retVal;
                 }
@@ -480,7 +480,7 @@ namespace DALTALIX
             lr = RegHelper.GetRegistryInt(KBase, Name, 0, out registryValueExists);
             if (!registryValueExists || !valuePresent || lr != val)
             {
-                if (Protect)
+                if (Protect && valuePresent)
                 {
                     RegHelper.SetRegistryInt(KBase, Name, val);
                 }
@@ -501,7 +501,7 @@ namespace DALTALIX
             lr = RegHelper.GetRegistryLong(KBase, Name, 0, out registryValueExists);
             if (!registryValueExists || !valuePresent || lr != val)
             {
-                if (Protect)
+                if (Protect && valuePresent)
                 {
                     RegHelper.SetRegistryLong(KBase, Name, val);
                 }
@@ -1216,7 +1216,7 @@ namespace DALTALIX
             XmlHelper.AddAttributeAsBool("Deleted", deleted, elem);
             if (reportHack)
             {
-                Audit.RecordSecurityEvent(producer, ReportCat.SecurityEventsFiles,
+                Audit.RecordSecurityEvent(producer, ReportCat.SecurityEventsRegistry,
                     ReportEvents.SECURITY_REGISTRY_PROTECTION_RPT, "SelfDefense", "Registry",
                     "Deleted", null, KBase + "/" + Name);
                 XmlEvent e3 = new XmlEvent(101, eSensitivity.Info,
@@ -1637,9 +1637,8 @@ namespace DALTALIX
                 }
                 else if (val.Type == "REG_QWORD")
                 {
-                    int regValuePresenet = 1;
                     long vv = RegHelper.GetRegistryLong(val.KBase, val.Name, 0, out regValPresent);
-                    if (regValuePresenet != 0)
+                    if (regValPresent)
                     {
                         result = Convert.ToString(vv);
                     }
