@@ -609,7 +609,7 @@ namespace DALTALIX.Reporting
 										// marked enabled. Features are appended, not replaced.
 										DALTALIXFeature feature = (DALTALIXFeature)XmlHelper.ReadAttributeAsTag(subReader, Helper.FeatureList, "Type", (int)DALTALIXFeature.Count);
 										bool enabled;
-										enabled = XmlHelper.ReadAttributeAsBool(reader, "Enable", false);
+										enabled = XmlHelper.ReadAttributeAsBool(subReader, "Enable", false);
 										if (feature != DALTALIXFeature.Count && enabled)
 											Features.Add(feature);
 									}
