@@ -168,6 +168,7 @@ namespace DALTALIX
             this.m_count = source.Count;
             this.First = source.First;
             this.Last = source.Last;
+            this.LastTime = source.LastTime;
             this.AverageOver = source.AverageOver;
             this.MaxTime = source.MaxTime;
             this.MaxAt = source.MaxAt;
@@ -519,6 +520,7 @@ namespace DALTALIX
             this.Count = source.Count;
             this.First = source.First;
             this.Last = source.Last;
+            this.LastTime = source.LastTime;
             this.AvgTime = source.AvgTime;
             this.AvgTime10 = source.AvgTime10;
         }
