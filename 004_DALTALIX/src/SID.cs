@@ -191,6 +191,7 @@ namespace DALTALIX
         {
             using(WindowsIdentity id = ProcessIdentity(p))
             {
+                if (id == null) throw new InvalidOperationException("The process has exited.");
                 return id.User;
             }
         }
