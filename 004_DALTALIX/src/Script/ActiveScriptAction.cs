@@ -771,6 +771,7 @@ namespace DALTALIX.Script
             // method stops here for that behavior, before any request is sent.
             if (string.Compare(callerBehavior, "port_defined", StringComparison.InvariantCultureIgnoreCase) == 0)
             {
+                ret = ErrorCode.InvalidParameter;
                 m_trace.Trace(LogSeverity.Informational, string.Format("Action: {0}, behavior is invalid: {1}, returning invalid parameter: {2}", "AddAclToSandbox", callerBehavior, ret));
                 return ret;
             }
@@ -1998,7 +1999,7 @@ namespace DALTALIX.Script
                                 };
             TriggerEvent trgEvent = new TriggerEvent
             {
-                Feature = DALTALIXFeature.All,
+                Feature = feature,
                 DataEvent = evType.eType,
             };
             trigger.Data = trgEvent;
