@@ -239,11 +239,13 @@ namespace DALTALIX.Script
                 // ClientVersion string, the cache stays null and the next call tries again.
                 if (g_clientVersion == null)
                 {
-                    g_clientVersion = new System.Version(Service.Settings.ClientVersion);
+                    System.Version clientVersion = new System.Version(Service.Settings.ClientVersion);
                     // Rebuilds the 32-bit revision from its two 16-bit halves. For example, a
                     // revision of 65540 gives MajorRevision 1 and MinorRevision 4, and (1 << 16) +
                     // 4 gives back 65540.
-                    g_clientRevision = (g_clientVersion.MajorRevision << 16) + g_clientVersion.MinorRevision;
+                    g_clientRevision = (clientVersion.MajorRevision << 16) + clientVersion.MinorRevision;
+                    System.Threading.Thread.MemoryBarrier();
+                    g_clientVersion = clientVersion;
                 }
                 // The Client category "Revision" therefore returns the combined value, while
                 // "Build" returns the third version component.
