@@ -489,6 +489,9 @@ namespace DALTALIX.Script
         if (ScriptInf != null)
           ScriptInf.ParseException(AssociatedObject, ex);
         Failed = true;
+        // The engine is closed on this path as well, so it does not stay started.
+        try { Engine.Close(); }
+        catch (COMException) { }
       }
 
       // Cleared on both the normal and exception paths, so a later Terminate does nothing.
