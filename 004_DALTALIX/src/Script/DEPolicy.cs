@@ -285,10 +285,10 @@ namespace DALTALIX.Script
             // DateCreated and DateModified get the same timestamp. The "now" string is built from
             // two separate clock reads.
             string now = DateTime.Now.ToString("s") + DateTime.Now.ToString("zzzz");
-            // Apostrophes become &apos; because each value goes into a single-quoted attribute.
-            // The entity is also valid in the Description text that holds the name. A null
-            // argument throws a NullReferenceException at its Replace call.
-            return _defaultPolicy.Replace("%%ID%%", id.Replace("'", "&apos;")).Replace("%%DateCreated%%", now).Replace("%%DateModified%%", now).Replace("%%NAME%%", name.Replace("'", "&apos;")).Replace("%%VERSION%%", version.Replace("'", "&apos;"));
+            // Ampersands, less-than signs and apostrophes are escaped because each value goes into a
+            // single-quoted attribute. The entities are also valid in the Description text that holds
+            // the name. A null argument throws a NullReferenceException at its Replace call.
+            return _defaultPolicy.Replace("%%ID%%", id.Replace("&", "&amp;").Replace("<", "&lt;").Replace("'", "&apos;")).Replace("%%DateCreated%%", now).Replace("%%DateModified%%", now).Replace("%%NAME%%", name.Replace("&", "&amp;").Replace("<", "&lt;").Replace("'", "&apos;")).Replace("%%VERSION%%", version.Replace("&", "&amp;").Replace("<", "&lt;").Replace("'", "&apos;"));
         }
 
         /// <summary>
@@ -298,13 +298,13 @@ namespace DALTALIX.Script
         private string mPolicyXml;
         internal void ReadXml(string policyXml)
         {
-            // Kept before parsing, so a parse failure on LoadXml still leaves this string as the
+            // Kept only after parsing succeeds, so a parse failure on LoadXml leaves the previous
             // base for ToXml.
-            mPolicyXml = policyXml;
             var props = this.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.FlattenHierarchy);
             XmlDocument doc = new XmlDocument();
             doc.XmlResolver = null;
             doc.LoadXml(policyXml);
+            mPolicyXml = policyXml;
 
             XmlNode elem = doc.DocumentElement.FirstChild ?? doc.DocumentElement;
 
