@@ -668,7 +668,12 @@ namespace DALTALIX.Script
                     {
                         // On success the decrypted XML itself is logged, marked Sensitive_2.
                         Service.Log.Write(LogSeverity.Info, LogCat.Script, eSensitivity.Sensitive_2, "Successful read of Script Data Store for {0} from store {1}", description, xml);
-                        ReadXml(xml);
+                        int readRet = ReadXml(xml);
+                        if (readRet != ScriptError.SCRIPTERR_SUCCESS)
+                        {
+                            ret = readRet;
+                            Service.Log.Write(LogSeverity.Error, LogCat.Script, "failed read of Script Data Store from store, 0x{0:x}, {1}", ret, description);
+                        }
                         // Loading set the dirty flag through SetTagInternal; clearing it keeps the
                         // next Write from saving data that only came from the file.
                         m_bStore = false;
