@@ -207,7 +207,7 @@ namespace DALTALIX.Script {
         /// nameTags.
         /// </summary>
         public ScriptNameTagValue(string name, TagList[] nameTags, int nameTag, int defaultName, TagList[] valueTags, int value, int defaultValue)
-            : base(name, valueTags, defaultValue) {
+            : base(name, valueTags, value, defaultValue) {
             NameTagList = nameTags;
             NameTag = nameTag;
             DefaultNameTag = defaultName;
