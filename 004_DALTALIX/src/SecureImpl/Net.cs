@@ -553,7 +553,7 @@ namespace DALTALIX.SecureImpl
                 return ERR_HASH;
             }
             Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Crypto, eSensitivity.Verbose, Key, "End DeriveKeyAndHash. {0}", "Key =");
-            Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Crypto, eSensitivity.Verbose, Key, "                     Hash =", Hash);
+            Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Crypto, eSensitivity.Verbose, Hash, "                     Hash =", Hash);
             return 0;
         }
 
@@ -1390,7 +1390,7 @@ namespace DALTALIX.SecureImpl
                     {
                         CipherText = null;
                         Service.Log.Write(LogSeverity.Error, LogCat.Secure, "AESEncryption: cannot load encryptor; status = 0x{0:X08}", LastError);
-                        GC.RemoveMemoryPressure(ClearText.Length);
+                        GC.RemoveMemoryPressure(Buffer.Length);
                         return LastError;
                     }
 
@@ -1398,7 +1398,7 @@ namespace DALTALIX.SecureImpl
                     if (CipherText == null)
                     {
                         Service.Log.Write(LogSeverity.Error, LogCat.Secure, "AESEncryption: cannot encrypt; status = 0x{0:X08}", LastError);
-                        GC.RemoveMemoryPressure(ClearText.Length);
+                        GC.RemoveMemoryPressure(Buffer.Length);
                         return LastError;
                     }
                 }
@@ -1464,7 +1464,7 @@ namespace DALTALIX.SecureImpl
         public int AESDecryption(byte[] Key, byte[] IV, byte[] CipherText, out byte[] ClearText)
         {
             Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Secure, eSensitivity.Verbose, Key, "Begin AESDecryption. {0}", "Key =");
-            Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Secure, eSensitivity.Verbose, Key, "                     IV =", IV);
+            Service.Log.WriteBuffer(LogSeverity.Verbose, LogCat.Secure, eSensitivity.Verbose, IV, "                     IV =", IV);
             byte[] Buffer = null;
             using (AesProvider Provider = AesProvider.GetAesProvider())
             {
@@ -1924,7 +1924,10 @@ namespace DALTALIX.SecureImpl
 
         private static byte[] ReadFromEncryptedFile(string File)
         {
-            byte[] Data = Hex8ToBinary(Read8BitStringFromFile(File));
+            byte[] HexData = Read8BitStringFromFile(File);
+            if (HexData == null)
+                return null;
+            byte[] Data = Hex8ToBinary(HexData);
             byte[] Text = MakeKeyAndDecryptData(InternalEncryptionPassword, Data);
             if (Text == null)
                 return null;
@@ -2556,6 +2559,7 @@ namespace DALTALIX.SecureImpl
             }
             catch (Exception e)
             {
+                LastError = ERR_READ;
                 Service.Log.Write(LogSeverity.Error, LogCat.Secure, e, "RsaSignFile - ");
                 return false;
             }
@@ -2723,10 +2727,16 @@ namespace DALTALIX.SecureImpl
         public int DecryptWithPrivateKey(string Hex16PrivateKey, byte[] CipherText, out byte[] ClearText)
         {
             Service.Log.Write(LogSeverity.Verbose, LogCat.Secure, "Begin DecryptWithPrivateKey(...)");
+            if (CipherText.Length < RSA_CRYPT_VERSION_1_BYTES.Length + sizeof(Int32) * 3)
+            {
+                Service.Log.Write(LogSeverity.Error, LogCat.Secure, "DecryptWithPrivateKey: bad encrypted data stream header");
+                ClearText = null;
+                return ERR_DECRYPT;
+            }
             int Version = BytesToInt32(CipherText, 0);
             int RsaLen = BytesToInt32(CipherText, 4);
             int DataLen = BytesToInt32(CipherText, 8);
-            if (Version != (int)RSA_CRYPT_VERSION_1  || (RSA_CRYPT_VERSION_1_BYTES.Length + sizeof(Int32) * 3 + RsaLen + DataLen) != CipherText.Length)
+            if (Version != (int)RSA_CRYPT_VERSION_1  || RsaLen < 0 || DataLen < 0 || (RSA_CRYPT_VERSION_1_BYTES.Length + sizeof(Int32) * 3 + RsaLen + DataLen) != CipherText.Length)
             {
                 Service.Log.Write(LogSeverity.Error, LogCat.Secure, "DecryptWithPrivateKey: bad encrypted data stream header");
                 ClearText = null;
@@ -2745,6 +2755,11 @@ namespace DALTALIX.SecureImpl
             byte[] ToDecrypt = new byte[DataLen];
             Array.Copy(CipherText, RSA_CRYPT_VERSION_1_BYTES.Length + sizeof(Int32) * 3 + RsaLen, ToDecrypt, 0, DataLen);
             ClearText = DecryptAndDecompressBlock(KeyDecryptedData, ToDecrypt);
+            if (ClearText == null)
+            {
+                Service.Log.Write(LogSeverity.Error, LogCat.Secure, "DecryptWithPrivateKey: DecryptAndDecompressBlock failed with status = 0x{0:X08}", LastError);
+                return LastError;
+            }
             return 0;
         }
         /* Exported */
@@ -3295,7 +3310,7 @@ namespace DALTALIX.SecureImpl
             string PublicKey, string Text)
         {
             byte[] TextBytes;
-            if (Text[0] != UNICODE_BOM)
+            if (Text.Length == 0 || Text[0] != UNICODE_BOM)
             {
                 TextBytes = GetUnicodeBytePairs(Text, true);
             }
