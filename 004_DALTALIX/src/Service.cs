@@ -360,9 +360,9 @@ namespace DALTALIX
 			int totalSleeps = 0;
 			// Polling ends as soon as the session shows any userProcess connection, after eight
 			// tries, or when Stop is set.
-			while (connections.Count == 0 && totalSleeps < maxProcessSleeps && !Stop )
+			while ((connections.Count == 0 || primaryConnection == null) && totalSleeps < maxProcessSleeps && !Stop )
 			{
-				Thread.Sleep(maxProcessStartSleep);
+				if (connections.Count == 0) Thread.Sleep(maxProcessStartSleep);
 				connections = Connections.LookupByWinSession(sessionId, ConnectionRequestsHandled.userProcess);
 				++totalSleeps;
 				if (connections.Count > 0)
@@ -619,9 +619,9 @@ namespace DALTALIX
 			
 			if (sendConn != null)
 			{
-				// Passing true lets PortalSend take its second pass, which goes through the
-				// primary connection and not through a lookup by sessionID.
-				status = Service.PortalSend(sendConn, eSensitivity.ZENworks, msg, true);
+				// Passing false keeps PortalSend to one pass on sendConn; this loop retries
+				// through a lookup by sessionID.
+				status = Service.PortalSend(sendConn, eSensitivity.ZENworks, msg, false);
 				if (status == (int)ConnectionCommands.IPCSuccess)
 				{
 					break;
