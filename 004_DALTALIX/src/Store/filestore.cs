@@ -729,28 +729,33 @@ namespace DALTALIX.Store
                     // create .tmp file with the new file content, replace the original file, then delete .bak file
                     string backupPath = EncStore.AddBackupExt(fileNamePath);
                     Helper.WriteFile(tempPath, currentBuffer);
+                    bool replaced = false;
                     try
                     {
                         // The old file is moved to the .bak path, and the temp file takes its
                         // place. The third argument tells File.Replace to ignore metadata merge
                         // errors. The backup is deleted right after.
                         File.Replace(tempPath, fileNamePath, backupPath, true);
+                        replaced = true;
                         File.Delete(backupPath);
                     }
                     catch
                     {
                         // If the replace or the backup delete fails, a StringEvent carrying the
-                        // backup path is posted, but only when an event service exists. No
-                        // exception leaves this block.
+                        // backup path is posted, but only when an event service exists. A failed
+                        // replace is then rethrown to the outer handler; a failed backup delete is
+                        // not, as the new content is already in place.
                         if (Service.Event != null)
                         {
                             Event.StringEvent e = new StringEvent(48, eSensitivity.Internal, DALTALIXFeature.All, backupPath);
                             Service.Event.PostEvent(null, e, 5);
                         }
+                        if (!replaced)
+                            throw;
                     }
 
-                    // Reached whether or not the inner replace step succeeded. Only an exception
-                    // from the outer steps sets the result to 1.
+                    // Reached only when the replace step succeeded. An exception from the outer
+                    // steps or from the replace sets the result to 1.
                     iRet = winerror.ERROR_SUCCESS;
                 }
                 catch (Exception ex)
