@@ -124,7 +124,7 @@ namespace DALTALIX
 				{
 					if (reader1.NodeType == XmlNodeType.Element && reader1.Name == "Item")
 					{
-						string s = XmlHelper.ReadAttributeAsString(reader, "Value", string.Empty);
+						string s = XmlHelper.ReadAttributeAsString(reader1, "Value", string.Empty);
 						if (!string.IsNullOrEmpty(s))
 							list.Add(s);
 					}
