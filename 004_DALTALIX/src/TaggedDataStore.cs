@@ -981,7 +981,7 @@ namespace DALTALIX
             // If this is in the interface list, and exists in the service list,
             // mark it as not present in the service list
             //
-            if (item.Source == TaggedDataSource.Interface)
+            if (item.Source == TaggedDataSource.Interface && changeList != null)
             {
                 TaggedDataItem existingValue = m_serviceTDList[key];
                 if (existingValue != null)
@@ -1555,10 +1555,10 @@ namespace DALTALIX
             if (Error == DALTALIXEnum.Success)
             {
                 string existing;
-                // When no creation-date entry is found under ZESM_OWNER, one is added with the
-                // current time, in XML date form, under the given owner. Because it is recorded as
+                // When no creation-date entry is found under the given owner, one is added with the
+                // current time, in XML date form, under that owner. Because it is recorded as
                 // a change, Read's following Write saves the file.
-                if (ItemFromList(list, ZESM_OWNER, TAGGED_DATA_STORE_DATE, out existing) != DALTALIXEnum.Success)
+                if (ItemFromList(list, owner, TAGGED_DATA_STORE_DATE, out existing) != DALTALIXEnum.Success)
                 {
                     SetTagInternal(list, changeList, "Read", source, owner, TAGGED_DATA_STORE_DATE, XmlHelper.XmlDateTime(DateTime.Now));
                 }
