@@ -610,8 +610,8 @@ namespace DALTALIX.Triggers
             // The filter receives the switch lists parsed above and the ManualChange flag read at
             // the start.
             TriggerLocationFilter filter = new TriggerLocationFilter();
-            filter.SetSwitchTo(to);
-            filter.SetSwitchFrom(from);
+            filter.SetSwitchTo(toList);
+            filter.SetSwitchFrom(fromList);
             filter.SetManualChange(manual);
             trig.Data = filter;
             list.Add(trig);
@@ -792,6 +792,8 @@ namespace DALTALIX.Triggers
                 case TriggerType110.OnEvent:
                 case TriggerType110.ProcessChange:
                 case TriggerType110.LocationChange:
+                case TriggerType110.AssignedLocationChange:
+                case TriggerType110.NetworkLocationChange:
                 case TriggerType110.PolicyChange:
                     break;
             }
