@@ -467,10 +467,10 @@ namespace DALTALIX.USB
             // with nothing changed writes only the encrypted store.
             if (bforce || bSupport || bChanged)
             {
-                string output = ListToXml(list, true);
+                string output = ListToXml(list, false);
                 if (bforce || bChanged)
                 {
-                    Service.Log.Write(LogSeverity.Normal, LogCat.USB, "Managed Device Store - Write: bforce (%0) || bChanged (%1) one of these are true, so update secure store doc.", bforce, bChanged);
+                    Service.Log.Write(LogSeverity.Normal, LogCat.USB, "Managed Device Store - Write: bforce ({0}) || bChanged ({1}) one of these are true, so update secure store doc.", bforce, bChanged);
                     using (EncStore store = new ServiceStore("Managed Device Store", false, false))
                     {
                         code = store.WriteEncryptedFile(name, output);
@@ -484,13 +484,17 @@ namespace DALTALIX.USB
                         else
                         {
                             Service.Log.Write(LogSeverity.Alert, LogCat.USB, "Wrote Managed Device Store");
+                            foreach (PnpObject p in list)
+                            {
+                                p.Changed = false;
+                            }
                         }
                     }
                 }
 
                 if (bSupport || bChanged)
                 {
-                    Service.Log.Write(LogSeverity.Normal, LogCat.USB, "Managed Device Store - Write: bforce (%0) || bChanged (%1) one of these are true, so update support doc.", bforce, bChanged);
+                    Service.Log.Write(LogSeverity.Normal, LogCat.USB, "Managed Device Store - Write: bforce ({0}) || bChanged ({1}) one of these are true, so update support doc.", bforce, bChanged);
                     string supportFile = Service.Directories.GetSupportFilePath(name);
                     // A failure writing the support copy is logged but not returned, so code stays
                     // at the encrypted store's result, or zero.
