@@ -465,9 +465,9 @@ namespace DALTALIX.USB
                     }
                 }
             }
-            // The greater Order ends up as winner, and a tie keeps the caller's arrangement. For
-            // example, winner Order 2 and loser Order 5 are swapped, so the list with 5 wins.
-            if(loser.Order > winner.Order)
+            // The lower Order ends up as winner, and a tie keeps the caller's arrangement. For
+            // example, winner Order 5 and loser Order 2 are swapped, so the list with 2 wins.
+            if(loser.Order < winner.Order)
             {
                 USBControlList temp = winner;
                 winner = loser;
