@@ -941,7 +941,7 @@ namespace DALTALIX.USB
         private static bool LoadAssociationList(Microsoft.Win32.RegistryKey key, List<string> list)
         {
             bool hasError = false;
-            list = new List<string>();
+            list.Clear();
             try
             {
 				string path = REG_ASSOCIATION;
@@ -952,7 +952,7 @@ namespace DALTALIX.USB
                         string[] valueNames = subKey.GetValueNames();
                         foreach (string name in valueNames)
                         {
-                            string idStr = RegHelper.GetRegistryString(subKey.Name, "PnpId", string.Empty);
+                            string idStr = RegHelper.GetRegistryString(subKey.Name, name, string.Empty);
 
                             if (!string.IsNullOrEmpty(idStr))
                             {
