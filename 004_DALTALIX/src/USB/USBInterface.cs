@@ -130,9 +130,9 @@ namespace DALTALIX.USB
             // Uses interface, class, subclass and protocol but not Configuration. Equal objects
             // share all those bytes, so they always get the same hash, and interfaces that differ
             // only in Configuration may share a hash.
-            return (((byte)usbInterface) << 24 +
-                ((byte)DeviceClass) << 16 +
-                ((byte)DeviceSubClass) << 8 +
+            return ((((byte)usbInterface) << 24) +
+                (((byte)DeviceClass) << 16) +
+                (((byte)DeviceSubClass) << 8) +
                 ((byte)DeviceProtocol)
                 );
         }
