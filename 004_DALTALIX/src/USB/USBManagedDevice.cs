@@ -219,6 +219,9 @@ namespace DALTALIX.USB
             this.m_osDeviceClass = source.m_osDeviceClass;
             this.m_osDeviceID = source.m_osDeviceID;
             this.m_osDeviceParentID = source.m_osDeviceParentID;
+            this.mCompatibleIDs = source.mCompatibleIDs;
+            this.mHardwareIDs = source.mHardwareIDs;
+            this.mPDOName = source.mPDOName;
             this.m_AssociationList = new List<string>();
             this.m_AssociationList.AddRange(source.m_AssociationList);
             this.m_NetworkCardList = new List<string>();
@@ -970,6 +973,7 @@ namespace DALTALIX.USB
                         false, true);
                     }
                     m_matchControl = null;
+                    return;
                 }
                 if(m_matchControl == null || !m_matchControl.Same(value) || !m_matchControl.SameOrder(value))
                 {
