@@ -375,8 +375,8 @@ namespace DALTALIX.Volumes
             {
                 if (!m_requestedMatch.Same(value))
                 {
-                    m_requestedMatch = value;
                     AddChange(new ParmString("Requested Match",m_requestedMatch,value),false,true);
+                    m_requestedMatch = value;
                 }
             }
         }
@@ -791,7 +791,7 @@ namespace DALTALIX.Volumes
             XmlHelper.AddAttribute<string>(Reg_PnpId, this.PnpId, md);
 
             XmlHelper.AddAttribute<string>(Reg_PortableDeviceName, this.PortableDeviceName, md);
-            XmlHelper.AddAttribute<string>(Reg_PnpId, this.PortablePnpId, md);
+            XmlHelper.AddAttribute<string>(Reg_PortablePnpId, this.PortablePnpId, md);
             XmlHelper.AddAttribute<string>(Reg_DeviceClass, this.DeviceClassGuid.ToString(), md);
 			Service.Log.Write(LogSeverity.Information, this, "Inside ToXML for Managed Device and saving out PnpId as: {0}", this.PnpId);
 
@@ -897,7 +897,11 @@ namespace DALTALIX.Volumes
             FirstSeen = XmlHelper.ReadAttributeAsDate(reader, "FirstSeen", System.DateTime.MinValue);
 
 
-            PortablePnpId = XmlHelper.ReadAttributeAsString(reader, Reg_PnpId, string.Empty);
+            PortablePnpId = XmlHelper.ReadAttributeAsString(reader, Reg_PortablePnpId, string.Empty);
+            if (string.IsNullOrEmpty(PortablePnpId))
+            {
+                PortablePnpId = null;
+            }
             PortableDeviceName = XmlHelper.ReadAttributeAsString(reader, Reg_PortableDeviceName, string.Empty);
             // Guid's string constructor throws FormatException for a non-empty value that is not a
             // GUID, which stops the load at this point.
