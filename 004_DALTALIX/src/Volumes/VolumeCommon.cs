@@ -316,9 +316,8 @@ namespace DALTALIX.Volumes
         /// <summary>
         /// Returns false only when the API returns 0. A larger return is the required size, so the
         /// buffer is reallocated at that size, and the loop repeats because retVal now equals
-        /// minLength. Otherwise the text is split on NUL without removing empty entries. Example:
-        /// drives C and D give "C:\", "D:\" and then empty strings from the terminators and unused
-        /// buffer.
+        /// minLength. Otherwise the text is split on NUL with empty entries removed. Example:
+        /// drives C and D give exactly "C:\" and "D:\".
         /// </summary>
         public static bool GetLogicalDriveStrings(out List<string> list)
 		{
@@ -337,7 +336,7 @@ namespace DALTALIX.Volumes
 				else if (retVal > minLength)
 					minLength = retVal;
 				else
-					list.AddRange(new String(charArr).Split(new char[] { '\0' }) );
+					list.AddRange(new String(charArr).Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries) );
 					
 			} while (retVal == minLength);
 			return true;
