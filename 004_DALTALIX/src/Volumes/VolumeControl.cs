@@ -126,10 +126,9 @@ namespace DALTALIX.Volumes
                 if (this.VendorID != that.VendorID)
                     return false;
 
-            // A differing ProductID only rejects when this rule also sets VendorID and that rule
-            // has a ProductID; e.g. ProductID 5 against 7 with VendorID null still passes here.
-            if (this.ProductID != null && this.ProductID != that.ProductID)
-                if (this.VendorID != null && that.ProductID != null)
+            // A set ProductID must equal that rule's ProductID; e.g. ProductID 5 against 7 fails.
+            if (this.ProductID != null)
+                if (this.ProductID != that.ProductID)
                     return false;
 
             if (this.DeviceClass != null)
