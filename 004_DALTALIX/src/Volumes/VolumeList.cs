@@ -137,6 +137,7 @@ namespace DALTALIX.Volumes
                             // folder to the parent volume path, because the resolver needs the
                             // full path.
                             baseVolumeResolvedWorking.Length = 0;
+                            baseVolumeResolved.Length = 0;
                             baseVolumeResolvedWorking.Append(volume.Path);
                             baseVolumeResolvedWorking.Append(baseVolume);
                             Imports.GetVolumeNameForVolumeMountPoint(baseVolumeResolvedWorking.ToString(), baseVolumeResolved, baseVolumeResolved.Capacity);
