@@ -546,6 +546,7 @@ namespace DALTALIX.Volumes
             Optical = CONST.VolumeAccessWinner(Optical, VolumeAccess.ReadWrite);
             Floppy = CONST.VolumeAccessWinner(Floppy, VolumeAccess.ReadWrite);
             Removable = CONST.VolumeAccessWinner(Removable, VolumeAccess.ReadWrite);
+            Portable = CONST.VolumeAccessWinner(Portable, VolumeAccess.ReadWrite);
             // Runs after Fixed and Removable are resolved, so Unknown falls back to the final
             // Fixed level and DefaultListAccess to the final Removable level; moving these lines
             // earlier would pass Inherit instead.
@@ -586,6 +587,7 @@ namespace DALTALIX.Volumes
                 locA.Portable != locB.Portable ||
                 locA.AutoPlay != locB.AutoPlay ||
                 locA.Unknown != locB.Unknown ||
+                locA.DefaultListAccess != locB.DefaultListAccess ||
                 locA.PairUSBCDAccess != locB.PairUSBCDAccess ||
                 VolumeControl.Equal(locA.PortableList, locB.PortableList) == false ||
                 VolumeControl.Equal(locA.VolumeList, locB.VolumeList) == false)
@@ -626,6 +628,7 @@ namespace DALTALIX.Volumes
             merge.Unknown = CONST.VolumeAccessWinner(locHigh.Unknown, locLow.Unknown);
             merge.Removable = CONST.VolumeAccessWinner(locHigh.Removable, locLow.Removable);
             merge.Portable = CONST.VolumeAccessWinner(locHigh.Portable, locLow.Portable);
+            merge.DefaultListAccess = CONST.VolumeAccessWinner(locHigh.DefaultListAccess, locLow.DefaultListAccess);
 
             merge.PairUSBCDAccess = ZESCONST.InheritTriState(locHigh.PairUSBCDAccess, locLow.PairUSBCDAccess);
 
