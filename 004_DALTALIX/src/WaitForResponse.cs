@@ -72,12 +72,13 @@ public class WaitForResponse : IEventProducer, IComponentBase, ILogSource
         // The first tick comes after checkTime milliseconds and then every checkTime milliseconds;
         // each tick runs ResponseTimer on a thread-pool thread, so ticks can overlap, and all
         // shared state goes through m_monitor.
-        m_timer = new System.Threading.Timer(ResponseTimer, null, checkTime, checkTime);
+        m_timer = new System.Threading.Timer(ResponseTimer, null, Timeout.Infinite, Timeout.Infinite);
         m_debugMsg = debugMsg;
         m_maxWaitTime = maxWaitTime;
         m_connection = conn;
         m_maxResponses = maxResponses;
         m_totalResp = 0;
+        m_timer.Change(checkTime, checkTime);
 
         // Hooking the event's callbacks routes consumer acceptance, the end of posting and each
         // reply into this object; the virtual methods below can be overridden to change how they
