@@ -229,7 +229,7 @@ namespace DALTALIX
                 {
                     // Example: State 3 gives `3 & 0x3 = 3`, which logs "registering and flagging
                     // on". The mask keeps any int, even a negative one, inside the four entries.
-                    Service.Log.Write(LogSeverity.Debug, LogCat.WSC, "Wsc.SetDALTALIXFirewallState {0}: {1} DALTALIX firewall with Windows Security Center", CommandTypes[State & 0x3], State);
+                    Service.Log.Write(LogSeverity.Debug, LogCat.WSC, "Wsc.SetDALTALIXFirewallState {0}: {1} DALTALIX firewall with Windows Security Center", State, CommandTypes[State & 0x3]);
                     // `OldFSVal` receives the Windows Firewall state as it was before this call.
                     rc = WscObject.SetDALTALIXFirewallState(Service.Log, State, 0, out OldFSVal);
                     Service.Log.Write(LogSeverity.Debug, LogCat.WSC, "Wsc.SetDALTALIXFirewallState {0} returned 0x{1:X8}; old Windows Firewall state was {2}", State, rc, OldFSVal);
@@ -264,7 +264,7 @@ namespace DALTALIX
                         // session.
                         if (rc2 != 0)
                         {
-                            Service.Log.Write(LogSeverity.Critical, LogCat.WSC, "Wsc.SetDALTALIXFirewallState {0}: SetTaggedData {1} failed - Error {2}", m_OldWindowsFirewallState, State, rc2);
+                            Service.Log.Write(LogSeverity.Critical, LogCat.WSC, "Wsc.SetDALTALIXFirewallState {0}: SetTaggedData {1} failed - Error {2}", State, m_OldWindowsFirewallState, rc2);
                         }
                     }
                     // Registered only on success. After a failure, the next call will capture and
