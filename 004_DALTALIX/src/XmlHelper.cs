@@ -839,8 +839,8 @@ namespace DALTALIX
 
         /// <summary>
         /// Text containing 'Z', as AddAttributeAsDate writes it, is parsed as UTC and returned with
-        /// Kind Utc. Other text is parsed as a DateTimeOffset and then passed through
-        /// ToUniversalTime. Text that is not a valid XML Schema date-time returns defaultValue.
+        /// Kind Utc. Other text is parsed as a DateTimeOffset and then converted to UTC using its
+        /// offset. Text that is not a valid XML Schema date-time returns defaultValue.
         /// </summary>
         public static DateTime ReadAttributeAsDate(this XmlReader reader, string nodeName, DateTime defaultValue)
         {
@@ -856,7 +856,7 @@ namespace DALTALIX
                 if (value.IndexOf('Z') >= 0)
                     retVal = XmlConvert.ToDateTime(value, XmlDateTimeSerializationMode.Utc);
                 else
-                    retVal = XmlConvert.ToDateTimeOffset(value).DateTime.ToUniversalTime();
+                    retVal = XmlConvert.ToDateTimeOffset(value).UtcDateTime;
             }
             catch
             {
@@ -1309,7 +1309,9 @@ namespace DALTALIX
             string s = input;
             for (int i = 0; i < s.Length; i++)
             {
-                if (XmlHelper.HasIllegalXmlChar(s[i]))
+                if (char.IsSurrogatePair(s, i))
+                    i++;
+                else if (XmlHelper.HasIllegalXmlChar(s[i]))
                     return true;
             }
             return false;
