@@ -27,7 +27,7 @@ namespace csnetcfg
         /// ShowHrMessage compares results to this value exactly. A result equal to it still counts
         /// as success but adds a reboot notice.
         /// </summary>
-        public const int NETCFG_S_REBOOT = unchecked((int) 0x8004A020);
+        public const int NETCFG_S_REBOOT = 0x0004A020;
 
         /// <summary>
         /// Parallel to networkClassGuid: entry i here is printed as the heading for the GUID at
@@ -222,6 +222,7 @@ namespace csnetcfg
                 {
                     INetCfgComponent pncc = (INetCfgComponent)o;
                     INetCfgBindingPath pncbp = null;
+                    int hrShow = HR.S_OK;
 
                     ShowMessage("HrShowBindingPathsOfComponent: Binding paths starting with {0}", componentId);
 
@@ -233,8 +234,13 @@ namespace csnetcfg
                         if (0 == hr)
                         {
                             // HrShowBindingPath returns 0 at the end of its interfaces, so the
-                            // loop moves on to the next path; a real failure stops it.
-                            hr = HrShowBindingPath(pncbp);
+                            // loop moves on to the next path; a real failure is kept and returned
+                            // once both loops have ended.
+                            int hrPath = HrShowBindingPath(pncbp);
+                            if (HR.FAILED(hrPath))
+                            {
+                                hrShow = hrPath;
+                            }
                             snetcfg.ReleaseObj(pncbp);
                         }
                     }
@@ -259,6 +265,11 @@ namespace csnetcfg
                     if (1 == hr)
                     {
                         hr = HR.S_OK;
+                    }
+
+                    if (HR.S_OK == hr && HR.FAILED(hrShow))
+                    {
+                        hr = hrShow;
                     }
 
                     snetcfg.ReleaseObj(pncc);
@@ -554,6 +565,7 @@ namespace csnetcfg
                         catch (Exception e)
                         {
                             ShowMessage("HrInstallNetComponent1: Exception with HrInstallNetComponentException: {0}", e);
+                            hr = Marshal.GetHRForException(e);
                         }
                     
                         if (HR.SUCCEEDED(hr))
@@ -566,6 +578,7 @@ namespace csnetcfg
                             catch(Exception ee)
                             {
                                 ShowMessage("HrInstallNetComponent1: Exception with pncApplyException: {0}", ee);
+                                hr = Marshal.GetHRForException(ee);
                             }
                             ShowMessage("HrInstallNetComponent1: Apply returned 0x{0:x08}", hr);
                         }
