@@ -66,7 +66,7 @@ namespace AgentCleanup
 			}
             // If the tree is already gone, removeFileRecursive finds neither a directory nor a
             // file and returns false.
-            isSuccess = removeFileRecursive(path);
+            isSuccess = !removeFileRecursive(path);
 		}
 
         //Remove the files or directories recursively
