@@ -78,33 +78,34 @@ namespace AgentCleanup
         private static void CleanupMSIRegsitry(string[] productCode, string[] packageMSiNames, out bool isSuccess)
         {
             isSuccess = true;
+            bool stepOk;
             try
             {
                 //Delete the registry keys under uninstall
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
-                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", productCode, out isSuccess);
+                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", productCode, out stepOk); isSuccess &= stepOk;
 
                 //remove the products whose SourceList PackageName is in the list
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Classes\\Installer\\Products\\");
                 // Removes each Products subkey whose SourceList PackageName equals one of the
                 // found package names, and the returned names drive every later step.
-                string[] productCodeNames = RegistryHandler.removeKeysBasedOnSubtreeValueInAList(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\Products\\", "SourceList\\", "PackageName", packageMSiNames, out isSuccess);
+                string[] productCodeNames = RegistryHandler.removeKeysBasedOnSubtreeValueInAList(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\Products\\", "SourceList\\", "PackageName", packageMSiNames, out stepOk); isSuccess &= stepOk;
 
                 //Delete the registry keys for Installer
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Classes\\Installer\\Features\\");
-                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\Features\\", productCodeNames, out isSuccess);
+                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\Features\\", productCodeNames, out stepOk); isSuccess &= stepOk;
 
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes\\");
-                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes\\", productCodeNames, out isSuccess);
+                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UpgradeCodes\\", productCodeNames, out stepOk); isSuccess &= stepOk;
 
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Classes\\Installer\\UpgradeCodes\\");
-                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\UpgradeCodes\\", productCodeNames, out isSuccess);
+                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Classes\\Installer\\UpgradeCodes\\", productCodeNames, out stepOk); isSuccess &= stepOk;
                 
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\");
-                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", productCodeNames, out isSuccess);
+                RegistryHandler.removeKeybasedonValue(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", productCodeNames, out stepOk); isSuccess &= stepOk;
                 
                 Util.Log("[CMSI]HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\");
-                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\", productCodeNames, out isSuccess);
+                RegistryHandler.removeKeys(Constants.HKLM, "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Products\\", productCodeNames, out stepOk); isSuccess &= stepOk;
             }
             catch (Exception e)
             {
@@ -115,9 +116,9 @@ namespace AgentCleanup
         }
 		
         /// <summary>
-        /// Enumerates products by index from 0 until a call returns nonzero. retVal is also
-        /// overwritten by MsiGetProductInfo, so a failure reading one product's package name ends
-        /// the enumeration too. Names containing novell-zenworks-migration are never selected.
+        /// Enumerates products by index from 0 until a call returns nonzero. A product whose
+        /// package name cannot be read is skipped and the enumeration continues. Names containing
+        /// novell-zenworks-migration are never selected.
         /// </summary>
         private static String[] getInstalledPackages(string[] seeds, ref string[] packageMSiNames)
         {
@@ -143,7 +144,7 @@ namespace AgentCleanup
                     {
                         string strInfo = new string(' ', 1024);
                         int bufferSize = 1024;
-                        retVal = Msidll.MsiGetProductInfo(strProductCode, Msicodes.INSTALLPROPERTY_PACKAGENAME, strInfo, ref bufferSize);
+                        if (Msidll.MsiGetProductInfo(strProductCode, Msicodes.INSTALLPROPERTY_PACKAGENAME, strInfo, ref bufferSize) != 0) continue;
 
                         string pkgName = strInfo;
                         
