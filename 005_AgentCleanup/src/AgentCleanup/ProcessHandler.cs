@@ -19,9 +19,10 @@ namespace AgentCleanup
 			{
 				// A name that fails adds to Util's error count, and the loop still moves on to the
 				// next name.
-				isSuccess =	stopProcess(name);
-				if(!isSuccess)
+				bool stopped = stopProcess(name);
+				if(!stopped)
 				{
+					isSuccess = false;
 					Util.updateErrorCount();
 				}
 			}
