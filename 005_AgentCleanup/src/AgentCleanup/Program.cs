@@ -540,12 +540,13 @@ namespace AgentCleanup
                 {
                     try
                     {
-                        System.IO.StreamReader file = new System.IO.StreamReader(strFilePath);
-
-                        while ((line = file.ReadLine()) != null)
+                        using (System.IO.StreamReader file = new System.IO.StreamReader(strFilePath))
                         {
-                            data += line;
-                            Util.Log("data : " + data);
+                            while ((line = file.ReadLine()) != null)
+                            {
+                                data += line;
+                                Util.Log("data : " + data);
+                            }
                         }
                         Util.Log("End of While loop (data): " + data);
 
