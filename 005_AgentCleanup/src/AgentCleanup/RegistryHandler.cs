@@ -75,7 +75,9 @@ namespace AgentCleanup
                 if (Util.shouldRemoveCasa())
                 {
                     Util.Log(">>>HKLM\\SYSTEM\\CurrentControlSet\\Services --CASA");
-                    removeKeys_switch("HKLM", "SYSTEM\\CurrentControlSet\\Services", serviceRegistryEntries_switch, new string[] { "casa" }, out isSuccess);
+                    bool casaSuccess;
+                    removeKeys_switch("HKLM", "SYSTEM\\CurrentControlSet\\Services", serviceRegistryEntries_switch, new string[] { "casa" }, out casaSuccess);
+                    isSuccess &= casaSuccess;
 
                 }
             }
@@ -118,6 +120,8 @@ namespace AgentCleanup
                             Util.Log("Found Novell client: " + memberSubKey + " : " + valueName);
                             // Returning here leaves GinaDLL unchanged. The caller gets the same
                             // false it gets for a failure.
+                            memberSubKey.Close();
+                            mainsubkey.Close();
                             return false;
                         }                        
                     }
@@ -171,16 +175,21 @@ namespace AgentCleanup
             try
             {
                 removeKeys("HKLM", "SOFTWARE\\Novell\\", softwareN, out isSuccess);
+                bool stepSuccess;
                 Util.Log(">>>HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\");
-                removeKeys("HKLM", "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\", CVWinlogonNotify, out isSuccess);
+                removeKeys("HKLM", "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\", CVWinlogonNotify, out stepSuccess);
+                isSuccess &= stepSuccess;
                 if (Util.shouldRemoveCasa())
                 {
                     Util.Log(">>>HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\ --CASA");
-                    removeKeys_switch("HKLM", "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\", CVWinlogonNotify_switch, new string[] { "casa" }, out isSuccess);
+                    removeKeys_switch("HKLM", "SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Winlogon\\Notify\\", CVWinlogonNotify_switch, new string[] { "casa" }, out stepSuccess);
+                    isSuccess &= stepSuccess;
                     // The same one-element list feeds both provider keys. A CLSID missing from
                     // either key is logged as missing, not counted as an error.
-                    removeKeys("HKLM", @"Software\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers", ZenCredentialProvider, out isSuccess);
-                    removeKeys("HKLM", @"Software\Microsoft\Windows\CurrentVersion\Authentication\Credential Provider Filters", ZenCredentialProvider, out isSuccess);
+                    removeKeys("HKLM", @"Software\Microsoft\Windows\CurrentVersion\Authentication\Credential Providers", ZenCredentialProvider, out stepSuccess);
+                    isSuccess &= stepSuccess;
+                    removeKeys("HKLM", @"Software\Microsoft\Windows\CurrentVersion\Authentication\Credential Provider Filters", ZenCredentialProvider, out stepSuccess);
+                    isSuccess &= stepSuccess;
 
 
                 }
@@ -205,23 +214,28 @@ namespace AgentCleanup
             try
             {
                 removeKeys("HKLM", "SOFTWARE\\Classes\\CLSID\\", RegistryData.clsids, out isSuccess);
+                bool stepSuccess;
                 Util.Log(">>>HKLM\\SOFTWARE\\Classes\\TypeLib\\");
-                removeKeys("HKLM", "SOFTWARE\\Classes\\TypeLib\\", RegistryData.typelibs, out isSuccess);
+                removeKeys("HKLM", "SOFTWARE\\Classes\\TypeLib\\", RegistryData.typelibs, out stepSuccess);
+                isSuccess &= stepSuccess;
                 Util.Log(">>>HKLM\\SOFTWARE\\Classes");
-                removeKeys("HKLM", "SOFTWARE\\Classes", RegistryData.classes, out isSuccess);
-                // getOSArchitecture returns 64 unless PROCESSOR_ARCHITECTURE starts with x86. So
+                removeKeys("HKLM", "SOFTWARE\\Classes", RegistryData.classes, out stepSuccess);
+                isSuccess &= stepSuccess;
+                // getOSArchitecture returns 64 unless the OS's architecture starts with x86. So
                 // on a 64-bit system only the Wow6432Node uninstall records are cleared, and on a
                 // 32-bit system only the native Uninstall key is cleared.
                 int result = Util.getOSArchitecture();
                 if (result == 64)
                 {
                     Util.Log(">>>HKLM\\SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
-                    removeKeys("HKLM", "SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", RegistryData.uninstallinfo, out isSuccess);
+                    removeKeys("HKLM", "SOFTWARE\\Wow6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", RegistryData.uninstallinfo, out stepSuccess);
+                    isSuccess &= stepSuccess;
                 }
                 else
                 {
                     Util.Log(">>>HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\");
-                    removeKeys("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", RegistryData.uninstallinfo, out isSuccess);
+                    removeKeys("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\", RegistryData.uninstallinfo, out stepSuccess);
+                    isSuccess &= stepSuccess;
                 }
                 if (Util.shouldRemoveCasa())
                 {
@@ -231,16 +245,19 @@ namespace AgentCleanup
                     int res = Util.getOSArchitecture();
                     if (res == 64)
                     {
-                        removeKeys_switch("HKLM", "SOFTWARE\\Classes\\Installer\\Assemblies", RegistryData.casa_installer_assemblies_64, new string[] { "casa" }, out isSuccess);
+                        removeKeys_switch("HKLM", "SOFTWARE\\Classes\\Installer\\Assemblies", RegistryData.casa_installer_assemblies_64, new string[] { "casa" }, out stepSuccess);
+                        isSuccess &= stepSuccess;
                     }
                     else
                     {
-                        removeKeys_switch("HKLM", "SOFTWARE\\Classes\\Installer\\Assemblies", RegistryData.casa_installer_assemblies, new string[] { "casa" }, out isSuccess);
+                        removeKeys_switch("HKLM", "SOFTWARE\\Classes\\Installer\\Assemblies", RegistryData.casa_installer_assemblies, new string[] { "casa" }, out stepSuccess);
+                        isSuccess &= stepSuccess;
                     }
 
                 }
                 //do the search
-                cleanupRegistrybySearch(out isSuccess);
+                cleanupRegistrybySearch(out stepSuccess);
+                isSuccess &= stepSuccess;
             }
             catch (Exception e)
             {
@@ -262,28 +279,29 @@ namespace AgentCleanup
             try
             {
                 Util.Log(">>>Searching in HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\");
+                bool stepSuccess;
                 searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\bin\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\cache\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\conf\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\help\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\lang\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\lib\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\logs\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\Personality Migration\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\resources\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\share\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\temp\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\work\\", out isSuccess);
-                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\zpm\\", out isSuccess);
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\cache\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\conf\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\help\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\lang\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\lib\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\logs\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\Personality Migration\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\resources\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\share\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\temp\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\work\\", out stepSuccess); isSuccess &= stepSuccess;
+                searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\ZENWORKS\\zpm\\", out stepSuccess); isSuccess &= stepSuccess;
                 if (Util.shouldRemoveCasa())
                 {
                     Util.Log(">>>Searching in HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\ --CASA");
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\bin\\", out isSuccess);
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\doc\\", out isSuccess);
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\etc\\", out isSuccess);
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\help\\", out isSuccess);
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\images\\", out isSuccess);
-                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\lib\\", out isSuccess);
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\bin\\", out stepSuccess); isSuccess &= stepSuccess;
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\doc\\", out stepSuccess); isSuccess &= stepSuccess;
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\etc\\", out stepSuccess); isSuccess &= stepSuccess;
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\help\\", out stepSuccess); isSuccess &= stepSuccess;
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\images\\", out stepSuccess); isSuccess &= stepSuccess;
+                    searchRemoveSubkeysBasedOnStringvalueData("HKLM", "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Installer\\UserData\\S-1-5-18\\Components\\", "Novell\\CASA\\lib\\", out stepSuccess); isSuccess &= stepSuccess;
                 }
             }
             catch (Exception e)
@@ -389,7 +407,7 @@ namespace AgentCleanup
                     try
                     {
                         // Rows with a null switch column are never deleted.
-                        if (casaswitch != null)
+                        if (casaswitch != null && tempkey != null)
                         {
                             //iterate switches
                             foreach (string s in switches)
@@ -432,7 +450,7 @@ namespace AgentCleanup
                         isSuccess = false;
                     }
                 }
-                tempkey.Close();
+                if (tempkey != null) { tempkey.Close(); }
             }
             catch (Exception e)
             {
@@ -677,6 +695,7 @@ namespace AgentCleanup
                 {
                     bool foundKey = false;
                     RegistryKey memberSubKey = tempkey.OpenSubKey(subkeyName + "\\" + subTree);
+                    if (memberSubKey == null) { continue; }
                     try
                     {
                         // Reads only the one named value. Its absence gives null, and the subkey
