@@ -59,6 +59,11 @@ namespace AgentCleanup
         public static int getOSArchitecture()
         {
             string OSArchitecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE");
+            string wow64Architecture = Environment.GetEnvironmentVariable("PROCESSOR_ARCHITEW6432");
+            if (!string.IsNullOrEmpty(wow64Architecture))
+            {
+                OSArchitecture = wow64Architecture;
+            }
 
             // Compares only the first three characters, ignoring case. For example, "AMD64" gives
             // 64, "x86" gives 32, and an unset or empty variable gives 32.
