@@ -299,10 +299,17 @@ namespace Security.Tests.Admin
                 }
                 try
                 {
+                    // the system folder is empty here, so the new common store has no drive root
+                    // and its copy fails: the legacy store stays for a later run
+                    Assert.Equal(0, admin.Admin("upgrade"));
+                    Assert.True(File.Exists(Path.Combine(legacy, "Old.ENC")));
+                    Assert.Equal(1, ServiceStore.UpgradeVersion());
+                    Assert.Equal(0, CommonStore.UpgradeVersion());
+
+                    // once the common store is upgraded, the leftover folder goes
+                    CommonStore.WriteUpgradeVersion(1);
                     Assert.Equal(0, admin.Admin("upgrade"));
                     Assert.False(Directory.Exists(legacy));
-                    Assert.Equal(1, ServiceStore.UpgradeVersion());
-                    Assert.Equal(1, CommonStore.UpgradeVersion());
                 }
                 finally
                 {
