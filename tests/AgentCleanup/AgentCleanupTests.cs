@@ -185,6 +185,21 @@ namespace Security.Tests.AgentCleanup
             }
         }
 
+        [Fact]
+        public void KeysTheMachineLacksAreSkipped()
+        {
+            using (var r = new AgentRun())
+            {
+                // no add-on keys at all, and a product without a package name listed first
+                r.Key(Products + "00000000000000000000000000000000");
+                r.Key(Products + Packed + @"\SourceList", "PackageName", "novell-zenworks-agent.msi");
+                r.Run("-casa", "-skipZU", "-logpath=" + r.LogFile);
+
+                Assert.Contains("Successfully performed the agent cleanup.", r.Stdout);
+                Assert.False(r.HasKey(Products + Packed));
+            }
+        }
+
         [Theory]
         [InlineData("Novell Client for Windows", "nwgina.dll")]
         [InlineData("Other Logon", "msgina.dll")]
