@@ -574,7 +574,8 @@ public override void SendResponse(Connection conn)
             {
                 // The combined tab converts the whole group document, images and global data
                 // included, with the same generic stylesheet. Failures are handled as in transform
-                // mode, and an XSLT or other failure leaves s holding the last per-node result.
+                // mode, and an XSLT or other failure leaves s empty.
+                s = String.Empty;
                 s = XsltUtil.TransformXml(m_groupDoc.OuterXml, xslt, xsltName);
             }
             catch (XmlException e)
