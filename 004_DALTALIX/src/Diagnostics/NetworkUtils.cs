@@ -501,10 +501,10 @@ namespace DALTALIX.Diagnostics
 		{
 			int value;
 			int result = GetIntValue(guid, SafeNativeMethods.NdisOids.OID_GEN_MEDIA_CONNECT_STATUS, out value);
-			// Only a raw 0 is mapped to Connected; any other value, for example 1, maps to
-			// Unknown, so Disconnected is never produced here. The driver result code is returned
-			// unchanged alongside it.
-			if (value == 0)
+			// Only a raw 0 from a successful query is mapped to Connected; any other value, for
+			// example 1, maps to Unknown, so Disconnected is never produced here. The driver result
+			// code is returned unchanged alongside it.
+			if (result == 0 && value == 0)
 			{
 				status = DALTALIX.DriverIO.Firewall.CONST.NDIS_MEDIA_STATE.Connected;
 				return result;
