@@ -55,5 +55,24 @@ namespace Security.Tests.Management
             Assert.Empty(Directory.GetFiles(dest));
             Assert.False(File.Exists(zip));
         }
+
+        /// <summary>
+        /// A second run of the filter count (a second diagnostics request to the same service)
+        /// writes only its own lines, not those of the run before.
+        /// </summary>
+        [Fact]
+        public void FilterCountOfASecondRunHoldsOnlyItsOwnLines()
+        {
+            ManagementEnv.StartLibrary();
+            Helper.MakeDirectory(DiagPackage.WorkDir);
+            string tag = "Diag" + Guid.NewGuid().ToString("N");
+            XmlEvent request = ClientStatusHelper.CreateDiagnosticsEvent(tag, tag);
+
+            new DiagNetFilterCnt(null, null, null, request).work(null, null, null);
+            new DiagNetFilterCnt(null, null, null, request).work(null, null, null);
+
+            string text = File.ReadAllText(Service.Directories.GetDiagFilePath("Network Filter Count.xml"));
+            Assert.Single(text.Split(new[] { "checking network filter drive list" }, StringSplitOptions.None).Skip(1));
+        }
     }
 }
