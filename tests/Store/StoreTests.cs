@@ -1,4 +1,5 @@
 using System.IO;
+using System.Xml;
 using Microsoft.Win32;
 using DALTALIX;
 using DALTALIX.Store;
@@ -80,6 +81,28 @@ namespace Security.Tests.Stores
             Assert.Equal("policy", config.Item(ConfigStore.SUPPORT_OWNER, "OrderPolicy", "default"));
             Assert.Equal("base", config.Item(ConfigStore.SUPPORT_OWNER, "OrderBase", "base"));
             Assert.Equal("base", config.Item(ConfigStore.SUPPORT_OWNER, "OrderBase", "default"));
+        }
+
+        [Fact]
+        public void FdeStageListOfAPolicyWithLocationsLoads()
+        {
+            StoreEnv.Start();
+            using (var store = new ServiceStore("store test: fde", false, false))
+            {
+                Assert.Equal(0, store.WriteEncryptedFile(FDESettings.SETTINGS_DOC, "<FDESettings><PolicyStageList1>"
+                    + "<Policy SessionTag=\"Policy\" Type=\"FDE\" Name=\"Encryption\" ID=\"E1\" Version=\"2\">"
+                    + "<PolicyLocationList><LocationID ID=\"L1\" /></PolicyLocationList></Policy>"
+                    + "<Item Stage=\"Encrypt\" Step=\"Start\" /></PolicyStageList1></FDESettings>"));
+            }
+
+            Assert.Equal(0, FDESettings.Instance.ReadDoc(FDESettings.SETTINGS_DOC));
+            XmlDocument doc;
+            XmlNode root;
+            XmlHelper.CreateDocument("FDESettings", out doc, out root);
+            FDESettings.Instance.AddXml(root, true);
+            XmlElement list = (XmlElement)doc.GetElementsByTagName("PolicyStageList1")[0];
+            Assert.Equal("L1", ((XmlElement)list.GetElementsByTagName("LocationID")[0]).GetAttribute("ID"));
+            Assert.Equal("Encrypt", ((XmlElement)list.GetElementsByTagName("Item")[0]).GetAttribute("Stage"));
         }
     }
 }
