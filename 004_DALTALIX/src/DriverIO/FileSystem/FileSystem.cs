@@ -3958,7 +3958,7 @@ namespace DALTALIX.DriverIO.FileSystem
             driverName = Path.ChangeExtension(FSFD.ZESDAC_DRIVER_NAME, "sys");
             if (DALTALIX.Primitives.OS.Is32Bit)
             {
-                registryDriver = driverName;
+                registryDriver = driverName + ".x86";
             }
             else
             {
@@ -4280,7 +4280,7 @@ namespace DALTALIX.DriverIO.FileSystem
             string systemDriverName = driverName + ".sys";
             if (DALTALIX.Primitives.OS.Is32Bit)
             {
-                registryDriver = sysDriverName;
+                registryDriver = sysDriverName + ".x86";
             }
             else
             {
