@@ -408,7 +408,7 @@ namespace DALTALIX.DriverIO.FileSystem
          [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 100)]
          public string Name;
          public Int32 Buflen;
-         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U8, SizeConst = 4)]
+         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = 4)]
          public byte[] Pad;
 
          /// <summary>
@@ -926,7 +926,7 @@ namespace DALTALIX.DriverIO.FileSystem
          /// Declared with SS_HASH_LENGTH elements, and the constructor allocates exactly that many,
          /// so the managed array length matches SizeConst.
          /// </summary>
-         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U8, SizeConst = SS_HASH_LENGTH)]
+         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = SS_HASH_LENGTH)]
          public byte[] HashValue;
          [MarshalAs(UnmanagedType.ByValTStr, SizeConst = SS_HASH_MAX_FILENAME_LENGTH)]
          public string FileName;
@@ -953,7 +953,7 @@ namespace DALTALIX.DriverIO.FileSystem
 
          public AUTHENTICATION Authentication;
          public uint MagicNumber;
-         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U8, SizeConst = SS_HASH_LENGTH)]
+         [MarshalAs(UnmanagedType.ByValArray, ArraySubType = UnmanagedType.U1, SizeConst = SS_HASH_LENGTH)]
          public byte[] HashValue;
          [MarshalAs(UnmanagedType.ByValTStr, SizeConst = SS_HASH_MAX_FILENAME_LENGTH)]
          public string FileName;
