@@ -321,7 +321,7 @@ namespace DALTALIX.DriverIO.SES
             /// Glob is marshaled inline with a fixed element count of 512. The array allocated here
             /// matches SizeConst, and replacing it with a different length breaks that match.
             /// </summary>
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U1)]
             public byte[] Glob = new byte[512];
         }
 
@@ -356,7 +356,7 @@ namespace DALTALIX.DriverIO.SES
             public long DriverContext;
             public uint ClientHeaderInstructions;
             public int ValidBytesInThisGlob;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U1)]
             public byte[] Glob = new byte[512];
         }
 
@@ -570,7 +570,7 @@ namespace DALTALIX.DriverIO.SES
             public uint ClientAccessInstructions;
             public uint Reserved = 0;
             public uint ValidBytesInThisGlob = 0;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U1)]
             public byte[] Glob = new byte[512];
         }
 
@@ -634,7 +634,7 @@ namespace DALTALIX.DriverIO.SES
             public long DriverContext;
             public uint ClientHeaderInstructions;
             public int ValidBytesInThisGlob;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 512, ArraySubType = UnmanagedType.U1)]
             public byte[] Glob = new byte[512];
         }
 
