@@ -37,7 +37,7 @@ namespace DALTALIX.DriverIO.Firewall
         public class INPUT_GUID
         {
             public AUTHENTICATION Authentication;
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 256, ArraySubType = UnmanagedType.U1)]
             public byte[] Guid;
             public INPUT_GUID()
             {
@@ -129,7 +129,7 @@ namespace DALTALIX.DriverIO.Firewall
         [StructLayout(LayoutKind.Sequential)]
         public class AP_MAC_ADDRESS
         {
-            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.U8)]
+            [MarshalAs(UnmanagedType.ByValArray, SizeConst = 6, ArraySubType = UnmanagedType.U1)]
             public byte[] MACAddress = new byte[6];
         }
 
