@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Xml;
 using Microsoft.Win32;
 using DALTALIX;
@@ -38,7 +39,7 @@ namespace Security.Tests.Drivers
                 {
                     // The firewall driver's name is written out: reading FirewallDriver's fields
                     // would run its static probe before the GUID is there.
-                    foreach (string driver in new[] { FSFD.MINI_FILTER_DRIVER_NAME, "DaltalixFW" })
+                    foreach (string driver in new[] { FSFD.MINI_FILTER_DRIVER_NAME, "DaltalixFW", ZESDAC.DRIVER_NAME })
                     {
                         using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\" + driver + @"\Parameters"))
                         {
@@ -104,6 +105,36 @@ namespace Security.Tests.Drivers
             }
 
             Assert.Equal(countBefore + 1, ulong.Parse(summary().Attributes["Count"].Value));
+        }
+
+        [Fact]
+        public void DriverXmlAveragesTheFirstRequestAtItsDuration()
+        {
+            Start();
+            DateTime start = DateTime.Now;
+            using (Driver driver = new Driver("driver average test", @"\\.\" + FSFD.MINI_FILTER_DRIVER_NAME))
+            {
+                Driver.AddIOCtlToSummary(driver, "Average test", start, start.AddMilliseconds(100));
+            }
+
+            XmlDocument doc = new XmlDocument();
+            XmlNode root = doc.AppendChild(doc.CreateElement("Root"));
+            Driver.ToXml(root);
+            XmlNode counter = root.SelectSingleNode("IOCTLSummary/Counter[@Description='Average test']");
+            Assert.Equal("100", counter.Attributes["AvgTime"].Value);
+        }
+
+        [Fact]
+        public void ZesdacHandleEventsReturnsForADriverWithoutReports()
+        {
+            Start();
+
+            // The stand-in reports version 0, below the version that serves reports.
+            using (ZESDAC dac = new ZESDAC("driver events test"))
+            {
+                Assert.False(dac.ValidateDacVersion(ZESDAC.PORTALBE_SUPPORT_VERSION));
+                Assert.True(Task.Run(() => dac.HandleEvents(null, 10)).Wait(TimeSpan.FromSeconds(30)));
+            }
         }
 
         [Fact]
