@@ -70,5 +70,26 @@ namespace Security.Tests.Network
             Assert.Empty(Compare("<AccessPoint SSID='CorpNet' MAC='00-11-22-33-44-66'/>").accessPointMatch);
             Assert.Empty(Compare("<AccessPoint SSID='Home'/>").accessPointMatch);
         }
+
+        [Fact]
+        public void SignalFloorOfAStoredRuleStillApplies()
+        {
+            Service.Event = new RecordingEventMgr();
+            try
+            {
+                WiFiBSSIDList.Instance.UpdateList(new TestProducer(), DateTime.Now, new List<BSSIDList>
+                {
+                    new BSSIDList("wlan0", AdapterId, new List<BSSIDInfo> { AccessPoint("CorpNet", "00-11-22-33-44-55") })
+                });
+            }
+            finally
+            {
+                Service.Event = null;
+            }
+
+            // the scan hears CorpNet at -55; the floor is written as AddXml writes it
+            Assert.Empty(Compare("<AccessPoint SSID='CorpNet' MinimumSignalStrength='-50'/>").accessPointMatch);
+            Assert.Single(Compare("<AccessPoint SSID='CorpNet' MinimumSignalStrength='-60'/>").accessPointMatch);
+        }
     }
 }
