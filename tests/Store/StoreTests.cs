@@ -104,5 +104,21 @@ namespace Security.Tests.Stores
             Assert.Equal("L1", ((XmlElement)list.GetElementsByTagName("LocationID")[0]).GetAttribute("ID"));
             Assert.Equal("Encrypt", ((XmlElement)list.GetElementsByTagName("Item")[0]).GetAttribute("Stage"));
         }
+
+        [Fact]
+        public void PolicyRegistryListReachesTheRegistryAndTheConfig()
+        {
+            StoreEnv.Start();
+            ConfigStore config = ConfigStore.Instance;
+            config.Update(null, "<ConfigList><ConfigOwner Owner=\"Support\">"
+                + "<ConfigItem Tag=\"PolicyRegList\" Op=\"delete\" RegOp=\"winner\"><Item Value=\"a\" /><Item Value=\"b\" /></ConfigItem>"
+                + "</ConfigOwner></ConfigList>");
+
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Novell-DALTALIX\Support"))
+            {
+                Assert.Equal(new[] { "a", "b" }, key.GetValue("PolicyRegList"));
+            }
+            Assert.Equal(new[] { "a", "b" }, config.ItemArray(ConfigStore.SUPPORT_OWNER, "PolicyRegList", null));
+        }
     }
 }
