@@ -187,5 +187,29 @@ namespace Security.Tests.Network
             Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.1.5"), FWPortType.tcp, 443));
             Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.0.0"), FWPortType.tcp, 443));
         }
+
+        [Fact]
+        public void ExcludedRangeUpToTheLastAddressOrOnlyHostNamesMatchTheRest()
+        {
+            FWActivity activity = new FWActivity { ExcludeList = true };
+            activity.Add(new FWActivityAddress { AddrType = FWAddressType.ip, Value = "10.0.0.1", ValueEnd = "255.255.255.255" });
+
+            Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.0.0"), FWPortType.tcp, 443));
+            Assert.Null(activity.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 443));
+
+            FWActivity names = new FWActivity { ExcludeList = true };
+            names.Add(new FWActivityAddress { AddrType = FWAddressType.dns, Value = "localhost" });
+            Assert.NotNull(names.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 443));
+        }
+
+        [Fact]
+        public void RemovedAddressNoLongerMatches()
+        {
+            FWActivity activity = Activity(false);
+            Assert.NotNull(activity.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 80));
+
+            activity.Remove(activity.IPAddressList.Single());
+            Assert.Null(activity.FindAddress(IPAddress.Parse("10.0.0.5"), FWPortType.tcp, 80));
+        }
     }
 }
