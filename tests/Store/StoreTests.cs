@@ -1,5 +1,6 @@
 using System.IO;
 using System.Xml;
+using System.Linq;
 using Microsoft.Win32;
 using DALTALIX;
 using DALTALIX.Store;
@@ -119,6 +120,18 @@ namespace Security.Tests.Stores
                 Assert.Equal(new[] { "a", "b" }, key.GetValue("PolicyRegList"));
             }
             Assert.Equal(new[] { "a", "b" }, config.ItemArray(ConfigStore.SUPPORT_OWNER, "PolicyRegList", null));
+        }
+
+        [Fact]
+        public void EveryDecryptDriveOfTheEncryptionSettingsLoads()
+        {
+            StoreEnv.Start();
+            FDESettings.Instance.ReadXml("<FDESettings><FDEPolicyDecryptDriveList>"
+                + "<FDEPolicyDecryptDrive Tag=\"C:\" Value=\"1\" /><FDEPolicyDecryptDrive Tag=\"D:\" Value=\"2\" />"
+                + "</FDEPolicyDecryptDriveList></FDESettings>");
+
+            Assert.Equal(new[] { "C:=1", "D:=2" },
+                FDESettings.Instance.GetFDEPolicyDecryptDriveList.Select(d => d.Tag + "=" + d.Value).ToArray());
         }
     }
 }
