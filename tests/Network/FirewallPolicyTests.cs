@@ -112,6 +112,17 @@ namespace Security.Tests.Network
         }
 
         [Fact]
+        public void PortsWrittenDirectlyUnderAnAddressRuleAreRead()
+        {
+            FirewallDef fw = Load("<FirewallList><Firewall ID='fwS' Name='Simple' State='Closed'><ACLList>" +
+                "<ACL Type='PortDefined' AddressType='IP' Value='10.0.0.1'><Port State='Open' PortType='TCP' Port='22'/></ACL>" +
+                "</ACLList></Firewall></FirewallList>").Single();
+            FWAcl acl = fw.Acls.Single();
+            Assert.Equal(new[] { "22-22 " + FWBehavior.open },
+                acl.Where(p => p.PortType == FWPortType.tcp && p.Behavior != FWBehavior.inherit).Select(p => p.PortStart + "-" + p.PortEnd + " " + p.Behavior).ToArray());
+        }
+
+        [Fact]
         public void OverlappingAddressRulesAreCutAtTheirBounds()
         {
             FWAclList acls = new FWAclList();

@@ -1,6 +1,9 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Xml;
 using DALTALIX;
 using DALTALIX.Network;
 using Xunit;
@@ -74,6 +77,31 @@ namespace Security.Tests.Network
         {
             Assert.Equal("localhost", Assert.Single(Resolve("127.0.0.0/8").domainResolutionMatch).Value);
             Assert.Empty(Resolve("192.0.2.0/24").domainResolutionMatch);
+        }
+
+        [Fact]
+        public void GatewayRuleWithOnlyAMacMatchesTheGatewaysMac()
+        {
+            NetworkEnvironmentPolicy policy = new NetworkEnvironmentPolicy();
+            policy.ReadXml("<NetworkEnvironment ID='office' Name='Office' AdapterType='All'><GatewayList>" +
+                "<NetworkAddress MAC='00-11-22-33-44-55'/></GatewayList></NetworkEnvironment>");
+            AdapterEnv adapter = new AdapterEnv("eth0");
+            adapter.gatewayIP = new[] { new AddressAndSource { Address = IPAddress.Parse("192.0.2.1"), MAC = PhysicalAddress.Parse("00-11-22-33-44-55") } };
+            NetworkEnvMatch match = new NetworkEnvMatch();
+            bool refresh = false;
+            string reason = string.Empty;
+            NetworkEnv.CompareLocToEnv(policy, adapterType.wired, adapter, ref refresh, ref reason, match);
+            Assert.Equal("192.0.2.1", match.gatewayIsMatch.Single().PrimaryMatchingValue.Single().addr);
+        }
+
+        [Fact]
+        public void AdapterDefinitionsKeepTheirTypeThroughWriteAndRead()
+        {
+            adapterType[] types = { adapterType.wireless, adapterType.modem, adapterType.virtualAdapter, adapterType.wired };
+            XmlDocument doc = new XmlDocument();
+            NetworkEnv.AddXml(types.Select(t => new NetworkEnv.NetworkAdapterDefinitionSettingsNIC { Name = t + " card", AdapterType = t }).ToList(),
+                doc.AppendChild(doc.CreateElement("Settings")));
+            Assert.Equal(types, NetworkEnv.ReadNetworkAdapterDefinitionSettingsXml(doc.OuterXml).Select(d => d.AdapterType).ToArray());
         }
     }
 }
