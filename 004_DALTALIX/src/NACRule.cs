@@ -232,7 +232,7 @@ namespace DALTALIX
     /// <returns>The hash code of this object.</returns>
     public override int GetHashCode()
     {
-      return base.GetHashCode();
+      return (this.RuleId ?? string.Empty).GetHashCode() ^ (this.Name ?? string.Empty).GetHashCode();
     }
 
     /// <summary>The Clone() method</summary>
