@@ -93,6 +93,27 @@ namespace Security.Tests.Network
         }
 
         [Fact]
+        public void AssignedLocationChangeLoadsWithTheResolvedLocationIds()
+        {
+            List<LocationAssignment> locations = new List<LocationAssignment>();
+            LocationAssignment.LoadFrom110Xml(new TestProducer(), new PolicyName("zone", 110, "Location", false, true, string.Empty,
+                "Policy", "polA", "1", DateTime.UtcNow, null, PolicyConflictResolution.any, 1),
+                "<LocationList><Location ID='L1' Name='Office'/><Location ID='L2' Name='Home'/></LocationList>", locations);
+            List<Trigger> triggers = new List<Trigger>();
+            Trigger.LoadFromPolicy110(new TestProducer(), "s1", new PolicyInfo(),
+                "<Script><Triggers><Trigger Type='AssignedLocationChange'><LocationFilter>" +
+                "<From All='false'><IDItem IDRef='office'/></From><To All='false'><IDItem IDRef='L2'/></To>" +
+                "</LocationFilter></Trigger></Triggers></Script>",
+                new PolicyName(), locations, new List<LocationBase>(), triggers);
+
+            Trigger trigger = Assert.Single(triggers);
+            Assert.Equal(TriggerType.AssignedLocationChange, trigger.tType);
+            TriggerLocationFilter filter = Assert.IsType<TriggerLocationFilter>(trigger.Data);
+            Assert.Equal(new[] { "L1" }, filter.SwitchFrom.ToArray());
+            Assert.Equal(new[] { "L2" }, filter.SwitchTo.ToArray());
+        }
+
+        [Fact]
         public void PolicyChangeNamesSurviveWriteAndRead()
         {
             TriggerPolicyFilter filter = new TriggerPolicyFilter();
