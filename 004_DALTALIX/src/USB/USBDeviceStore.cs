@@ -745,11 +745,11 @@ namespace DALTALIX.USB
                     break;
                 }
             }
-            // The XML is built once and shared by both outputs. Building it clears every change
-            // list, so it must come after the logging above.
+            // The XML is built once and shared by both outputs. The change lists are cleared only
+            // once the encrypted store is written, so a failed write keeps them for the next one.
             if (bforce || bSupport || flag)
             {
-                string text4 = ListToXml(list, true);
+                string text4 = ListToXml(list, false);
                 if (bforce || flag)
                 {
                     using (ServiceStore serviceStore = new ServiceStore("Managed USB Store", false, false))
@@ -782,6 +782,10 @@ namespace DALTALIX.USB
 							});
                         }
                         Service.Log.Write(LogSeverity.INFO, this, "Wrote Managed USB Store");
+                        foreach (KeyValuePair<string, IUSBStoredDevice> current in list)
+                        {
+                            ((USBManagedDevice)current.Value).ClearChangeList();
+                        }
                     }
                 }
                 if (bSupport || flag)
