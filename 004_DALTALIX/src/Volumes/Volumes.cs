@@ -656,9 +656,9 @@ namespace DALTALIX.Volumes
         }
 
         /// <summary>
-        /// Serializes every entry under a "DeviceList" element of a "ManagedVolume" document, then
-        /// clears each entry's change list, which Write reads to log what changed. Write calls this
-        /// while holding m_monitor, and the lock here re-enters it.
+        /// Serializes every entry under a "DeviceList" element of a "ManagedVolume" document; Write
+        /// clears the change lists once the store is written. Write calls this while holding
+        /// m_monitor, and the lock here re-enters it.
         /// </summary>
         public string ListToXml()
         {
@@ -672,7 +672,6 @@ namespace DALTALIX.Volumes
                 foreach (ManagedDevice md in List)
                 {
                     md.ToXml(vList);
-                    md.ClearChangedList();
                 }
             }
             return doc.FormatOutput();
@@ -913,6 +912,10 @@ namespace DALTALIX.Volumes
                     }
 
                     Service.Log.Write(LogSeverity.Normal, this, "Write Managed Volume Store succeeded");
+                    foreach (ManagedDevice md in List)
+                    {
+                        md.ClearChangedList();
+                    }
 
                     // Set permissions to give everyone read access to the file
                     try
