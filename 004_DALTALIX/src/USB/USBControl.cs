@@ -54,10 +54,6 @@ namespace DALTALIX.USB
         public int DeviceClass { get; set; }
         public int DeviceSubClass { get; set; }
         public int DeviceProtocol { get; set; }
-        /// <summary>
-        /// VendorID also gates the ProductID test in IsSubsetOf: without a vendor set on the rule,
-        /// a product ID never rejects a device.
-        /// </summary>
         public int VendorID { get; set; }
         public int ProductID { get; set; }
         /// <summary>
@@ -307,11 +303,7 @@ namespace DALTALIX.USB
             if (VendorID != Int32.MaxValue && VendorID != that.VendorID)
                 return false;
 
-            // ProductID rejects only when all four conditions hold: the rule sets ProductID, the
-            // device's differs, the rule also sets VendorID, and the device's ProductID is set. So
-            // a rule with ProductID 4 but no VendorID accepts a device with ProductID 5, and a
-            // device whose ProductID is unset is never rejected here.
-            if (ProductID != Int32.MaxValue && ProductID != that.ProductID && VendorID!=Int32.MaxValue && that.ProductID!=Int32.MaxValue)
+            if (ProductID != Int32.MaxValue && ProductID != that.ProductID)
                 return false;
 
             if (bcdDevice != Int32.MaxValue && bcdDevice != that.bcdDevice)
