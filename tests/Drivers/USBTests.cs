@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using DALTALIX;
+using DALTALIX.Collections.Generic;
 using DALTALIX.Store;
 using DALTALIX.USB;
+using Microsoft.Win32;
 using Security.Tests.Management;
 using Xunit;
 
@@ -117,6 +119,39 @@ namespace Security.Tests.Drivers
             USBDeviceStore.Instance.LoadManagedDevices();
 
             Assert.Contains(USBDeviceStore.Instance.CurrentList(), d => d.osDeviceID == device.InstanceID && d.VendorID == 0x0781);
+        }
+
+        [Fact]
+        public void RegistryImportKeepsEveryAssociation()
+        {
+            ManagementEnv.LoadLog();
+            string key = @"SOFTWARE\Novell-DALTALIX\HDC\usb\" + Guid.NewGuid().ToString("N");
+            string pnpId = @"USB\VID_0781&PID_5678\" + Guid.NewGuid().ToString("N");
+            using (RegistryKey device = Registry.LocalMachine.CreateSubKey(key))
+            {
+                device.SetValue("ClassGuid", "{36fc9e60-c465-11cf-8056-444553540000}");
+                device.SetValue("PnpId", pnpId);
+                device.SetValue("VendorID", 0x0781);
+                device.SetValue("ProductID", 0x5678);
+                device.SetValue("usbConfiguration", 1);
+                using (RegistryKey association = device.CreateSubKey("Association"))
+                {
+                    association.SetValue("0", @"USBSTOR\DISK&VEN_A\1");
+                    association.SetValue("1", @"USBSTOR\DISK&VEN_B\2");
+                }
+            }
+            try
+            {
+                NoThrowDictionary<string, IUSBStoredDevice> list;
+                USBDeviceStore.Enumerate(out list);
+
+                IUSBStoredDevice imported = list.Values.Single(d => d.osDeviceID == pnpId);
+                Assert.Equal(new[] { @"USBSTOR\DISK&VEN_A\1", @"USBSTOR\DISK&VEN_B\2" }, imported.AssociationList.OrderBy(a => a));
+            }
+            finally
+            {
+                Registry.LocalMachine.DeleteSubKeyTree(key);
+            }
         }
     }
 }

@@ -36,5 +36,50 @@ namespace Security.Tests.Drivers
             Assert.Equal("our stick", match.Name);
             Assert.Equal(VolumeAccess.ReadOnly, match.Access);
         }
+
+        [Fact]
+        public void RulesForDifferentProductsAreBothKept()
+        {
+            ManagementEnv.LoadLog();
+            List<VolumeControl> rules = new List<VolumeControl>();
+            VolumeControl dropped;
+
+            VolumeControl.AddToList(rules, new VolumeControl { Name = "product 5", ProductID = 5, Access = VolumeAccess.ReadOnly }, out dropped, true);
+            VolumeControl.AddToList(rules, new VolumeControl { Name = "product 7", ProductID = 7, Access = VolumeAccess.DenyAccess }, out dropped, true);
+
+            Assert.Null(dropped);
+            Assert.Equal(new[] { "product 5", "product 7" }, rules.Select(rule => rule.Name));
+        }
+
+        [Fact]
+        public void SavedDevicesKeepTheirPnpIds()
+        {
+            ManagementEnv.LoadLog();
+            ManagedDevice portable = new ManagedDevice(
+                new PresentDevice { VendorID = 0x0781, SerialNumber = "0001", InstanceID = @"USB\VID_0781&PID_5678\0001" }, true);
+            portable.PortablePnpId = @"SWD\WPDBUSENUM\{0001}";
+            ManagedDevice volume = new ManagedDevice();
+            volume.PnpId = @"STORAGE\VOLUME\{0002}";
+
+            List<ManagedDevice> loaded = new List<ManagedDevice>();
+            foreach (ManagedDevice saved in new[] { portable, volume })
+            {
+                XmlDocument doc = new XmlDocument();
+                doc.AppendChild(doc.CreateElement("DeviceList"));
+                saved.ToXml(doc.DocumentElement);
+                using (XmlReader reader = XmlReader.Create(new StringReader(doc.DocumentElement.InnerXml)))
+                {
+                    reader.MoveToContent();
+                    ManagedDevice device = new ManagedDevice();
+                    device.FromXml(reader);
+                    loaded.Add(device);
+                }
+            }
+
+            Assert.Equal(@"USB\VID_0781&PID_5678\0001", loaded[0].PnpId);
+            Assert.Equal(@"SWD\WPDBUSENUM\{0001}", loaded[0].PortablePnpId);
+            Assert.Equal(@"STORAGE\VOLUME\{0002}", loaded[1].PnpId);
+            Assert.Null(loaded[1].PortablePnpId);
+        }
     }
 }
