@@ -7,7 +7,7 @@ using System.Runtime.CompilerServices;
 [assembly: AssemblyDescription("ZENworks Clean-up Tool")]
 [assembly: AssemblyProduct("ZENworksCleanupTool")]
 
-// The same release as AgentCleanup.exe (folder 005), which this tool runs.
+// The same release as AgentCleanup.exe (part 005), which this tool runs.
 [assembly: AssemblyVersion("17.2.0.0")]
 
 // The tests drive the internal forms in-process.

@@ -10,7 +10,7 @@ using ZENworksCleanupTool;
 namespace Security.Tests.Cleanup
 {
     /// <summary>
-    /// The cleanup tool's window (folder 001), driven in-process under Xvfb. Its stand-ins for
+    /// The cleanup tool's window (part 001), driven in-process under Xvfb. Its stand-ins for
     /// Windows Installer and the service manager record their calls in Record.
     /// </summary>
     [Collection("CleanupTool")]
