@@ -290,7 +290,7 @@ namespace DALTALIX.Diagnostics {
 
                 node = XmlHelper.AddElement("Item", string.Empty, root);
                 XmlHelper.AddAttribute<string>("Name", "Speed", node);
-                XmlHelper.AddAttributeAsLong("Value", (long)nic.Speed, node);
+                XmlHelper.AddAttributeAsLong("Value", nic.Speed, node);
 
                 PhysicalAddress mac = nic.GetCurrentPhysicalAddress();
                 node = XmlHelper.AddElement("Item", string.Empty, root);
