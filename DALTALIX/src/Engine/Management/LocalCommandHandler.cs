@@ -964,7 +964,7 @@ namespace DALTALIX.Engine.Management
                 }
                 string xmlDoc = XmlHelper.FormatOutput(doc);
                 Helper.WriteUTF8File(filePath, xmlDoc);
-                Helper.AddFileSecurity(filePath, SID.GetName(EveryoneSid), FileSystemRights.FullControl, AccessControlType.Allow);
+                Helper.AddFileSecurity(filePath, SID.GetName(EveryoneSid), FileSystemRights.Read, AccessControlType.Allow);
             }
             catch (DirectoryNotFoundException dnfe)
             {
@@ -1090,7 +1090,7 @@ namespace DALTALIX.Engine.Management
                 Helper.MakeDirectory(dir);
                 string xmlDoc = XmlHelper.FormatOutput(doc);
                 Helper.WriteUTF8File(filePath, xmlDoc);
-                Helper.AddFileSecurity(filePath, SID.GetName(EveryoneSid), FileSystemRights.FullControl, AccessControlType.Allow);
+                Helper.AddFileSecurity(filePath, SID.GetName(EveryoneSid), FileSystemRights.Read, AccessControlType.Allow);
             }
             catch (DirectoryNotFoundException dnfe)
             {
