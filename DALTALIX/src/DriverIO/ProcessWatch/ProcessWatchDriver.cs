@@ -754,7 +754,7 @@ namespace DALTALIX.DriverIO.ProcessWatch
                                     }
                                 }
                                 else
-                                    break;
+                                    continue;
                             }
                         }
                         catch (Exception ex)
