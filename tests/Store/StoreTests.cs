@@ -133,5 +133,11 @@ namespace Security.Tests.Stores
             Assert.Equal(new[] { "C:=1", "D:=2" },
                 FDESettings.Instance.GetFDEPolicyDecryptDriveList.Select(d => d.Tag + "=" + d.Value).ToArray());
         }
+
+        [Fact]
+        public void ServiceStartFailureIsNamedAsItself()
+        {
+            Assert.StartsWith("0xfffffc11, NBX_ERR_START_SERVICE", DALTALIX.FDE.Error.ErrorMsg(DALTALIX.FDE.Error.NBX_ERR_START_SERVICE));
+        }
     }
 }

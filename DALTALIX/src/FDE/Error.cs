@@ -613,20 +613,16 @@ namespace DALTALIX.FDE
 		public const int NBX_ERR_OPEN_SCM = -1002;
 		public const int NBX_ERR_OPEN_SERVICE = -1003;
 		public const int NBX_ERR_QUERY_SERVICE = -1004;
-		/// <summary>
-		/// Equal to NBX_ERR_START_SERVICE below, so the two names cannot be told apart by value.
-		/// </summary>
 		public const int NBX_ERR_NAC = -1005;
 		/// <summary>
 		/// Distinct from BERR_DAL (-221) and BERR_DALRESULT (-76).
 		/// </summary>
 		public const int NBX_ERR_DAL = -1006;	
 		/// <summary>
-		/// Has the same value, -1005, as NBX_ERR_NAC. A switch cannot list both, and
-		/// ErrorMsg(-1005), 0xfffffc13, shows the name from whichever of the two ErrorList entries
-		/// StringTranslation.Find returns.
+		/// Takes -1007, the next free value after NBX_ERR_DAL, so it is told apart from
+		/// NBX_ERR_NAC (-1005); ErrorMsg(-1007) reads "0xfffffc11, NBX_ERR_START_SERVICE - ".
 		/// </summary>
-		public const int NBX_ERR_START_SERVICE = -1005;
+		public const int NBX_ERR_START_SERVICE = -1007;
 
 		/// <summary>
 		/// An array of string translations
