@@ -364,17 +364,11 @@ namespace DALTALIX.FDE
         public const int BERR_LOAD_SNMP = -230;		    // Couldn't load B32SNMP.DLL
         public const int BERR_LOAD_NRMCT32 = -231;      // Couldn't load NRM_CT32.DLL
         public const int BERR_LOAD_KERNEL32 = -232;     // Couldn't load KERNEL32.DLL. Hope we never get this!
-        /// <summary>
-        /// Shares -233 with BERR_LOAD_FINGSCAN on the next line. A check for either name matches
-        /// both, a switch cannot list both, and ErrorMsg(-233), 0xffffff17, can show only the
-        /// ErrorList entry that StringTranslation.Find returns.
-        /// </summary>
         public const int BERR_LOAD_INAC = -233;         // Couldn't load INAC.DLL
         /// <summary>
-        /// Because the next constant is +234 rather than -234, the negative run of load codes ends
-        /// here at -233.
+        /// The negative run of load codes ends here at -234; the next constant is +234.
         /// </summary>
-        public const int BERR_LOAD_FINGSCAN = -233;     // Couldn't load FINGSCAN.DLL
+        public const int BERR_LOAD_FINGSCAN = -234;     // Couldn't load FINGSCAN.DLL
         /// <summary>
         /// The only positive code in the class, so a test such as ret &lt; 0 does not count it as a
         /// failure. ErrorMsg(234) gives "0xea, BERR_COMPONENT_MISSING - a dll is missing or can not
