@@ -182,5 +182,18 @@ namespace Security.Tests.Events
             Assert.False(processed);
             Assert.Equal(1062, ResponseXML.ResponseErrorCode(wait.ResponseMessage));
         }
+
+        [Fact]
+        public void ReportKeysCarryTheBootAndLoadIds()
+        {
+            Service.Settings.BootId = "Boot-FK";
+            Service.Settings.LoadId = "Load-FK";
+            string refId;
+            System.Collections.ObjectModel.ReadOnlyCollection<TaggedString> keys;
+            ForeignKeys.AddCommonKeysToList("test", out refId, out keys, false);
+
+            Assert.Equal("Boot-FK", TaggedString.FindByTag(keys, ForeignKeys.FK_BOOT_ID)[0].Value);
+            Assert.Equal("Load-FK", TaggedString.FindByTag(keys, ForeignKeys.FK_LOAD_ID)[0].Value);
+        }
     }
 }

@@ -272,8 +272,8 @@ namespace DALTALIX.Reporting
                     // views handed out earlier keep showing the set they were given with.
                     List<TaggedString> baseFKList = new List<TaggedString>();
                     List<TaggedString> effectivePolicyFKList = new List<TaggedString>();
-                    baseFKList.Add(new TaggedString(FK_BOOT_ID, Service.Settings.DeviceId));
-                    baseFKList.Add(new TaggedString(FK_LOAD_ID, Service.Settings.DeviceId));
+                    baseFKList.Add(new TaggedString(FK_BOOT_ID, Service.Settings.BootId));
+                    baseFKList.Add(new TaggedString(FK_LOAD_ID, Service.Settings.LoadId));
                     baseFKList.Add(new TaggedString(FK_DEVICE_ID, Service.Settings.DeviceId));
                     baseFKList.Add(new TaggedString(FK_ZONE_ID, Service.Settings.ZoneId));
 
