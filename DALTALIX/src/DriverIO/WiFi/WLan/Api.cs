@@ -1002,7 +1002,7 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         /// such as WLAN_PROFILE_USER or WLAN_PROFILE_GROUP_POLICY.
         /// </summary>
         [DllImport("wlanapi.dll", EntryPoint = "WlanGetProfile", CharSet = CharSet.Unicode)]
-        internal static extern UInt32 WlanGetProfile(IntPtr hClientHandle, ref Guid pInterfaceGuid, String strProfileName, IntPtr pReserved, ref String pstrProfileXml, ref uint pdwFlags, ref uint pdwGrantedAccess);
+        internal static extern UInt32 WlanGetProfile(IntPtr hClientHandle, ref Guid pInterfaceGuid, String strProfileName, IntPtr pReserved, out IntPtr pstrProfileXml, ref uint pdwFlags, ref uint pdwGrantedAccess);
 
         /// <summary>
         /// The profile name travels as a UTF-16 string because of CharSet.Unicode; the interface

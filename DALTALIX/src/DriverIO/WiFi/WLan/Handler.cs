@@ -229,11 +229,18 @@ namespace DALTALIX.DriverIO.WiFi.WLan
 		/// </summary>
 		public string GetProfile(Guid deviceGuid, string profileName)
 		{
-			string xml = null;
+			IntPtr xml;
 			uint flags = 0;
 			uint access = 0;
-			Check(Api.WlanGetProfile(m_client.Handle, ref deviceGuid, profileName, IntPtr.Zero, ref xml, ref flags, ref access), "WlanGetProfile");
-			return xml;
+			Check(Api.WlanGetProfile(m_client.Handle, ref deviceGuid, profileName, IntPtr.Zero, out xml, ref flags, ref access), "WlanGetProfile");
+			try
+			{
+				return Marshal.PtrToStringUni(xml);
+			}
+			finally
+			{
+				Api.WlanFreeMemory(xml);
+			}
 		}
 
 		public void WlanDeleteProfile(Guid deviceGuid, string profileName)
