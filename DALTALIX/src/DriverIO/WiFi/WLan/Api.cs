@@ -88,13 +88,13 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         // AC Connect Offset
         //
 
-        internal const int WLAN_REASON_CODE_AC_CONNECT_BASE = 2;
+        internal const int WLAN_REASON_CODE_AC_CONNECT_BASE = (WLAN_REASON_CODE_AC_BASE + WLAN_REASON_CODE_RANGE_SIZE / 2);
 
         //
         // Last of AC Error Code
         //
 
-        internal const int WLAN_REASON_CODE_AC_END = 1;
+        internal const int WLAN_REASON_CODE_AC_END = (WLAN_REASON_CODE_AC_BASE + WLAN_REASON_CODE_RANGE_SIZE - 1);
 
         //
         // Section: Profile Error
@@ -109,13 +109,13 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         // Profile Connect Offset
         //
 
-        internal const int WLAN_REASON_CODE_PROFILE_CONNECT_BASE = 2;
+        internal const int WLAN_REASON_CODE_PROFILE_CONNECT_BASE = (WLAN_REASON_CODE_PROFILE_BASE + WLAN_REASON_CODE_RANGE_SIZE / 2);
 
         //
         // Last of Profile Error Code
         //
 
-        internal const int WLAN_REASON_CODE_PROFILE_END = 1;
+        internal const int WLAN_REASON_CODE_PROFILE_END = (WLAN_REASON_CODE_PROFILE_BASE + WLAN_REASON_CODE_RANGE_SIZE - 1);
 
         //
         // Section: MSM Error
@@ -130,13 +130,13 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         // MSM Connect Offset
         //
 
-        internal const int WLAN_REASON_CODE_MSM_CONNECT_BASE = 2;
+        internal const int WLAN_REASON_CODE_MSM_CONNECT_BASE = (WLAN_REASON_CODE_MSM_BASE + WLAN_REASON_CODE_RANGE_SIZE / 2);
 
         //
         // Last of MSM Error Code
         //
 
-        internal const int WLAN_REASON_CODE_MSM_END = 1;
+        internal const int WLAN_REASON_CODE_MSM_END = (WLAN_REASON_CODE_MSM_BASE + WLAN_REASON_CODE_RANGE_SIZE - 1);
 
         //
         // Section: MSMSEC Error
@@ -151,13 +151,13 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         // MSMSEC Connect Offset
         //
 
-        internal const int WLAN_REASON_CODE_MSMSEC_CONNECT_BASE = 2;
+        internal const int WLAN_REASON_CODE_MSMSEC_CONNECT_BASE = (WLAN_REASON_CODE_MSMSEC_BASE + WLAN_REASON_CODE_RANGE_SIZE / 2);
 
         //
         // Last of MSMSEC Error Code
         //
 
-        internal const int WLAN_REASON_CODE_MSMSEC_END = 1;
+        internal const int WLAN_REASON_CODE_MSMSEC_END = (WLAN_REASON_CODE_MSMSEC_BASE + WLAN_REASON_CODE_RANGE_SIZE - 1);
 
         //
         // Section ACM Offset
@@ -166,173 +166,171 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         //Network Compatibility
         //
 
-        internal const int WLAN_REASON_CODE_NETWORK_NOT_COMPATIBLE = 1;
+        internal const int WLAN_REASON_CODE_NETWORK_NOT_COMPATIBLE = (WLAN_REASON_CODE_AC_BASE + 1);
 
         //
         // Profile Compatibility
         //
 
 
-        internal const int WLAN_REASON_CODE_PROFILE_NOT_COMPATIBLE = 2;
+        internal const int WLAN_REASON_CODE_PROFILE_NOT_COMPATIBLE = (WLAN_REASON_CODE_AC_BASE + 2);
 
         //
         // Section: ACM Connect Offset
         //
 
-        internal const int WLAN_REASON_CODE_NO_AUTO_CONNECTION = 1;
+        internal const int WLAN_REASON_CODE_NO_AUTO_CONNECTION = (WLAN_REASON_CODE_AC_CONNECT_BASE + 1);
 
         /// <summary>
-        /// Values in this connect section are bare offsets counted from 1, and nothing in the class
-        /// adds a base to them. The same number therefore recurs across sections: 2 is also
-        /// WLAN_REASON_CODE_PROFILE_MISSING and WLAN_REASON_CODE_UNSUPPORTED_SECURITY_SET. A value
-        /// alone does not tell which section it came from.
+        /// Values in this connect section count from 1 above WLAN_REASON_CODE_AC_CONNECT_BASE
+        /// (0x00028000), so each holds the full code the service reports: NOT_VISIBLE is
+        /// 0x00028002.
         /// </summary>
-        internal const int WLAN_REASON_CODE_NOT_VISIBLE = 2;
+        internal const int WLAN_REASON_CODE_NOT_VISIBLE = (WLAN_REASON_CODE_AC_CONNECT_BASE + 2);
 
-        internal const int WLAN_REASON_CODE_GP_DENIED = 3;
+        internal const int WLAN_REASON_CODE_GP_DENIED = (WLAN_REASON_CODE_AC_CONNECT_BASE + 3);
 
-        internal const int WLAN_REASON_CODE_USER_DENIED = 4;
+        internal const int WLAN_REASON_CODE_USER_DENIED = (WLAN_REASON_CODE_AC_CONNECT_BASE + 4);
 
-        internal const int WLAN_REASON_CODE_BSS_TYPE_NOT_ALLOWED = 5;
+        internal const int WLAN_REASON_CODE_BSS_TYPE_NOT_ALLOWED = (WLAN_REASON_CODE_AC_CONNECT_BASE + 5);
 
-        internal const int WLAN_REASON_CODE_IN_FAILED_LIST = 6;
+        internal const int WLAN_REASON_CODE_IN_FAILED_LIST = (WLAN_REASON_CODE_AC_CONNECT_BASE + 6);
 
-        internal const int WLAN_REASON_CODE_IN_BLOCKED_LIST = 7;
+        internal const int WLAN_REASON_CODE_IN_BLOCKED_LIST = (WLAN_REASON_CODE_AC_CONNECT_BASE + 7);
 
-        internal const int WLAN_REASON_CODE_SSID_LIST_TOO_LONG = 8;
+        internal const int WLAN_REASON_CODE_SSID_LIST_TOO_LONG = (WLAN_REASON_CODE_AC_CONNECT_BASE + 8);
 
-        internal const int WLAN_REASON_CODE_CONNECT_CALL_FAIL = 9;
+        internal const int WLAN_REASON_CODE_CONNECT_CALL_FAIL = (WLAN_REASON_CODE_AC_CONNECT_BASE + 9);
 
-        internal const int WLAN_REASON_CODE_SCAN_CALL_FAIL = 10;
+        internal const int WLAN_REASON_CODE_SCAN_CALL_FAIL = (WLAN_REASON_CODE_AC_CONNECT_BASE + 10);
 
-        internal const int WLAN_REASON_CODE_NETWORK_NOT_AVAILABLE = 11;
-
-
-        internal const int WLAN_REASON_CODE_PROFILE_CHANGED_OR_DELETED = 12;
+        internal const int WLAN_REASON_CODE_NETWORK_NOT_AVAILABLE = (WLAN_REASON_CODE_AC_CONNECT_BASE + 11);
 
 
-        internal const int WLAN_REASON_CODE_KEY_MISMATCH = 13;
+        internal const int WLAN_REASON_CODE_PROFILE_CHANGED_OR_DELETED = (WLAN_REASON_CODE_AC_CONNECT_BASE + 12);
 
 
-        internal const int WLAN_REASON_CODE_USER_NOT_RESPOND = 14;
+        internal const int WLAN_REASON_CODE_KEY_MISMATCH = (WLAN_REASON_CODE_AC_CONNECT_BASE + 13);
+
+
+        internal const int WLAN_REASON_CODE_USER_NOT_RESPOND = (WLAN_REASON_CODE_AC_CONNECT_BASE + 14);
 
         //
         // Section: Profile Offset
         //
 
-        internal const int WLAN_REASON_CODE_INVALID_PROFILE_SCHEMA = 1;
+        internal const int WLAN_REASON_CODE_INVALID_PROFILE_SCHEMA = (WLAN_REASON_CODE_PROFILE_BASE + 1);
 
         /// <summary>
-        /// The profile offsets use the same 1-based numbering without gaps, from
-        /// INVALID_PROFILE_SCHEMA at 1 to TOO_MANY_SSID at 20, so they overlap the ACM offsets
-        /// number for number.
+        /// The profile codes count from WLAN_REASON_CODE_PROFILE_BASE without gaps, from
+        /// INVALID_PROFILE_SCHEMA at 0x00080001 to TOO_MANY_SSID at 0x00080014.
         /// </summary>
-        internal const int WLAN_REASON_CODE_PROFILE_MISSING = 2;
+        internal const int WLAN_REASON_CODE_PROFILE_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 2);
 
-        internal const int WLAN_REASON_CODE_INVALID_PROFILE_NAME = 3;
+        internal const int WLAN_REASON_CODE_INVALID_PROFILE_NAME = (WLAN_REASON_CODE_PROFILE_BASE + 3);
 
-        internal const int WLAN_REASON_CODE_INVALID_PROFILE_TYPE = 4;
+        internal const int WLAN_REASON_CODE_INVALID_PROFILE_TYPE = (WLAN_REASON_CODE_PROFILE_BASE + 4);
 
-        internal const int WLAN_REASON_CODE_INVALID_PHY_TYPE = 5;
+        internal const int WLAN_REASON_CODE_INVALID_PHY_TYPE = (WLAN_REASON_CODE_PROFILE_BASE + 5);
 
-        internal const int WLAN_REASON_CODE_MSM_SECURITY_MISSING = 6;
+        internal const int WLAN_REASON_CODE_MSM_SECURITY_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 6);
 
-        internal const int WLAN_REASON_CODE_IHV_SECURITY_NOT_SUPPORTED = 7;
+        internal const int WLAN_REASON_CODE_IHV_SECURITY_NOT_SUPPORTED = (WLAN_REASON_CODE_PROFILE_BASE + 7);
 
-        internal const int WLAN_REASON_CODE_IHV_OUI_MISMATCH = 8;
+        internal const int WLAN_REASON_CODE_IHV_OUI_MISMATCH = (WLAN_REASON_CODE_PROFILE_BASE + 8);
 
-        internal const int WLAN_REASON_CODE_IHV_OUI_MISSING = 9;
+        internal const int WLAN_REASON_CODE_IHV_OUI_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 9);
 
-        internal const int WLAN_REASON_CODE_IHV_SETTINGS_MISSING = 10;
+        internal const int WLAN_REASON_CODE_IHV_SETTINGS_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 10);
 
-        internal const int WLAN_REASON_CODE_CONFLICT_SECURITY = 11;
+        internal const int WLAN_REASON_CODE_CONFLICT_SECURITY = (WLAN_REASON_CODE_PROFILE_BASE + 11);
 
-        internal const int WLAN_REASON_CODE_SECURITY_MISSING = 12;
+        internal const int WLAN_REASON_CODE_SECURITY_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 12);
 
-        internal const int WLAN_REASON_CODE_INVALID_BSS_TYPE = 13;
+        internal const int WLAN_REASON_CODE_INVALID_BSS_TYPE = (WLAN_REASON_CODE_PROFILE_BASE + 13);
 
-        internal const int WLAN_REASON_CODE_INVALID_ADHOC_CONNECTION_MODE = 14;
+        internal const int WLAN_REASON_CODE_INVALID_ADHOC_CONNECTION_MODE = (WLAN_REASON_CODE_PROFILE_BASE + 14);
 
-        internal const int WLAN_REASON_CODE_NON_BROADCAST_SET_FOR_ADHOC = 15;
+        internal const int WLAN_REASON_CODE_NON_BROADCAST_SET_FOR_ADHOC = (WLAN_REASON_CODE_PROFILE_BASE + 15);
 
-        internal const int WLAN_REASON_CODE_AUTO_SWITCH_SET_FOR_ADHOC = 16;
+        internal const int WLAN_REASON_CODE_AUTO_SWITCH_SET_FOR_ADHOC = (WLAN_REASON_CODE_PROFILE_BASE + 16);
 
-        internal const int WLAN_REASON_CODE_AUTO_SWITCH_SET_FOR_MANUAL_CONNECTION = 17;
+        internal const int WLAN_REASON_CODE_AUTO_SWITCH_SET_FOR_MANUAL_CONNECTION = (WLAN_REASON_CODE_PROFILE_BASE + 17);
 
-        internal const int WLAN_REASON_CODE_IHV_SECURITY_ONEX_MISSING = 18;
+        internal const int WLAN_REASON_CODE_IHV_SECURITY_ONEX_MISSING = (WLAN_REASON_CODE_PROFILE_BASE + 18);
 
-        internal const int WLAN_REASON_CODE_PROFILE_SSID_INVALID = 19;
+        internal const int WLAN_REASON_CODE_PROFILE_SSID_INVALID = (WLAN_REASON_CODE_PROFILE_BASE + 19);
 
-        internal const int WLAN_REASON_CODE_TOO_MANY_SSID = 20;
-
-        //
-        // Section: Profile Connect Offset
-        //
-
-        internal const int WLAN_REASON_CODE_UNSUPPORTED_SECURITY_SET_BY_OS = 1;
-
-        /// <summary>
-        /// Profile-connect offsets restart at 1 and stop at 5, colliding again with the first
-        /// values of the two sections above.
-        /// </summary>
-        internal const int WLAN_REASON_CODE_UNSUPPORTED_SECURITY_SET = 2;
-
-        internal const int WLAN_REASON_CODE_BSS_TYPE_UNMATCH = 3;
-
-        internal const int WLAN_REASON_CODE_PHY_TYPE_UNMATCH = 4;
-
-        internal const int WLAN_REASON_CODE_DATARATE_UNMATCH = 5;
+        internal const int WLAN_REASON_CODE_TOO_MANY_SSID = (WLAN_REASON_CODE_PROFILE_BASE + 20);
 
         //
         // Section: MSM Offset
         //
 
-        internal const int WLAN_REASON_CODE_USER_CANCELLED = 3;
+        internal const int WLAN_REASON_CODE_UNSUPPORTED_SECURITY_SET_BY_OS = (WLAN_REASON_CODE_MSM_BASE + 1);
 
         /// <summary>
-        /// MSM offsets begin at 3 with WLAN_REASON_CODE_USER_CANCELLED and run to 20; values 1 and
-        /// 2 are not declared in this section.
+        /// These MSM network-compatibility codes run from WLAN_REASON_CODE_MSM_BASE + 1 to + 5
+        /// (0x00030001 to 0x00030005).
         /// </summary>
-        internal const int WLAN_REASON_CODE_ASSOCIATION_FAILURE = 4;
+        internal const int WLAN_REASON_CODE_UNSUPPORTED_SECURITY_SET = (WLAN_REASON_CODE_MSM_BASE + 2);
 
-        internal const int WLAN_REASON_CODE_ASSOCIATION_TIMEOUT = 5;
+        internal const int WLAN_REASON_CODE_BSS_TYPE_UNMATCH = (WLAN_REASON_CODE_MSM_BASE + 3);
 
-        internal const int WLAN_REASON_CODE_PRE_SECURITY_FAILURE = 6;
+        internal const int WLAN_REASON_CODE_PHY_TYPE_UNMATCH = (WLAN_REASON_CODE_MSM_BASE + 4);
 
-        internal const int WLAN_REASON_CODE_START_SECURITY_FAILURE = 7;
+        internal const int WLAN_REASON_CODE_DATARATE_UNMATCH = (WLAN_REASON_CODE_MSM_BASE + 5);
 
-        internal const int WLAN_REASON_CODE_SECURITY_FAILURE = 8;
+        //
+        // Section: MSM Connect Offset
+        //
 
-        internal const int WLAN_REASON_CODE_SECURITY_TIMEOUT = 9;
+        internal const int WLAN_REASON_CODE_USER_CANCELLED = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 1);
 
-        internal const int WLAN_REASON_CODE_ROAMING_FAILURE = 10;
+        /// <summary>
+        /// MSM connect codes begin at WLAN_REASON_CODE_MSM_CONNECT_BASE + 1 (0x00038001) with
+        /// WLAN_REASON_CODE_USER_CANCELLED and run to + 18.
+        /// </summary>
+        internal const int WLAN_REASON_CODE_ASSOCIATION_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 2);
 
-        internal const int WLAN_REASON_CODE_ROAMING_SECURITY_FAILURE = 11;
+        internal const int WLAN_REASON_CODE_ASSOCIATION_TIMEOUT = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 3);
 
-        internal const int WLAN_REASON_CODE_ADHOC_SECURITY_FAILURE = 12;
+        internal const int WLAN_REASON_CODE_PRE_SECURITY_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 4);
 
-        internal const int WLAN_REASON_CODE_DRIVER_DISCONNECTED = 13;
+        internal const int WLAN_REASON_CODE_START_SECURITY_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 5);
 
+        internal const int WLAN_REASON_CODE_SECURITY_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 6);
 
-        internal const int WLAN_REASON_CODE_DRIVER_OPERATION_FAILURE = 14;
+        internal const int WLAN_REASON_CODE_SECURITY_TIMEOUT = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 7);
 
+        internal const int WLAN_REASON_CODE_ROAMING_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 8);
 
-        internal const int WLAN_REASON_CODE_IHV_NOT_AVAILABLE = 15;
+        internal const int WLAN_REASON_CODE_ROAMING_SECURITY_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 9);
 
+        internal const int WLAN_REASON_CODE_ADHOC_SECURITY_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 10);
 
-        internal const int WLAN_REASON_CODE_IHV_NOT_RESPONDING = 16;
-
-
-        internal const int WLAN_REASON_CODE_DISCONNECT_TIMEOUT = 17;
-
-
-        internal const int WLAN_REASON_CODE_INTERNAL_FAILURE = 18;
-
-
-        internal const int WLAN_REASON_CODE_UI_REQUEST_TIMEOUT = 19;
+        internal const int WLAN_REASON_CODE_DRIVER_DISCONNECTED = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 11);
 
 
-        internal const int WLAN_REASON_CODE_TOO_MANY_SECURITY_ATTEMPTS = 20;
+        internal const int WLAN_REASON_CODE_DRIVER_OPERATION_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 12);
+
+
+        internal const int WLAN_REASON_CODE_IHV_NOT_AVAILABLE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 13);
+
+
+        internal const int WLAN_REASON_CODE_IHV_NOT_RESPONDING = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 14);
+
+
+        internal const int WLAN_REASON_CODE_DISCONNECT_TIMEOUT = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 15);
+
+
+        internal const int WLAN_REASON_CODE_INTERNAL_FAILURE = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 16);
+
+
+        internal const int WLAN_REASON_CODE_UI_REQUEST_TIMEOUT = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 17);
+
+
+        internal const int WLAN_REASON_CODE_TOO_MANY_SECURITY_ATTEMPTS = (WLAN_REASON_CODE_MSM_CONNECT_BASE + 18);
 
         ///
         /// Section: MSMSEC Offset
@@ -345,7 +343,7 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         //
         internal const int WLAN_REASON_CODE_MSMSEC_PROFILE_INVALID_KEY_INDEX = (WLAN_REASON_CODE_MSMSEC_BASE + 1);
         /// <summary>
-        /// Unlike the offsets above, each MSMSEC profile error adds its offset to
+        /// Like the codes above, each MSMSEC profile error adds its offset to
         /// WLAN_REASON_CODE_MSMSEC_BASE, so the constant holds the full code. PSK_PRESENT is
         /// 0x00040000 + 2 = 0x00040002, and the last of the run, CAPABILITY_PROFILE_CIPHER, is
         /// 0x00040000 + 31 = 0x0004001F.
@@ -405,36 +403,34 @@ namespace DALTALIX.DriverIO.WiFi.WLan
         // Connection/Authentication errors
         //
 
-        internal const int WLAN_REASON_CODE_MSMSEC_UI_REQUEST_FAILURE = 3;
+        internal const int WLAN_REASON_CODE_MSMSEC_UI_REQUEST_FAILURE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 1);
         /// <summary>
-        /// The connection and authentication errors return to bare offsets, 3 through 24, with no
-        /// base added. Unlike the profile errors just above, they overlap the MSM offsets:
-        /// WLAN_REASON_CODE_MSMSEC_AUTH_START_TIMEOUT and WLAN_REASON_CODE_ASSOCIATION_FAILURE are
-        /// both 4.
+        /// The connection and authentication errors count from WLAN_REASON_CODE_MSMSEC_CONNECT_BASE
+        /// (0x00048000), + 1 through + 22, above the profile errors just before them.
         /// </summary>
-        internal const int WLAN_REASON_CODE_MSMSEC_AUTH_START_TIMEOUT = 4;
-        internal const int WLAN_REASON_CODE_MSMSEC_AUTH_SUCCESS_TIMEOUT = 5;
-        internal const int WLAN_REASON_CODE_MSMSEC_KEY_START_TIMEOUT = 6;
-        internal const int WLAN_REASON_CODE_MSMSEC_KEY_SUCCESS_TIMEOUT = 7;
-        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_KEY_DATA = 8;
-        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_IE = 9;
-        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_GRP_KEY = 10;
-        internal const int WLAN_REASON_CODE_MSMSEC_PR_IE_MATCHING = 11;
-        internal const int WLAN_REASON_CODE_MSMSEC_SEC_IE_MATCHING = 12;
-        internal const int WLAN_REASON_CODE_MSMSEC_NO_PAIRWISE_KEY = 13;
-        internal const int WLAN_REASON_CODE_MSMSEC_G1_MISSING_KEY_DATA = 14;
-        internal const int WLAN_REASON_CODE_MSMSEC_G1_MISSING_GRP_KEY = 15;
-        internal const int WLAN_REASON_CODE_MSMSEC_PEER_INDICATED_INSECURE = 16;
-        internal const int WLAN_REASON_CODE_MSMSEC_NO_AUTHENTICATOR = 17;
-        internal const int WLAN_REASON_CODE_MSMSEC_NIC_FAILURE = 18;
-        internal const int WLAN_REASON_CODE_MSMSEC_CANCELLED = 19;
-        internal const int WLAN_REASON_CODE_MSMSEC_KEY_FORMAT = 20;
-        internal const int WLAN_REASON_CODE_MSMSEC_DOWNGRADE_DETECTED = 21;
-        internal const int WLAN_REASON_CODE_MSMSEC_PSK_MISMATCH_SUSPECTED = 22;
-        internal const int WLAN_REASON_CODE_MSMSEC_FORCED_FAILURE = 23;
-        internal const int WLAN_REASON_CODE_MSMSEC_SECURITY_UI_FAILURE = 24;
+        internal const int WLAN_REASON_CODE_MSMSEC_AUTH_START_TIMEOUT = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 2);
+        internal const int WLAN_REASON_CODE_MSMSEC_AUTH_SUCCESS_TIMEOUT = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 3);
+        internal const int WLAN_REASON_CODE_MSMSEC_KEY_START_TIMEOUT = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 4);
+        internal const int WLAN_REASON_CODE_MSMSEC_KEY_SUCCESS_TIMEOUT = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 5);
+        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_KEY_DATA = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 6);
+        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_IE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 7);
+        internal const int WLAN_REASON_CODE_MSMSEC_M3_MISSING_GRP_KEY = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 8);
+        internal const int WLAN_REASON_CODE_MSMSEC_PR_IE_MATCHING = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 9);
+        internal const int WLAN_REASON_CODE_MSMSEC_SEC_IE_MATCHING = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 10);
+        internal const int WLAN_REASON_CODE_MSMSEC_NO_PAIRWISE_KEY = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 11);
+        internal const int WLAN_REASON_CODE_MSMSEC_G1_MISSING_KEY_DATA = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 12);
+        internal const int WLAN_REASON_CODE_MSMSEC_G1_MISSING_GRP_KEY = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 13);
+        internal const int WLAN_REASON_CODE_MSMSEC_PEER_INDICATED_INSECURE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 14);
+        internal const int WLAN_REASON_CODE_MSMSEC_NO_AUTHENTICATOR = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 15);
+        internal const int WLAN_REASON_CODE_MSMSEC_NIC_FAILURE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 16);
+        internal const int WLAN_REASON_CODE_MSMSEC_CANCELLED = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 17);
+        internal const int WLAN_REASON_CODE_MSMSEC_KEY_FORMAT = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 18);
+        internal const int WLAN_REASON_CODE_MSMSEC_DOWNGRADE_DETECTED = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 19);
+        internal const int WLAN_REASON_CODE_MSMSEC_PSK_MISMATCH_SUSPECTED = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 20);
+        internal const int WLAN_REASON_CODE_MSMSEC_FORCED_FAILURE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 21);
+        internal const int WLAN_REASON_CODE_MSMSEC_SECURITY_UI_FAILURE = (WLAN_REASON_CODE_MSMSEC_CONNECT_BASE + 22);
 
-        internal const int WLAN_REASON_CODE_MSMSEC_MAX = 1;
+        internal const int WLAN_REASON_CODE_MSMSEC_MAX = WLAN_REASON_CODE_MSMSEC_END;
 
         /// <summary>
         /// Bits of WlanAvailableNetwork.dwFlags, tested with a mask. A network that is connected
