@@ -52,6 +52,24 @@ namespace Security.Tests.Drivers
         }
 
         [Fact]
+        public void ANewVolumeTakesTheDriveLetterFromTheEarlierDevice()
+        {
+            ManagementEnv.LoadLog();
+            ManagedDevice earlier = new ManagedDevice();
+            earlier.PnpId = @"STORAGE\VOLUME\{" + Guid.NewGuid().ToString("N") + "}";
+            earlier.DosDevice = new List<DosDeviceInfo> { new DosDeviceInfo(false, false, false, @"E:\") };
+            ManagedDevice arrived = new ManagedDevice();
+            arrived.PnpId = @"STORAGE\VOLUME\{" + Guid.NewGuid().ToString("N") + "}";
+            arrived.DosDevice = new List<DosDeviceInfo> { new DosDeviceInfo(false, false, false, @"E:\") };
+
+            ManagedDeviceMap.Instance.Add(earlier, true);
+            ManagedDeviceMap.Instance.Add(arrived, true);
+
+            Assert.Same(arrived, ManagedDeviceMap.Instance.FindViaDosDevice(@"E:\"));
+            Assert.Equal(0, earlier.DosDeviceCount);
+        }
+
+        [Fact]
         public void SavedDevicesKeepTheirPnpIds()
         {
             ManagementEnv.LoadLog();

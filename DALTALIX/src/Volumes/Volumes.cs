@@ -325,10 +325,14 @@ namespace DALTALIX.Volumes
                 }
 
                 // A new entry is stored as the very md object passed in, so the caller's instance
-                // becomes the list's entry. On this path md's DOS names are not removed from other
-                // entries.
+                // becomes the list's entry. Its DOS names are first stripped from every other
+                // entry, so a name left on an earlier device moves to md.
                 if (mdLocal == null)
                 {
+                    foreach (DosDeviceInfo deviceInfo in md.DosDevice)
+                    {
+                        RemoveDosNameInternal(deviceInfo.Name, md);
+                    }
                     if (!String.IsNullOrEmpty(md.SerialNumber))
                     {
                         List<ManagedDevice> list = null;
