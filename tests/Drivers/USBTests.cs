@@ -104,6 +104,21 @@ namespace Security.Tests.Drivers
         }
 
         [Fact]
+        public void InterfaceGoesToTheChildEntryOfACompositeDevice()
+        {
+            ManagementEnv.LoadLog();
+            IUSBStoredDevice composite = Stored(0x1234);
+            IUSBStoredDevice child = (IUSBStoredDevice)composite.Clone();
+            child.osDeviceParentID = composite.osDeviceID;
+            child.osDeviceID = @"USB\VID_1234&PID_5678&MI_02\7&1&0&0002";
+
+            IUSBStoredDevice target = USBDeviceStore.FindWithSubPnpId(
+                new List<IUSBStoredDevice> { composite, child }, @"USB\VID_1234&PID_5678&MI_02", composite.osDeviceID);
+
+            Assert.Same(child, target);
+        }
+
+        [Fact]
         public void DeviceStoreKeepsItsListInTheStore()
         {
             ManagementEnv.StartLibrary();

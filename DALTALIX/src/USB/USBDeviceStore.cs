@@ -432,7 +432,7 @@ namespace DALTALIX.USB
                 {
                     IUSBStoredDevice usbStoredDevice = null;
                     // Only an active base entry tries to give an interface to a child. The target
-                    // is the first entry whose id starts with the interface's sub-id or with the
+                    // is the first entry whose id starts with the interface's sub-id or extends the
                     // base device id; for example, vendor 0x1234, product 0xABCD and interface 2
                     // give USB\VID_1234&PID_ABCD&MI_02. If no entry matches, the base entry takes
                     // the interface.
@@ -564,9 +564,9 @@ namespace DALTALIX.USB
         }
 
         /// <summary>
-        /// Returns the first entry, in list order, whose non-empty id starts with either subPnpId
-        /// or baseOsDeviceID, both compared ignoring case. Entries with no id are skipped, and null
-        /// means neither prefix matched.
+        /// Returns the first entry, in list order, whose non-empty id starts with subPnpId or
+        /// extends baseOsDeviceID, both compared ignoring case. Entries with no id, and the base
+        /// entries whose id is baseOsDeviceID itself, are skipped; null means no child matched.
         /// </summary>
         public static IUSBStoredDevice FindWithSubPnpId(List<IUSBStoredDevice> list, string subPnpId, string baseOsDeviceID)
         {
@@ -574,7 +574,7 @@ namespace DALTALIX.USB
             {
                 if (!string.IsNullOrEmpty(current.osDeviceID))
                 {
-                    if (current.osDeviceID.StartsWith(subPnpId, StringComparison.InvariantCultureIgnoreCase) || current.osDeviceID.StartsWith(baseOsDeviceID, StringComparison.InvariantCultureIgnoreCase))
+                    if (current.osDeviceID.StartsWith(subPnpId, StringComparison.InvariantCultureIgnoreCase) || (current.osDeviceID.StartsWith(baseOsDeviceID, StringComparison.InvariantCultureIgnoreCase) && string.Compare(current.osDeviceID, baseOsDeviceID, true) != 0))
                         return current;
                 }
             }
