@@ -705,9 +705,9 @@ namespace DALTALIX
         /// Reverse-resolves every unicast address through Service.AddressCache and turns each
         /// returned host name into its parent domain with SuffixMap. It then tests every criterion
         /// against all those suffixes. For each criterion, the first matching suffix becomes the
-        /// primary value and later ones secondary; a criterion with no match adds nothing. Here
-        /// negate only appears in the log and does not change the result. If either list is null or
-        /// empty, the method returns without work.
+        /// primary value and later ones secondary; a criterion with no match adds nothing. A
+        /// negated criterion is reported, with the non-matching suffixes, only when none match.
+        /// If either list is null or empty, the method returns without work.
         /// </summary>
         public static void MatchReverseDNSLookup(RLookupArray matchCriteria, string adapterId, List<NICUnicastAddress> addrList, bool dhcpEnabled, RLookupArray matchCount)
         {
@@ -767,7 +767,13 @@ namespace DALTALIX
                                 }
                                 Service.Log.Write(LogSeverity.Debug, LogCat.NetEnvMatch, "MatchReverseDNSLookup: adapter {0} DNS '{1}' {2}matching env criteria '{3}{4} {5}'",
                                     ad.SourceOrigin, ad.Suffix, target ? "" : "failed ", match.negate ? "! " : "", match.Source, match.Value);
-                                if (target)
+                                // A negated criterion fails as soon as one suffix matches.
+                                if (target && match.negate)
+                                {
+                                    found = null;
+                                    break;
+                                }
+                                if (target != match.negate)
                                 {
                                     if (null == found)
                                         found = new ReverseLookupMustMatch(match);
@@ -792,7 +798,7 @@ namespace DALTALIX
                                 }
                             }
                         }
-                        // Only criteria with at least one matching suffix are reported.
+                        // Only criteria with at least one matching (or, negated, non-matching) suffix are reported.
                         if (null != found) matchCount.Add(found);
                     }
                 }

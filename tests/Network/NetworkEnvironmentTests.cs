@@ -79,6 +79,40 @@ namespace Security.Tests.Network
             Assert.Empty(Resolve("192.0.2.0/24").domainResolutionMatch);
         }
 
+        private static NetworkEnvMatch ReverseLookup(string suffix, bool negate)
+        {
+            NetworkEnvironmentPolicy policy = new NetworkEnvironmentPolicy();
+            policy.ReadXml("<NetworkEnvironment ID='office' Name='Office' AdapterType='All'><DNSReverseLookupList>" +
+                "<Suffix Value='" + suffix + "' Negate='" + (negate ? "true" : "false") + "'/></DNSReverseLookupList></NetworkEnvironment>");
+            AdapterEnv adapter = new AdapterEnv("lo");
+            adapter.unicastIP.Add(new NICUnicastAddress(IPAddress.Loopback, null, PrefixOrigin.Manual));
+            AddressCache cache = AddressCache.Instance;
+            cache.SetAddressCache(new AddressCacheImpl(cache));
+            Service.AddressCache = cache;
+            try
+            {
+                NetworkEnvMatch match = new NetworkEnvMatch();
+                bool refresh = false;
+                string reason = string.Empty;
+                NetworkEnv.CompareLocToEnv(policy, adapterType.wired, adapter, ref refresh, ref reason, match);
+                return match;
+            }
+            finally
+            {
+                Service.AddressCache = null;
+                cache.SetAddressCache(null);
+            }
+        }
+
+        [Fact]
+        public void NegatedReverseLookupRuleHoldsOnlyWhenTheSuffixDiffers()
+        {
+            // 127.0.0.1 resolves to "localhost", whose suffix is empty: "*" matches it, "corp.example.com" does not.
+            Assert.Single(ReverseLookup("*", false).reverseLookupMatch);
+            Assert.Empty(ReverseLookup("*", true).reverseLookupMatch);
+            Assert.Single(ReverseLookup("corp.example.com", true).reverseLookupMatch);
+        }
+
         [Fact]
         public void GatewayRuleWithOnlyAMacMatchesTheGatewaysMac()
         {
