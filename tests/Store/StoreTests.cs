@@ -135,14 +135,9 @@ namespace Security.Tests.Stores
         }
 
         [Fact]
-        public void ServiceStartFailureIsNamedAsItself()
+        public void FdeErrorCodesAreNamedAsThemselves()
         {
             Assert.StartsWith("0xfffffc11, NBX_ERR_START_SERVICE", DALTALIX.FDE.Error.ErrorMsg(DALTALIX.FDE.Error.NBX_ERR_START_SERVICE));
-        }
-
-        [Fact]
-        public void FingerscanLoadFailureIsNamedAsItself()
-        {
             Assert.StartsWith("0xffffff16, BERR_LOAD_FINGSCAN", DALTALIX.FDE.Error.ErrorMsg(DALTALIX.FDE.Error.BERR_LOAD_FINGSCAN));
         }
     }
